@@ -1,0 +1,9 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Terrain.Core;
+
+/// <summary>A building placed on the battlefield from authored/generated level data.</summary>
+[SuppressMessage("Design", "CA1050:DeclareTypesInNamespaces",
+    Justification = "Matches the codebase's record-per-file convention (see MapJson.cs's MapListItem).")]
+public sealed record MapBuilding(BuildingType Type, int Col, int Row, int? Owner,
+    Domain FactoryDomain = Domain.Land, int? BudgetValue = null);

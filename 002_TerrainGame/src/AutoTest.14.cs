@@ -1,0 +1,119 @@
+/*
+ * Runs a soak test through the lobby: it selects the map from the command line, assigns
+ * controllers, presses start and then follows the game round by round. In AI-only mode it only
+ * watches, comparing the models with the shared engine after each activity phase. Otherwise it
+ * plays the first side's planning with SimpleAi, sending commands one at a time and then
+ * confirming the plan. Both paths collect problem strings, add those gathered in _corners, print a
+ * capped sample and pass the result to Check.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Godot;
+using Terrain.Core;
+using Terrain.Core.Ai;
+
+namespace Terrain.Game;
+
+/// <summary>
+/// Internal test scenarios.
+/// `--maps <id>` picks the map (default "river_crossing"): for example
+/// `--maps waterfall_bay`. `--aionly` makes the game AI-only.
+/// Otherwise the first side's plans are made by a simple AI, and every round the
+/// models are checked against the engine.
+/// </summary>
+public partial class AutoTest : Node
+{
+    private async Task Run()
+    {
+        GameScreen.AnimationSpeed = 40f;
+        await Frames(3);
+        var map = Main.ArgumentValue(OS.GetCmdlineUserArgs(), "--maps") ?? "river_crossing";
+        var lobby = _main.Lobby;
+        lobby.SelectMap(map);
+        var aiOnly = OS.GetCmdlineUserArgs().Contains("--aionly");
+        lobby.SetController(0, aiOnly ? ControllerType.Ai : ControllerType.Remote);
+        // The loop bound is the chosen map's player count, or 2 when the id is not in
+        // MapLibrary.All; a four-player map makes sides 1 to 3 AI.
+        for (var i = 1; i < (MapLibrary.All.FirstOrDefault(m => m.Id == map)?.Players.Count ?? 2); i++)
+            lobby.SetController(i, ControllerType.Ai);
+        await Frames(3);
+        lobby.StartButton.EmitSignal(BaseButton.SignalName.Pressed);
+        if (aiOnly)
+        {
+            // AI-only game: step through rounds and check that the models always agree.
+            await WaitUntil(() => _main.EngineHost.Engine is not null, 90f, "the game start");
+            var watched = Game!;
+            WatchCornerAsync(watched);
+            var seen = 0;
+            var problems = new List<string>();
+            // Capped at 80 passes so that a game which never produces a winner still ends.
+            for (var half = 0; half < 80 && watched.SharedEngine.Winner is null; half++)
+            {
+                await WaitUntil(() => (watched.IsExecuting && !watched.IsFastForwarding)
+                                      || (watched.Phase == GamePhase.Planning && !watched.IsFastForwarding), 300f, "an activity phase");
+                await WaitUntil(() => !watched.IsExecuting || watched.IsFastForwarding, 120f, "the end of the activity phase");
+                await Frames(5);
+                seen = watched.SharedEngine.Round;
+                // Models are compared only when no activity phase is running; a pass that ends
+                // mid-execution records nothing.
+                var activity = watched.IsExecuting ? new List<string>() : Consistency(watched, watched.SharedEngine);
+                // A mismatch is checked again a second later and kept only if the same text
+                // appears in both checks, which drops mismatches that clear on their own.
+                if (activity.Count > 0)
+                {
+                    await Seconds(1f);
+                    if (!watched.IsExecuting)
+                        problems.AddRange(activity.Where(Consistency(watched, watched.SharedEngine).ToHashSet().Contains).Select(p => "activity: " + p));
+                }
+            }
+            problems.AddRange(_corners);
+            // Only the first 40 problems are printed, but the count in the report covers all of
+            // them.
+            foreach (var problem in problems.Take(40))
+                GD.Print($"PROBLEM {problem}");
+            Check(problems.Count == 0, $"Soak without humans ({map}, {seen} rounds): the models always agree with the engine ({problems.Count} problems)");
+        }
+        else
+        {
+            await WaitUntil(() => Game?.IsPlanning == true, 120f, "the first planning");
+            var g = Game!;
+            WatchCornerAsync(g);
+            var shared = g.SharedEngine;
+            var ai = new SimpleAi();
+            var problems = new List<string>();
+            (int round, int side) last = (-1, -1);
+            for (var round = 0; round < 60 && shared.Winner is null; round++)
+            {
+                await WaitUntil(() => g.IsPlanning, 180f, "the next planning");
+                if (shared.Winner is not null) break;
+                await Frames(3);
+                last = (shared.Round, g.PartForTest);
+                // Messages number rounds from one, while last.round keeps the engine's zero-based
+                // value for the report.
+                problems.AddRange(Consistency(g, shared).Select(p => $"round {shared.Round + 1}, side {g.PartForTest}: {p}"));
+                var plan = g.PlanForTest!;
+                // At most 200 commands per planning; the loop stops early once the AI returns
+                // null.
+                for (var i = 0; i < 200; i++)
+                {
+                    var command = ai.NextCommand(plan.Board);
+                    if (command is null) break;
+                    await g.CommandForTest(command);
+                }
+                await Seconds(0.2f);
+                await g.ConfirmPlanForTest();
+            }
+            await WaitUntil(() => shared.Winner is null && !g.IsExecuting, 120f, "the end of the last activity phase");
+            await Frames(5);
+            // The final comparison runs only when nobody has won.
+            if (shared.Winner is null)
+                problems.AddRange(Consistency(g, shared).Select(p => "final: " + p));
+            problems.AddRange(_corners);
+            foreach (var problem in problems.Take(12))
+                GD.Print($"PROBLEM {problem}");
+            Check(problems.Count == 0, $"Soak ({map}, {last.round} rounds): the models on the map always agree with the engine ({problems.Count} problems)");
+        }
+    }
+}
