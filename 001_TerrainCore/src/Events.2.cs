@@ -52,3 +52,8 @@ public sealed record UnitsTakenOverEvent(
 public sealed record UnitBuiltEvent(
     int UnitId,
     int BuildingId) : GameEvent;
+
+public sealed record PlayerEliminatedEvent(int PlayerIndex) : GameEvent;
+public sealed record BudgetCreditedEvent(int PlayerIndex, int Amount) : GameEvent;
+public sealed record TurnChangedEvent(int PlayerIndex, GamePhase Phase, int Round) : GameEvent;
+public sealed record GameEndedEvent(Nation Winner) : GameEvent;

@@ -47,8 +47,8 @@ public enum GamePhase
 
 public enum ActivityType
 {
-    Movement,
-    Action
+    Order,
+    Build
 }
 
 public enum ActivityKind

@@ -464,9 +464,9 @@ internal sealed class MapBuilder
             // giving the ragged coast.
             var shore = coastRow + (int)Math.Round((Noise(c, 0, 8, 5) - 0.5) * 8);
             // Hexes more than 9 rows past the shore are deep water. Example: shore 30 gives Sea on
-            // rows 30 to 39 and DeepWater from row 40.
+            // rows 30 to 39 and DeepSea from row 40.
             for (var r = shore; r < _height; r++)
-                Set(c, r, r - shore > 9 ? TerrainType.DeepWater : TerrainType.Sea);
+                Set(c, r, r - shore > 9 ? TerrainType.DeepSea : TerrainType.Sea);
         }
     }
 
@@ -653,7 +653,7 @@ internal sealed class MapBuilder
     /// A building on a flat city hex, reserved (with its image on a point-symmetric map).
     /// Placing one on water fails.
     /// </summary>
-    public void Building(BuildingType type, int col, int row, int? owner, Domain factoryDomain = Domain.Land, int? budgetValue = null)
+    public void Building(BuildingType type, int col, int row, int? owner = null, Domain factoryDomain = Domain.Land, int? budgetValue = null)
     {
         if (Rules.IsWater(TerrainAt(col, row)))
             throw new InvalidOperationException($"Map {_id}: building on water at {col},{row}.");

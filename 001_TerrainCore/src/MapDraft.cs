@@ -56,8 +56,8 @@ public sealed class MapDraft
         {
             Players =
             {
-                new MapPlayerSlot(0, Nation.Ukraine, Budget: 800, DefaultColors[0], "Ukraine"),
-                new MapPlayerSlot(1, Nation.Russia, Budget: 800, DefaultColors[1], "Russia"),
+                new MapPlayerSlot(0, Nation.Ukraine, StartBudget: 800, DefaultColors[0], "Ukraine"),
+                new MapPlayerSlot(1, Nation.Russia, StartBudget: 800, DefaultColors[1], "Russia"),
             },
         };
         // The headquarters sit at the middle column, two rows in from the top and bottom edge; for

@@ -105,7 +105,7 @@ public static class MapLibrary
         b.Unit("ru_2s19", 17, 12, 1);
         b.Unit("ru_orion", 12, 16, 1);
         // Both slots use the default budget of 800.
-        return b.Build(new() { Slot(0, Nation.Ukraine, Blue), Slot(1, Nation.Russia, Red) });
+        return b.Build([Slot(0, Nation.Ukraine, Blue), Slot(1, Nation.Russia, Red)]);
     }
 
     /// <summary>
@@ -137,7 +137,7 @@ public static class MapLibrary
         b.Unit("ua_t64bv", 6, 8, 0); b.Unit("ua_m777", 4, 8, 0); b.Unit("ua_tb2", 5, 9, 0); b.Unit("ua_engineers", 5, 7, 0);
         b.Unit("ru_infantry", 13, 7, 1); b.Unit("ru_infantry", 13, 10, 1);
         b.Unit("ru_t72b3", 14, 8, 1); b.Unit("ru_2s19", 15, 8, 1); b.Unit("ru_orion", 15, 9, 1); b.Unit("ru_engineers", 15, 7, 1);
-        return b.Build(new() { Slot(0, Nation.Ukraine, Blue), Slot(1, Nation.Russia, Red) });
+        return b.Build([Slot(0, Nation.Ukraine, Blue), Slot(1, Nation.Russia, Red)]);
     }
 
     /// <summary>
@@ -150,7 +150,7 @@ public static class MapLibrary
         b.Landscape(0.62, 0.56, 0.72, 0.70, 0.86);
         // Result is indexed as fords[0], fords[1] and fords[2] below, so it must hold at least
         // three entries.
-        var fords = b.RiverNorthSouth(col: 30, topRow: 2, roadRows: new[] { 12, 30, 48 });
+        var fords = b.RiverNorthSouth(startCol: 30, width: 2, bridgeRows: new[] { 12, 30, 48 });
         var ukTowns = new[] { (8, 30), (12, 12), (14, 48), (20, 22), (22, 40) };
         var ruTowns = new[] { (51, 30), (47, 12), (45, 48), (39, 22), (37, 40) };
         // Both towns lists go through one loop, with the same third argument for every town.
@@ -195,7 +195,7 @@ public static class MapLibrary
         b.MineField(0, 24, 28, 24, 36, 22);
         b.MineField(1, 32, 36, 24, 36, 22);
         // Both slots get a budget of 1200 instead of the default.
-        return b.Build(new() { Slot(0, Nation.Ukraine, Blue, 1200), Slot(1, Nation.Russia, Red, 1200) });
+        return b.Build([Slot(0, Nation.Ukraine, Blue, 1200), Slot(1, Nation.Russia, Red, 1200)]);
     }
 
     /// <summary>
@@ -206,7 +206,7 @@ public static class MapLibrary
     {
         var b = new MapBuilder("black_sea_coast", "Black Sea Coast", 60, 60, 202);
         b.Landscape(0.70, 0.60, 0.78, 0.74, 0.90);
-        b.Sea(south: 38);
+        b.Sea(coastRow: 38);
         b.Patch(TerrainType.SandDesert, 30, 34, 4);
         // Seven towns, all given the same third argument, laid out west to east across the land
         // half.
@@ -220,14 +220,14 @@ public static class MapLibrary
         b.Road(51, 12, 50, 30, TerrainType.DirtRoad, false);
         b.Road(22, 20, 9, 30, TerrainType.DirtRoad, false);
         b.Road(37, 20, 50, 30, TerrainType.DirtRoad, false);
-        // Harbor returns a tuple whose c and r are used for the buildings placed there. Those
+        // Harbor returns a tuple whose Col and Row are used for the buildings placed there. Those
         // values, not the requested coordinates, decide where the shipyards and harbour depots end
         // up.
         var uweH = b.Harbor(9, 30);
         var ueastH = b.Harbor(50, 30);
         // Road to the neutral pier ends at the coordinates Harbor returned, so it always reaches
         // the pier's tile.
-        var nzeryaH = b.Harbor(30, 30); b.Road(22, 20, nzeryaH.c, nzeryaH.r, TerrainType.DirtRoad, false);
+        var nzeryaH = b.Harbor(30, 30); b.Road(22, 20, nzeryaH.Col, nzeryaH.Row, TerrainType.DirtRoad, false);
         var uswH = b.Harbor(16, 32);
         var uminoH = b.Harbor(4, 32);
         var euswH = b.Harbor(43, 32);
@@ -237,16 +237,16 @@ public static class MapLibrary
         b.Building(BuildingType.Factory, 10, 15, 0, Domain.Air);
         // The Water factory goes on the returned harbour tile, while the Air depot uses the
         // requested town tile (9, 30).
-        b.Building(BuildingType.Factory, uweH.c, uweH.r, 0, Domain.Water); b.Building(BuildingType.Depot, 9, 30, 0, Domain.Air);
-        b.Building(BuildingType.Factory, uswH.c, uswH.r, 0, Domain.Water); b.Building(BuildingType.Depot, uminoH.c, uminoH.r, 0, Domain.Land);
+        b.Building(BuildingType.Factory, uweH.Col, uweH.Row, 0, Domain.Water); b.Building(BuildingType.Depot, 9, 30, 0, Domain.Air);
+        b.Building(BuildingType.Factory, uswH.Col, uswH.Row, 0, Domain.Water); b.Building(BuildingType.Depot, uminoH.Col, uminoH.Row, 0, Domain.Land);
         // Russia: the same shape mirrored.
         b.Building(BuildingType.Headquarters, 51, 12, 1); b.Building(BuildingType.Factory, 37, 20, 1);
         b.Building(BuildingType.Factory, 49, 15, 1, Domain.Air);
-        b.Building(BuildingType.Factory, ueastH.c, ueastH.r, 1, Domain.Water); b.Building(BuildingType.Depot, 50, 30, 1, Domain.Air);
-        b.Building(BuildingType.Factory, euswH.c, euswH.r, 1, Domain.Water); b.Building(BuildingType.Depot, euminoH.c, euminoH.r, 1, Domain.Land);
+        b.Building(BuildingType.Factory, ueastH.Col, ueastH.Row, 1, Domain.Water); b.Building(BuildingType.Depot, 50, 30, 1, Domain.Air);
+        b.Building(BuildingType.Factory, euswH.Col, euswH.Row, 1, Domain.Water); b.Building(BuildingType.Depot, euminoH.Col, euminoH.Row, 1, Domain.Land);
         // Neutral: a central factory and the spare pier.
         b.Building(BuildingType.Factory, 30, 12);
-        b.Building(BuildingType.Depot, nzeryaH.c, nzeryaH.r);      // the spare pier
+        b.Building(BuildingType.Depot, nzeryaH.Col, nzeryaH.Row);      // the spare pier
         // Starting armies, fleets and minefields.
         b.Army(0, 12, 16, Nation.Ukraine); b.Army(1, 47, 16, Nation.Russia);
         // Fleet is called with a row of 44, which lies south of the row 38 given to Sea above.
@@ -254,7 +254,7 @@ public static class MapLibrary
         b.MineField(0, 24, 28, 14, 24, 22);
         b.MineField(1, 32, 36, 14, 24, 22);
         // Both slots get a budget of 1200.
-        return b.Build(new() { Slot(0, Nation.Ukraine, Blue, 1200), Slot(1, Nation.Russia, Red, 1200) });
+        return b.Build([Slot(0, Nation.Ukraine, Blue, 1200), Slot(1, Nation.Russia, Red, 1200)]);
     }
 
     /// <summary>
@@ -299,7 +299,7 @@ public static class MapLibrary
         b.MineField(3, 40, 44, 8, 20, 20);
         // Four slots with a budget of 1000. The ordinal 2 gives the second seat of each nation a
         // distinct name, such as "Ukraine 2".
-        return b.Build(new() { Slot(0, Nation.Ukraine, Blue, 1000), Slot(1, Nation.Ukraine, Yellow, 1000, 2), Slot(2, Nation.Russia, Red, 1000), Slot(3, Nation.Russia, White, 1000, 2) });
+        return b.Build([Slot(0, Nation.Ukraine, Blue, 1000), Slot(1, Nation.Ukraine, Yellow, 1000, 2), Slot(2, Nation.Russia, Red, 1000), Slot(3, Nation.Russia, White, 1000, 2)]);
     }
 
     // ---- Handcrafted mini-campaigns: bespoke terrain + multi-objective stories ----------
@@ -368,7 +368,7 @@ public static class MapLibrary
         // column 3.
         b.Objective("west_bridge", Nation.Ukraine, ClearMines(3, 12, 2, 250), Capture(5, 13, 300));
         // Both slots get a budget of 900.
-        return b.Build(new() { Slot(0, Nation.Ukraine, Blue, 900), Slot(1, Nation.Russia, Red, 900) });
+        return b.Build([Slot(0, Nation.Ukraine, Blue, 900), Slot(1, Nation.Russia, Red, 900)]);
     }
 
     /// <summary>
@@ -381,8 +381,8 @@ public static class MapLibrary
         b.PointSymmetric(1);
         b.Landscape(0.62, 0.55, 0.85, 0.70, 0.90);
         // A band of shallows and reef with islands reached by two bridge lines.
-        for (int r = 7; r < 15; r++) for (int c = 0; c < 30; c++) b.Set(c, r, r >= 11 && c > 8 && c < 22 ? TerrainType.Shallows : TerrainType.Reef);
-        // Island patches come after the water loop so they replace Shallows or Reef. Moving them
+        for (int r = 7; r < 15; r++) for (int c = 0; c < 30; c++) b.Set(c, r, r >= 11 && c > 8 && c < 22 ? TerrainType.DeepSea : TerrainType.Sea);
+        // Island patches come after the water loop so they replace DeepSea or Sea. Moving them
         // before it would let the loop overwrite them.
         b.Patch(TerrainType.Meadow, 6, 11, 2); b.Hills(6, 11, 1, Elevation.Hill);
         b.Patch(TerrainType.Scrub, 22, 10, 2); b.Hills(22, 10, 0, Elevation.Mountain);
@@ -398,7 +398,7 @@ public static class MapLibrary
         var harbor = b.Harbor(18, 4);
         b.Building(BuildingType.Headquarters, 8, 2, 0); b.Building(BuildingType.Factory, 12, 3, 0);
         b.Building(BuildingType.Factory, 3, 3, 0, Domain.Air);
-        b.Building(BuildingType.Factory, harbor.c, harbor.r, 0, Domain.Water);
+        b.Building(BuildingType.Factory, harbor.Col, harbor.Row, 0, Domain.Water);
         b.Building(BuildingType.Depot, 25, 3, 0, Domain.Air);
         b.Building(BuildingType.Depot, 6, 11);
         // Neutral Land factory on the island. It is also the last Capture step of "island_chain"
@@ -415,7 +415,7 @@ public static class MapLibrary
         b.Objective("island_chain", Nation.Ukraine, Capture(6, 11, 200), RepairBridge(11, 13, 200), Capture(15, 14, 400));
         // The Air occupy step targets (22, 10), the same centre as the first Water secure step.
         b.Objective("east_island", Nation.Ukraine, Secure(22, 10, 3, 200, Domain.Water), Occupy(22, 10, 250, Domain.Air), Secure(11, 21, 3, 350, Domain.Water));
-        return b.Build(new() { Slot(0, Nation.Ukraine, Blue, 1100), Slot(1, Nation.Russia, Red, 1100) });
+        return b.Build([Slot(0, Nation.Ukraine, Blue, 1100), Slot(1, Nation.Russia, Red, 1100)]);
     }
 
     /// <summary>
@@ -435,7 +435,7 @@ public static class MapLibrary
         b.Line(TerrainType.River, 0, (6, 0), (6, 14));                 // the west river (6,0..14); mirrored east below
         // For each row 0 to 14, the west river tile is mirrored with MirrorX and the mirror is set
         // to River, giving the second valley its river.
-        for (int r = 0; r < 15; r++) { var m = b.MirrorX(6, r); b.Set(m.c, m.r, TerrainType.River); }
+        for (int r = 0; r < 15; r++) { var m = b.MirrorX(6, r); b.Set(m.Col, m.Row, TerrainType.River); }
         b.Set(6, 9, TerrainType.Bridge); b.Set(22, 9, TerrainType.Bridge);              // mid-valley fords, one to each pair
         b.Patch(TerrainType.Forest, 10, 7, 1); b.Patch(TerrainType.Forest, 19, 7, 1);
 
@@ -480,8 +480,8 @@ public static class MapLibrary
         b.Objective("east_valley", Nation.Ukraine, RepairBridge(22, 9, 150), Capture(20, 17, 250), Secure(22, 20, 2, 300, Domain.Land));
         b.Objective("mountain_pass", Nation.Ukraine, Capture(15, 14, 200), ClearMines(14, 18, 2, 250), Secure(14, 21, 2, 350, Domain.Land));
         // Four slots with a budget of 900 and ordinals separating the two seats of each nation.
-        return b.Build(new() { Slot(0, Nation.Ukraine, Blue, 900), Slot(1, Nation.Ukraine, Yellow, 900, 2),
-                               Slot(2, Nation.Russia, Red, 900), Slot(3, Nation.Russia, White, 900, 2) });
+        return b.Build([Slot(0, Nation.Ukraine, Blue, 900), Slot(1, Nation.Ukraine, Yellow, 900, 2),
+                               Slot(2, Nation.Russia, Red, 900), Slot(3, Nation.Russia, White, 900, 2)]);
     }
 
     /// <summary>
@@ -516,7 +516,7 @@ public static class MapLibrary
         b.Road(26, 3, 29, 5, TerrainType.DirtRoad, true);
         b.Building(BuildingType.Headquarters, 9, 5, 0); b.Building(BuildingType.Factory, 12, 8, 0); b.Building(BuildingType.Factory, 30, 6, 0); b.Building(BuildingType.Factory, 5, 10, 0, Domain.Air);
         b.Building(BuildingType.Depot, 26, 3, 0, Domain.Air); b.Building(BuildingType.Depot, 6, 15, 0);
-        b.Building(BuildingType.Factory, harbor.c, harbor.r, null, Domain.Water);
+        b.Building(BuildingType.Factory, harbor.Col, harbor.Row, null, Domain.Water);
         // Neutral Land depot at (11, 19). It is the first Capture step of the "dam" objective.
         b.Building(BuildingType.Depot, 11, 19, null, Domain.Land, 120);  // the dam depot: the objective
         b.Building(BuildingType.Depot, 33, 15, null, Domain.Air);
@@ -535,9 +535,9 @@ public static class MapLibrary
         b.Objective("dam", Nation.Ukraine, Capture(11, 19, 250), Secure(19, 19, 2, 300, Domain.Land), Capture(28, 20, 450));
         // The capture target follows the Harbor result, so the step always points at the
         // shipyard's tile.
-        b.Objective("lake_fleet", Nation.Ukraine, Capture(harbor.c, harbor.r, 200), Secure(20, 22, 3, 300, Domain.Water), Occupy(27, 20, 300, Domain.Water));
+        b.Objective("lake_fleet", Nation.Ukraine, Capture(harbor.Col, harbor.Row, 200), Secure(20, 22, 3, 300, Domain.Water), Occupy(27, 20, 300, Domain.Water));
         b.Objective("sabotage", Nation.Ukraine, Capture(33, 15, 200), ClearMines(10, 25, 2, 250), DestroyBridge(18, 30, 400));
-        return b.Build(new() { Slot(0, Nation.Ukraine, Blue, 1200), Slot(1, Nation.Russia, Red, 1200) });
+        return b.Build([Slot(0, Nation.Ukraine, Blue, 1200), Slot(1, Nation.Russia, Red, 1200)]);
     }
 
     /// <summary>
@@ -549,10 +549,10 @@ public static class MapLibrary
         var b = new MapBuilder("delta", "Delta", 50, 50, 405);
         b.PointSymmetric(2, 3);   // 4-way: two facing pairs
         b.Landscape(0.62, 0.55, 0.70, 0.72, 0.88);
-            // Rows 19 to 24 across all 50 columns: Shallows where the row is at least 22 and the
-            // column is 15 to 34, Reef otherwise. For example, (20, 23) becomes Shallows and (10,
-            // 23) becomes Reef.
-            for (int r = 19; r < 25; r++) for (int c = 0; c < 50; c++) b.Set(c, r, r >= 22 && c > 14 && c < 35 ? TerrainType.Shallows : TerrainType.Reef);
+            // Rows 19 to 24 across all 50 columns: DeepSea where the row is at least 22 and the
+            // column is 15 to 34, Sea otherwise. For example, (20, 23) becomes DeepSea and (10,
+            // 23) becomes Sea.
+            for (int r = 19; r < 25; r++) for (int c = 0; c < 50; c++) b.Set(c, r, r >= 22 && c > 14 && c < 35 ? TerrainType.DeepSea : TerrainType.Sea);
         b.Line(TerrainType.River, 0, (14, 0), (16, 9), (13, 19));
         b.Line(TerrainType.River, 0, (37, 3), (34, 12), (36, 19));     // each branch with its own ford
         b.Set(16, 6, TerrainType.Bridge); b.Set(35, 9, TerrainType.Bridge);
@@ -584,9 +584,9 @@ public static class MapLibrary
         b.Road(38, 9, 40, 18, TerrainType.DirtRoad, false);            // Russia's to the other causeway
         var uGate = b.Harbor(9, 17);
         var rGate = b.Harbor(40, 17);
-        b.Building(BuildingType.Factory, 3, 10, 0, Domain.Air); b.Building(BuildingType.Factory, uGate.c, uGate.r, 0, Domain.Water);
+        b.Building(BuildingType.Factory, 3, 10, 0, Domain.Air); b.Building(BuildingType.Factory, uGate.Col, uGate.Row, 0, Domain.Water);
         b.Building(BuildingType.Depot, 4, 15, 0);
-        b.Building(BuildingType.Factory, 46, 10, 1, Domain.Air); b.Building(BuildingType.Factory, rGate.c, rGate.r, 1, Domain.Water);
+        b.Building(BuildingType.Factory, 46, 10, 1, Domain.Air); b.Building(BuildingType.Factory, rGate.Col, rGate.Row, 1, Domain.Water);
         b.Building(BuildingType.Depot, 45, 15, 1);
         b.Building(BuildingType.Factory, 25, 8, null, Domain.Land, 150);     // Havan's own industry
         b.Building(BuildingType.Depot, 25, 6, null, Domain.Air);
@@ -621,8 +621,8 @@ public static class MapLibrary
         b.Objective("delta_isles", Nation.Ukraine, Capture(25, 8, 200), RepairBridge(21, 21, 250), Capture(25, 24, 450));
         b.Objective("sea_lanes", Nation.Ukraine, Secure(25, 21, 4, 300, Domain.Water), Secure(16, 28, 3, 300, Domain.Water), Secure(7, 27, 1, 400, Domain.Air));
         // Four slots with a budget of 1200.
-        return b.Build(new() { Slot(0, Nation.Ukraine, Blue, 1200), Slot(1, Nation.Ukraine, Yellow, 1200, 2),
-                               Slot(2, Nation.Russia, Red, 1200), Slot(3, Nation.Russia, White, 1200, 2) });
+        return b.Build([Slot(0, Nation.Ukraine, Blue, 1200), Slot(1, Nation.Ukraine, Yellow, 1200, 2),
+                               Slot(2, Nation.Russia, Red, 1200), Slot(3, Nation.Russia, White, 1200, 2)]);
     }
 
     /// <summary>
@@ -636,7 +636,7 @@ public static class MapLibrary
         b.Landscape(0.6, 0.54, 0.78, 0.70, 0.86);
 
         // West coast: shallows and reef along the board edge.
-        for (int r = 0; r < 30; r++) for (int c = 0; c < 6 + (r % 7 < 3 ? 1 : 0); c++) b.Set(c, r, c < 3 ? TerrainType.Shallows : TerrainType.Reef);
+        for (int r = 0; r < 30; r++) for (int c = 0; c < 6 + (r % 7 < 3 ? 1 : 0); c++) b.Set(c, r, c < 3 ? TerrainType.DeepSea : TerrainType.Sea);
         b.Patch(TerrainType.Sea, 6, 22, 3);
         // The river with its three fords.
         b.Line(TerrainType.River, 0, (24, 0), (27, 10), (29, 20), (29, 29));
@@ -664,13 +664,13 @@ public static class MapLibrary
         b.Road(14, 9, 10, 22, TerrainType.DirtRoad, false);
         var gulf = b.Harbor(9, 14);
         var wGate = b.Harbor(9, 22);
-        b.Building(BuildingType.Factory, gulf.c, gulf.r, 0, Domain.Water);
+        b.Building(BuildingType.Factory, gulf.Col, gulf.Row, 0, Domain.Water);
         b.Building(BuildingType.Factory, 18, 4, 0, Domain.Air); b.Building(BuildingType.Depot, 36, 5, 1, Domain.Air);
         b.Building(BuildingType.Depot, 22, 12, 1);
         b.Building(BuildingType.Factory, 53, 9, 2, Domain.Air); b.Building(BuildingType.Depot, 41, 12, 2);
         // Neutral depot on the western harbour, whose returned coordinates also drive the "coast"
         // objective.
-        b.Building(BuildingType.Depot, wGate.c, wGate.r);
+        b.Building(BuildingType.Depot, wGate.Col, wGate.Row);
         b.Building(BuildingType.Factory, 30, 26, null, Domain.Land, 200);
         b.Building(BuildingType.Depot, 26, 22, null, Domain.Air);
         b.Building(BuildingType.Depot, 41, 24, null, Domain.Land, 100);
@@ -693,15 +693,15 @@ public static class MapLibrary
         b.MineField(2, 40, 46, 16, 20, 20);
         // For a 60-wide board, 59 - c and 59 - r point-reflect a tile. If Harbor returned (9, 22),
         // the last step would target (50, 37).
-        b.Objective("coast", Nation.Ukraine, Capture(wGate.c, wGate.r, 250), Secure(6, 22, 3, 300, Domain.Water), Capture(59 - wGate.c, 59 - wGate.r, 450));
+        b.Objective("coast", Nation.Ukraine, Capture(wGate.Col, wGate.Row, 250), Secure(6, 22, 3, 300, Domain.Water), Capture(59 - wGate.Col, 59 - wGate.Row, 450));
         b.Objective("river_city", Nation.Ukraine, RepairBridge(29, 25, 250), Capture(30, 26, 400), Secure(29, 33, 3, 450, Domain.Land));
         b.Objective("ridges", Nation.Ukraine, Capture(47, 20, 250), Occupy(48, 14, 250, Domain.Air), ClearMines(16, 41, 3, 350), Secure(15, 44, 2, 450, Domain.Land));
         // The Air secure step and the final capture both centre on (33, 37).
         b.Objective("airfields", Nation.Ukraine, Capture(26, 22, 250), Secure(33, 37, 3, 350, Domain.Air), Capture(33, 37, 500));
         // Six slots with a budget of 1100. The ordinals 2 and 3 name the second and third seats of
         // each nation.
-        return b.Build(new() { Slot(0, Nation.Ukraine, Blue, 1100), Slot(1, Nation.Ukraine, Yellow, 1100, 2), Slot(2, Nation.Ukraine, Green, 1100, 3),
-                               Slot(3, Nation.Russia, Red, 1100), Slot(4, Nation.Russia, White, 1100, 2), Slot(5, Nation.Russia, Purple, 1100, 3) });
+        return b.Build([Slot(0, Nation.Ukraine, Blue, 1100), Slot(1, Nation.Ukraine, Yellow, 1100, 2), Slot(2, Nation.Ukraine, Green, 1100, 3),
+                               Slot(3, Nation.Russia, Red, 1100), Slot(4, Nation.Russia, White, 1100, 2), Slot(5, Nation.Russia, Purple, 1100, 3)]);
     }
 
     /// <summary>

@@ -38,7 +38,7 @@ public static class PlanningScheduler
         // The human lane and the exclusive-model lane are always created, even if empty, and each
         // bot and parallel model gets a lane of its own, so two humans and two bots give four
         // lanes.
-        lanes.AddRange(all.Where(p => p.Kind is PlannerKind.Ai or PlannerKind.ParallelLlm).Select(p => new List<Planner> { p }));
+        lanes.AddRange(all.Where(p => p.Kind is PlannerKind.SimpleAi or PlannerKind.ParallelLlm).Select(p => new List<Planner> { p }));
 
         // Empty lanes are skipped, and every lane runs on the thread pool, so the started and
         // confirmed callbacks can fire from several threads at once.

@@ -81,10 +81,10 @@ public sealed class PlanningRound
         var teamA = Teams.TeamA.Contains(player);
         // True when the player belongs to the team that moves first.
         var movementByTeam = teamA == MovesFirstIsTeamA;
-        // On even cycles the first-moving team gets Movement and the other team Structure; odd
+        // On even cycles the first-moving team gets Movement and the other team Action; odd
         // cycles swap them. For example, at cycle 1 with team A first, a team A player gets
-        // Structure.
-        return movementByTeam == (cycle % 2 == 0) ? GamePhase.Movement : GamePhase.Structure;
+        // Action.
+        return movementByTeam == (cycle % 2 == 0) ? GamePhase.Movement : GamePhase.Action;
     }
     /// <summary>Which team moves first in this part. A mixed pairing follows the human;
     /// otherwise team A moves first.</summary>
@@ -97,9 +97,9 @@ public sealed class PlanningRound
         throw new KeyNotFoundException($"Player {player} is not in this round.");
 
     /// <summary>
-    /// Any status other than Draft counts as confirmed; with no plans at all this is true.
+    /// Any status other than Planning counts as confirmed; with no plans at all this is true.
     /// </summary>
-    public bool AllConfirmed => _plans.Values.All(p => p.Status != PlanStatus.Draft);
+    public bool AllConfirmed => _plans.Values.All(p => p.Status != PlanStatus.Planning);
 
     /// <summary>Preview mode for planning: lets the engine act as the given player.
     /// Dispose restores the state.</summary>
@@ -114,16 +114,16 @@ public sealed class PlanningRound
         // Errors in the activity's own fields are reported before any phase or ownership check.
         var structure = activity.StructureError();
         if (structure is not null) return structure;
-        // Moves are allowed only in the Movement phase, and every other kind only in the Structure
+        // Moves are allowed only in the Movement phase, and every other kind only in the Action
         // phase.
         if ((activity.Kind == ActivityKind.Move) != (PhaseOf(plan.PlayerIndex) == GamePhase.Movement))
             return "error.plan_wrong_phase";
         if (activity.Kind == ActivityKind.Build)
         {
-            // For Build, UnitId holds a building id; only an artillery camp owned by the player
+            // For Build, UnitId holds a building id; only a factory owned by the player
             // passes, and a missing building also reports not_owner.
             var building = _engine.Buildings.FirstOrDefault(b => b.Id == activity.UnitId);
-            return building is { Owner: var o, Type: BuildingType.ArtilleryCamp } && o == plan.PlayerIndex
+            return building is { Owner: var o, Type: BuildingType.Factory } && o == plan.PlayerIndex
                 ? null : "error.plan_not_owner";
         }
         var unit = _engine.FindUnit(activity.UnitId);
@@ -244,7 +244,7 @@ public sealed class PlanningRound
             { record(activity, ExecutionStatus.Cancelled, "error.game_over", Array.Empty<GameEvent>(), null); return; }
             var result = action();
             // The note is kept only on success.
-            record(activity, result.Ok ? ExecutionStatus.Completed : ExecutionStatus.Failed, result.Error,
+            record(activity, result.Ok ? ExecutionStatus.Success : ExecutionStatus.Failed, result.Error,
                 result.Events, result.Ok ? note : null);
         }
         // Non-move activities first, in unit order; moves afterwards.

@@ -58,8 +58,8 @@ public sealed record UnitType
 
     // --- Capability flags, derived from Class rather than stored. ---
 
-    /// <summary>Infantry and snipers can capture.</summary>
-    public bool CanCapture => Class is UnitClass.Infantry or UnitClass.Snow or UnitClass.Mech or UnitClass.Sniper;
+    /// <summary>Infantry, jeep infantry, engineers and snipers can capture.</summary>
+    public bool CanCapture => Class is UnitClass.Infantry or UnitClass.JeepInfantry or UnitClass.Engineer or UnitClass.Sniper;
 
     public bool CanRepairOthers => Class == UnitClass.Engineer;
 

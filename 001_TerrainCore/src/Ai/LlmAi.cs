@@ -551,9 +551,9 @@ public sealed class LlmAi : IAiPlayer
                     throw;
 
                 LastError = exception.Message;
-                // Fatal errors, or a third failed attempt, become LlmUnavailableException, which
+                // Permanent errors, or a third failed attempt, become LlmUnavailableException, which
                 // every planner lets through so NextCommandAsync stops the player.
-                if (kind == LlmErrorKind.Fatal || attempt >= 3)
+                if (kind == LlmErrorKind.Permanent || attempt >= 3)
                     throw new LlmUnavailableException(new LlmFailure(kind, exception, attempt));
 
                 Log?.Invoke($"LLM try {attempt} failed, retrying: {exception.Message}");

@@ -22,6 +22,8 @@ public sealed class LlmUnavailableException : Exception
     /// Holds the kind, the exception seen and the number of tries when the call gave up.
     /// </summary>
     public LlmFailure Failure { get; }
+
+    public LlmUnavailableException(LlmFailure failure) : base(failure.Error.Message, failure.Error) => Failure = failure;
 }
 
 /// <summary>

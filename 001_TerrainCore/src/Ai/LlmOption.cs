@@ -5,4 +5,4 @@ namespace Terrain.Core.Ai;
 /// <summary>
 /// One of the choices the model is offered.
 /// </summary>
-public sealed record LlmOption(string Id, string Description, AiCommand Command);
+public sealed record LlmOption(string Id, string Description, AiCommand? Command = null);

@@ -392,18 +392,18 @@ public sealed class OpenAiCompatibleClient : ILlmClient
             };
             using var shown = await _http.SendAsync(message, cancellationToken);
             // A server that answers this route with an error status ends probing here and reports
-            // no options.
-            if (!shown.IsSuccessStatusCode) return default;
+            // the provider's own levels as not reported.
+            if (!shown.IsSuccessStatusCode) return new LlmReasoningOptions(LlmProviders.Get(_provider).Reasoning, null, false);
             var response = JsonNode.Parse(
                 await shown.Content.ReadAsStringAsync(cancellationToken));
             // The capability checks are tried in order and the first match decides the field and
             // its off/on pair.
             if (Strings(response?["capabilities"]).Contains("thinking"))
-                return new LlmReasoningOptions("reasoning_effort", ["none", "medium"]);
+                return new LlmReasoningOptions(["none", "medium"], null, true);
             if (Strings(response?["capabilities"]).Contains("enable_thinking"))
-                return new LlmReasoningOptions("enable_thinking", ["false", "true"]);
+                return new LlmReasoningOptions(["false", "true"], null, true);
             if (Strings(response?["capabilities"]).Contains("reasoning_budget"))
-                return new LlmReasoningOptions("reasoning_budget", ["0", "8192"]);
+                return new LlmReasoningOptions(["0", "8192"], null, true);
         }
         catch (HttpRequestException)
         {
@@ -415,16 +415,16 @@ public sealed class OpenAiCompatibleClient : ILlmClient
         {
             using var models = await _http.GetAsync(
                 Root + "/api/v0/models", cancellationToken);
-            if (!models.IsSuccessStatusCode) return default;
+            if (!models.IsSuccessStatusCode) return new LlmReasoningOptions(LlmProviders.Get(_provider).Reasoning, null, false);
             var response = JsonNode.Parse(
                 await models.Content.ReadAsStringAsync(cancellationToken));
             var entry = response?["data"]?.AsArray().FirstOrDefault(
                 m => m?["id"]?.GetValue<string>() == model);
             if (entry?["type"]?.GetValue<string>() == "embeddings")
-                return new LlmReasoningOptions("reasoning_effort", ["none", "medium"]);
+                return new LlmReasoningOptions(["none", "medium"], null, true);
             using var state = await _http.GetAsync(
                 Root + "/api/v1/models", cancellationToken);
-            if (!state.IsSuccessStatusCode) return default;
+            if (!state.IsSuccessStatusCode) return new LlmReasoningOptions(LlmProviders.Get(_provider).Reasoning, null, false);
             response = JsonNode.Parse(
                 await state.Content.ReadAsStringAsync(cancellationToken));
             // A model matches by its key or by the id of any loaded instance of it.
@@ -433,16 +433,16 @@ public sealed class OpenAiCompatibleClient : ILlmClient
                     || m?["loaded_instances"]?.AsArray().Any(
                         i => i?["id"]?.GetValue<string>() == model) == true);
             var values = Strings(listed?["reasoning"]?["allowed_options"]);
-            // An empty allowed_options list falls through to default, meaning no reasoning control
-            // is offered.
+            // An empty allowed_options list falls through to the provider's own levels, marked as
+            // not reported by the server.
             if (values.Any())
-                return new LlmReasoningOptions("reasoning_effort", values);
+                return new LlmReasoningOptions(values, null, true);
         }
         catch (HttpRequestException)
         {
             // Some OpenAI-compatible servers do not expose LM Studio routes either.
         }
-        return default;
+        return new LlmReasoningOptions(LlmProviders.Get(_provider).Reasoning, null, false);
     }
 
     /// <summary>Every model id the endpoint advertises; embedding models never generate an answer.</summary>

@@ -195,7 +195,7 @@ public sealed class SimpleAi : IAiPlayer
             if (unit.Position.DistanceTo(brokenBridge) == 1) return null;
             // A RepairBridge step is built on the spot so that ObjectiveGoals supplies the intact,
             // enterable neighbours of the bridge as goals.
-            if (BestTowards(engine, unit, reach, ObjectiveGoals(engine, unit, new ObjectiveStep(ObjectiveGoal.RepairBridge, brokenBridge.Col, brokenBridge.Row))) is { } repairSite)
+            if (BestTowards(engine, unit, reach, ObjectiveGoals(engine, unit, new ObjectiveStep(ObjectiveGoal.RepairBridge, brokenBridge.Col, brokenBridge.Row, Reward: 0))) is { } repairSite)
                 return repairSite;
         }
 
@@ -634,7 +634,7 @@ public sealed class SimpleAi : IAiPlayer
             // A destroyed bridge no objective wants broken is repaired when no land threat
             // is near it, or when it is the one this engineer is the closest to (§18.2).
             if (destroyed && !openObjective && (land > 7 || BrokenBridgeToRepair(engine, engineer) == hex))
-                return new BridgeCommand(engineer.Id, hex, destroy: false);
+                return new BridgeCommand(engineer.Id, hex, Destroy: false);
         }
 
         // Example: mines carried, not standing on a building, nearest visible enemy 5 hexes away
@@ -693,8 +693,8 @@ public sealed class SimpleAi : IAiPlayer
         // destroyed bridges offer repair, intact ones demolition.
         foreach (var (hex, destroyed) in engine.BridgeTargets(engineer))
             yield return destroyed
-                ? ($"fix{hex.Col}_{hex.Row}", $"repair the destroyed bridge at {hex}", new BridgeCommand(engineer.Id, hex, destroy: false))
-                : ($"blow{hex.Col}_{hex.Row}", $"blow up the bridge at {hex} (land and water units can no longer cross it)", new BridgeCommand(engineer.Id, hex, destroy: true));
+                ? ($"fix{hex.Col}_{hex.Row}", $"repair the destroyed bridge at {hex}", new BridgeCommand(engineer.Id, hex, Destroy: false))
+                : ($"blow{hex.Col}_{hex.Row}", $"blow up the bridge at {hex} (land and water units can no longer cross it)", new BridgeCommand(engineer.Id, hex, Destroy: true));
     }
 
     /// <summary>
