@@ -173,7 +173,7 @@ public partial class GameScreen : Node {
     /// Steps done out of all steps, for example "3/7".
     /// </summary>
     private string StepsText(PlayerState p) => $"{Engine.StepsDoneBy(p.Nation)}/{Engine.StepCountOf(p.Nation)}";
-    private string ObjectivesText(PlayerState p) => SolvedObjectives(p.Nation);
+    private string SolvedObjectivesText(PlayerState p) => SolvedObjectives(p.Nation);
     private string TurnCountText(PlayerState p) => TimesOf(p.Index).Turns.ToString();
     /// <summary>
     /// Gives a dash for a missing record or zero turns, which also avoids dividing by zero; 300

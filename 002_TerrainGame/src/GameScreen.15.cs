@@ -1,10 +1,11 @@
 /*
  * Runs each match: InitializeMatchAsync prepares portraits for the nations in play, gives every
  * non-human seat a controller, restores carried statistics and the opening view, then starts
- * either the planned-round loop or BeginTurnAsync. BeginTurnAsync asks the current player's
+ * either the planned-round loop or BeginTurnAsync, which hands computer turns to RunAiTurnAsync.
+ * RunAiTurnAsync asks the current player's
  * controller for commands on a background task, executes and animates each accepted one, and
  * leaves once the player, phase or round changes or a winner appears. A turn that advanced nothing
- * is ended by the screen itself, and the method then awaits itself for the next player. Busy,
+ * is ended by the screen itself, and the method then awaits BeginTurnAsync for the next player. Busy,
  * _aiActing and the _exit token are shared by the turn loop and the HUD.
  */
 namespace Terrain.Game;
@@ -44,7 +45,7 @@ public partial class GameScreen : Node
     /// decides on is carried out and animated, and a turn that made no progress
     /// is ended for him.
     /// </summary>
-    private async Task BeginTurnAsync()
+    private async Task RunAiTurnAsync()
     {
         Busy = true;
         UpdateHud();

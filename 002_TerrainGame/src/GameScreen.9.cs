@@ -185,15 +185,6 @@ public partial class GameScreen : Node
     /// <summary>Whose replay is playing right now, null when none is (tests).</summary>
     public int? ReplayingForTest { get; private set; }
 
-    /// <summary>A single strike shown in the replay: the drone, its target, the records
-    /// that belong to it and the units that followed it.</summary>
-    sealed record StrikeStory
-    {
-        public int Drone { get; init; }
-        public int Target { get; init; }
-        public List<ExecutionRecord> Records { get; init; }
-        public HashSet<int> Followers { get; init; }
-    }
 
     /// <summary>Human players' units with a planned way that an enemy shot at.</summary>
     HashSet<int> ReplayUnits(

@@ -21,7 +21,7 @@ public class Highlight
     /// <summary>
     /// Defaults to an empty set rather than null.
     /// </summary>
-    public HashSet<Hex> Hexes { get; init; } = [];
+    public HashSet<HexCoord> Hexes { get; init; } = [];
     public string? Part { get; init; }      // outline a part instead of a whole unit/stash
     public bool Destroyed { get; init; }    // outline the destroyed-part render instead of the alive one
 }

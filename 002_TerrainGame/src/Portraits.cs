@@ -112,10 +112,10 @@ public partial class Portraits : Node
     public ImageTexture Unit(UnitType type, string color) => _cache.GetValueOrDefault($"unit:{type.Id}:{color}");
     /// <summary>
     /// Falls back to the ground-level picture. For example, Terrain(t, High) with no High render
-    /// returns the "terrain:t:None" entry.
+    /// returns the "terrain:t:Flat" entry.
     /// </summary>
-    public ImageTexture Terrain(TerrainType terrain, Elevation elevation = Elevation.None) =>
-        _cache.GetValueOrDefault($"terrain:{terrain}:{elevation}") ?? _cache.GetValueOrDefault($"terrain:{terrain}:{Elevation.None}");
+    public ImageTexture Terrain(TerrainType terrain, Elevation elevation = Elevation.Flat) =>
+        _cache.GetValueOrDefault($"terrain:{terrain}:{elevation}") ?? _cache.GetValueOrDefault($"terrain:{terrain}:{Elevation.Flat}");
     public ImageTexture Building(BuildingType type, Domain domain, string color) => _cache.GetValueOrDefault($"building:{type}:{domain}:{color}");
 
     /// <summary>

@@ -528,3 +528,9 @@ public static class UnitModels
         b.Box(new Vector3(0, 0.50f, 0.24f), new Vector3(0.56f, 0.38f, 0.78f), t.Nation == Nation.Ru ? new Color("#6f6d4c") : new Color("#5d5f48"));
     }
 }
+
+/// <summary>
+/// One built unit model: the body mesh, an optional rotor or propeller mesh with its pivot, and the
+/// height the unit floats at (zero for ground and naval units).
+/// </summary>
+public sealed record UnitModel(ArrayMesh Body, ArrayMesh? Rotor, Vector3 RotorPosition, float Altitude);

@@ -286,7 +286,7 @@ public sealed class GameDatabase : IDisposable
     {
         // The schema has no foreign keys, so slots are unbound here first; otherwise they would
         // keep pointing at a removed id.
-        Execute("UPDATE player_configs SET controller=$t, human_id=NULL WHERE human_id=$i", ("$t", ControllerType.Computer.ToString()), ("$i", id));
+        Execute("UPDATE player_configs SET controller=$t, human_id=NULL WHERE human_id=$i", ("$t", ControllerType.SimpleAi.ToString()), ("$i", id));
         Execute("DELETE FROM humans WHERE id=$i", ("$i", id));
     }
 
@@ -305,7 +305,7 @@ public sealed class GameDatabase : IDisposable
         if (LoadHumans().Count > 0) return;
         var names = new List<string>();
         using (var command = Command("SELECT DISTINCT name FROM player_configs WHERE controller=$t ORDER BY name",
-                   ("$t", ControllerType.Terminal.ToString())))
+                   ("$t", ControllerType.Human.ToString())))
         using (var reader = command.ExecuteReader())
             while (reader.Read())
                 names.Add(reader.GetString(0));
@@ -317,7 +317,7 @@ public sealed class GameDatabase : IDisposable
         {
             var id = SaveHuman(new StoredHuman(0, name));
             Execute("UPDATE player_configs SET human_id=$i WHERE controller=$t AND name=$n",
-                ("$i", id), ("$t", ControllerType.Terminal.ToString()), ("$n", name));
+                ("$i", id), ("$t", ControllerType.Human.ToString()), ("$n", name));
         }
     }
 
@@ -392,7 +392,7 @@ public sealed class GameDatabase : IDisposable
     {
         // Unbinds slots first, for the same reason as DeleteHuman.
         Execute("UPDATE player_configs SET controller=$t, llm_config_id=NULL WHERE llm_config_id=$i",
-            ("$t", ControllerType.Computer.ToString()), ("$i", id));
+            ("$t", ControllerType.SimpleAi.ToString()), ("$i", id));
         Execute("DELETE FROM llm_configs WHERE id=$i", ("$i", id));
     }
 
@@ -414,7 +414,7 @@ public sealed class GameDatabase : IDisposable
         // Only headless slots that have no profile yet are bound to the new one. Slots that
         // already have a profile keep it.
         Execute("UPDATE player_configs SET llm_config_id=$i WHERE controller=$t AND llm_config_id IS NULL",
-            ("$i", id), ("$t", ControllerType.Headless.ToString()));
+            ("$i", id), ("$t", ControllerType.LlmAi.ToString()));
         return id;
     }
 

@@ -11,6 +11,9 @@ public enum DistributionChannel
 
     /// <summary>A copy from Steam; Steam decides who owns it.</summary>
     Steam,
+
+    /// <summary>A copy from itch.io; like Direct it needs a key, and is sent as build itch.</summary>
+    Itch,
 }
 
 public static class DistributionInfo

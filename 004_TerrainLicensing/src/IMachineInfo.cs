@@ -9,6 +9,6 @@ namespace Terrain.Licensing;
 /// </summary>
 public interface IMachineInfo
 {
-	string MachineId { get; }
+	string? MachineId { get; }
 	string UserName { get; }
 }

@@ -16,12 +16,12 @@ public sealed record LicenseResult(
     /// True only for these four problems; None and any other problem value are not rejections.
     /// </summary>
     public bool IsRejection => Problem is
-        LicenseProblem.MissingActivation
-     or LicenseProblem.ChannelMismatch
-     or LicenseProblem.InvalidLicense
-     or LicenseProblem.HardwareMismatch;
+        LicenseProblem.Unknown
+     or LicenseProblem.Revoked
+     or LicenseProblem.Expired
+     or LicenseProblem.DeviceLimit;
 
-    internal static LicenseResult Start( LicenseMode mode, bool overdue = false, DateTimeOffset? last = null ) => new( true,  mode, LicenseProblem.None, overdue, last );
+    internal static LicenseResult Start( LicenseMode mode, bool licenseExpiringSoon = false, DateTimeOffset? lastOnlineCheck = null ) => new( true,  mode, LicenseProblem.None, licenseExpiringSoon, lastOnlineCheck );
     /// <summary>
     /// A stopped result always has mode None, no overdue flag and no last online check time.
     /// </summary>
