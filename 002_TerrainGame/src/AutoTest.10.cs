@@ -52,7 +52,7 @@ public partial class AutoTest : Node
 
     /// <summary>
     /// Tours the water of each bridge map, with two computer players, and takes one picture
-    /// for each kind of water hex found there: junction, slope, straight, bend or stub.
+    /// for each kind of water hex found there: junction, straight, bend or stub.
     /// Then goes back to the lobby for the next map.
     /// </summary>
     private async Task SurveyBridges()
@@ -73,13 +73,13 @@ public partial class AutoTest : Node
             }
             LobbyScreen lobby = _main.Lobby;
             lobby.SelectMap(id);
-            lobby.SetController(0, ControllerType.Computer);
-            lobby.SetController(1, ControllerType.Computer);
+            lobby.SetController(0, ControllerType.SimpleAi);
+            lobby.SetController(1, ControllerType.SimpleAi);
             await Frames(3);
             lobby.StartButton.EmitSignal(BaseButton.SignalName.Pressed);
             // A nonzero AI count is taken as the sign that the new game is running.
-            await WaitUntil(() => _main.Game is not null && _main.Game.Ais.Count > 0, timeout: 90f,
-                            description: "the game start");
+            await WaitUntil(() => _main.Game is not null && _main.Game.Ais.Count > 0, timeoutSeconds: 90f,
+                            what: "the game start");
             await Frames(40);
             GameScreen game = Game;
             await Frames(5);
@@ -88,15 +88,11 @@ public partial class AutoTest : Node
             var seen = new HashSet<string>();
             foreach (HexCoord hex in map.AllHexes().Where(h => Rules.IsWater(map[h].Terrain)))
             {
-                List<int> around = Enumerable.Range(0, 6).Where(d => Water(map, hex.Neighbour(d))).ToList();
-                List<HexCoord> next = Enumerable.Range(0, 6).Select(d => hex.Neighbour(d))
-                                                .Where(n => Water(map, n)).ToList();
-                // The checks run in order: three or more water neighbours make a junction, then
-                // any water neighbour with negative flow makes a slope. Otherwise two neighbours
-                // in directions 1 and 4 (difference 3, opposite sides) make a straight, 0 and 2
-                // make a bend, and fewer than two make a stub.
+                List<int> around = Enumerable.Range(0, 6).Where(d => Water(map, hex.Neighbor(d))).ToList();
+                // The checks run in order: three or more water neighbours make a junction.
+                // Otherwise two neighbours in directions 1 and 4 (difference 3, opposite sides)
+                // make a straight, 0 and 2 make a bend, and fewer than two make a stub.
                 string label = around.Count >= 3 ? "junction" :
-                               next.Any(n => map[n].FlowX < 0 || map[n].FlowY < 0) ? "slope" :
                                around.Count == 2 ? (around[1] - around[0] == 3 ? "straight" : "bend") : "stub";
                 // Add returns false for a repeated label, so only the first hex of each kind is
                 // captured; seen resets per map.
@@ -104,17 +100,20 @@ public partial class AutoTest : Node
                 {
                     continue;
                 }
-                Game.FocusForTest(hex, zoom: 9f, bridgeScale: -50f);
+                Game.FocusForTest(hex, distance: 9f, pitchDegrees: -50f);
                 await Frames(10);
                 await Shot($"bridge_{id}_{label}_{hex.Col}_{hex.Row}");
                 shots++;
             }
             game.LobbyButton.EmitSignal(BaseButton.SignalName.Pressed);
-            await WaitUntil(() => _main.Lobby is not null && _main.Lobby.Visible, timeout: 30f,
-                            description: "the lobby");
+            await WaitUntil(() => _main.Lobby is not null && _main.Lobby.Visible, timeoutSeconds: 30f,
+                            what: "the lobby");
             await Frames(3);
         }
         // Fails only if no map gave any picture.
         Check(shots > 0, $"Bridges: {shots} pictures taken");
     }
+
+    /// <summary>Whether the hex lies on the map and is water; hexes off the map count as dry.</summary>
+    private static bool Water(GameMap map, HexCoord hex) => map.Contains(hex) && Rules.IsWater(map[hex].Terrain);
 }

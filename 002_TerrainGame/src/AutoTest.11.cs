@@ -38,8 +38,8 @@ public partial class AutoTest : Node
         GameMap map = _main.Maps.First(m => m.Id == "river_crossing");
         var players = new List<PlayerConfig>
         {
-            new PlayerConfig("Model", map.Players[0].Nation, map.Players[0].DefaultColor, ControllerType.LlmPlayer),
-            new PlayerConfig("Rules", map.Players[1].Nation, map.Players[1].DefaultColor, ControllerType.Ai),
+            new PlayerConfig("Model", map.Players[0].Nation, map.Players[0].DefaultColor, ControllerType.LlmAi),
+            new PlayerConfig("Rules", map.Players[1].Nation, map.Players[1].DefaultColor, ControllerType.SimpleAi),
         };
         // Keyed by player index; only player 0 gets an LlmPlayer, and its strategy text is the
         // exact string the later lobby checks compare against.
@@ -52,8 +52,8 @@ public partial class AutoTest : Node
         StoredLlmConfig config = _main.Database.LoadLlmConfigs()[0];
         var stored = new List<StoredPlayerConfig>
         {
-            new StoredPlayerConfig("Model", map.Players[0].DefaultColor, ControllerType.LlmPlayer, config.Id),
-            new StoredPlayerConfig("Rules", map.Players[1].DefaultColor, ControllerType.Ai),
+            new StoredPlayerConfig("Model", map.Players[0].DefaultColor, ControllerType.LlmAi, config.Id),
+            new StoredPlayerConfig("Rules", map.Players[1].DefaultColor, ControllerType.SimpleAi),
         };
         _main.StartGame(map, players, llmPlayers, stored);
         // Waits for FailurePanel to appear rather than a fixed time, giving up after 60 seconds.
@@ -97,7 +97,7 @@ public partial class AutoTest : Node
 
         // Swapping the controllers leaves player 0 without a language model, so its saved text
         // should stay visible but carry the strategy_dropped hint.
-        lobby.SetController(0, ControllerType.Ai);
+        lobby.SetController(0, ControllerType.SimpleAi);
         lobby.SetLlmController(1, config.Id);
         Press(lobby.Slots.Rows[0].NationLabel.GetGlobalRect().GetCenter(), false);
         await Frames(3);
@@ -105,7 +105,7 @@ public partial class AutoTest : Node
 
         // Restoring the original controllers should clear that hint while keeping the saved text.
         lobby.SetLlmController(0, config.Id);
-        lobby.SetController(1, ControllerType.Ai);
+        lobby.SetController(1, ControllerType.SimpleAi);
         await Frames(2);
         Check(lobby.StrategyText == "KEEP: guard the city." && lobby.StrategyHint == "", "With a language model chosen again the saved strategy continues");
         await Shot("llm_failure_continue");
@@ -135,8 +135,8 @@ public partial class AutoTest : Node
         await Frames(3);
 
         // A selection without a language model shows no strategy at all
-        lobby.SetController(0, ControllerType.Ai);
-        lobby.SetController(1, ControllerType.Ai);
+        lobby.SetController(0, ControllerType.SimpleAi);
+        lobby.SetController(1, ControllerType.SimpleAi);
         lobby.SelectSlot(0);
         await Frames(2);
         Check(!lobby.StrategyVisible, "Without a language model player the strategy box is hidden");
@@ -148,7 +148,7 @@ public partial class AutoTest : Node
         await WaitUntil(() =>
         {
             GameScreen game = _main.Game;
-            return game != null && game.Engine.Players[0].Controller == ControllerType.Ai;
+            return game != null && game.Engine.Players[0].Controller == ControllerType.SimpleAi;
         }, 30f, "the continued game");
         // The same GameId and an empty failure record show that the save was resumed, not a new
         // game.

@@ -27,7 +27,7 @@ public partial class AutoTest : Node
 	/// Checks the objectives window, the objective marks, simple graphics,
 	/// the panel tabs, repairing the ferry bridge with the engineer and
 	/// paying the step's reward</summary>
-	async Task TestObjectives()
+	async Task ObjectivesAsync()
 	{
 		Main m = this._main;
 		// A static on GameScreen, so it stays set for every game screen this run creates
@@ -56,7 +56,7 @@ public partial class AutoTest : Node
 			map.Players.Select(p => new PlayerConfig(p.DefaultName,
 				p.Nation, p.DefaultColor,
 				p.Nation == Nation.Ukraine
-					? ControllerType.Human : ControllerType.Ai)).ToList());
+					? ControllerType.Human : ControllerType.SimpleAi)).ToList());
 		await this.WaitForHumanInput(240.0f);
 		GameEngine engine = this.Game.Engine;
 		PanelContainer intro = this.Game.ObjectivesWindow;
@@ -189,7 +189,7 @@ public partial class AutoTest : Node
 			"Objectives: the engineer stands next to the ferry bridge");
 
 		// Ending the turns until our turn again
-		while (engine.Phase != GamePhase.Playing
+		while (engine.Phase != GamePhase.Action
 			|| engine.CurrentPlayer.Index != 0)
 		{
 			Press(this.Game.EndTurnButton);

@@ -44,8 +44,8 @@ public partial class AutoTest : Node
         lobby.SelectMap("river_crossing");
         // Player 0 is the human and player 1 the computer; the statistics checks below index the
         // players by these numbers.
-        lobby.SetController(0, ControllerType.Local);
-        lobby.SetController(1, ControllerType.Ai);
+        lobby.SetController(0, ControllerType.Human);
+        lobby.SetController(1, ControllerType.SimpleAi);
         await Frames(3);
         // Set before the start so that the first planning counts as happening in a minimized
         // window, and switched back off right after the one notification has been counted.
@@ -152,7 +152,7 @@ public partial class AutoTest : Node
                 // distances 1, 1, 2 and 3 yield a distance-1 tile, so the unit keeps movement for
                 // the second order.
                 HexCoord step = game.Engine.GetReachable(unit).Paths.Keys
-                    .Where(c => !c.Equals(from) && game.Engine.GetUnitAt(c) == null)
+                    .Where(c => !c.Equals(from) && game.Engine.UnitsAt(c).FirstOrDefault() == null)
                     .OrderBy(c => c.DistanceTo(from)).First();
                 await Click(step, true);
                 await Seconds(0.5f);
@@ -197,8 +197,8 @@ public partial class AutoTest : Node
             // In the action half the slot strip of a factory is checked while the human
             // plans.
             BuildingState factory = game.Engine.Buildings.First(x => x.Owner == 0
-                && x.Type == BuildingType.Barracks && x.FactoryDomain == Domain.Land);
-            if (phase == GamePhase.Actions)
+                && x.Type == BuildingType.Factory && x.FactoryDomain == Domain.Land);
+            if (phase == GamePhase.Action)
             {
                 // The build is ordered through the test hook before the factory is clicked, so the
                 // slot strip opens already showing it.
@@ -221,7 +221,7 @@ public partial class AutoTest : Node
             }
             // This ends the human's turn; from here the screen waits for the computer player.
             await game.ConfirmPlanForTest();
-            if (phase == GamePhase.Actions)
+            if (phase == GamePhase.Action)
             {
                 // Inspect reopens the factory's strip in the waiting state, where no slot may
                 // offer "+" or be clickable.
@@ -304,7 +304,7 @@ public partial class AutoTest : Node
         int planningRound = game.SharedEngine.Round;
         string gameIdBefore = game.GameId;
         BuildingState buildFactory = game.SharedEngine.Buildings.First(
-            x => x.Owner == 0 && x.Type == BuildingType.Barracks && x.FactoryDomain == Domain.Land);
+            x => x.Owner == 0 && x.Type == BuildingType.Factory && x.FactoryDomain == Domain.Land);
         // A build adds its unit to the plan's board at once, so the count before is the baseline
         // for +1.
         int unitsBefore = game.PlanForTest.Board.AllUnits().Count();
@@ -361,7 +361,7 @@ public partial class AutoTest : Node
         // The farthest free reachable tile makes the planned move clearly differ from the starting
         // tile.
         HexCoord movedGoal2 = game.Engine.GetReachable(unit2).Paths.Keys
-            .Where(c => !c.Equals(from2) && game.Engine.GetUnitAt(c) == null)
+            .Where(c => !c.Equals(from2) && game.Engine.UnitsAt(c).FirstOrDefault() == null)
             .OrderByDescending(c => c.DistanceTo(from2)).First();
         // This time the move goes straight through the test hook instead of clicks.
         await game.CommandForTest(new MoveCommand(unit2.Id, movedGoal2));

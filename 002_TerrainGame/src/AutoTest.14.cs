@@ -18,8 +18,8 @@ namespace Terrain.Game;
 
 /// <summary>
 /// Internal test scenarios.
-/// `--maps <id>` picks the map (default "river_crossing"): for example
-/// `--maps waterfall_bay`. `--aionly` makes the game AI-only.
+/// `--maps=<id>` picks the map (default "river_crossing"): for example
+/// `--maps=waterfall_bay`. `--aionly` makes the game AI-only.
 /// Otherwise the first side's plans are made by a simple AI, and every round the
 /// models are checked against the engine.
 /// </summary>
@@ -33,17 +33,17 @@ public partial class AutoTest : Node
         var lobby = _main.Lobby;
         lobby.SelectMap(map);
         var aiOnly = OS.GetCmdlineUserArgs().Contains("--aionly");
-        lobby.SetController(0, aiOnly ? ControllerType.Ai : ControllerType.Remote);
+        lobby.SetController(0, aiOnly ? ControllerType.SimpleAi : ControllerType.Human);
         // The loop bound is the chosen map's player count, or 2 when the id is not in
         // MapLibrary.All; a four-player map makes sides 1 to 3 AI.
         for (var i = 1; i < (MapLibrary.All.FirstOrDefault(m => m.Id == map)?.Players.Count ?? 2); i++)
-            lobby.SetController(i, ControllerType.Ai);
+            lobby.SetController(i, ControllerType.SimpleAi);
         await Frames(3);
         lobby.StartButton.EmitSignal(BaseButton.SignalName.Pressed);
         if (aiOnly)
         {
             // AI-only game: step through rounds and check that the models always agree.
-            await WaitUntil(() => _main.EngineHost.Engine is not null, 90f, "the game start");
+            await WaitUntil(() => _main.Game?.SharedEngine is not null, 90f, "the game start");
             var watched = Game!;
             WatchCornerAsync(watched);
             var seen = 0;
@@ -51,9 +51,8 @@ public partial class AutoTest : Node
             // Capped at 80 passes so that a game which never produces a winner still ends.
             for (var half = 0; half < 80 && watched.SharedEngine.Winner is null; half++)
             {
-                await WaitUntil(() => (watched.IsExecuting && !watched.IsFastForwarding)
-                                      || (watched.Phase == GamePhase.Planning && !watched.IsFastForwarding), 300f, "an activity phase");
-                await WaitUntil(() => !watched.IsExecuting || watched.IsFastForwarding, 120f, "the end of the activity phase");
+                await WaitUntil(() => watched.IsExecuting || watched.IsPlanning, 300f, "an activity phase");
+                await WaitUntil(() => !watched.IsExecuting, 120f, "the end of the activity phase");
                 await Frames(5);
                 seen = watched.SharedEngine.Round;
                 // Models are compared only when no activity phase is running; a pass that ends
@@ -114,6 +113,53 @@ public partial class AutoTest : Node
             foreach (var problem in problems.Take(12))
                 GD.Print($"PROBLEM {problem}");
             Check(problems.Count == 0, $"Soak ({map}, {last.round} rounds): the models on the map always agree with the engine ({problems.Count} problems)");
+        }
+    }
+
+    /// <summary>
+    /// Compares the models on the map with the engine, one text per disagreement: a unit without a
+    /// model, a model standing on another hex than its unit, a visible model of a unit the engine
+    /// does not have, and a model no unit keeps. A model still being animated is only checked to
+    /// exist, since the animation decides where it stands.
+    /// </summary>
+    private static List<string> Consistency(GameScreen game, GameEngine engine)
+    {
+        var problems = new List<string>();
+        foreach (var unit in engine.Units)
+        {
+            if (game.UnitNodePositionForTest(unit.Id) is not Vector3 at)
+                problems.Add($"unit {unit.Id} ({unit.Type.Id}) at {unit.Position} has no model");
+            // Inside a building the model stands on a ring around the centre, still within the hex.
+            else if (!game.AnimatingForTest(unit.Id) && HexLayout.FromWorld(at.X, at.Z) is var shown && shown != unit.Position)
+                problems.Add($"the model of unit {unit.Id} ({unit.Type.Id}) stands at {shown}, the unit at {unit.Position}");
+        }
+        // Cargo models are hidden, so only visible models must belong to a unit on the map.
+        var units = engine.Units.Select(u => u.Id).ToHashSet();
+        foreach (var id in game.UnitNodeIdsForTest.Where(game.UnitModelVisibleForTest).Where(id => !units.Contains(id)))
+            problems.Add($"model {id} shows a unit the engine does not have");
+        foreach (var (name, position) in game.OrphanUnitModelsForTest)
+            problems.Add($"orphan model {name} at {position}");
+        return problems;
+    }
+
+    /// <summary>
+    /// Watches the game every frame while its screen is in the tree: a visible model on the map's
+    /// corner hex (the origin, where a model stands before it is first placed) whose unit stands
+    /// elsewhere is noted in _corners, once per unit. Runs beside the soak, which is why the soak
+    /// does not await it.
+    /// </summary>
+    private async Task WatchCornerAsync(GameScreen game)
+    {
+        var corner = HexLayout.FromWorld(0f, 0f);
+        var noted = new HashSet<int>();
+        while (GodotObject.IsInstanceValid(game) && game.IsInsideTree())
+        {
+            foreach (var id in game.UnitNodeIdsForTest.Where(game.UnitModelVisibleForTest))
+                if (game.UnitNodePositionForTest(id) is Vector3 at && HexLayout.FromWorld(at.X, at.Z) == corner
+                    && game.SharedEngine.FindUnit(id) is { } unit && unit.Position != corner
+                    && game.Engine.FindUnit(id)?.Position != corner && noted.Add(id))
+                    _corners.Add($"round {game.SharedEngine.Round + 1}: the model of unit {id} ({unit.Type.Id}) shows in the corner at {at}");
+            await Frames(1);
         }
     }
 }

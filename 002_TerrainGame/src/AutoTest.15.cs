@@ -2,7 +2,7 @@
  * Drives a full match with a scripted planner through the user interface: SimpleAi proposes each
  * next command, and the test replays it as clicks, hovers and button presses, calling the rules
  * directly only for engineer work. The flags attackShown, repaired and built record which showcase
- * steps have been checked once. When all three are set on an odd round in the Player phase, the
+ * steps have been checked once. When all three are set on an odd round in the Movement phase, the
  * loop hands over to CaptureHeadquartersAsync. Sound checks compare _main.Audio.PlayCounts before
  * and after an action. After the loop the test waits for the end screen and checks the winner, the
  * captured headquarters, the stored result, the victory sound and the lobby list.
@@ -22,8 +22,15 @@ public partial class AutoTest : Node
 {
     // Plays the match through the user interface until somebody wins, checking each
     // step and taking screenshots along the way.
-    private async Task Run(GameEngine engine)
+    private async Task ScenarioAsync()
     {
+        // River Crossing, the human Ukraine against the simple AI: the checks below expect its
+        // depot, the enemy headquarters at (17, 8) and a Ukrainian win.
+        var map = _main.Maps.First(m => m.Id == "river_crossing");
+        _main.StartGame(map, map.Players.Select(p => new PlayerConfig(p.DefaultName, p.Nation, p.DefaultColor,
+            p.Nation == Nation.Ukraine ? ControllerType.Human : ControllerType.SimpleAi)).ToList());
+        await WaitForHumanInput(240);
+        var engine = Game.Engine;
         var ai = new SimpleAi();
         var attackShown = false;
         var repaired = false;
@@ -46,7 +53,7 @@ public partial class AutoTest : Node
             if (engine.Winner != null) break;
 
             // When fighting alone the AI never reaches the enemy headquarters in time.
-            if (attackShown && repaired && built && engine.Phase == GamePhase.Player && engine.Round % 2 == 1)
+            if (attackShown && repaired && built && engine.Phase == GamePhase.Movement && engine.Round % 2 == 1)
             {
                 // The loop ends here; the end-screen checks below then expect the capture to have
                 // decided the game.
@@ -57,9 +64,9 @@ public partial class AutoTest : Node
             // Once each: show a damaged unit being repaired.
             if (!repaired && engine.Phase == GamePhase.Action)
             {
-                // The first building whose type can serve units acts as the depot; First throws if
+                // The first building of the Depot type acts as the depot; First throws if
                 // the map has none.
-                var depot = engine.Buildings.First(b => b.Type.CanServeUnits);
+                var depot = engine.Buildings.First(b => b.Type == BuildingType.Depot);
                 var wounded = engine.Units.FirstOrDefault(u => u.Owner == 0 && u.Position == depot.Position);
                 if (wounded != null)
                 {
@@ -119,15 +126,15 @@ public partial class AutoTest : Node
             }
 
             var command = ai.NextCommand(engine);
-            // While the repair is pending, a planner move in the Player phase is replaced by a
+            // While the repair is pending, a planner move in the Movement phase is replaced by a
             // move of the first own mobile unit with a path to the depot. That unit then stands on
             // the depot for the Action-phase check above.
-            if (!repaired && engine.Phase == GamePhase.Player && command is MoveCommand)
+            if (!repaired && engine.Phase == GamePhase.Movement && command is MoveCommand)
             {
                 // Until the repair was shown, a unit is sent into the depot.
-                var depot = engine.Buildings.First(b => b.Type.CanServeUnits);
-                var unit = engine.Units.FirstOrDefault(u => u.Owner == 0 && u.Type.IsMobile
-                    && engine.FindPath(u, depot.Position) != null);
+                var depot = engine.Buildings.First(b => b.Type == BuildingType.Depot);
+                var unit = engine.Units.FirstOrDefault(u => u.Owner == 0 && u.Type.Move > 0
+                    && engine.GetReachable(u).Paths.ContainsKey(depot.Position));
                 if (unit != null)
                     command = new MoveCommand(unit.Id, depot.Position);
             }
@@ -231,7 +238,7 @@ public partial class AutoTest : Node
                     await AwaitIdle();
                     break;
                 case BuildCommand b:
-                    var building = engine.Buildings.First(x => x.Position == b.Position);
+                    var building = engine.Buildings.First(x => x.Id == b.BuildingId);
                     await Click(building.Position);
                     // Building starts only from a free slot, so no action button may carry the
                     // build label.

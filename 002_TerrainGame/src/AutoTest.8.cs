@@ -35,10 +35,10 @@ public partial class AutoTest : Node
         var map = _main.Maps.First(m => m.Id == "river_crossing");
         var players = new List<PlayerConfig>
         {
-            new("GPT", map.Players[0].Nation, map.Players[0].DefaultColor, ControllerType.Llm),
-            new("Claude", map.Players[1].Nation, map.Players[1].DefaultColor, ControllerType.Llm),
+            new("GPT", map.Players[0].Nation, map.Players[0].DefaultColor, ControllerType.LlmAi),
+            new("Claude", map.Players[1].Nation, map.Players[1].DefaultColor, ControllerType.LlmAi),
         };
-        _main.StartGame(map, players, new()
+        _main.StartGame(map, players, new Dictionary<int, LlmPlayer>
         {
             [0] = new(new("lmstudio", StandInServer.Url, "test-key", StandInServer.OpenAiModel, "off", "off"), "Local", ""),
             [1] = new(new("anthropic", StandInServer.Url, "test-key", StandInServer.ClaudeModel, "off", "off"), "Cloud", ""),
@@ -52,6 +52,17 @@ public partial class AutoTest : Node
     }
 
     /// <summary>
+    /// The reasoning the stand-in streams for the store picture, one paragraph a line; it holds
+    /// the "Budget 800" and "Situation" that StoreReasoningAsync waits for and checks.
+    /// </summary>
+    private const string SampleReasoning =
+        "**Situation.** The river splits the map; our tanks hold the western bank and the enemy artillery covers the bridge.\n" +
+        "**Budget 800.** Enough for one tank and two infantry squads, or for the artillery the crossing needs.\n" +
+        "**Plan.** The engineers repair the southern bridge while the drones scout the far bank.\n" +
+        "**Risk.** The headquarters keeps one infantry squad as its guard.\n" +
+        "**Decision.** Build artillery at the factory, send the tanks to the ford, keep the infantry in the city.";
+
+    /// <summary>
     /// Lets the stand-in stream the sample reasoning and photographs the reasoning window.
     /// </summary>
     private async Task StoreReasoningAsync()
@@ -63,11 +74,11 @@ public partial class AutoTest : Node
         var map = _main.Maps.First(m => m.Id == "river_crossing");
         var players = new List<PlayerConfig>
         {
-            new("Claude", map.Players[0].Nation, map.Players[0].DefaultColor, ControllerType.Llm),
-            new("Simple AI", map.Players[1].Nation, map.Players[1].DefaultColor, ControllerType.Ai),
+            new("Claude", map.Players[0].Nation, map.Players[0].DefaultColor, ControllerType.LlmAi),
+            new("Simple AI", map.Players[1].Nation, map.Players[1].DefaultColor, ControllerType.SimpleAi),
         };
         // Only player 0 gets endpoint settings, because player 1 is the built-in AI.
-        _main.StartGame(map, players, new() { [0] = new(new("lmstudio", StandInServer.Url, "test-key", StandInServer.OpenAiModel, "medium", "off"), "Stand-in", "") });
+        _main.StartGame(map, players, new Dictionary<int, LlmPlayer> { [0] = new(new("lmstudio", StandInServer.Url, "test-key", StandInServer.OpenAiModel, "medium", "off"), "Stand-in", "") });
         await WaitUntil(() => Game.ReasoningButton.Visible, 30, "the reasoning toggle");
         Game.ReasoningButton.ButtonPressed = true;
         // "Budget 800" appearing in the window shows that the streamed sample has arrived up to
@@ -83,74 +94,5 @@ public partial class AutoTest : Node
         Game.ReasoningButton.ButtonPressed = false;
         _main.ShowLobby();
         await Frames(3);
-    }
-
-    /// <summary>
-    /// A local HTTP server that stands in for the language model services during the tests.
-    /// </summary>
-    private sealed partial class StandInServer : IDisposable
-    {
-        public const string Url = "http://localhost:17234";
-        public const string OpenAiModel = "stand-in-model";
-        public const string ClaudeModel = "stand-in-claude";
-
-        private readonly HttpListener _listener = new();
-        private readonly string _key;
-        private readonly Task _loop;
-        private int _requests;
-        private int _unauthorized;
-        private int _notebook;
-
-        public int Requests => _requests;
-        public int Unauthorized => _unauthorized;
-        public int ModelListDelayMs { get; set; }
-        public int FailStatus { get; set; }
-        public int Streamed { get; private set; }
-        public int StreamDelayMs { get; set; }
-        public string? ReasoningText { get; set; }
-        public HashSet<string> Schemas { get; } = new();
-        public HashSet<string> Reasoning { get; } = new();
-        public HashSet<string> Systems { get; } = new();
-        public List<string> Prompts { get; } = new();
-
-        public StandInServer(string key)
-        {
-            _key = key;
-            // HttpListener prefixes must end with a slash.
-            _listener.Prefixes.Add(Url + "/");
-            _listener.Start();
-            _loop = Task.Run(LoopAsync);
-        }
-
-        /// <summary>
-        /// Stop makes the pending GetContextAsync throw, which ends LoopAsync. Dispose waits up to
-        /// five seconds for the loop before Close releases the listener.
-        /// </summary>
-        public void Dispose()
-        {
-            _listener.Stop();
-            _loop.Wait(TimeSpan.FromSeconds(5));
-            _listener.Close();
-        }
-
-        private async Task LoopAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException)
-                {
-                    break;
-                }
-
-                // Not awaited, so a slow or delayed answer never blocks accepting the next
-                // request.
-                _ = Task.Run(() => AnswerAsync(context));
-            }
-        }
     }
 }

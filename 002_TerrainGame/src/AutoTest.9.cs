@@ -20,6 +20,75 @@ namespace Terrain.Game;
 
 public partial class AutoTest
 {
+    /// <summary>
+    /// A local HTTP server that stands in for the language model services during the tests.
+    /// </summary>
+    private sealed partial class StandInServer : IDisposable
+    {
+        public const string Url = "http://localhost:17234";
+        public const string OpenAiModel = "stand-in-model";
+        public const string ClaudeModel = "stand-in-claude";
+
+        private readonly HttpListener _listener = new();
+        private readonly string _key;
+        private readonly Task _loop;
+        private int _requests;
+        private int _unauthorized;
+        private int _notebook;
+
+        public int Requests => _requests;
+        public int Unauthorized => _unauthorized;
+        public int ModelListDelayMs { get; set; }
+        public int FailStatus { get; set; }
+        public int Streamed { get; private set; }
+        public int StreamDelayMs { get; set; }
+        public string? ReasoningText { get; set; }
+        public HashSet<string> Schemas { get; } = new();
+        public HashSet<string> Reasoning { get; } = new();
+        public HashSet<string> Systems { get; } = new();
+        public List<string> Prompts { get; } = new();
+
+        public StandInServer(string key)
+        {
+            _key = key;
+            // HttpListener prefixes must end with a slash.
+            _listener.Prefixes.Add(Url + "/");
+            _listener.Start();
+            _loop = Task.Run(LoopAsync);
+        }
+
+        /// <summary>
+        /// Stop makes the pending GetContextAsync throw, which ends LoopAsync. Dispose waits up to
+        /// five seconds for the loop before Close releases the listener.
+        /// </summary>
+        public void Dispose()
+        {
+            _listener.Stop();
+            _loop.Wait(TimeSpan.FromSeconds(5));
+            _listener.Close();
+        }
+
+        private async Task LoopAsync()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = await _listener.GetContextAsync();
+                }
+                catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException)
+                {
+                    break;
+                }
+
+                // Not awaited, so a slow or delayed answer never blocks accepting the next
+                // request.
+                _ = Task.Run(() => AnswerAsync(context));
+            }
+        }
+    }
+
     /// A scripted stand-in for the commander's model, used by the automated test run. It answers
     /// in two shapes, the OpenAI-shaped one and the Anthropic-shaped one, and records what each
     /// request asked so the tests can check both wires end to end.

@@ -117,8 +117,8 @@ public partial class BoardView : Node3D
 
     /// <summary>
     /// Water and bridge hexes stay white so their material shows unchanged. Other hexes get a
-    /// per-hex variation of 0.93 to 1.0 times an elevation factor, and High ground also loses some
-    /// blue. Example: High with a hash of 0.5 gives shade 0.965 and colour (0.965, 0.965, 0.849).
+    /// per-hex variation of 0.93 to 1.0 times an elevation factor, and Hill ground also loses some
+    /// blue. Example: Hill with a hash of 0.5 gives shade 0.965 and colour (0.965, 0.965, 0.849).
     /// </summary>
     static Color Tint(Tile tile, HexCoord hex)
     {
@@ -127,11 +127,11 @@ public partial class BoardView : Node3D
         float variation = 0.93f + 0.07f * Hash(hex.Q, hex.R, 3);
         float shade = variation * (tile.Elevation switch
         {
-            Elevation.High => 1.0f,
-            Elevation.Low => 0.82f,
+            Elevation.Hill => 1.0f,
+            Elevation.Hollow => 0.82f,
             _ => 0.94f,
         });
-        return new Color(shade, shade, tile.Elevation == Elevation.High ? shade * 0.88f : shade);
+        return new Color(shade, shade, tile.Elevation == Elevation.Hill ? shade * 0.88f : shade);
     }
 
     void BuildTerrain()
@@ -162,14 +162,14 @@ public partial class BoardView : Node3D
     }
 
     /// <summary>
-    /// Off-map neighbours never connect. Road, bridge and port tiles connect, and so does any hex
+    /// Off-map neighbours never connect. Road, bridge and dirt road tiles connect, and so does any hex
     /// holding a building. The building test scans the whole building list on every call.
     /// </summary>
     bool ConnectsRoad(HexCoord hex)
     {
         if (!_map.Contains(hex)) return false;
         var terrain = _map[hex].Terrain;
-        if (terrain is TerrainType.Road or TerrainType.Bridge or TerrainType.Port) return true;
+        if (terrain is TerrainType.Road or TerrainType.Bridge or TerrainType.DirtRoad) return true;
         // Buildings are where roads actually get to.
         return _map.Buildings.Any(b => HexCoord.FromOffset(b.Col, b.Row) == hex);
     }
@@ -178,7 +178,7 @@ public partial class BoardView : Node3D
     /// lines. Bridges get a small foot on land, where the road continues.
     void BuildRoads()
     {
-        // Main roads (Road tiles and building hexes) go into builder, port strips into bank; each
+        // Main roads (Road tiles and building hexes) go into builder, dirt road strips into bank; each
         // becomes one mesh with its own road material.
         var builder = new ModelBuilder();
         var bank = new ModelBuilder();
@@ -197,9 +197,9 @@ public partial class BoardView : Node3D
             var type = _map[hex].Terrain;
             // Buildings carry a road of their own, as on the map art.
             bool hasBuilding = _map.Buildings.Any(b => HexCoord.FromOffset(b.Col, b.Row) == hex);
-            // A Port counts as road here but is drawn as a narrower bank strip (0.34 against
+            // A DirtRoad counts as road here but is drawn as a narrower bank strip (0.34 against
             // 0.44).
-            bool road = type is TerrainType.Road or TerrainType.Port || hasBuilding;
+            bool road = type is TerrainType.Road or TerrainType.DirtRoad || hasBuilding;
             bool bridge = type == TerrainType.Bridge;
             if (!road && !bridge) continue;
             // Bridges are built whole by BuildBridge and get no plain road arms.
@@ -228,7 +228,7 @@ public partial class BoardView : Node3D
             if (hasBuilding)
                 // A building's own road goes out to reach the roads, not to the next building.
                 arms = arms.Where(d => _map[hex.Neighbor(d)].Terrain is TerrainType.Road
-                    or TerrainType.Port or TerrainType.Bridge).ToList();
+                    or TerrainType.DirtRoad or TerrainType.Bridge).ToList();
 
             foreach (int d in arms)
             {
@@ -686,12 +686,12 @@ public partial class BoardView : Node3D
                         (Hash(hex.Q, hex.R, i + 60) < 0.3f ? pineAt : treeAt).Add(Place(spot, scale, i));
                     }
                     break;
-                case TerrainType.Bush:
+                case TerrainType.Scrub:
                     for (int i = 0; i < 9; i++)
                         bushAt.Add(Place(Spot(i, 0.82f), 0.7f + Hash(hex.Q, hex.R, i) * 0.8f, i));
                     break;
-                case TerrainType.Mountain:
-                    // Several heights around the peak, so it stands as a cluster.
+                case TerrainType.City:
+                    // Several heights around the centre, so the city stands as a cluster.
                     for (int i = 0; i < 4; i++)
                     {
                         // Four pieces around the hex at radius 0.46, turned together by one hashed
@@ -706,21 +706,21 @@ public partial class BoardView : Node3D
                         buildingTint.Add(new Color(tint, tint * 0.97f, tint * 0.92f));
                     }
                     break;
-                case TerrainType.Grass:
+                case TerrainType.Meadow:
                     for (int i = 0; i < 14; i++)
                         mastAt.Add(Place(Spot(i, 0.85f), 0.8f + Hash(hex.Q, hex.R, i), i));
                     break;
-                case TerrainType.Sand:
+                case TerrainType.SandDesert:
                     for (int i = 0; i < 3; i++)
                         patchAt.Add(Place(Spot(i, 0.55f), 0.9f + Hash(hex.Q, hex.R, i) * 0.6f, i));
                     break;
             }
 
-            // This relies on the enum order placing Mountain above High. Mountain elevation gets 5
-            // rocks and anything else above High gets 3. Spot indices from 30 keep rock spots
+            // This relies on the enum order placing Mountain above Hill. Mountain elevation gets 5
+            // rocks and anything else above Hill gets 3. Spot indices from 30 keep rock spots
             // apart from the terrain props' spots.
-            if (tile.Elevation > Elevation.High && tile.Terrain
-                is not TerrainType.Road and not TerrainType.Port)
+            if (tile.Elevation > Elevation.Hill && tile.Terrain
+                is not TerrainType.Road and not TerrainType.DirtRoad)
                 for (int i = 0; i < (tile.Elevation == Elevation.Mountain ? 5 : 3); i++)
                     rockAt.Add(Place(Spot(i + 30, 0.7f), 0.8f + Hash(hex.Q, hex.R, i + 30) * 1.1f, i));
         }
@@ -937,8 +937,8 @@ public partial class BoardView : Node3D
         Zone(HighlightKind.Scan, new Color(1f, 0.55f, 0.08f, 0.38f));
         Zone(HighlightKind.Repair, new Color(0.15f, 1f, 0.3f, 0.50f));
         // Layers added with Add are rings only; they have no building layer either.
-        Add(HighlightKind.Cast, HexRing(0.98f, 0.82f), Look.Amber with { A = 0.95f });
-        Add(HighlightKind.Discovery, HexRing(0.98f, 0.90f), Look.CyanSoft with { A = 0.80f });
+        Add(HighlightKind.Selection, HexRing(0.98f, 0.82f), Look.Amber with { A = 0.95f });
+        Add(HighlightKind.Hover, HexRing(0.98f, 0.90f), Look.CyanSoft with { A = 0.80f });
         Add(HighlightKind.Objective, HexRing(0.98f, 0.60f), new Color(1f, 0.82f, 0.2f, 0.9f));
         Add(HighlightKind.ObjectiveArea, HexRing(0.98f, 0.88f), new Color(1f, 0.82f, 0.2f, 0.55f));
     }

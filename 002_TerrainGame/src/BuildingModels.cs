@@ -45,13 +45,13 @@ public static class BuildingModels
 	}
 
 	/// <summary>
-	/// Acanthus and Terminus map to Sea, Tithonus and Ferry to Air, and every other kind, including
+	/// Shipyard and Harbor map to Water, AirYard and Airport to Air, and every other kind, including
 	/// any added later, falls through to Land.
 	/// </summary>
 	public static Domain DomainOf(BuildingKind kind) => kind switch
 	{
-		BuildingKind.Acanthus or BuildingKind.Terminus => Domain.Sea,
-		BuildingKind.Tithonus or BuildingKind.Ferry => Domain.Air,
+		BuildingKind.Shipyard or BuildingKind.Harbor => Domain.Water,
+		BuildingKind.AirYard or BuildingKind.Airport => Domain.Air,
 		_ => Domain.Land,
 	};
 
@@ -76,7 +76,7 @@ public static class BuildingModels
 		var steel = new Color("#3c4044");
 		// small team-colored base plate so every building reads against terrain
 		b.Cylinder(new Vector3(0, 0.025f, 0), 0.92f, 0.92f, 0.05f, team.Darkened(0.2f));
-		// Airport is split by when guards, so an airport with a Land domain matches neither
+		// Depot is split by when guards, so a depot with a Land domain matches neither
 		// guarded case and is built by the default branch, as is any type not listed.
 		switch (type)
 		{
@@ -108,7 +108,7 @@ public static class BuildingModels
 						b.Box(new Vector3(0, 0.07f, -0.7f), new Vector3(1.3f, 0.03f, 0.32f), steel); // runway strip
 						Aircraft(b, new Vector3(0.1f, 0.14f, -0.7f), 90f, new Color("#c8ccd0"), team);
 						break;
-					case Domain.Sea:
+					case Domain.Water:
 						// dry-dock block with a crane
 						b.Box(new Vector3(0, 0.26f, 0.15f), new Vector3(1.0f, 0.46f, 0.72f), concrete);
 						b.Box(new Vector3(0, 0.51f, 0.15f), new Vector3(1.04f, 0.05f, 0.76f), team);
@@ -140,7 +140,7 @@ public static class BuildingModels
 						break;
 				}
 				break;
-			case BuildingType.Airport when factoryDomain == Domain.Sea:
+			case BuildingType.Depot when factoryDomain == Domain.Water:
 				// sea terminal: wharf pier with a crane
 				b.Box(new Vector3(0, 0.10f, 0.20f), new Vector3(1.5f, 0.10f, 0.7f), steel);
 				b.Box(new Vector3(0.52f, 0.65f, 0.30f), new Vector3(0.07f, 1.0f, 0.07f), new Color("#c9a227"));
@@ -152,7 +152,7 @@ public static class BuildingModels
 				b.Box(new Vector3(0.10f, 0.14f, -0.42f), new Vector3(1.0f, 0.12f, 0.26f), new Color("#5d6b78"));
 				b.Box(new Vector3(0.15f, 0.26f, -0.42f), new Vector3(0.3f, 0.12f, 0.2f), team);
 				break;
-			case BuildingType.Airport when factoryDomain == Domain.Air:
+			case BuildingType.Depot when factoryDomain == Domain.Air:
 				// air base: surface airfield with a visible parked airframe
 				b.Box(new Vector3(0, 0.07f, -0.28f), new Vector3(1.6f, 0.03f, 0.30f), steel); // runway
 				for (int i = -3; i <= 3; i++)

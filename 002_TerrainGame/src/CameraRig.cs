@@ -60,6 +60,12 @@ public partial class CameraRig : Node3D
 	public float Yaw => _yaw;
 	public float Distance => _targetDistance;
 
+	/// <summary>
+	/// True once nothing moves the camera by itself: no FocusOn glide is running and the eased
+	/// distance has reached the zoom target.
+	/// </summary>
+	public bool IsSteady() => (_moveTween is null || !_moveTween.IsRunning()) && Mathf.IsEqualApprox(_distance, _targetDistance);
+
 	public override void _Ready()
 	{
 		AddChild(_camera);

@@ -22,7 +22,7 @@ public partial class DomainIcon : Control
 
 	public static readonly IReadOnlyDictionary<Domain, Color> Colors = new Dictionary<Domain, Color>
 	{
-		[Domain.Sea] = new("#a5d46a"),
+		[Domain.Water] = new("#a5d46a"),
 		[Domain.Land] = new("#8fd3ff"),
 		[Domain.Air] = new("#5aa9ff"),
 	};

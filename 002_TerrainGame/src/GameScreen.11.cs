@@ -38,8 +38,8 @@ namespace Terrain.Game
                 var (icon, text) = StateOf(cell.Doing);
                 // These awaited states get ActiveBorder, which PlayerHighlightedForTest compares
                 // against.
-                bool awaited = cell.Doing is Doing.Placing or Doing.Moving or Doing.Acting
-                    or Doing.Staying or Doing.Activity;
+                bool awaited = cell.Doing is Doing.PlansMoves or Doing.PlansActions or Doing.Thinks
+                    or Doing.Moves or Doing.Acts;
                 cell.Box.BorderColor = awaited ? ActiveBorder : Look.Line;
                 // Eliminated players drop to 0.45 brightness and waiting ones to 0.65;
                 // PlayerDimmedForTest treats a red channel below 0.9 as dimmed.
@@ -243,6 +243,15 @@ namespace Terrain.Game
         /// </summary>
         public void ReasoningAppendForTest(string text, int? player = null) =>
             _reasoningQueue.Enqueue((player ?? _reasoningShown ?? 0, false, text));
+
+        // A model begins a request: its task becomes a heading in that player's text. Called from
+        // the model's thread, so it only queues.
+        private void OnReasoningStarted(int player, string schema) =>
+            _reasoningQueue.Enqueue((player, true, schema));
+
+        // A piece of reasoning streamed in; DrainReasoning picks it up on the next frame.
+        private void OnReasoningText(int player, string text) =>
+            _reasoningQueue.Enqueue((player, false, text));
 
         // The footer's buttons drop their words, one after the other, while the footer does not fit.
         private void FitFooter()

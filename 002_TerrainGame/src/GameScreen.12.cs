@@ -52,14 +52,14 @@ public partial class GameScreen : Node {
     private HashSet<HexCoord> _targetHexes = new(), _repairHexes = new();
     /// <summary>
     /// A concurrent queue, so other threads can enqueue reasoning text while this one dequeues it;
-    /// each entry names the player, says whether their reasoning has ended, and carries the text.
+    /// each entry names the player, says whether the line is a task heading, and carries the text.
     /// </summary>
-    private readonly ConcurrentQueue<(int Player, bool Ended, string Text)> _reasoningQueue = new();
+    private readonly ConcurrentQueue<(int Player, bool Heading, string Text)> _reasoningQueue = new();
     /// <summary>
     /// Keeps each hex's sprite together with the mark it shows, so the mark can be compared before
     /// the sprite is replaced.
     /// </summary>
-    private readonly Dictionary<HexCoord, (Sprite3D Node, string Mark)> _hexSymbols = new();
+    private readonly Dictionary<HexCoord, (Sprite3D Node, string Icon)> _hexSymbols = new();
     private readonly HashSet<HexCoord> _hiddenForScan = new();
 
     /// <summary>The settings each slot began the game with, for the statistics.</summary>
@@ -188,14 +188,14 @@ public partial class GameScreen : Node {
     /// Gives a dash unless a token record exists and its count is positive; Short formats the
     /// count.
     /// </summary>
-    private string TokensInText(PlayerState p) => TokensOf(p.Index) is { In: > 0 } v ? Short(v.In) : "–";
-    private string TokensOutText(PlayerState p) => TokensOf(p.Index) is { Out: > 0 } v ? Short(v.Out) : "–";
+    private string TokensInText(PlayerState p) => TokensOf(p.Index) is { Input: > 0 } v ? Short(v.Input) : "–";
+    private string TokensOutText(PlayerState p) => TokensOf(p.Index) is { Output: > 0 } v ? Short(v.Output) : "–";
     /// <summary>
     /// Output tokens per second, to one decimal place: 1500 tokens over 60 seconds gives "25.0".
     /// Both parts must be positive, so there is never a division by zero.
     /// </summary>
-    private string TokenRateText(PlayerState p) => TokensOf(p.Index) is { Out: > 0, Seconds: > 0 } v
-        ? (v.Out / v.Seconds).ToString("0.0") : "–";
+    private string TokenRateText(PlayerState p) => TokensOf(p.Index) is { Output: > 0, Answering: > 0 } v
+        ? (v.Output / v.Answering).ToString("0.0") : "–";
 
     /// <summary>One cell of the end statistics table.</summary>
     private void AddEndCell(string text, Color? color, bool right, float column) {
@@ -209,10 +209,10 @@ public partial class GameScreen : Node {
     }
 
     /// <summary>
-    /// Only the Orders phase counts as planning moves; every other phase counts as planning
+    /// Only the Movement phase counts as planning moves; every other phase counts as planning
     /// actions.
     /// </summary>
-    private static Doing PlanningDoing(GamePhase phase) => phase == GamePhase.Orders
+    private static Doing PlanningDoing(GamePhase phase) => phase == GamePhase.Movement
         ? Doing.PlansMoves
         : Doing.PlansActions;
 

@@ -44,7 +44,7 @@ public partial class GameScreen : Node
         var from = attacker.Position + Vector3.Up * 0.45f;
         var to = target.Position + Vector3.Up * 0.3f;
         // The big flag picks the rocket sound, a larger shell and a larger explosion.
-        bool big = e.AttackerClass is UnitClass.MobileArtillery or UnitClass.RocketCyclist or UnitClass.ClawTank or UnitClass.RocketTank or UnitClass.ReconTank;
+        bool big = e.AttackerClass is UnitClass.Artillery or UnitClass.RocketArtillery or UnitClass.Tank;
         _main.Audio.Play(big ? "rocket" : "shot");
         SpawnFlash(from, new Color("#ffd27a"), 0.45f);
         Effects.MuzzleBurst(this, from, to - from, AnimationSpeed);
@@ -58,7 +58,7 @@ public partial class GameScreen : Node
         AddChild(shell);
         // Artillery arcs rise to 0.3 of the range, e.g. 10 units gives 3; other shots lift a fixed
         // 0.3.
-        float arc = e.AttackerClass is UnitClass.IndirectArtillery or UnitClass.MobileArtillery ? from.DistanceTo(to) * 0.3f : 0.3f;
+        float arc = e.AttackerClass is UnitClass.Artillery or UnitClass.RocketArtillery ? from.DistanceTo(to) * 0.3f : 0.3f;
         // Range 4 gives 0.2 s, kept within 0.12 to 0.5 s, then shortened by a higher
         // AnimationSpeed.
         float dur = Mathf.Clamp(from.DistanceTo(to) * 0.05f, 0.12f, 0.5f) / AnimationSpeed;

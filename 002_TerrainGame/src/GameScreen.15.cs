@@ -69,9 +69,9 @@ public partial class GameScreen : Node
             try
             {
                 var ticks = Time.GetTicksUsec();
-                // DecideTurn runs off the main thread so frames keep drawing while the controller
-                // decides; the same token cancels both the task and the delay below.
-                var task = Task.Run(() => ai.DecideTurn(Engine, token), token);
+                // NextCommandAsync runs off the main thread so frames keep drawing while the
+                // controller decides; the same token cancels both the task and the delay below.
+                var task = Task.Run(() => ai.NextCommandAsync(Engine, token), token);
                 // After an action the busy light stays on for a moment; if the
                 // player is still thinking by then, it goes out.
                 if (_aiActing && await Task.WhenAny(task, Task.Delay(300, token)) != task && Alive)
@@ -189,7 +189,7 @@ public partial class GameScreen : Node
         for (int i = 0; i < Engine.Players.Count; i++)
         {
             var player = Engine.Players[i];
-            if (player.Controller == ControllerType.Llm
+            if (player.Controller == ControllerType.LlmAi
                 && _llmPlayers.TryGetValue(i, out var llm))
             {
                 // A resumed match continues with the notebook written for this

@@ -114,11 +114,11 @@ public partial class GameScreen : Node
 		// In a planned round each owner's own phase decides, so any owner's units can grey, not
 		// only the current player's.
 		if (PlannedRounds && _round is { } r)
-			return r.PhaseOf(unit.Owner) != GamePhase.Move ? unit.HasActed : unit.HasMoved;
+			return r.PhaseOf(unit.Owner) != GamePhase.Movement ? unit.HasActed : unit.HasMoved;
 		if (unit.Owner != Engine.CurrentPlayer.Index) return false;
 		// Outside the move phase a unit greys once it has acted; in the move phase it greys once
 		// it has moved.
-		return Engine.Phase != GamePhase.Move ? unit.HasActed : unit.HasMoved;
+		return Engine.Phase != GamePhase.Movement ? unit.HasActed : unit.HasMoved;
 	}
 }
 }

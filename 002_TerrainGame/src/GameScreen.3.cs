@@ -122,7 +122,7 @@ public partial class GameScreen : Node
         _footer.AddChild(_resetPlanButton);
 
         _endTurnButton = StatusButton(Localization.T("hud.end_turn"), "button_end_turn");
-        _endTurnButton.Pressed += () => Fire(EndTurnAsync());
+        _endTurnButton.Pressed += () => Fire(EndTurnPressedAsync());
         _footer.AddChild(_endTurnButton);
 
         // All three footer buttons get the same Narrow treatment, so they share one compact style.
@@ -382,6 +382,41 @@ public partial class GameScreen : Node
     }
 
     /// <summary>
+    /// Brings the HUD in step with the game: the help line and its icon for the phase being played
+    /// or planned, the end-turn and reset buttons, the objective count and the top bar.
+    /// </summary>
+    private void UpdateHud()
+    {
+        bool planned = PlannedRounds && _shared != null;
+        // A human planning sees the phase of the plan; everyone else the phase of the board shown.
+        GamePhase phase = _plan?.Phase ?? Engine.Phase;
+        // A language-model failure keeps its notice in the status line until the lobby returns.
+        if (FailurePanel == null)
+        {
+            _helpLabel.Text = Localization.T($"hud.help.{phase}");
+            SetStatusIcon(phase == GamePhase.Movement ? "status_move" : "status_attack",
+                phase == GamePhase.Movement ? "#8fd3ff" : "#ff8a70");
+        }
+        _endTurnButton.Text = Localization.T("hud.end_turn");
+        // In planned rounds the button confirms the open plan; otherwise it ends a human's own turn.
+        _endTurnButton.Disabled = planned
+            ? _plan == null || Busy
+            : Busy || Engine.Winner != null || Engine.CurrentPlayer.Controller != ControllerType.Human;
+        // Reset belongs to planned rounds; it has something to undo once the plan holds more than
+        // mine scans.
+        _resetPlanButton.Visible = PlannedRounds;
+        _resetPlanButton.Disabled = _plan == null || Busy || !_plan.CanReset;
+        // The count label exists only on maps with objectives: solved objectives of the side shown.
+        if (Engine.Objectives.Count > 0)
+        {
+            var objectives = Engine.ObjectivesOf(ObjectiveNation).ToList();
+            _objectiveCount.Text = Localization.T("map.info.objectives") + ": "
+                + $"{objectives.Count(Engine.IsObjectiveDone)}/{objectives.Count}";
+        }
+        UpdateTopBar();
+    }
+
+    /// <summary>
     /// Refreshes the token line from the computer player the reasoning window currently shows.
     /// </summary>
     private void UpdateTokens()
@@ -399,7 +434,7 @@ public partial class GameScreen : Node
     }
 
     /// <summary>The token summary: input, output and output rate, separated by commas.</summary>
-    public static string TokenLine(long input, long output, double seconds, bool estimated)
+    public static string TokenLine(long input, long output, double seconds, bool estimated = false)
     {
         // When the counts are estimated, the output figures get a "≈" prefix; input is never
         // marked.

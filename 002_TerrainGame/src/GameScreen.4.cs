@@ -28,10 +28,10 @@ public partial class GameScreen : Node
         var groups = new List<StatItem[]>
         {
             new[] { new StatItem("stats.team", p => p.Nation == Nation.Ukraine ? Localization.T("nation.team.Ukraine") : Localization.T("nation.team.Russia")),
-                    new StatItem("stats.controller", p => p.Human ? Localization.T("stats.controller.human") : Localization.T("stats.controller.bot")) },
-            new[] { new StatItem("stats.budget", p => p.Budget.ToString()) },
-            new[] { new StatItem("stats.units", p => p.Units.Count.ToString()),
-                    new StatItem("stats.buildings", p => Engine.Buildings.Count(b => b.Owner == p.Index).ToString()) },
+                    new StatItem("stats.controller", ControllerText) },
+            new[] { new StatItem("stats.budget", BudgetText) },
+            new[] { new StatItem("stats.units", UnitCountText),
+                    new StatItem("stats.buildings", BuildingCountText) },
             new[] { new StatItem("stats.kills", p => p.Kills.ToString()), new StatItem("stats.losses", p => p.Losses.ToString()),
                     new StatItem("stats.captures", p => p.Captures.ToString()) },
         };
@@ -39,20 +39,20 @@ public partial class GameScreen : Node
         // solved objectives.
         groups.AddRange(Engine.Objectives.Count == 0
             ? Array.Empty<StatItem[]>()
-            : new[] { new StatItem[] { new("stats.objectives", p => ObjectivesDone(p).ToString()) },
-                      new StatItem[] { new("stats.objectives_done", p => SolvedObjectives(p.Nation)) } });
-        // Average turn time divides by at least 1, so a player with 0 turns played shows their
-        // total rather than dividing by zero.
-        groups.Add(new[] { new StatItem("stats.turns", p => p.TurnsPlayed.ToString()),
-            new StatItem("stats.average_turn", p => TurnTimeText(p.TurnThinkMsTotal / Math.Max(1, p.TurnsPlayed))) });
-        groups.Add(new[] { new StatItem("stats.think", p => TurnTimeText(p.ThinkMsTotal)) });
+            : new[] { new StatItem[] { new("stats.objectives", StepsText) },
+                      new StatItem[] { new("stats.objectives_done", SolvedObjectivesText) } });
+        // The average turn shows a dash for a player with no turns played yet, rather than
+        // dividing by zero.
+        groups.Add(new[] { new StatItem("stats.turns", TurnCountText),
+            new StatItem("stats.average_turn", TurnAverageText) });
+        groups.Add(new[] { new StatItem("stats.think", ThinkTimeText) });
         // Token statistics appear for everyone as soon as any single player has a non-zero input
-        // plus output token sum.
-        var withTokens = Engine.Players.Any(p => p.TokensIn + p.TokensOut > 0);
+        // or output token count.
+        var withTokens = Engine.Players.Any(p => TokensOf(p.Index) != null);
         if (withTokens)
         {
-            groups.Add(new[] { new StatItem("stats.tokens_in", p => p.TokensIn.ToString("N0")), new StatItem("stats.tokens_out", p => p.TokensOut.ToString("N0")),
-                new StatItem("stats.tokens_rate", p => TokenSpeedText(p)) });
+            groups.Add(new[] { new StatItem("stats.tokens_in", TokensInText), new StatItem("stats.tokens_out", TokensOutText),
+                new StatItem("stats.tokens_rate", TokenRateText) });
         }
         return groups;
     }
@@ -126,6 +126,31 @@ public partial class GameScreen : Node
         _statsPage.AddChild(free);
     }
 
+    /// <summary>
+    /// Fills each player's box on the Players page: the name as the title, then one "Key: value"
+    /// row per statistic group, and a last row naming a language model's failure. Rows left over
+    /// stay hidden, so groups that appear later, such as the tokens, still find a label.
+    /// </summary>
+    private void UpdateStats()
+    {
+        var groups = StatGroups();
+        foreach (var player in Engine.Players)
+        {
+            var (title, rows) = _statLabels[player.Index];
+            title.Text = StatName(player);
+            // Items of one group share a row, separated by a middle dot.
+            var lines = groups.Select(group => string.Join(" \u00b7 ",
+                group.Select(item => $"{Localization.T(item.Key)}: {item.Value(player)}"))).ToList();
+            if (_llmFailures.TryGetValue(player.Index, out var failure))
+                lines.Add(Localization.T("stats.llm_failed", failure));
+            for (var i = 0; i < rows.Length; i++)
+            {
+                rows[i].Text = i < lines.Count ? lines[i] : "";
+                rows[i].Visible = i < lines.Count;
+            }
+        }
+    }
+
 
     /// <summary>
     /// Resets the panel to its empty state after an inspection ends.
@@ -134,14 +159,14 @@ public partial class GameScreen : Node
     {
         // Computed before ClearPanel and the flag resets, which would otherwise erase the
         // information. The Objectives tab is kept only when it was already open and nothing was
-        // being inspected; every other case falls back to Stats.
+        // being inspected; every other case falls back to the Map tab with the player statistics.
         var keepObjective = _tab == PanelTab.Objectives && !_hasItem && !_hasTerrain;
         ClearPanel();
         _inspectedUnit = null;
         _inspectedHex = null;
         _hasItem = false;
         FillTerrain(null);
-        ShowTab(keepObjective ? PanelTab.Objectives : PanelTab.Stats);
+        ShowTab(keepObjective ? PanelTab.Objectives : PanelTab.Map);
         UpdateStats();
     }
 
@@ -422,14 +447,14 @@ public partial class GameScreen : Node
             _portrait.Texture = type is null ? _main.Portraits.Mine ?? _portrait.Texture : _main.Portraits.Unit(type, owner.Color);
             _portrait.Visible = true;
             AddPortraitFlag(owner.Nation);
-            AddPortraitBadge(water ? Domain.Sea : Domain.Land, owner.Color);
+            AddPortraitBadge(water ? Domain.Water : Domain.Land, owner.Color);
         }
         Line(Localization.T("panel.class"), Localization.T(water ? "class.NavalMine" : "mine.name"), host);
         if (status is not null) host.AddChild(new Label { Text = status });
         host.AddChild(PierceBlastRow(Localization.T("panel.damage"), special.PierceDamage, special.BlastDamage,
             Localization.T("panel.pierce_damage"), Localization.T("panel.blast_damage")));
         Line(Localization.T("panel.range"), special.DamageRadius.ToString(), host);
-        host.AddChild(TargetRow(water ? TargetDomains.Sea : TargetDomains.Land, canAttack: true));
+        host.AddChild(TargetRow(water ? TargetDomains.Water : TargetDomains.Land, canAttack: true));
         Line(Localization.T("panel.move"), special.TravelRange.ToString(), host);
         Line(Localization.T("panel.weight"), special.Weight.ToString(), host);
         host.AddChild(SourceLink(special.Source));
@@ -467,7 +492,7 @@ public partial class GameScreen : Node
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 6);
         row.AddChild(new Label { Text = Localization.T("panel.attacks") });
-        foreach (var domain in new[] { Domain.Land, Domain.Air, Domain.Sea })
+        foreach (var domain in new[] { Domain.Land, Domain.Air, Domain.Water })
         {
             // A domain is allowed only when the unit can attack at all and its flag is set in
             // targets, so canAttack false marks all three as not allowed.
@@ -486,12 +511,12 @@ public partial class GameScreen : Node
     }
 
     /// <summary>
-    /// Maps a domain to its target flag. Any domain other than Land or Air maps to Sea.
+    /// Maps a domain to its target flag. Any domain other than Land or Air maps to Water.
     /// </summary>
     private static TargetDomains DomainFlag(Domain domain) => domain switch
     {
         Domain.Land => TargetDomains.Land,
         Domain.Air => TargetDomains.Air,
-        _ => TargetDomains.Sea,
+        _ => TargetDomains.Water,
     };
 }

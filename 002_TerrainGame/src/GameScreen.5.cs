@@ -146,10 +146,10 @@ public partial class GameScreen : Node
         var acting = _selected;
         if (acting != null && _targetHexes.Contains(unit.Position) && Engine.CanHit(acting, unit))
             return true;
-        // Otherwise only the current player's own unit counts. Outside the Play phase it must be
-        // able to repair itself or scan for mines; in Play it must be able to move.
+        // Otherwise only the current player's own unit counts. Outside the Movement phase it must
+        // be able to repair itself or scan for mines; in Movement it must be able to move.
         return unit.Owner == Engine.CurrentPlayer.Index
-            && (Engine.Phase != GamePhase.Play
+            && (Engine.Phase != GamePhase.Movement
                 ? Engine.CanRepairSelf(unit) || Engine.CanScanMines(unit)
                 : Engine.CanMove(unit));
     }
@@ -220,7 +220,7 @@ public partial class GameScreen : Node
             Localization.T("panel.domain_tooltip", Localization.T($"domain.{type.Domain}"))));
         var sep = new VSeparator { MouseFilter = Control.MouseFilterEnum.Ignore };
         strip.AddChild(sep);
-        foreach (var domain in new[] { Domain.Ground, Domain.Air, Domain.Sea })
+        foreach (var domain in new[] { Domain.Land, Domain.Air, Domain.Water })
         {
             // Both CanAttack and a Targets bit are needed. For example, Targets holding only the
             // Air flag gives no, yes, no; with CanAttack false all three read no whatever Targets
@@ -402,10 +402,10 @@ public partial class GameScreen : Node
         target.AddChild(TargetRow(type));
         target.AddChild(PierceBlastRow(Localization.T("panel.armor"),
             type.PierceArmor, type.BlastArmor, Localization.T("panel.pierce_armor"), Localization.T("panel.blast_armor")));
-        // Remaining/total is shown only in the Play phase for a unit that has not moved and has
+        // Remaining/total is shown only in the Movement phase for a unit that has not moved and has
         // MovePointsLeft set. The remaining figure comes from Engine.MovePointsLeft; in every
         // other case only type.Move is shown.
-        string move = Engine.Phase == GamePhase.Play && unit.MovePointsLeft is int left && !unit.HasMoved
+        string move = Engine.Phase == GamePhase.Movement && unit.MovePointsLeft is int left && !unit.HasMoved
             ? $"{Engine.MovePointsLeft(unit)} / {type.Move}" : $"{type.Move}";
         Line(Localization.T("panel.move"), move, target);
         Line(Localization.T("panel.weight"), $"{type.Weight}", target);
@@ -502,7 +502,7 @@ public partial class GameScreen : Node
                 slot.Text = "TM-62";
                 slot.TooltipText = Localization.T("mine.full_name");
                 slot.AddThemeConstantOverride("icon_max_width", 46);
-                AddCornerBadge(slot, Domain.Ground, Engine.Players[engineer.Owner].Color, ModelPickRadius);
+                AddCornerBadge(slot, Domain.Land, Engine.Players[engineer.Owner].Color, ModelPickRadius);
                 // A filled mine slot only plays a click and issues no command.
                 slot.Pressed += () => _main.Audio.Play("click");
             }

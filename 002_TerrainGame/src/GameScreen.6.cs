@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Terrain.Core;
+using Terrain.Core.Ai;
 
 namespace Terrain.Game;
 
@@ -38,10 +39,10 @@ public partial class GameScreen : Node
         float bestDistance = ModelPickRadius;
         foreach (UnitState unit in Engine.Units)
         {
-            // The first test reads as (domain is Aircraft) != aircraft, so only units whose
+            // The first test reads as (domain is Air) != aircraft, so only units whose
             // aircraft-ness matches the flag are kept; units on a building tile, without a visible
             // node, or still animating are not picked by their model.
-            if (unit.Type.Domain == Domain.Aircraft != aircraft || Engine.BuildingAt(unit.Position) != null
+            if (unit.Type.Domain == Domain.Air != aircraft || Engine.BuildingAt(unit.Position) != null
                 || !_unitNodes.TryGetValue(unit.Id, out UnitNode? node) || !node.Visible || _animatingUnits.ContainsKey(unit.Id))
             {
                 continue;
@@ -63,7 +64,7 @@ public partial class GameScreen : Node
 
     /// <summary>The unit the tile shows on top; aircraft before ground units before the rest.</summary>
     private UnitState? TopUnitAt(HexCoord hex) =>
-        Engine.UnitsAt(hex).OrderBy(u => u.Type.Domain switch { Domain.Aircraft => 0, Domain.Ground => 1, _ => 2 }).ThenBy(u => u.Id).FirstOrDefault();
+        Engine.UnitsAt(hex).OrderBy(u => u.Type.Domain switch { Domain.Air => 0, Domain.Land => 1, _ => 2 }).ThenBy(u => u.Id).FirstOrDefault();
 
     public override void _Process(double delta)
     {
@@ -347,9 +348,9 @@ public partial class GameScreen : Node
         _board.SetHighlight(HighlightKind.Hover, hex is { } h ? new[] { h } : Array.Empty<HexCoord>());
         RefreshHoverRange();
 
-        // Previews need a selected unit and no animation running, and apply in the Status phase or
+        // Previews need a selected unit and no animation running, and apply in the Action phase or
         // when the reach has strikes; the Count test is also true when _reach is null.
-        if (Busy || _selected == null || (Engine.Phase != GamePhase.Status && _reach?.Strikes.Count is not > 0))
+        if (Busy || _selected == null || (Engine.Phase != GamePhase.Action && _reach?.Strikes.Count is not > 0))
         {
             return;
         }
@@ -438,9 +439,9 @@ public partial class GameScreen : Node
         {
             return _focusedTarget;
         }
-        // In the Action phase only the precomputed strikes count, keyed by tile, each naming its
+        // In the Movement phase only the precomputed strikes count, keyed by tile, each naming its
         // target by id.
-        if (Engine.Phase == GamePhase.Action)
+        if (Engine.Phase == GamePhase.Movement)
         {
             if (_reach?.Strikes.TryGetValue(hex, out StrikeOption opt) != true)
             {
@@ -496,10 +497,10 @@ public partial class GameScreen : Node
             UnitState? unit = layout[index];
             if (unit != null)
             {
-                // Self-repair is offered only for the current player's own unit, in the Status
+                // Self-repair is offered only for the current player's own unit, in the Action
                 // phase, in an unlocked building, when commands are allowed and the engine permits
                 // it.
-                Action? repair = !locked && CanCommandNow && unit.Owner == Engine.CurrentPlayer.Index && Engine.Phase == GamePhase.Status && Engine.CanRepairSelf(unit)
+                Action? repair = !locked && CanCommandNow && unit.Owner == Engine.CurrentPlayer.Index && Engine.Phase == GamePhase.Action && Engine.CanRepairSelf(unit)
                     ? () => RepairSelf(unit)
                     : null;
                 FillSlot(slot, unit, false, repair);
@@ -640,6 +641,21 @@ public partial class GameScreen : Node
         _buildList.AddChild(cancel);
         _buildDialog.Visible = true;
     }
+
+    /// <summary>Orders the chosen type into the chosen slot; afterwards the factory is shown again
+    /// with its new occupant.</summary>
+    private void BuildUnit(BuildingState factory, int slot, UnitType type)
+    {
+        _buildDialog.Visible = false;
+        Fire(RunCommandAsync(() => Cmd(new BuildCommand(factory.Id, type.Id, slot)), () =>
+        {
+            ShowBuilding(factory);
+            _board.SetHighlight(HighlightKind.Selection, [factory.Position]);
+        }));
+    }
+
+    /// <summary>A unit in a building repairs itself, as the slot's wrench asks.</summary>
+    private void RepairSelf(UnitState unit) => Fire(RunCommandAsync(() => Cmd(new RepairSelfCommand(unit.Id)), null));
 
     private void OnSlotPressed(UnitState unit)
     {

@@ -159,7 +159,7 @@ public partial class GameScreen : Node
 					await AnimateMoveAsync(move);
 					break;
 				case AttackEvent attack:
-					await AnimateAttackAsync(attack);
+					await AnimateFireAsync(attack);
 					break;
 				case UnitDestroyedEvent destroyed:
 					await AnimateDestroyedAsync(destroyed.UnitId);
@@ -289,8 +289,8 @@ public partial class GameScreen : Node
 		// lower than the dust used on land.
 		if (type.Domain != Domain.Air && node.Altitude <= 0f)
 		{
-			trail = Effects.Trail(type.Domain == Domain.Naval);
-			trail.Position = new Vector3(0, type.Domain == Domain.Naval ? 0.02f : 0.05f, 0);
+			trail = Effects.Trail(type.Domain == Domain.Water);
+			trail.Position = new Vector3(0, type.Domain == Domain.Water ? 0.02f : 0.05f, 0);
 			node.AddChild(trail);
 			trail.SpeedScale = AnimationSpeed;
 			trail.Emitting = true;

@@ -68,8 +68,8 @@ public partial class GameScreen
         {
             var playerIndex = plan.PlayerIndex;
             // A slot with no entry in _ais is planned through the human interface even if its
-            // controller is not None.
-            if (_shared.Players[playerIndex].Controller == ControllerType.None
+            // controller is not Human.
+            if (_shared.Players[playerIndex].Controller == ControllerType.Human
                 || !_ais.TryGetValue(playerIndex, out var ai))
             {
                 planners.Add(new Planner(playerIndex, PlannerKind.Human,
@@ -78,9 +78,9 @@ public partial class GameScreen
             }
 
             // Only an LlmAi with an entry in _llmPlayers gets a kind from its model settings;
-            // every other computer player is Local.
+            // every other computer player is SimpleAi.
             var kind = ai is LlmAi && _llmPlayers.TryGetValue(playerIndex, out var llmPlayer)
-                ? PlanningScheduler.KindOfModel(llmPlayer.Settings) : PlannerKind.Local;
+                ? PlanningScheduler.KindOfModel(llmPlayer.Settings) : PlannerKind.SimpleAi;
             planners.Add(
                 new Planner(playerIndex, kind,
                     (board, cancel) => AiPlanAsync(board, ai, cancel)));
@@ -97,8 +97,8 @@ public partial class GameScreen
         {
             await PlanningScheduler.PlanAllAsync(
                 round, _shared, _configs, planners, token,
-                player => _planningStarted.Add(player),
-                player => _planned.Add(player));
+                started: player => _planningStarted.Add(player),
+                confirmed: player => _planned.Add(player));
         }
         catch (OperationCanceledException)
         {
@@ -146,7 +146,7 @@ public partial class GameScreen
             GD.PrintErr("Movement could not be resolved, nobody moved: " + refused);
         }
         NoteFailures(records, names);
-        var humans = _configs.Count(c => c.Controller == ControllerType.None);
+        var humans = _configs.Count(c => c.Controller == ControllerType.Human);
 
         var stories = StrikeStories(round, records, before);
         // Kept as a set so the loop below can tell quickly whether a record belongs to a strike
@@ -228,7 +228,7 @@ public partial class GameScreen
 
             var player = session.Players[record.Activity.PlayerIndex];
             // Failed records and records without events are not animated.
-            if (record.Status != ExecutionStatus.Ok || record.Events.Count == 0)
+            if (record.Status != ExecutionStatus.Success || record.Events.Count == 0)
             {
                 continue;
             }
@@ -330,8 +330,8 @@ public partial class GameScreen
                 AddUnitNode(unit).Visible = !unit.IsCargo;
             }
         }
-        // The bridge state of every river hex is read again from the current board.
-        foreach (var hex in _map.AllHexes().Where(h => _map[h].Terrain == TerrainType.River))
+        // The bridge state of every bridge hex is read again from the current board.
+        foreach (var hex in _map.AllHexes().Where(h => _map[h].Terrain == TerrainType.Bridge))
         {
             _board.SetBridgeDestroyed(hex, board.IsBridgeDestroyed(hex));
         }
@@ -377,7 +377,7 @@ public partial class GameScreen
                 handled.Add(plan.Player);
                 // A human player's orders are kept to show the plan again.
                 if (round.PlanOf(plan.Player) is not null
-                    && Engine.Players[plan.Player].Controller == ControllerType.None)
+                    && Engine.Players[plan.Player].Controller == ControllerType.Human)
                 {
                     _restoredHumanSteps[plan.Player] = orders;
                 }
@@ -507,6 +507,40 @@ public partial class GameScreen
         UnitsTakenOverEvent taken => taken.UnitIds,
         _ => UnitsIn(gameEvent),
     };
+
+    /// <summary>
+    /// Whether a computer player plans for this seat.
+    /// </summary>
+    private bool IsAi(int player) => _ais.ContainsKey(player);
+
+    /// <summary>
+    /// Whether a record is played on the board: only what was carried out and left events to show.
+    /// </summary>
+    private static bool IsPresented(ExecutionRecord record) =>
+        record.Status == ExecutionStatus.Success && record.Events.Count > 0;
+
+    /// <summary>
+    /// Whether the unit stood in a building when the part began. The unit itself has already been
+    /// moved by resolving, so its place is read from the part-start snapshot.
+    /// </summary>
+    private bool InBuilding(KeyValuePair<int, (UnitState State, int Owner, int Health)> unit) =>
+        _partStart?.Units.FirstOrDefault(u => u.Id == unit.Key) is { } start
+        && _shared!.BuildingAt(HexCoord.FromOffset(start.Col, start.Row)) != null;
+
+    /// <summary>
+    /// Lets go of units held for the animations: each id gives back the count the part raised
+    /// for it and leaves the table once nothing holds it, so the next sync lays it out again.
+    /// </summary>
+    private void Vanish(IEnumerable<int> ids)
+    {
+        foreach (var id in ids.ToList())
+        {
+            if (_animatingUnits.TryGetValue(id, out var count) && count > 1)
+                _animatingUnits[id] = count - 1;
+            else
+                _animatingUnits.Remove(id);
+        }
+    }
 
     /// <summary>
     /// Plans for a computer player and counts the time it took.

@@ -71,7 +71,7 @@ public partial class GameScreen : Node
     {
         if (_round == null || !Alive) return;
         _waiting = _round.Plans
-            .Where(p => p.Status == PlanStatus.Pending && p.PlayerIndex != excluded && p.PlayerIndex != _plan?.Player)
+            .Where(p => p.Status == PlanStatus.Planning && p.PlayerIndex != excluded && p.PlayerIndex != _plan?.Player)
             .Select(p => p.PlayerIndex)
             .ToList();
         if (_plan != null || _executing) return;
@@ -113,7 +113,7 @@ public partial class GameScreen : Node
         foreach (var record in records)
         {
             var activity = record.Activity;
-            var reason = record.Status == ExecutionStatus.Refused ? record.Reason : record.Note;
+            var reason = record.Status == ExecutionStatus.Failed ? record.Reason : record.Note;
             if (reason == null) continue;
             if (_shared.Players[activity.PlayerIndex].Controller != ControllerType.Human) continue;
             var subject = activity.Kind == ActivityKind.Build && activity.TypeId != null
@@ -217,7 +217,7 @@ public partial class GameScreen : Node
             var droneStrike = records.Where(r =>
                 r.Activity.Kind == ActivityKind.Move && r.Activity.UnitId == drone && r.Events.Count > 0).ToList();
             var fireBall = records.Where(r =>
-                FireBallFor(r) == target && r.Status == ExecutionStatus.Done && r.Events.Count > 0).ToList();
+                FireBallFor(r) == target && r.Status == ExecutionStatus.Success && r.Events.Count > 0).ToList();
             var strikes = records.Where(r => r.Activity.Kind == ActivityKind.Attack
                 && ShotAt(r) == target).ToList();
             var hostile = records.Any(r => r.Activity.Kind == ActivityKind.Attack &&
@@ -290,8 +290,15 @@ public partial class GameScreen : Node
 
     /// <summary>The unit a completed attack hit first (counter fire aside), null for anything else.</summary>
     static int? ShotAt(ExecutionRecord record) =>
-        record.Activity.Kind == ActivityKind.Attack && record.Status == ExecutionStatus.Done
+        record.Activity.Kind == ActivityKind.Attack && record.Status == ExecutionStatus.Success
             ? record.Events.OfType<AttackEvent>().FirstOrDefault(a => !a.IsCounter)?.TargetId
+            : null;
+
+    /// <summary>The unit a drone's fireball hit at the end of its striking move, null for anything
+    /// else.</summary>
+    static int? FireBallFor(ExecutionRecord record) =>
+        record.Activity.Kind == ActivityKind.Move
+            ? record.Events.OfType<AttackEvent>().FirstOrDefault(a => a.AttackerId == record.Activity.UnitId)?.TargetId
             : null;
 
     /// <summary>Replays one unit's round: the unit is set down at the end of its way and rewound

@@ -144,7 +144,7 @@ public partial class GameScreen
         if (unit != null)
         {
             // In the move phase the goal may be a hex to walk to or a hex to strike from Strikes.
-            if (Engine.Phase == GamePhase.Move && ((_reach?.Paths.ContainsKey(hex) ?? false) || (_reach?.Strikes.ContainsKey(hex) ?? false)))
+            if (Engine.Phase == GamePhase.Movement && ((_reach?.Paths.ContainsKey(hex) ?? false) || (_reach?.Strikes.ContainsKey(hex) ?? false)))
             {
                 // Building and carrier are read before the move, because the command is about to
                 // change where the unit is.
@@ -221,7 +221,7 @@ public partial class GameScreen
         bool mine = unit.Owner == Engine.CurrentPlayer.Index && !Engine.Winner.HasValue;
         if (!mine) return;
 
-        if (Engine.Phase == GamePhase.Move)
+        if (Engine.Phase == GamePhase.Movement)
         {
             if (!Engine.CanMove(unit)) return;
             _selected = unit;
@@ -265,7 +265,7 @@ public partial class GameScreen
             // Elevation is compared per target hex. A ground unit with MaxRange 2 on higher ground
             // reaches 3 onto a lower hex but stays at 2 onto equal ground; air units never get the
             // extra hex. Every map hex is scanned.
-            int maxRange = unit.Type.MaxRange + (unit.Type.Domain != ModelDomain.Air && from > _map[hex].Elevation ? 1 : 0);
+            int maxRange = unit.Type.MaxRange + (unit.Type.Domain != Domain.Air && from > _map[hex].Elevation ? 1 : 0);
             if (distance >= unit.Type.MinRange && distance <= maxRange) hexes.Add(hex);
         }
         return hexes;
@@ -544,7 +544,7 @@ public partial class GameScreen
         {
             // The panel belonged to the opponent: clear its reasoning out, so
             // none of it lingers into the next computer player's turn.
-            ResetReasoning();
+            ResetReasoning(Array.Empty<int>());
             _lastHuman = player.Index;
             _main.Audio.Play("turn_gong");
             TurnNotifier.TurnStarted(GetTree(), player.Name, Localization.T($"hud.phase.{Engine.Phase}"));
@@ -567,7 +567,7 @@ public partial class GameScreen
     private void ShowOpeningView(PlayerState player)
     {
         BuildingState mainBase = Engine.Buildings.FirstOrDefault(
-            b => b.Type == BuildingType.MainBase && b.Owner == player.Index);
+            b => b.Type == BuildingType.Headquarters && b.Owner == player.Index);
         // Falls back to the position of the first unit the player owns; with neither a main base
         // nor a unit the camera stays put.
         HexCoord? focus = mainBase?.Position
@@ -578,7 +578,7 @@ public partial class GameScreen
         // Among main bases with an owner that is not allied with the player, the one nearest the
         // focus is picked; with none, the view looks toward the board centre.
         Vector3 toward = Engine.Buildings.Where(
-            b => b.Type == BuildingType.MainBase && b.Owner is { } owner && !Engine.AreAllied(owner, player.Index))
+            b => b.Type == BuildingType.Headquarters && b.Owner is { } owner && !Engine.AreAllied(owner, player.Index))
             .Select(b => HexLayout.Center(b.Position)).OrderBy(c => c.DistanceSquaredTo(from)).Cast<Vector3?>().FirstOrDefault() ?? BoardCenter();
         Vector3 direction = toward - from;
         // When the target is less than one unit away, the current yaw is kept, because the

@@ -130,10 +130,7 @@ public partial class GameScreen
 		float column = Mathf.Clamp(width / Engine.Players.Count, EndMargin, 220);
 		void Cell(string text, Color? color = null, bool center = false)
 		{
-			var label = Hud.Text(text, 17, color); label.CustomMinimumSize = new Vector2(center ? column : EndLabelWidth, 27);
-			label.SizeFlagsHorizontal = center ? Control.SizeFlags.ExpandFill : Control.SizeFlags.ShrinkBegin;
-			label.HorizontalAlignment = center ? HorizontalAlignment.Center : HorizontalAlignment.Left;
-			_endStats.AddChild(label);
+			AddEndCell(text, color, center, column);
 		}
 		// An empty top-left cell keeps the player headers aligned over their value columns.
 		Cell("");
@@ -260,13 +257,13 @@ public partial class GameScreen
 		// Every unit plans against the same shared state; the live engine replaces it only after the timeline.
 		_shared = Engine;
 		_restoredPlans = _snapshot?.PendingPlans;
-		// A game resumed in the Actions phase continues at part 1.
-		_part = _shared.Phase == GamePhase.Actions ? 1 : 0;
+		// A game resumed in the Action phase continues at part 1.
+		_part = _shared.Phase == GamePhase.Action ? 1 : 0;
 		// The start time is set only once, so a resumed game keeps its clock.
 		if (_gameStartedUsec == 0) _gameStartedUsec = Godot.Time.GetTicksUsec();
 		while (Alive && !_shared.Winner.HasValue)
 		{
-			_shared.SetPhase(_part == 0 ? GamePhase.Preparation : GamePhase.Actions);
+			_shared.SetPhase(_part == 0 ? GamePhase.Movement : GamePhase.Action);
 			PlanningRound round = await PlanAndExecutePartAsync(_part);
 			// If the screen is no longer alive or planning yields no round, the method returns
 			// without restoring Engine or clearing Busy.

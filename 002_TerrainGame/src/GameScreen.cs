@@ -213,10 +213,10 @@ public partial class GameScreen : Node
         // Only language-model players add an entry, keyed by player index and holding the Strategy
         // text of their LlmAi.
         var notebooks = _ais.Where(a => a.Value is LlmAi).ToDictionary(a => a.Key, a => ((LlmAi)a.Value).Strategy);
-        // The with expression copies _partStart, so the PendingPlans assigned on the next line
-        // never changes the stored part-start snapshot.
+        // The with expression copies _partStart, so the PendingPlans set on the next line never
+        // changes the stored part-start snapshot.
         var current = PlannedRounds && _partStart != null ? _partStart with { } : Engine.CreateSnapshot();
-        if (PlannedRounds && _partStart != null) current.PendingPlans = CollectPendingPlans();
+        if (PlannedRounds && _partStart != null) current = current with { PendingPlans = CollectPendingPlans() };
         // Notebooks stay null rather than an empty dictionary when no language-model player takes
         // part.
         var saved = current with { Notebooks = notebooks.Count > 0 ? notebooks : null, Statistics = CurrentStatistics() };
@@ -284,7 +284,7 @@ public partial class GameScreen : Node
     public string? ControllerLabel(int player) => Engine.Players[player].Controller switch
     {
         ControllerType.Human => null,
-        ControllerType.LocalLlm when _llmPlayers.TryGetValue(player, out var l) => l.Label,
+        ControllerType.LlmAi when _llmPlayers.TryGetValue(player, out var l) => l.Label,
         _ => Localization.T("controller.SimpleAi"),
     };
 
@@ -300,7 +300,7 @@ public partial class GameScreen : Node
         BuildScene();
         BuildHud();
         // Started without awaiting so _Ready returns at once; errors are logged by Fire.
-        Fire(StartAsync());
+        Fire(InitializeMatchAsync());
     }
 
     /// <summary>
@@ -431,9 +431,9 @@ public partial class GameScreen : Node
     {
         var planning = new HashSet<int>();
         var wanted = new Dictionary<HexCoord, string>();
-        // Markers appear only for a selected unit during the Planning phase of a human player, and
+        // Markers appear only for a selected unit during the Action phase of a human player, and
         // not while inspecting.
-        if (_selected is { } u && Engine.Phase == GamePhase.Planning && Engine.CurrentPlayer.Controller == ControllerType.Human && !Inspecting)
+        if (_selected is { } u && Engine.Phase == GamePhase.Action && Engine.CurrentPlayer.Controller == ControllerType.Human && !Inspecting)
         {
             // Only repair targets whose node is visible get a wrench. Units inside a building are
             // scaled below 0.9, so their wrench floats lower, at 0.55 instead of 0.8.

@@ -31,8 +31,8 @@ public static class HexLayout
 
     public static float TopHeight(Tile tile)
     {
-        // Water and depleted tiles sit just below zero whatever their elevation.
-        if (tile.Terrain.IsWater() || tile.Terrain == TerrainType.Depleted)
+        // Water and bridge tiles sit just below zero whatever their elevation.
+        if (Rules.IsWater(tile.Terrain) || tile.Terrain == TerrainType.Bridge)
             return WaterLevel;
         // Elevation 2 gives a top at 0.9.
         return (int)tile.Elevation * ElevationStep;

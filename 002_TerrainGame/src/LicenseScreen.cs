@@ -137,26 +137,26 @@ public partial class LicenseScreen : Control
         // the result can't start, and the problem is more than a missing key. For example, a
         // revoked key turns red after activation, yet the same result shows in the normal colour
         // while a check is running.
-        Message.AddThemeColorOverride("font_color", busy || messageKey != null || _result == null || _result.CanStart || _result.Problem == LicenseProblem.KeyMissing
+        Message.AddThemeColorOverride("font_color", busy || messageKey != null || _result == null || _result.CanStart || _result.Problem == LicenseProblem.NoLicense
             ? Look.Text : Look.Danger);
     }
 
     private string ProblemText()
     {
         // No result yet and a missing key both give the prompt to enter a key, not an error.
-        if (_result == null || _result.Problem == LicenseProblem.KeyMissing) return Localization.T("license.enter_key");
+        if (_result == null || _result.Problem == LicenseProblem.NoLicense) return Localization.T("license.enter_key");
         if (_result.CanStart) return "";
         // Any problem not listed here falls through to the general failure text.
         return _result.Problem switch
         {
-            LicenseProblem.KeyUnknown => Localization.T("license.bad_format"),
-            LicenseProblem.KeyInvalid => Localization.T("license.denied.unknown"),
-            LicenseProblem.KeyRevoked => Localization.T("license.denied.revoked"),
-            LicenseProblem.KeyExpired => Localization.T("license.denied.expired"),
+            LicenseProblem.BadFormat => Localization.T("license.bad_format"),
+            LicenseProblem.Unknown => Localization.T("license.denied.unknown"),
+            LicenseProblem.Revoked => Localization.T("license.denied.revoked"),
+            LicenseProblem.Expired => Localization.T("license.denied.expired"),
             LicenseProblem.DeviceLimit => Localization.T("license.denied.device_limit"),
-            LicenseProblem.CannotReachServer => Localization.T("license.unreachable"),
-            LicenseProblem.OnlineRequired => Localization.T("license.online_required"),
-            LicenseProblem.LicenseLimit => Localization.T("license.too_many"),
+            LicenseProblem.Unreachable => Localization.T("license.unreachable"),
+            LicenseProblem.OnlineCheckRequired => Localization.T("license.online_required"),
+            LicenseProblem.TooManyRequests => Localization.T("license.too_many"),
             LicenseProblem.NotOwned => Localization.T("license.not_owned"),
             _ => Localization.T("license.failure"),
         };

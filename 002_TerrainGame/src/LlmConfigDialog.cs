@@ -218,7 +218,7 @@ public partial class LlmConfigDialog : Control
         ModelSelect.GetPopup().AboutToPopup += () => { if (!_modelsLoaded) { _ = LoadModelsAsync(true); } };
         // Picking a model enables the reasoning boxes and asks for that model's levels without
         // waiting for either box to be opened.
-        ModelSelect.ItemSelected += _ => { UpdateReasoningEnabled(); _ = LoadReasoningAsync(false); };
+        ModelSelect.ItemSelected += index => { UpdateReasoningEnabled(); _ = LoadReasoningAsync(false); };
         form.AddChild(ModelSelect);
         // One selector for thinking about the replies and one for thinking about choosing a move, side by side.
         form.AddChild(new Control());

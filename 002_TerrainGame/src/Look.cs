@@ -282,6 +282,41 @@ public static partial class Look
     }
 
     /// <summary>
+    /// The checkbox icon, painted in code as an 18-pixel square with cut corners: an inset field
+    /// with a bright line border when unchecked, and an amber field with a dark tick when checked.
+    /// </summary>
+    public static Texture2D CheckIcon(bool on)
+    {
+        const int size = 18;
+        var image = Image.CreateEmpty(size, size, false, Image.Format.Rgba8);
+        for (int y = 0; y < size; y++)
+            for (int x = 0; x < size; x++)
+            {
+                bool edgeX = x is 0 or size - 1, edgeY = y is 0 or size - 1;
+                // The four corner pixels stay transparent, which rounds the square slightly.
+                if (edgeX && edgeY) continue;
+                image.SetPixel(x, y, on ? Amber : edgeX || edgeY ? LineBright : Inset);
+            }
+        if (on)
+        {
+            // The tick runs from (4,9) down to (7,12) and up to (13,5), drawn two pixels thick.
+            void Stroke(Vector2 from, Vector2 to)
+            {
+                int steps = (int)from.DistanceTo(to) * 2;
+                for (int i = 0; i <= steps; i++)
+                {
+                    var p = from.Lerp(to, (float)i / steps);
+                    image.SetPixel((int)p.X, (int)p.Y, Page);
+                    image.SetPixel((int)p.X, (int)p.Y + 1, Page);
+                }
+            }
+            Stroke(new Vector2(4, 9), new Vector2(7, 12));
+            Stroke(new Vector2(7, 12), new Vector2(13, 5));
+        }
+        return ImageTexture.CreateFromImage(image);
+    }
+
+    /// <summary>
     /// Chain the Simplified-Chinese subset into the built-in fonts as a fallback.
     /// Called when the Look theme is built.
     /// </summary>

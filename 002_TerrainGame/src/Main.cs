@@ -156,7 +156,7 @@ public partial class Main : Node
     }
 
     /// <summary>Status hint on the lobby while the offline free license is in use.</summary>
-    public string? LicenseHint() => License is { Mode: LicenseMode.OfflineFree } free
+    public string? LicenseHint() => License is { Mode: LicenseMode.Offline } free
         ? Localization.T(free.OnlineCheckOverdue ? "license.online_needed" : "license.offline_hint") : null;
 
     /// <summary>The "important information" dialog: logo, title, banner picture, headline and three

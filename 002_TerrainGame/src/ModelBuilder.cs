@@ -214,7 +214,7 @@ namespace Terrain.Game
         {
             // With no geometry, returns a mesh with no surfaces.
             if (_vertices.Count == 0) return new ArrayMesh();
-            var arrays = new Array();
+            var arrays = new Godot.Collections.Array();
             // Sized to one slot per Mesh.ArrayType entry, with only vertex, normal, colour and
             // index filled.
             arrays.Resize((int)Mesh.ArrayType.Max);

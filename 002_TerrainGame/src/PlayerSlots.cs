@@ -54,7 +54,7 @@ public sealed class PlayerSlots
         List<PlayerChoice> choices = new List<PlayerChoice>();
         choices.AddRange(_humans.Select(h => new PlayerChoice(ControllerType.Human, h.Id, null, h.Name)));
         choices.Add(new PlayerChoice(ControllerType.SimpleAi, null, null, Localization.T("controller.SimpleAi")));
-        choices.AddRange(_llms.Select(c => new PlayerChoice(ControllerType.Llm, null, c.Id, LlmConfigDialog.Describe(c))));
+        choices.AddRange(_llms.Select(c => new PlayerChoice(ControllerType.LlmAi, null, c.Id, LlmConfigDialog.Describe(c))));
         Choices = new ReadOnlyCollection<PlayerChoice>(choices);
     }
 
@@ -131,7 +131,7 @@ public sealed class PlayerSlots
         int index = stored?.Controller switch
         {
             ControllerType.Human => _humans.FindIndex(h => h.Id == stored.HumanId),
-            ControllerType.Llm => _llms.FindIndex(c => c.Id == stored.LlmConfigId) is var found && found >= 0 ? SimpleAiIndex + 1 + found : -1,
+            ControllerType.LlmAi => _llms.FindIndex(c => c.Id == stored.LlmConfigId) is var found && found >= 0 ? SimpleAiIndex + 1 + found : -1,
             ControllerType.SimpleAi => SimpleAiIndex,
             // The first slot without a saved configuration is offered to the first human.
             _ => slot == 0 && _humans.Count > 0 ? 0 : SimpleAiIndex,
@@ -145,7 +145,7 @@ public sealed class PlayerSlots
     private string BaseName(PlayerChoice choice) => choice.Controller switch
     {
         ControllerType.Human => _humans.First(h => h.Id == choice.HumanId).Name,
-        ControllerType.Llm => _llms.First(l => l.Id == choice.LlmConfigId).Name,
+        ControllerType.LlmAi => _llms.First(l => l.Id == choice.LlmConfigId).Name,
         _ => choice.Label,
     };
 

@@ -78,9 +78,9 @@ public partial class Portraits : Node
     public async Task PrepareAsync(IEnumerable<UnitType> types, IEnumerable<string> colors, IEnumerable<(TerrainType Terrain, Elevation Elevation)> tiles = null)
     {
         await RenderMineAsync();
-        await RenderTerrainAsync(TerrainType.Bridge, Elevation.None, broken: true);
+        await RenderTerrainAsync(TerrainType.Bridge, Elevation.Flat, broken: true);
         foreach (var terrain in System.Enum.GetValues<TerrainType>())
-            await RenderTerrainAsync(terrain, Elevation.None);
+            await RenderTerrainAsync(terrain, Elevation.Flat);
         // Every terrain the game uses, at the levels it uses.
         foreach (var (terrain, elevation) in (tiles ?? System.Array.Empty<(TerrainType, Elevation)>()).Distinct())
             await RenderTerrainAsync(terrain, elevation);
@@ -94,11 +94,11 @@ public partial class Portraits : Node
             foreach (var type in types)
                 if (color != "#6f6b60")
                     await RenderUnitAsync(type, color);
-            await RenderBuildingAsync(BuildingType.Keep, Domain.Ground, color);
+            await RenderBuildingAsync(BuildingType.Headquarters, Domain.Land, color);
             foreach (var domain in System.Enum.GetValues<Domain>())
-                await RenderBuildingAsync(BuildingType.Tower, domain, color);
+                await RenderBuildingAsync(BuildingType.Factory, domain, color);
             foreach (var domain in System.Enum.GetValues<Domain>())
-                await RenderBuildingAsync(BuildingType.Gate, domain, color);
+                await RenderBuildingAsync(BuildingType.Depot, domain, color);
         }
     }
 
@@ -111,7 +111,7 @@ public partial class Portraits : Node
 
     public ImageTexture Unit(UnitType type, string color) => _cache.GetValueOrDefault($"unit:{type.Id}:{color}");
     /// <summary>
-    /// Falls back to the ground-level picture. For example, Terrain(t, High) with no High render
+    /// Falls back to the ground-level picture. For example, Terrain(t, Mountain) with no Mountain render
     /// returns the "terrain:t:Flat" entry.
     /// </summary>
     public ImageTexture Terrain(TerrainType terrain, Elevation elevation = Elevation.Flat) =>
@@ -172,7 +172,7 @@ public partial class Portraits : Node
         string key = $"building:{type}:{domain}:{color}";
         if (_cache.ContainsKey(key)) return;
         // Buildings are always rendered complete and turned by the same -145 degrees as units.
-        _stage.AddChild(new MeshInstance3D { Mesh = BuildingModels.For(type, domain, color, complete: true), MaterialOverride = ModelBuilder.Painted, Rotation = new Vector3(0, Mathf.DegToRad(-145), 0) });
+        _stage.AddChild(new MeshInstance3D { Mesh = BuildingModels.For(type, domain, color, flag: true), MaterialOverride = ModelBuilder.Painted, Rotation = new Vector3(0, Mathf.DegToRad(-145), 0) });
         Aim(new Vector3(0, 2.4f, 3.7f), new Vector3(0, .55f, 0));
         await CaptureAsync(key);
     }
@@ -186,44 +186,44 @@ public partial class Portraits : Node
     private async Task RenderTerrainAsync(TerrainType terrain, Elevation elevation, bool broken = false)
     {
         // The broken key carries no elevation. PrepareAsync asks for the broken bridge only at
-        // Elevation.None.
+        // Elevation.Flat.
         string key = broken ? $"terrain:{terrain}:broken" : $"terrain:{terrain}:{elevation}";
         if (_cache.ContainsKey(key)) return;
         // Five by five, the centre tile at two-two.
         var tiles = new Tile[25];
-        System.Array.Fill(tiles, new Tile(terrain == TerrainType.Bridge ? TerrainType.Road : terrain, Elevation.None));
+        System.Array.Fill(tiles, new Tile(terrain == TerrainType.Bridge ? TerrainType.Road : terrain, Elevation.Flat));
         if (terrain == TerrainType.Bridge)
         {
             // A road running down the middle column, crossing water along
             // the middle row on the bridge.
-            System.Array.Fill(tiles, new Tile(TerrainType.Plain, Elevation.None));
+            System.Array.Fill(tiles, new Tile(TerrainType.Meadow, Elevation.Flat));
             // The board is row-major, five to a row, so r * 5 + 2 is column 2 of row r and 10 + c
             // is row 2.
-            for (int r = 0; r < 5; r++) tiles[r * 5 + 2] = new Tile(TerrainType.Road, Elevation.None);
-            for (int c = 0; c < 5; c++) tiles[10 + c] = new Tile(c == 2 ? TerrainType.Bridge : TerrainType.Sea, Elevation.None);
+            for (int r = 0; r < 5; r++) tiles[r * 5 + 2] = new Tile(TerrainType.Road, Elevation.Flat);
+            for (int c = 0; c < 5; c++) tiles[10 + c] = new Tile(c == 2 ? TerrainType.Bridge : TerrainType.Sea, Elevation.Flat);
         }
-        else if (terrain is TerrainType.Sea or TerrainType.Seafloor)
+        else if (terrain is TerrainType.Sea or TerrainType.DeepSea)
         {
             // The water runs across the middle row, with plain around it.
-            System.Array.Fill(tiles, new Tile(TerrainType.Plain, Elevation.None));
-            for (int c = 0; c < 5; c++) tiles[10 + c] = new Tile(terrain, Elevation.None);
+            System.Array.Fill(tiles, new Tile(TerrainType.Meadow, Elevation.Flat));
+            for (int c = 0; c < 5; c++) tiles[10 + c] = new Tile(terrain, Elevation.Flat);
         }
         var hex = HexCoord.FromOffset(2, 2);
         // A raised tile discards the bridge or water layout above and refills the whole board. For
-        // example, Sea at Mid becomes a plain board with a Sea Mid tile in the centre.
-        if (elevation != Elevation.None)
+        // example, Sea at Hill becomes a plain board with a Sea Hill tile in the centre.
+        if (elevation != Elevation.Flat)
         {
-            var over = terrain is TerrainType.Sea or TerrainType.Seafloor or TerrainType.Bridge ? TerrainType.Plain : terrain;
-            System.Array.Fill(tiles, new Tile(over, Elevation.None));
+            var over = terrain is TerrainType.Sea or TerrainType.DeepSea or TerrainType.Bridge ? TerrainType.Meadow : terrain;
+            System.Array.Fill(tiles, new Tile(over, Elevation.Flat));
             // This throwaway map exists only to ask for the centre's neighbours. The map that is
             // actually drawn is built afterwards, once the array holds every edit.
             var empty = new GameMap("portrait", "", 5, 5, tiles,
                 System.Array.Empty<MapPlayerSlot>(), System.Array.Empty<MapBuilding>(), System.Array.Empty<MapUnit>());
-            if (elevation == Elevation.High)
+            if (elevation == Elevation.Mountain)
                 foreach (var n in empty.NeighborsOf(hex))
-                    tiles[n.Row * 5 + n.Col] = new Tile(over, Elevation.Mid);
+                    tiles[n.Row * 5 + n.Col] = new Tile(over, Elevation.Hill);
             // A raised bridge is drawn as raised plain.
-            tiles[hex.Row * 5 + hex.Col] = new Tile(terrain == TerrainType.Bridge ? TerrainType.Plain : terrain, elevation);
+            tiles[hex.Row * 5 + hex.Col] = new Tile(terrain == TerrainType.Bridge ? TerrainType.Meadow : terrain, elevation);
         }
         var map = new GameMap("portrait", "", 5, 5, tiles,
             System.Array.Empty<MapPlayerSlot>(), System.Array.Empty<MapBuilding>(), System.Array.Empty<MapUnit>());
@@ -234,7 +234,7 @@ public partial class Portraits : Node
         // it.
         if (broken) view.SetBridgeDestroyed(hex, destroyed: true);
         var center = HexLayout.Center(hex);
-        float high = elevation == Elevation.None ? 0f : 1.4f;
+        float high = elevation == Elevation.Flat ? 0f : 1.4f;
         // At ground level the camera sits at centre + (0.1, 6.2, 5.6). A raised tile moves it to
         // centre + (0.1, 7.6, 6.44), since high is 1.4 and 5.6 + 1.4 × 0.6 = 6.44. The aim point
         // rises with the elevation's numeric value.

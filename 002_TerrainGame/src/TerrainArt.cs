@@ -56,20 +56,20 @@ public static class TerrainArt
     /// <summary>The surface a tile presents, by terrain type and relief.</summary>
     public static Surface SurfaceFor(Tile tile)
     {
-        // Water and city types return here regardless of relief. Town and Railway look like open
+        // Water and city types return here regardless of relief. Road and DirtRoad look like open
         // ground and only turn to Rock when elevation is at least Hill.
         switch (tile.Terrain)
         {
-            case TerrainType.Town:
-            case TerrainType.Railway:
+            case TerrainType.Road:
+            case TerrainType.DirtRoad:
                 return tile.Elevation >= Elevation.Hill
                     ? Surface.Rock : Surface.Meadow;
             case TerrainType.River:
-            case TerrainType.RiverMouth:
+            case TerrainType.Bridge:
                 return Surface.River;
-            case TerrainType.SeaCoast:
+            case TerrainType.Sea:
                 return Surface.Sea;
-            case TerrainType.OpenSea:
+            case TerrainType.DeepSea:
                 return Surface.DeepSea;
             case TerrainType.City:
                 return Surface.City;
@@ -83,8 +83,8 @@ public static class TerrainArt
         return tile.Terrain switch
         {
             TerrainType.Forest => Surface.Forest,
-            TerrainType.Scrubland => Surface.Scrub,
-            TerrainType.Desert => Surface.Sand,
+            TerrainType.Scrub => Surface.Scrub,
+            TerrainType.SandDesert => Surface.Sand,
             TerrainType.Moor => Surface.Moor,
             _ => Surface.Meadow,
         };

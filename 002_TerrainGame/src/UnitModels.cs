@@ -45,7 +45,7 @@ public static class UnitModels
     }
 
     // Camouflage base per nation.
-    private static Color Camouflage(UnitType t) => t.Nation == Nation.Ru
+    private static Color Camouflage(UnitType t) => t.Nation == Nation.Russia
         ? new Color("#5d6b3e")
         : new Color("#4e5c46");
 
@@ -77,10 +77,10 @@ public static class UnitModels
                 foreach (var foot in new[] { new Vector3(-0.28f, 0, 0.12f), new Vector3(0.28f, 0, 0.12f), new Vector3(0, 0, -0.25f) })
                     Soldier(b, foot, paint, team);
                 break;
-            case UnitClass.Recon:
+            case UnitClass.JeepInfantry:
                 Jeep(b, t, paint, team);
                 break;
-            case UnitClass.MissileInfantry:
+            case UnitClass.Engineer:
                 // Both crew wear a fixed helmet colour instead of the team colour, so here team
                 // colour shows only on the pad and the crate lid.
                 Soldier(b, new Vector3(-0.3f, 0, 0.1f), paint, new Color("#e6c229"));
@@ -89,7 +89,7 @@ public static class UnitModels
                 b.Box(new Vector3(0.28f, 0.34f, -0.22f), new Vector3(0.46f, 0.05f, 0.46f), team);
                 b.Box(new Vector3(-0.15f, 0.18f, -0.34f), new Vector3(0.08f, 0.32f, 0.08f), Steel);
                 break;
-            case UnitClass.FpvDrone:
+            case UnitClass.Sniper:
                 // A crew figure lies prone, with a low body box, five small tilted boxes, head and
                 // helmet, and a long thin piece reaching forward on two short legs; a standing
                 // soldier with an upright cylinder sits beside it.
@@ -125,31 +125,31 @@ public static class UnitModels
             case UnitClass.RocketArtillery:
                 RocketTruck(b, t, paint, team);
                 break;
-            case UnitClass.Sam:
+            case UnitClass.AntiAir:
                 AntiAir(b, t, paint, team);
                 break;
-            case UnitClass.AttackHeli:
+            case UnitClass.Helicopter:
                 return Helicopter(b, t, paint, team);
-            case UnitClass.FixedWing:
+            case UnitClass.Plane:
                 Plane(b, t, paint, team);
                 // Plane returns nothing, so the single mesh is wrapped here with no rotor and the
                 // nonzero last value that air units carry.
                 return new UnitModel(b.Build(), null, Vector3.Zero, 1.45f);
-            case UnitClass.Loitering:
+            case UnitClass.Drone:
                 return Drone(b, t, team);
-            case UnitClass.Warship:
+            case UnitClass.Ship:
                 Ship(b, t, team);
                 break;
-            case UnitClass.NavalDrone:
+            case UnitClass.SeaDrone:
                 SeaDrone(b, t, team);
                 break;
-            case UnitClass.Supply:
-                // Supply units split by domain: naval ones become a transport ship and all others
+            case UnitClass.Transport:
+                // Transport units split by domain: naval ones become a transport ship and all others
                 // a truck.
-                if (t.Domain == Domain.Naval) TransportShip(b, t, team);
+                if (t.Domain == Domain.Water) TransportShip(b, t, team);
                 else Truck(b, t, paint, team);
                 break;
-            case UnitClass.Mine:
+            case UnitClass.NavalMine:
                 NavalMine(b, team);
                 break;
         }
@@ -188,9 +188,9 @@ public static class UnitModels
 
     private static void Jeep(ModelBuilder b, UnitType t, Color paint, Color team)
     {
-        // With gepard set (Ua nation) the cabin is taller, 0.26 against 0.2, and the team roof
+        // With gepard set (Ukraine nation) the cabin is taller, 0.26 against 0.2, and the team roof
         // plate is lifted from 0.58 to 0.61 to stay on top of it.
-        bool gepard = t.Nation == Nation.Ua;
+        bool gepard = t.Nation == Nation.Ukraine;
         Wheels(b, 0.30f, new[] { -0.34f, 0.34f }, 0.13f, 0.14f);
         b.Box(new Vector3(0, 0.27f, 0), new Vector3(0.58f, 0.20f, 1.05f), paint);
         b.Box(new Vector3(0, 0.46f, 0.10f), new Vector3(0.52f, gepard ? 0.26f : 0.2f, 0.6f), paint.Lightened(0.08f));
@@ -341,7 +341,7 @@ public static class UnitModels
         b.Ball(new Vector3(0, 0, -0.1f), new Vector3(0.24f, 0.25f, 0.55f), paint, 6, 10);
         b.Ball(new Vector3(0, 0.05f, -0.45f), new Vector3(0.17f, 0.16f, 0.20f), new Color("#22384a"), 4, 8);
         // The tail boom, ending in a team-coloured fin at its far end.
-        b.Tube(new Vector3(0, 0.05f, 0.65f), 0.09f, 0.95f, paint, yOffset: 0.05f);
+        b.Tube(new Vector3(0, 0.05f, 0.65f), 0.09f, 0.95f, paint, endRadius: 0.05f);
         b.Box(new Vector3(0, 0.25f, 1.08f), new Vector3(0.04f, 0.40f, 0.22f), team);
         b.Box(new Vector3(0, -0.05f, 0), new Vector3(1.0f, 0.04f, 0.2f), paint.Darkened(0.1f));
         // Two short side tubes under the stub wing.
@@ -377,8 +377,8 @@ public static class UnitModels
     {
         // Planes take their body colour from the nation directly rather than from the camouflage
         // paint.
-        var dark = t.Nation == Nation.Ru ? new Color("#7c8a94") : new Color("#73784f");
-        b.Tube(new Vector3(0, 0, 0), 0.13f, 1.6f, dark, 10, yOffset: 0.03f);
+        var dark = t.Nation == Nation.Russia ? new Color("#7c8a94") : new Color("#73784f");
+        b.Tube(new Vector3(0, 0, 0), 0.13f, 1.6f, dark, 10, endRadius: 0.03f);
         b.Ball(new Vector3(0, 0.1f, -0.3f), new Vector3(0.08f, 0.08f, 0.22f), new Color("#22384a"), 4, 6);
         // s mirrors each part: wings, then tailplanes, then tail fins, each angled to match its
         // side. Only the fins use team colour.
@@ -400,7 +400,7 @@ public static class UnitModels
         // the team tips, 0.30 wide at ±0.72, cover 0.57 to 0.87 and sit inside the ends.
         if (t.MaxRange > 1)   // the Harpy: a long thin cruise-missile style airframe
         {
-            b.Tube(Vector3.Zero, 0.09f, 0.95f, body, yOffset: 0.04f);
+            b.Tube(Vector3.Zero, 0.09f, 0.95f, body, endRadius: 0.04f);
             b.Box(new Vector3(0, 0.03f, -0.06f), new Vector3(1.9f, 0.025f, 0.15f), body);   // wing strips
             b.Box(new Vector3(-0.72f, 0.05f, -0.06f), new Vector3(0.30f, 0.03f, 0.15f), team);
             b.Box(new Vector3(0.72f, 0.05f, -0.06f), new Vector3(0.30f, 0.03f, 0.15f), team);
@@ -419,7 +419,7 @@ public static class UnitModels
         }
         if (t.Id == "ru_lancet")  // arrow-headed sweptback profile
         {
-            b.Tube(Vector3.Zero, 0.07f, 0.85f, body, yOffset: 0.02f);
+            b.Tube(Vector3.Zero, 0.07f, 0.85f, body, endRadius: 0.02f);
             // Two X-shaped fin sets, at z -0.18 and 0.28, each made of two boxes at ±45. The front
             // set is body coloured and the rear set team coloured, chosen by the sign of fin.
             foreach (var fin in new[] { -0.18f, 0.28f })
@@ -483,7 +483,7 @@ public static class UnitModels
     {
         // Hull colour depends only on the nation. The bow is a 45-turned box at z -0.62, reset at
         // once on the same line.
-        var hull = t.Nation == Nation.Ru ? new Color("#6c7a82") : new Color("#6f7660");
+        var hull = t.Nation == Nation.Russia ? new Color("#6c7a82") : new Color("#6f7660");
         b.Box(new Vector3(0, 0.14f, 0.10f), new Vector3(0.62f, 0.22f, 1.25f), hull);
         b.Box(new Vector3(0, 0.26f, 0.10f), new Vector3(0.66f, 0.03f, 1.28f), new Color("#3c4044"));
         b.At(new Vector3(0, 0.14f, -0.62f), 45, 0, 0); b.Box(Vector3.Zero, new Vector3(0.44f, 0.22f, 0.44f), hull); b.Reset();
@@ -499,7 +499,7 @@ public static class UnitModels
 
     private static void SeaDrone(ModelBuilder b, UnitType t, Color team)
     {
-        var hull = t.Nation == Nation.Ru ? new Color("#5b6770") : new Color("#6b7055");
+        var hull = t.Nation == Nation.Russia ? new Color("#5b6770") : new Color("#6b7055");
         b.Box(new Vector3(0, 0.12f, 0.12f), new Vector3(0.34f, 0.12f, 0.84f), hull);
         // Same bow trick as the ships at small size; team colour covers a deck hatch and a thin
         // cylinder stands near the stern.
@@ -525,7 +525,7 @@ public static class UnitModels
         Wheels(b, 0.28f, new[] { -0.42f, 0.2f, 0.45f }, 0.13f, 0.14f);
         b.Box(new Vector3(0, 0.26f, 0), new Vector3(0.56f, 0.1f, 1.25f), paint.Darkened(0.2f));
         Cab(b, paint, team, -0.42f);
-        b.Box(new Vector3(0, 0.50f, 0.24f), new Vector3(0.56f, 0.38f, 0.78f), t.Nation == Nation.Ru ? new Color("#6f6d4c") : new Color("#5d5f48"));
+        b.Box(new Vector3(0, 0.50f, 0.24f), new Vector3(0.56f, 0.38f, 0.78f), t.Nation == Nation.Russia ? new Color("#6f6d4c") : new Color("#5d5f48"));
     }
 }
 

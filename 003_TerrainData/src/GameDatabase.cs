@@ -291,7 +291,7 @@ public sealed class GameDatabase : IDisposable
     }
 
     /// <summary>
-    /// One-time migration: stored terminal players become the seed of the human list, and terminal
+    /// One-time migration: stored human players become the seed of the human list, and human
     /// slots bind to the matching human (by name).
     /// </summary>
     public void EnsureHumans(string defaultName)
@@ -309,9 +309,9 @@ public sealed class GameDatabase : IDisposable
         using (var reader = command.ExecuteReader())
             while (reader.Read())
                 names.Add(reader.GetString(0));
-        // When no terminal slot exists, the list is seeded with a single human named defaultName.
+        // When no human slot exists, the list is seeded with a single human named defaultName.
         if (names.Count == 0) names.Add(defaultName);
-        // Example: terminal slots named "Red" on two maps and "Blue" on one give two humans, and
+        // Example: human slots named "Red" on two maps and "Blue" on one give two humans, and
         // all three slots get their human_id.
         foreach (var name in names)
         {
@@ -411,7 +411,7 @@ public sealed class GameDatabase : IDisposable
         // defaultUrl and an empty model are used.
         var id = SaveLlmConfig(new StoredLlmConfig(0, "LM Studio", "lmstudio",
             GetSetting("llm_url") ?? defaultUrl, GetSetting("llm_model") ?? "", "", "", null, null));
-        // Only headless slots that have no profile yet are bound to the new one. Slots that
+        // Only LLM slots that have no profile yet are bound to the new one. Slots that
         // already have a profile keep it.
         Execute("UPDATE player_configs SET llm_config_id=$i WHERE controller=$t AND llm_config_id IS NULL",
             ("$i", id), ("$t", ControllerType.LlmAi.ToString()));

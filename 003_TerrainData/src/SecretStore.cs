@@ -105,7 +105,11 @@ public sealed class SecretStore
         }
     }
 
-    public void Delete(long configId) => File.Delete(PathFor(configId));
+    public void Delete(long configId)
+    {
+        // File.Delete throws when the directory is missing, as it is until the first key is saved.
+        if (Directory.Exists(_directory)) File.Delete(PathFor(configId));
+    }
 
     /// <summary>
     /// Moves a key left in <paramref name="legacyFile"/> under an earlier

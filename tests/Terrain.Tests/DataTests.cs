@@ -159,6 +159,21 @@ public sealed class DataTests : IDisposable
     }
 
     [Fact]
+    public void MigrationsLeaveExistingListsAlone()
+    {
+        var anna = _db.SaveHuman(new StoredHuman(0, "Anna"));
+        var llm = new StoredLlmConfig(0, "Local", "ollama", "http://127.0.0.1:11434", "llama");
+        llm = llm with { Id = _db.SaveLlmConfig(llm) };
+        _db.SavePlayerConfig("delta", 0, new("Red", "#f00", ControllerType.Human));
+        _db.SavePlayerConfig("delta", 1, new("Bot", "#0f0", ControllerType.LlmAi));
+        _db.EnsureHumans("Player 1");
+        Assert.Null(_db.MigrateLegacyLlmSettings("http://127.0.0.1:1234/v1"));
+        Assert.Equal([new StoredHuman(anna, "Anna")], _db.LoadHumans());
+        Assert.Equal([llm], _db.LoadLlmConfigs());
+        Assert.Equal([null, null], new[] { Slot("delta", 0)!.HumanId, Slot("delta", 1)!.LlmConfigId });
+    }
+
+    [Fact]
     public void SecretStoreSavesProtectedLoadsAdoptsAndDeletes()
     {
         var store = SecretStore.ForDatabase(_path);
@@ -182,9 +197,11 @@ public sealed class DataTests : IDisposable
     }
 
     [Fact]
-    public void SavingAnEmptyKeyRemovesTheStoredOne()
+    public void AnEmptyKeyRemovesTheStoredOneAlsoBeforeTheFirstKey()
     {
         var store = SecretStore.ForDatabase(_path);
+        store.Save(3, "");
+        store.Delete(4);
         store.Save(3, "sk-old");
         store.Save(3, "");
         Assert.False(File.Exists(store.PathFor(3)));

@@ -464,9 +464,9 @@ public sealed class LlmAi : IAiPlayer
                 // shown.
                 var type = engine.BuildableTypes(factory).FirstOrDefault(t => t.Id == typeId);
                 slotsUsed.TryGetValue(factory.Id, out var used);
-                // A factory takes new units only while the units on its tile plus those ordered
-                // here stay under 6.
-                if (type == null || type.Cost > budget || engine.UnitsAt(factory.Position).Count() + used >= 6) continue;
+                // A factory takes new units only while the slots taken on its tile (cargo
+                // included) plus those ordered here stay under 6.
+                if (type == null || type.Cost > budget || engine.OccupiedSlots(factory.Position) + used >= 6) continue;
 
                 budget -= type.Cost;
                 slotsUsed[factory.Id] = used + 1;
