@@ -104,7 +104,7 @@ public partial class AutoTest : Node
                 await Seconds(0.2f);
                 await g.ConfirmPlanForTest();
             }
-            await WaitUntil(() => shared.Winner is null && !g.IsExecuting, 120f, "the end of the last activity phase");
+            await WaitUntil(() => shared.Winner is not null || !g.IsExecuting, 120f, "the end of the last activity phase");
             await Frames(5);
             // The final comparison runs only when nobody has won.
             if (shared.Winner is null)

@@ -18,6 +18,9 @@ namespace Terrain.Game;
 
 public partial class AutoTest
 {
+    // Out of the build: written for another game's economy (money, food, buy buttons), which
+    // ScenarioAsync (AutoTest.15) replaces; nothing calls it.
+#if PLAY_UNTIL_END
     /// <summary>
     /// Each pass of the loop handles one turn of the current player; guard caps the loop at 40
     /// passes, so a game that never ends stops the loop and fails the final Check instead of
@@ -99,6 +102,7 @@ public partial class AutoTest
         }
         Check(engine.Phase == GamePhase.Ended, "The rounds end after 20 or fewer turns");
     }
+#endif
 
     /// <summary>The statistics are checked, then Ukrainian infantry conquers the enemy headquarters (step 8).</summary>
     private async Task CaptureHeadquartersAsync(GameEngine engine)
@@ -336,12 +340,12 @@ public partial class AutoTest
             HexCoord rural = HexCoord.FromOffset(map.Width / 2, map.Height / 2);
             // The overview shot looks at the middle hex from distance 34 on maps up to 20 hexes
             // wide, and from 95 on wider maps.
-            Game.Rig.FocusOn(HexLayout.Center(rural), 0, map.Width <= 20 ? 34 : 95);
+            Game.Rig.FocusOn(HexLayout.Center(rural), 0, map.Width <= 20 ? 34 : 95, 0f);
             await Seconds(0.3f);
             await Shot("map_" + map.Id);
             // The close-up aims at the hex one third across and halfway down, at distance 18.
             Game.FocusForTest(HexCoord.FromOffset(map.Width / 3, map.Height / 2), 26);
-            Game.Rig.FocusOn(HexLayout.Center(HexCoord.FromOffset(map.Width / 3, map.Height / 2)), 0.5f, 18);
+            Game.Rig.FocusOn(HexLayout.Center(HexCoord.FromOffset(map.Width / 3, map.Height / 2)), 0.5f, 18, 0f);
             await Seconds(0.3f);
             await Shot("close_" + map.Id);
         }
@@ -418,7 +422,7 @@ public partial class AutoTest
         HexCoord handoverScene = HexCoord.FromOffset(map.Width / 2, map.Height / 2);
         // The camera centers on the middle hex at a distance of 1.15 times the map width, so the
         // whole board is in view while frames are timed.
-        Game.Rig.FocusOn(HexLayout.Center(handoverScene), 0.4f, map.Width * 1.15f);
+        Game.Rig.FocusOn(HexLayout.Center(handoverScene), 0.4f, map.Width * 1.15f, 0f);
         await Seconds(1f);
         await Shot("perf_" + map.Width + (GameScreen.SimpleGraphics ? "_simple" : ""));
         int frames = 0;

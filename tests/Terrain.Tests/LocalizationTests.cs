@@ -62,4 +62,17 @@ public class LocalizationTests
         var missing = keys.Distinct().Where(k => Localization.TextIn("en", k) == null).ToList();
         Assert.True(missing.Count == 0, "Missing in locale.en: " + string.Join(", ", missing));
     }
+
+    [Fact]
+    public void EveryLanguageHasEveryKeyWithEnglishPlaceholders()
+    {
+        Assert.Equal(new[] { "en", "de", "uk", "ru", "pt", "pl", "fr", "zh" }, Localization.Languages);
+        var holes = new Regex(@"\{(\d+)[^}]*\}");
+        string Holes(string text) => string.Join(",", holes.Matches(text).Select(m => m.Groups[1].Value).Distinct().Order());
+        var wrong = Localization.Keys.Where(k => !Localization.IsComplete(k)
+                || Localization.Languages.Any(l => Holes(Localization.TextIn(l, k)!) != Holes(Localization.TextIn("en", k)!)))
+            .ToList();
+        Assert.True(wrong.Count == 0, "Missing or with other placeholders: " + string.Join(", ", wrong));
+        Assert.All(Localization.Languages, l => Assert.NotEqual("", Localization.LanguageFlag(l)));
+    }
 }
