@@ -27,14 +27,14 @@ public partial class AutoTest : Node
     {
         await Frames(3);
         var map = _main.Maps.First(m => m.Id == "river_crossing");
-        _main.StartGame(map, map.Players.Select(p => new PlayerConfig(p.DefaultName, p.Nation, p.DefaultColor, ControllerType.LocalHuman)).ToList());
+        _main.StartGame(map, map.Players.Select(p => new PlayerConfig(p.DefaultName, p.Nation, p.DefaultColor, ControllerType.Human)).ToList());
         await WaitForHumanInput();
         var engine = Game.Engine;
 
         // The destination of a single click under a movement zone shows the exact route, and a
         // unit stays selected after a single click.
-        var walker = engine.Units.First(u => engine.Rules.UnitTypeOf(u).CanMove);
-        // The walker is the first unit whose type can move, whoever owns it.
+        var walker = engine.Units.First(u => engine.CanMove(u));
+        // The walker is the first unit that can move now, one of the player whose turn it is.
         await Click(walker.Position);
         await Frames();
         // The movement zone is a ring on the building tiles and a filled overlay on the others.
@@ -65,10 +65,10 @@ public partial class AutoTest : Node
 
         // The damage preview: find a position where a tank of the player shows an enemy whose
         // health would drop to 0. Everything else around it is placed quiet.
-        while (engine.Phase != GamePhase.InGame || engine.CurrentPlayer.Index != 0)
+        while (engine.Phase != GamePhase.Action || engine.CurrentPlayer.Index != 0)
         {
-            // Ends turns until the game is in play and player 0 is to move, so the units picked
-            // next belong to the side whose input is awaited.
+            // Ends turns until player 0 is in the action phase, where the previews below show, so
+            // the units picked next belong to the side whose input is awaited.
             Game.EndTurnButton.EmitSignal(BaseButton.SignalName.Pressed);
             await Frames();
             await WaitForHumanInput();
@@ -78,15 +78,15 @@ public partial class AutoTest : Node
         var enemy = engine.Units.First(u => u.Owner == 1 && u.Type.Class == UnitClass.Infantry);
         // The position of the tank that has a free neighbour tile to step to.
         var center = engine.Map.AllHexes().First(h =>
-            engine.Map.NeighborsOf(h).Any(n => engine.Map.HasTile(n) && engine.UnitAt(n) == null
-                && engine.BuildingAt(n) == null && engine.TerrainAt(n) != TerrainKind.Water
-                && engine.TerrainAt(n) != TerrainKind.Mountain));
+            engine.Map.NeighborsOf(h).Any(n => engine.Map.Contains(n) && !engine.UnitsAt(n).Any()
+                && engine.BuildingAt(n) == null && !Rules.IsWater(engine.Map[n].Terrain)
+                && engine.Map[n].Elevation < Elevation.Mountain));
         // Takes the free neighbours of the centre that a unit can stand on: no unit, no building,
         // no water or mountain. The engineer and the enemy each need one of them, so the list must
         // hold two tiles, or the First call below throws.
         var spare = engine.Map.NeighborsOf(center).Where(n =>
-            engine.Map.HasTile(n) && engine.UnitAt(n) == null && engine.BuildingAt(n) == null
-            && engine.TerrainAt(n) != TerrainKind.Water && engine.TerrainAt(n) != TerrainKind.Mountain).ToList();
+            engine.Map.Contains(n) && !engine.UnitsAt(n).Any() && engine.BuildingAt(n) == null
+            && !Rules.IsWater(engine.Map[n].Terrain) && engine.Map[n].Elevation < Elevation.Mountain).ToList();
         engineer.Position = spare[0];   // the engineer waits next to the tank being repaired
         tank.Position = center;
         enemy.Position = spare.First(n => n != spare[0]); // inside the tank's range
@@ -100,8 +100,8 @@ public partial class AutoTest : Node
 
         // Protection rows of the terrain window: a quiet tile outside any city, forest or other
         // bonus — the window only shows the pierce and blast rows.
-        var quiet = engine.Map.AllHexes().First(h => engine.TerrainAt(h) == TerrainKind.Field
-            && engine.Map.NeighborsOf(h).All(n => engine.TerrainAt(n) == TerrainKind.Field && engine.BuildingAt(n) == null));
+        var quiet = engine.Map.AllHexes().First(h => engine.Map[h].Terrain == TerrainType.Meadow
+            && engine.Map.NeighborsOf(h).All(n => engine.Map[n].Terrain == TerrainType.Meadow && engine.BuildingAt(n) == null));
         // The quiet tile is a field with only field neighbours and no buildings around it. Later
         // steps click and hover it as a neutral spot.
         await Click(quiet);
@@ -114,10 +114,10 @@ public partial class AutoTest : Node
         // Moves the artillery to a free, passable tile at least four away from player 0's
         // headquarters that holds none of its current possible targets.
         artillery.Position = engine.Map.AllHexes().First(h =>
-            !engine.PossibleTargetsOf(artillery).Any(t => t.Position == h)
+            !engine.AttackTargets(artillery).Any(t => t.Position == h)
             && h.DistanceTo(headquarters) >= 4
-            && engine.UnitAt(h) == null && engine.BuildingAt(h) == null
-            && engine.TerrainAt(h) != TerrainKind.Water && engine.TerrainAt(h) != TerrainKind.Mountain);
+            && !engine.UnitsAt(h).Any() && engine.BuildingAt(h) == null
+            && !Rules.IsWater(engine.Map[h].Terrain) && engine.Map[h].Elevation < Elevation.Mountain);
         Game.RefreshForTest();
         await Click(artillery.Position);
         await Frames();
@@ -182,7 +182,7 @@ public partial class AutoTest : Node
         {
             var map = _main.Maps.First(m => m.Id == "river_crossing");
             _main.StartGame(map, map.Players.Select(p => new PlayerConfig(p.DefaultName, p.Nation,
-                p.DefaultColor, ControllerType.LocalHuman)).ToList());
+                p.DefaultColor, ControllerType.Human)).ToList());
             await WaitForHumanInput();
             // A game is started only to be saved unfinished with an error message, so the lobby
             // has a saved game to show beside the results.
@@ -433,7 +433,7 @@ public partial class AutoTest : Node
                   && _main.Lobby.LanguageSelect.GetItemText(_main.Lobby.LanguageSelect.Selected) == Localization.LanguageName(language),
                 language + ": the lobby uses the language: " + _main.Lobby.StartButton.Text);
             await Shot($"language_{language}_lobby");
-            _main.StartGame(map, map.Players.Select(p => new PlayerConfig(p.DefaultName, p.Nation, p.DefaultColor, ControllerType.LocalHuman)).ToList());
+            _main.StartGame(map, map.Players.Select(p => new PlayerConfig(p.DefaultName, p.Nation, p.DefaultColor, ControllerType.Human)).ToList());
             await WaitForHumanInput();
             // Clicks a unit of player 0 that stands off any building, so each language gets a
             // screenshot of the game with a selection.
@@ -490,4 +490,13 @@ public partial class AutoTest : Node
             Push(new InputEventKey { Pressed = true, Keycode = Key.Backspace });
         await Frames(2);
     }
+}
+
+/// <summary>Colour arithmetic the pixel checks of the layout runs need.</summary>
+internal static class ColorDistance
+{
+    /// <summary>The straight-line distance of two colours in red, green and blue, from 0 to
+    /// about 1.73; alpha does not count.</summary>
+    public static float DistanceTo(this Color a, Color b) =>
+        Mathf.Sqrt((a.R - b.R) * (a.R - b.R) + (a.G - b.G) * (a.G - b.G) + (a.B - b.B) * (a.B - b.B));
 }

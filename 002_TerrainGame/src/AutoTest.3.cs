@@ -35,7 +35,7 @@ public partial class AutoTest : Node
         lobby.SetLanguage("en");
         lobby.SelectMap("river_crossing");
         lobby.SetController(0, ControllerType.Human);
-        lobby.SetController(1, ControllerType.RandomAi);
+        lobby.SetController(1, ControllerType.SimpleAi);
         await Frames(3);
         lobby.StartButton.EmitSignal(BaseButton.SignalName.Pressed);
         // The plan board used below exists only once planning has begun, so nothing may be read
@@ -103,10 +103,10 @@ public partial class AutoTest : Node
         GameScreen.AnimationSpeed = 8f;
         await Frames(3);
         // A 12 by 10 map stored row by row, so index r * 12 + c is column c of row r.
-        var tiles = Enumerable.Repeat(new Tile(TerrainType.Plains, Elevation.Flat), 12 * 10).ToArray();
+        var tiles = Enumerable.Repeat(new Tile(TerrainType.Meadow, Elevation.Flat), 12 * 10).ToArray();
         // Column 5 becomes water on every row; for r = 4 that is index 53, the hex (5,4) where the
         // ship is placed.
-        for (var r = 0; r < 10; r++) tiles[r * 12 + 5] = new Tile(TerrainType.Water, Elevation.Flat);
+        for (var r = 0; r < 10; r++) tiles[r * 12 + 5] = new Tile(TerrainType.Sea, Elevation.Flat);
         var players = new[] { Nation.Ukraine, Nation.Russia }
             .Select((n, i) => new MapPlayerSlot(i, n, 1000, "#fff", $"P{i}")).ToList();
         var units = new[]
@@ -121,25 +121,25 @@ public partial class AutoTest : Node
         };
         var buildings = new[]
         {
-            new MapBuilding(BuildingType.HQ, 0, 0, 0), new MapBuilding(BuildingType.HQ, 11, 9, 1),
+            new MapBuilding(BuildingType.Headquarters, 0, 0, 0), new MapBuilding(BuildingType.Headquarters, 11, 9, 1),
         };
         var map = new GameMap(
             "cargoship", "Cargo ship", 12, 10, tiles, players, buildings, units, null, null, null);
         var configs = players.Select((s, i) => new PlayerConfig(s.DefaultName, s.Nation, s.DefaultColor,
-            i == 0 ? ControllerType.Human : ControllerType.RandomAi)).ToList();
+            i == 0 ? ControllerType.Human : ControllerType.SimpleAi)).ToList();
         // This engine exists only to build the starting state; the screen later runs its own copy
         // from the snapshot.
         var engine = new GameEngine(map, configs, UnitCatalog.All);
         var first = engine.Units.First(u => u.Type.Id == "ua_polnocny");
         // Turns are ended until the human plays.
-        while (engine.Phase != GamePhase.Playing || engine.CurrentPlayer.Index != 0) engine.EndTurn();
+        while (engine.Phase != GamePhase.Movement || engine.CurrentPlayer.Index != 0) engine.EndTurn();
         // Picks owner 0's units in column 4, which are the three passengers, because the ship is
         // in column 5 and the other infantry is in column 0.
         foreach (var cargo in engine.Units.Where(u => u.Owner == 0 && u.Position.Col == 4).ToList())
             Check(engine.Move(cargo.Id, first.Position).Ok, $"Cargo ship: {cargo.Type.Id} boards the ship");
         // The do form always ends at least one turn, so the boarding turn closes and play comes
         // back round to the human.
-        do { engine.EndTurn(); } while (engine.Phase != GamePhase.Playing || engine.CurrentPlayer.Index != 0);
+        do { engine.EndTurn(); } while (engine.Phase != GamePhase.Movement || engine.CurrentPlayer.Index != 0);
         // An argument picks the ship's health; without one the ship is left at 3.
         first.Health = int.TryParse(Main.ArgumentValue(OS.GetCmdlineUserArgs(), "--shiphp"), out var shiphp) ? shiphp : 3;
         // The snapshot is serialized to JSON inside a SavedGame, so the screen resumes it exactly
@@ -159,7 +159,7 @@ public partial class AutoTest : Node
         // The ids are taken now, while all three passengers are still in the ship's cargo.
         var cargoIds = ship.Cargo.Select(c => c.Id).ToList();
         Check(cargoIds.Count == 3, "Cargo ship: the ship is fully loaded");
-        Check(g.PartForTest == 0 && g.PlanForTest.Phase == GamePhase.Playing, "Cargo ship: the human plans the movement half");
+        Check(g.PartForTest == 0 && g.PlanForTest.Phase == GamePhase.Movement, "Cargo ship: the human plans the movement half");
         // Each passenger is unloaded onto a shore hex of its own.
         var shore = new[] { HexCoord.FromOffset(4, 6), HexCoord.FromOffset(4, 7), HexCoord.FromOffset(3, 5) };
         // shore[index] holds exactly three hexes, one for each expected passenger.
@@ -260,8 +260,8 @@ public partial class AutoTest : Node
                 targets = Enum.GetValues<Domain>()
                     .Where(d => type.CanAttack && (type.Targets & d switch
                     {
-                        Domain.Ground => TargetDomains.Ground,
-                        Domain.Sea => TargetDomains.Sea,
+                        Domain.Land => TargetDomains.Land,
+                        Domain.Water => TargetDomains.Water,
                         _ => TargetDomains.Air,
                     }) != 0)
                     .Select(d => d.ToString()).ToArray(),
@@ -279,10 +279,10 @@ public partial class AutoTest : Node
         // BuildingModels.DomainOf(kind), and all of them use the Ukraine colour.
         foreach (var (kind, type) in new[]
         {
-            (BuildingKind.Command, BuildingType.HQ), (BuildingKind.Base, BuildingType.GroundBase),
-            (BuildingKind.BaseExtra, BuildingType.GroundBase), (BuildingKind.BaseTwo, BuildingType.GroundBase),
-            (BuildingKind.Port, BuildingType.Port), (BuildingKind.PortExtra, BuildingType.Port),
-            (BuildingKind.PortTwo, BuildingType.Port),
+            (BuildingKind.Headquarters, BuildingType.Headquarters), (BuildingKind.Factory, BuildingType.Factory),
+            (BuildingKind.AirYard, BuildingType.Factory), (BuildingKind.Shipyard, BuildingType.Factory),
+            (BuildingKind.Harbor, BuildingType.Depot), (BuildingKind.Depot, BuildingType.Depot),
+            (BuildingKind.Airport, BuildingType.Depot),
         })
         {
             var picture = _main.Portraits.Building(type, BuildingModels.DomainOf(kind), colors[Nation.Ukraine]);
@@ -317,6 +317,13 @@ public partial class AutoTest : Node
         Check(unitsOut.Count == 36 && buildingsOut.Count == 7,
             $"Catalog: {unitsOut.Count} units and {buildingsOut.Count} buildings written to {folder}");
     }
+
+    /// <summary>
+    /// The text of the key in each of the languages, keyed by language; a text missing in a
+    /// language falls back to English, then to the key, as Localization.T does.
+    /// </summary>
+    private static Dictionary<string, string> Translations(string key, IEnumerable<string> languages) =>
+        languages.ToDictionary(language => language, language => Localization.TextIn(language, key) ?? Localization.TextIn("en", key) ?? key);
 
     /// <summary>
     /// Counts CpuParticles3D nodes in the subtree, the node itself included; a particles node with

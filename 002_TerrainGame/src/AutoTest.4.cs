@@ -42,9 +42,9 @@ public partial class AutoTest : Node
         var bridgeHex = engine.Map.AllHexes().First(h => engine.Map[h].Terrain == TerrainType.Bridge);
         // The later particle count only works if the bridge is in view, so the camera is moved
         // there and given two seconds for the foam emitters to appear.
-        Game.FocusForTest(bridgeHex, scrollBack: 10f, pitch: -55f);
+        Game.FocusForTest(bridgeHex, 10f, -55f);
         await Seconds(2f);
-        AutoTest.Check(CountParticles(Game) > 0, $"Effects: the water foams at the bridges ({CountParticles(Game)} emitters)");
+        Check(CountParticles(Game) > 0, $"Effects: the water foams at the bridges ({CountParticles(Game)} emitters)");
         await Shot("effects_bridge_foam");
 
         // --- Timing rule: after the move the player can go on while the animation still plays ---
@@ -56,31 +56,31 @@ public partial class AutoTest : Node
         var far = Game.CurrentReach!.Paths
             .Where(p => engine.BuildingAt(p.Key) == null && !engine.UnitsAt(p.Key).Any())
             .OrderByDescending(p => p.Value.Count).First();
-        Game.FocusForTest(tank.Position, scrollBack: 10f, pitch: -55f);
+        Game.FocusForTest(tank.Position, 10f, -55f);
         await Frames(2);
         // Baseline taken before the move, so the dust check below compares against the emitters
         // already present, such as the bridge foam.
         int smokeBefore = CountParticles(Game);
-        await Click(far.Key, expectsAnimation: true);
+        await Click(far.Key, alt: true);
         await Frames(2);
         // All three must hold together: input is free, the drive is still animating, and the
         // engine has already placed the tank at the target. The model state is ahead of the
         // visuals.
-        AutoTest.Check(!Game.Busy && Game.AnimationsPlaying && tank.Position == far.Key,
+        Check(!Game.Busy && Game.AnimationsPlaying && tank.Position == far.Key,
             "Flow: after a move the human can go on while the animation still plays");
         // Needs a second unit that can still act, so the selection check shows input working while
         // the first tank's animation is queued.
         var other = engine.Units.First(u => u.Owner == 0 && u != tank && !u.HasMoved && engine.BuildingAt(u.Position) == null);
         await Click(other.Position);
-        AutoTest.Check(Game.SelectedUnit == other && Game.CurrentReach != null && Game.AnimationsPlaying,
+        Check(Game.SelectedUnit == other && Game.CurrentReach != null && Game.AnimationsPlaying,
             "Flow: another unit is selected while the first one still drives");
         await Seconds(0.3f);
-        AutoTest.Check(CountParticles(Game) > smokeBefore, "Effects: a moving tank raises dust");
+        Check(CountParticles(Game) > smokeBefore, "Effects: a moving tank raises dust");
         await Shot("effects_dust");
         // Waits for the queued animations to drain before the flag is checked, so the check does
         // not race the drive.
         await AwaitIdle();
-        AutoTest.Check(!Game.AnimationsPlaying, "Flow: the queued animations end");
+        Check(!Game.AnimationsPlaying, "Flow: the queued animations end");
 
         // --- Smoke from a wreck, muzzle burst and explosion ---
         await Frames(3);
@@ -89,12 +89,12 @@ public partial class AutoTest : Node
         // small offsets so it sits above the ground.
         var place = HexLayout.Top(engine.Map, tank.Position);
         global::Terrain.Game.Effects.WreckSmoke(Game, place + Vector3.Up * 0.15f, 4f);
-        Game.FocusForTest(tank.Position, scrollBack: 8f, pitch: -35f);
+        Game.FocusForTest(tank.Position, 8f, -35f);
         await Seconds(1.6f);
         // The camera basis X is its right-hand axis in world space. The burst starts 1.2 units to
         // the camera's left of the wreck and fires toward the right, so it is seen side-on.
         var toCamera = ((Node3D)GetViewport().GetCamera3D()).GlobalBasis.X;
-        global::Terrain.Game.Effects.MuzzleBurst(Game, place - toCamera * 1.2f + Vector3.Up * 0.45f, toCamera);
+        global::Terrain.Game.Effects.MuzzleBurst(Game, place - toCamera * 1.2f + Vector3.Up * 0.45f, toCamera, GameScreen.AnimationSpeed);
         await Seconds(0.14f);
         // Diagnostic output only: lists each particle node directly under Game with its state, so
         // a bad screenshot can be matched to emitter settings.
@@ -105,7 +105,7 @@ public partial class AutoTest : Node
         await Shot("effects_muzzle_and_smoke");
         // Two shots 0.12 s and 0.47 s after the call catch the explosion early and late in its
         // life.
-        global::Terrain.Game.Effects.Explosion(Game, place + Vector3.Up * 0.35f, 1.1f);
+        global::Terrain.Game.Effects.Explosion(Game, place + Vector3.Up * 0.35f, 1.1f, GameScreen.AnimationSpeed);
         await Seconds(0.12f);
         await Shot("effects_explosion_early");
         await Seconds(0.35f);
@@ -115,7 +115,7 @@ public partial class AutoTest : Node
         var enemyHq = engine.Buildings.First(b => b.Kind == BuildingKind.Headquarters && b.Owner == 1);
         // The fall task is started but not awaited yet, so the screenshots below are taken in the
         // middle of its sequence. Awaiting it later waits for the end state.
-        var fall = Game.HeadquartersFallForTest(enemyHq, capturerId: 0);
+        var fall = Game.HeadquartersFallForTest(enemyHq, newOwner: 0);
         await Seconds(1.3f);       // nothing on it yet
         await Shot("hqfall_1_no_flag");
         await Seconds(1.1f);       // the flag goes up
@@ -123,7 +123,7 @@ public partial class AutoTest : Node
         await fall;
         await Shot("hqfall_3_new_color");
         // Passes only if the camera came within 14 units of the headquarters top during the fall.
-        AutoTest.Check(GetViewport().GetCamera3D().GlobalPosition.DistanceTo(HexLayout.Top(engine.Map, enemyHq.Position)) < 14f,
+        Check(GetViewport().GetCamera3D().GlobalPosition.DistanceTo(HexLayout.Top(engine.Map, enemyHq.Position)) < 14f,
             "Fall: the camera closed in on the headquarters");
     }
 
@@ -139,7 +139,7 @@ public partial class AutoTest : Node
         // shown.
         for (int i = 0; i < 6; i++)
         {
-            lobby.SetController(i, ControllerType.Cpu);
+            lobby.SetController(i, ControllerType.SimpleAi);
         }
         await Frames(3);
         // Emits the signal directly instead of simulating a mouse click, so the button's handler
@@ -207,14 +207,14 @@ public partial class AutoTest : Node
         {
             var players = new List<PlayerConfig>
             {
-                new("Model", map.Players[0].Nation, map.Players[0].DefaultColor, ControllerType.Llm),
-                new("Rules", map.Players[1].Nation, map.Players[1].DefaultColor, ControllerType.Cpu),
+                new("Model", map.Players[0].Nation, map.Players[0].DefaultColor, ControllerType.LlmAi),
+                new("Rules", map.Players[1].Nation, map.Players[1].DefaultColor, ControllerType.SimpleAi),
             };
             string defaultEffort = provider == "anthropic" ? "high" : "medium";
             // Player index 0 is the model player. The fifth LlmSettings argument is the strategy
             // effort and the sixth the movement level; both are checked at the end against what
             // the server received.
-            _main.StartGame(map, players, llms: new Dictionary<int, LlmPlayer>
+            _main.StartGame(map, players, llm: new Dictionary<int, LlmPlayer>
             {
                 [0] = new(new LlmSettings(provider, "http://localhost:17234", "test-key", model, defaultEffort,
                     provider == "anthropic" ? "low" : "off"), "Stand-in", "")

@@ -195,7 +195,7 @@ public partial class AutoTest : Node
                 $"{provider}: the edit dialog shows the saved movement reasoning \"{again.SelectedMoveReasoning}\"");
             // Not awaited; the test waits on ReasoningLoaded instead, then checks that reloading
             // the levels resets neither saved selection.
-            again.LoadReasoningAsync();
+            again.LoadReasoningAsync(false);
             await WaitUntil(() => again.ReasoningLoaded, timeoutSeconds: 20, what: "the reasoning levels again");
             await Frames(2);
             Check(again.SelectedMoveReasoning == moveLevel && again.SelectedReasoning == reasoning,
@@ -519,5 +519,29 @@ public partial class AutoTest : Node
         Check(Game.SpeedSlider.GetNode<HSlider>("SpeedSlider").Value == Array.IndexOf(SpeedControl.Speeds, 2f), "The next game keeps the speed");
         // Leaves the game slider at the 4× index as the last speed this method sets.
         Game.SpeedSlider.GetNode<HSlider>("SpeedSlider").Value = Array.IndexOf(SpeedControl.Speeds, 4f);
+    }
+
+    /// <summary>
+    /// Sets the game's speed control to the speed, lets a unit of the player walk three hexes and
+    /// returns the seconds the walk took on screen. Each call moves another unit the same
+    /// distance, so the times compare.
+    /// </summary>
+    async Task<double> MeasureSlideAsync(float speed)
+    {
+        Game.SpeedSlider.GetNode<HSlider>("SpeedSlider").Value = Array.IndexOf(SpeedControl.Speeds, speed);
+        await Frames(1);
+        var engine = Game.Engine;
+        // The first unit outside any building with a free hex exactly three steps away; a path
+        // lists the start too, so three steps are four hexes.
+        var (walker, goal) = engine.Units.Where(u => engine.CanMove(u) && engine.BuildingAt(u.Position) == null)
+            .SelectMany(u => engine.GetReachable(u).Paths
+                .Where(p => p.Value.Count == 4 && !engine.UnitsAt(p.Key).Any() && engine.BuildingAt(p.Key) == null)
+                .Select(p => (Unit: u, Goal: p.Key)))
+            .First();
+        await Click(walker.Position);
+        ulong start = Time.GetTicksUsec();
+        await Click(goal, alt: true);
+        await WaitUntil(() => !Game.Busy && !Game.AnimationsPlaying, 60f, "the move");
+        return (Time.GetTicksUsec() - start) / 1e6;
     }
 }

@@ -42,7 +42,7 @@ public partial class AutoTest : Node
             // Seat 0 is always the human and every other seat an AI; CheckHud relies on this when
             // it expects cell 0 highlighted and cell 1 dimmed.
             for (var i = 0; i < players; i++)
-                lobby.SetController(i, i == 0 ? ControllerType.Human : ControllerType.Ai);
+                lobby.SetController(i, i == 0 ? ControllerType.Human : ControllerType.SimpleAi);
             await Frames(3);
             // Emitting Pressed runs the start button's handlers as a click would, with no input
             // events.

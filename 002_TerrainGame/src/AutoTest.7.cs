@@ -121,7 +121,7 @@ public partial class AutoTest : Node
         await Frames(3);
         const int replayWidth = 14, replayHeight = 12;
         // 14 x 12 = 168 cells of flat sand, so terrain cannot affect movement or fire.
-        var terrain = Enumerable.Repeat(new Tile(TerrainType.Sand, Elevation.Terrain), replayWidth * replayHeight).ToArray();
+        var terrain = Enumerable.Repeat(new Tile(TerrainType.SandDesert, Elevation.Flat), replayWidth * replayHeight).ToArray();
         var slots = new[] { Nation.Ukraine, Nation.Russia }.Select((n, i) => new MapPlayerSlot(i, n, 0, "#2f6fd0", $"P{i}")).ToList();
         slots[1] = slots[1] with { DefaultColor = "#d04040" };   // enemies need their own colour
         var units = new[]
@@ -132,10 +132,10 @@ public partial class AutoTest : Node
             new MapUnit("ua_infantry", 9, 9, 0), new MapUnit("ua_infantry", 0, 11, 0),
             new MapUnit("ru_infantry", 13, 0, 1),
         };
-        var buildings = new[] { new MapBuilding(BuildingType.Factory, 0, 0, 0), new MapBuilding(BuildingType.Factory, 13, 11, 1), new MapBuilding(BuildingType.Depot, 9, 7) };
+        var buildings = new[] { new MapBuilding(BuildingType.Factory, 0, 0, 0), new MapBuilding(BuildingType.Factory, 13, 11, 1), new MapBuilding(BuildingType.Depot, 9, 7, null) };
         var map = new GameMap("replay", "Replay", replayWidth, replayHeight, terrain, slots, buildings, units);
 
-        var configs = slots.Select((s, i) => new PlayerConfig(s.DefaultName, s.Nation, s.DefaultColor, i == 0 ? ControllerType.Human : ControllerType.Llm)).ToList();
+        var configs = slots.Select((s, i) => new PlayerConfig(s.DefaultName, s.Nation, s.DefaultColor, i == 0 ? ControllerType.Human : ControllerType.LlmAi)).ToList();
         var engine = new GameEngine(map, configs, UnitCatalog.All);
         // The engine built here only seeds the snapshot; the resumed game gets its own engine, so
         // units are found again below by type or position.
@@ -265,6 +265,109 @@ public partial class AutoTest : Node
         // visible to side 0.
         var remembered = shared.MineAt(mineCell);
         Check(remembered is not null && shared.IsMineVisible(remembered, 0), "Scan: the find stays known after the round");
+    }
+
+    /// <summary>The first planning of a movement half is open on the game screen.</summary>
+    private bool PlanningStarted() => _main.Game is { IsPlanning: true, PartForTest: 0 };
+
+    /// <summary>The human plans the action half.</summary>
+    private bool ActionHalfStarted() => _main.Game is { IsPlanning: true, PartForTest: 1 };
+
+    /// <summary>After the action half the movement half of the next round opens its planning.</summary>
+    private bool NextRoundStarted() => PlanningStarted();
+
+    /// <summary>
+    /// How far the unit's model stands from the centre of the hex, along the ground; the model's
+    /// height does not count. A unit without a model is infinitely far.
+    /// </summary>
+    private float OriginDistance(int unitId, HexCoord hex)
+    {
+        if (Game.UnitNodePositionForTest(unitId) is not { } at) return float.PositiveInfinity;
+        var centre = HexLayout.Center(hex);
+        return new Vector2(at.X - centre.X, at.Z - centre.Z).Length();
+    }
+
+    /// <summary>
+    /// The store pictures of the special abilities, on river_crossing with every seat human and a
+    /// Ukrainian truck, a second engineer team and a Russian mine added: the truck carrying
+    /// infantry, the engineer's symbols over a damaged tank and the bridge, the bridge it blew up,
+    /// and the mine the second team's scan finds.
+    /// </summary>
+    private async Task SpecialAsync()
+    {
+        GameScreen.AnimationSpeed = 1f;
+        await Frames(3);
+        var source = _main.Maps.First(m => m.Id == "river_crossing");
+        // Open land next to the bridge on the Ukrainian side, with nothing standing on it.
+        bool Free(HexCoord h) => source.Contains(h) && !Rules.IsWater(source[h].Terrain) && source[h].Terrain != TerrainType.Bridge
+            && source[h].Elevation < Elevation.Mountain
+            && !source.Units.Any(u => HexCoord.FromOffset(u.Col, u.Row) == h) && !source.Buildings.Any(b => HexCoord.FromOffset(b.Col, b.Row) == h);
+        var rider = source.Units.First(u => u.Owner == 0 && u.TypeId == "ua_infantry");
+        var truckAt = source.NeighborsOf(HexCoord.FromOffset(rider.Col, rider.Row)).First(Free);
+        var bridge = source.AllHexes().First(h => source[h].Terrain == TerrainType.Bridge
+            && source.NeighborsOf(h).Any(n => Free(n) && n != truckAt && n.Col < h.Col));
+        var scanAt = source.AllHexes().First(h => Free(h) && h != truckAt && h.DistanceTo(bridge) >= 3
+            && source.NeighborsOf(h).Count(n => Free(n) && n != truckAt) >= 2 && h.Col < bridge.Col);
+        var mineAt = source.NeighborsOf(scanAt).First(n => Free(n) && n != truckAt);
+        var units = source.Units.Append(new MapUnit("ua_kraz", truckAt.Col, truckAt.Row, 0))
+            .Append(new MapUnit("ua_engineers", scanAt.Col, scanAt.Row, 0)).ToList();
+        var map = new GameMap(source.Id, source.Name, source.Width, source.Height, source.Tiles.ToArray(),
+            source.Players, source.Buildings, units, new[] { new MapMine(mineAt.Col, mineAt.Row, 1) });
+        _main.StartGame(map, map.Players.Select(p => new PlayerConfig(p.DefaultName, p.Nation, p.DefaultColor, ControllerType.Human)).ToList());
+        await WaitForHumanInput(240f);
+        var engine = Game.Engine;
+
+        // The truck: the infantry next to it climbs aboard in the movement phase.
+        var truck = engine.Units.First(u => u.Type.Id == "ua_kraz");
+        var infantry = engine.Units.First(u => u.Position == HexCoord.FromOffset(rider.Col, rider.Row));
+        await Game.CommandForTest(new MoveCommand(infantry.Id, truck.Position));
+        await AwaitIdle();
+        Check(truck.Cargo.Any(c => c.Id == infantry.Id), "Special: the infantry rides in the truck");
+        Game.FocusForTest(truck.Position, 14f, -50f);
+        await Click(truck.Position);
+        await Seconds(0.5f);
+        await Shot("special_truck_cargo");
+
+        // The engineers and their symbols: the turn goes round to the Ukrainian action phase, the
+        // team stands at the bridge and a damaged tank beside it.
+        while (engine.Phase != GamePhase.Action || engine.CurrentPlayer.Index != 0)
+        {
+            Game.EndTurnButton.EmitSignal(BaseButton.SignalName.Pressed);
+            await Frames();
+            await WaitForHumanInput(240f);
+        }
+        var engineer = engine.Units.First(u => u.Owner == 0 && u.Type.Class == UnitClass.Engineer && u.Position != scanAt);
+        var tank = engine.Units.First(u => u.Owner == 0 && u.Type.Class == UnitClass.Tank);
+        engineer.Position = engine.Map.NeighborsOf(bridge).First(n => Free(n) && n != truckAt && n.Col < bridge.Col && !engine.UnitsAt(n).Any());
+        tank.Position = engine.Map.NeighborsOf(engineer.Position).First(n => Free(n) && n != truckAt && n != mineAt && !engine.UnitsAt(n).Any());
+        tank.Health = tank.Type.MaxHealth / 2;
+        Game.RefreshForTest();
+        Game.FocusForTest(engineer.Position, 14f, -50f);
+        await Frames(2);
+        await Click(engineer.Position);
+        await Seconds(0.5f);
+        Check(Game.EngineerWrenchCount > 0 && Game.WorkHexes.Contains(bridge),
+            $"Special: the engineer shows the wrench over the tank and the bridge it can blow up ({Game.EngineerWrenchCount} wrenches)");
+        await Shot("special_engineer_wrench");
+
+        // The bridge: a double click on it blows it up.
+        await Click(bridge, alt: true);
+        await AwaitIdle();
+        await Seconds(1f);
+        Check(engine.IsBridgeDestroyed(bridge), "Special: the engineer blows up the bridge");
+        Game.FocusForTest(bridge, 14f, -50f);
+        await Frames(4);
+        await Shot("special_bridge_destroyed");
+
+        // The scan: the second team finds the Russian mine.
+        var scanner = engine.Units.First(u => u.Position == scanAt && u.Type.Class == UnitClass.Engineer);
+        Game.FocusForTest(scanAt, 16f, -55f);
+        await Frames(2);
+        await Game.CommandForTest(new ScanMinesCommand(scanner.Id));
+        await Seconds(1.5f);
+        var mine = engine.MineAt(mineAt);
+        Check(mine is not null && engine.IsMineVisible(mine, 0) && Game.Board.MineCount == 1, "Special: the scan shows the enemy mine");
+        await Shot("special_mine_scan");
     }
 
     /// <summary>

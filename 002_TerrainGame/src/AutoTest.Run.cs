@@ -166,9 +166,10 @@ public partial class AutoTest : Node
             {
                 if (condition()) return;
             }
-            catch (NullReferenceException)
+            catch (Exception e) when (e is NullReferenceException or ObjectDisposedException)
             {
-                // A condition that reads a screen not built yet counts as not met.
+                // A condition that reads a screen not built yet, or one already freed, counts as
+                // not met.
             }
             if (Time.GetTicksMsec() > end)
                 throw new TimeoutException($"Waited {timeoutSeconds:0} s for {what}");
@@ -196,14 +197,15 @@ public partial class AutoTest : Node
 
     /// <summary>
     /// A left click on the hex, aimed at its screen point; alt makes it a double click, which
-    /// gives the selected unit its order. A hex outside the view is brought to the middle first.
-    /// A single click is given the time the game waits before it selects on an occupied hex.
+    /// gives the selected unit its order. A hex outside the view or under a window is brought
+    /// to the middle first. A single click is given the time the game waits before it selects
+    /// on an occupied hex.
     /// </summary>
     private async Task Click(HexCoord hex, bool alt = false)
     {
         var rig = Game.Rig;
-        if (!GetViewport().GetVisibleRect().Grow(-60f).HasPoint(Game.ScreenPosition(hex))
-            || rig.Camera.IsPositionBehind(HexLayout.Top(Game.Engine.Map, hex)))
+        if (!GetViewport().GetVisibleRect().HasPoint(Game.ScreenPosition(hex))
+            || rig.Camera.IsPositionBehind(HexLayout.Top(Game.Engine.Map, hex)) || UnderWindow(Game.ScreenPosition(hex)))
         {
             rig.FocusOn(HexLayout.Center(hex), rig.Yaw, rig.Distance, 0f);
             await Frames(2);
@@ -215,6 +217,14 @@ public partial class AutoTest : Node
         await Frames(2);
         if (!alt)
             await Seconds(0.35f / GameScreen.AnimationSpeed);
+    }
+
+    /// <summary>Whether a control that keeps the mouse to itself lies at the screen point; the
+    /// pointer is moved there to find out.</summary>
+    private bool UnderWindow(Vector2 at)
+    {
+        GetViewport().PushInput(new InputEventMouseMotion { Position = at, GlobalPosition = at }, true);
+        return GetViewport().GuiGetHoveredControl() is { MouseFilter: Control.MouseFilterEnum.Stop };
     }
 
     /// <summary>Moves the pointer onto the hex and lets a frame pass.</summary>

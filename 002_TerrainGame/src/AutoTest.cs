@@ -373,9 +373,9 @@ public partial class AutoTest
             new MapBuilding(BuildingType.Headquarters, 38, 38, 1)
         };
         // Index 41 is row 1, column 1 (1*40+1), and index 38+40*38 is row 38, column 38. These are
-        // the two headquarters hexes, and both get a flat mountain tile.
-        tiles[41] = new Tile(TerrainType.Mountain, Elevation.Flat);
-        tiles[38 + 40 * 38] = new Tile(TerrainType.Mountain, Elevation.Flat);
+        // the two headquarters hexes, and both get a flat city tile, as buildings stand on.
+        tiles[41] = new Tile(TerrainType.City, Elevation.Flat);
+        tiles[38 + 40 * 38] = new Tile(TerrainType.City, Elevation.Flat);
         // Alternate the owner's nation so that the land units of both nations stand on the map.
         var infantry = _main.UnitTypes.Where(t => t.Domain == Domain.Land).ToList();
         var units = new List<MapUnit>();

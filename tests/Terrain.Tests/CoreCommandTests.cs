@@ -1,3 +1,7 @@
+/*
+ * Each command kind through GameEngine on a small MapDraft board with units placed where the rules
+ * under test need them: what it changes, and the refusal of a forbidden one.
+ */
 using Terrain.Core;
 using Xunit;
 

@@ -1,3 +1,7 @@
+/*
+ * Whole games and their files: every MapLibrary map played by SimpleAi turn by turn to a winner,
+ * map JSON round trips and MapDraft validation, and a saved snapshot restored mid-turn.
+ */
 using Terrain.Core;
 using Terrain.Core.Ai;
 using Xunit;
@@ -43,7 +47,7 @@ public class CoreGameTests
         var engine = Start(id).Engine;
         Play(engine, 80);
         Assert.NotNull(engine.Winner);
-        Assert.All(engine.Players.Where(p => engine.Players[p.Index].Nation != engine.Winner), p => Assert.True(p.Eliminated));
+        Assert.All(engine.Players.Where(p => p.Nation != engine.Winner), p => Assert.True(p.Eliminated));
     }
 
     [Fact]

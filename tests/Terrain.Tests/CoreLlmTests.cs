@@ -1,3 +1,7 @@
+/*
+ * LlmAi against an OpenAI-compatible chat server that the test runs on 127.0.0.1, reached through
+ * LlmProviders.CreateClient: a planned turn from the server's answers, and a failing server.
+ */
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -66,15 +70,18 @@ public class CoreLlmTests
     [Fact]
     public async Task LlmAiPlaysATurnFromTheServersAnswers()
     {
-        // The server takes the last offered move of each unit and orders two infantry at every factory.
+        // The server holds transports, takes the last offered move of every other unit to a tile no other
+        // unit took, and orders two infantry at every factory.
         var chosen = new Dictionary<int, HexCoord>();
         using var server = new CoreChatServer((schema, prompt) => schema switch
         {
             "strategy" => (200, """{"strategy": "Take the south.", "priority": "capture_buildings", "focusX": 6, "focusY": 9}"""),
             "assignments" => (200, new JsonObject { ["assignments"] = new JsonArray(prompt[prompt.IndexOf("## Options")..].Split("\nunit ").Skip(1).Select(block =>
             {
-                var move = Regex.Matches(block, @"^  (\S+): move to \((\d+),(\d+)\)", RegexOptions.Multiline)[^1].Groups;
                 var id = int.Parse(block[..block.IndexOf(':')]);
+                if (block.Contains("(Transport)")) return (JsonNode)new JsonObject { ["unitId"] = id, ["optionId"] = "hold" };
+                var move = Regex.Matches(block, @"^  (\S+): move to \((\d+),(\d+)\)", RegexOptions.Multiline)
+                    .Last(m => !chosen.Any(c => c.Key != id && c.Value == CoreBoard.H(int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value)))).Groups;
                 chosen[id] = CoreBoard.H(int.Parse(move[2].Value), int.Parse(move[3].Value));
                 return (JsonNode)new JsonObject { ["unitId"] = id, ["optionId"] = move[1].Value };
             }).ToArray()) }.ToJsonString()),
@@ -98,6 +105,13 @@ public class CoreLlmTests
         engine.Until(GamePhase.Action, 0);
         Assert.Equal(new BuildCommand(3, "ua_infantry", null), Assert.Single(await TurnAsync(ai, engine)));
         Assert.Equal(("Build infantry.", 6), (ai.Strategy, engine.OccupiedSlots(CoreBoard.H(2, 2))));
+
+        // Next round the passengers are the model's to move as well.
+        engine.Until(GamePhase.Movement, 0);
+        chosen.Clear();
+        var moves = (await TurnAsync(ai, engine)).Cast<MoveCommand>().ToList();
+        Assert.Empty(truck.Cargo);
+        Assert.Equal(chosen.OrderBy(c => c.Key), moves.Select(m => KeyValuePair.Create(m.UnitId, m.Destination)).OrderBy(c => c.Key));
         Assert.Null(ai.Failure);
     }
 

@@ -1,3 +1,7 @@
+/*
+ * Two-part planned rounds: PlanningScheduler runs a PlanSession per player, PlanningRound validates
+ * and resolves the plans, MovementResolver settles moves that compete for a hex.
+ */
 using Terrain.Core;
 using Terrain.Core.Ai;
 using Xunit;

@@ -330,10 +330,10 @@ public sealed class LlmAi : IAiPlayer
         Func<GameEngine, UnitState, IReadOnlyList<LlmOption>> optionsFor, CancellationToken cancellationToken)
     {
         var me = engine.CurrentPlayer.Index;
-        // Only own units still able to move or act; in movement, units whose MovePointsLeft
-        // already has a value are left out. Units with a single option, only hold or none, are
-        // dropped since there is nothing to choose.
-        var candidates = engine.Units
+        // Only own units still able to move or act, carried ones included so they can get off;
+        // in movement, units whose MovePointsLeft already has a value are left out. Units with a
+        // single option, only hold or none, are dropped since there is nothing to choose.
+        var candidates = engine.AllUnits()
             .Where(u => u.Owner == me)
             .Where(u => engine.Phase == GamePhase.Movement ? engine.CanMove(u) && !u.MovePointsLeft.HasValue : engine.CanAct(u))
             .Select(u => (unit: u, options: optionsFor(engine, u)))
