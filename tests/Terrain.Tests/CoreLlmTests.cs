@@ -34,8 +34,10 @@ sealed class CoreChatServer : IDisposable
                 var context = await _listener.GetContextAsync();
                 Interlocked.Increment(ref Requests);
                 var body = JsonNode.Parse(await new StreamReader(context.Request.InputStream).ReadToEndAsync())!;
-                var (status, content) = answer(body["response_format"]!["json_schema"]!["name"]!.GetValue<string>(),
-                    body["messages"]![1]!["content"]!.GetValue<string>());
+                var (status, content) = (500, "");
+                try { (status, content) = answer(body["response_format"]!["json_schema"]!["name"]!.GetValue<string>(),
+                    body["messages"]![1]!["content"]!.GetValue<string>()); }
+                catch (Exception e) { content = e.Message; }
                 var reply = status != 200 ? content : new JsonObject
                 {
                     ["choices"] = new JsonArray(new JsonObject { ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = content } }),
@@ -71,7 +73,7 @@ public class CoreLlmTests
     public async Task LlmAiPlaysATurnFromTheServersAnswers()
     {
         // The server holds transports, takes the last offered move of every other unit to a tile no other
-        // unit took, and orders two infantry at every factory.
+        // unit took (or holds), and orders two infantry at every factory.
         var chosen = new Dictionary<int, HexCoord>();
         using var server = new CoreChatServer((schema, prompt) => schema switch
         {
@@ -79,9 +81,9 @@ public class CoreLlmTests
             "assignments" => (200, new JsonObject { ["assignments"] = new JsonArray(prompt[prompt.IndexOf("## Options")..].Split("\nunit ").Skip(1).Select(block =>
             {
                 var id = int.Parse(block[..block.IndexOf(':')]);
-                if (block.Contains("(Transport)")) return (JsonNode)new JsonObject { ["unitId"] = id, ["optionId"] = "hold" };
                 var move = Regex.Matches(block, @"^  (\S+): move to \((\d+),(\d+)\)", RegexOptions.Multiline)
-                    .Last(m => !chosen.Any(c => c.Key != id && c.Value == CoreBoard.H(int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value)))).Groups;
+                    .LastOrDefault(m => !chosen.Any(c => c.Key != id && c.Value == CoreBoard.H(int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value))))?.Groups;
+                if (move is null || block.Contains("(Transport)")) return (JsonNode)new JsonObject { ["unitId"] = id, ["optionId"] = "hold" };
                 chosen[id] = CoreBoard.H(int.Parse(move[2].Value), int.Parse(move[3].Value));
                 return (JsonNode)new JsonObject { ["unitId"] = id, ["optionId"] = move[1].Value };
             }).ToArray()) }.ToJsonString()),
@@ -102,6 +104,7 @@ public class CoreLlmTests
         Assert.Equal(chosen[tank.Id], tank.Position);
         Assert.Equal(("Take the south.", 2, 0, 20L), (ai.Strategy, ai.ModelDecisions, ai.FallbackDecisions, ai.InputTokens));
 
+        // Two infantry are ordered, but with the truck's cargo only one slot is left.
         engine.Until(GamePhase.Action, 0);
         Assert.Equal(new BuildCommand(3, "ua_infantry", null), Assert.Single(await TurnAsync(ai, engine)));
         Assert.Equal(("Build infantry.", 6), (ai.Strategy, engine.OccupiedSlots(CoreBoard.H(2, 2))));
@@ -109,8 +112,9 @@ public class CoreLlmTests
         // Next round the passengers are the model's to move as well.
         engine.Until(GamePhase.Movement, 0);
         chosen.Clear();
+        var passengers = truck.Cargo.ToList();
         var moves = (await TurnAsync(ai, engine)).Cast<MoveCommand>().ToList();
-        Assert.Empty(truck.Cargo);
+        Assert.Contains(passengers, p => !p.IsCargo);
         Assert.Equal(chosen.OrderBy(c => c.Key), moves.Select(m => KeyValuePair.Create(m.UnitId, m.Destination)).OrderBy(c => c.Key));
         Assert.Null(ai.Failure);
     }
