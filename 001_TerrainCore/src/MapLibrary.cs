@@ -380,7 +380,7 @@ public static class MapLibrary
         var b = new MapBuilder("archipelago", "Archipelago", 30, 30, 402);
         b.PointSymmetric(1);
         b.Landscape(0.62, 0.55, 0.85, 0.70, 0.90);
-        // A band of shallows and reef with islands reached by two bridge lines.
+        // A band of sea, deep in its middle, with islands reached by two bridge lines.
         for (int r = 7; r < 15; r++) for (int c = 0; c < 30; c++) b.Set(c, r, r >= 11 && c > 8 && c < 22 ? TerrainType.DeepSea : TerrainType.Sea);
         // Island patches come after the water loop so they replace DeepSea or Sea. Moving them
         // before it would let the loop overwrite them.
@@ -559,7 +559,7 @@ public static class MapLibrary
         b.Patch(TerrainType.Meadow, 7, 22, 1); b.Patch(TerrainType.Meadow, 25, 24, 2);
         b.Patch(TerrainType.SandDesert, 21, 22, 1);
         b.Patch(TerrainType.Scrub, 42, 22, 1); b.Hills(42, 22, 0, Elevation.Hill);
-        // Causeways are drawn after the water band, so their Bridge tiles replace Reef. The single
+        // Causeways are drawn after the water band, so their Bridge tiles replace Sea. The single
         // Bridge tiles at row 24 extend each one.
         b.Line(TerrainType.Bridge, 0, (7, 19), (7, 21));               // west causeway
         b.Line(TerrainType.Bridge, 0, (42, 19), (42, 21));             // east one mirrors it
@@ -635,7 +635,7 @@ public static class MapLibrary
         b.PointSymmetric(3, 4, 5);   // three pairs, each a mirror
         b.Landscape(0.6, 0.54, 0.78, 0.70, 0.86);
 
-        // West coast: shallows and reef along the board edge.
+        // West coast: deep sea along the board edge, sea nearer the shore.
         for (int r = 0; r < 30; r++) for (int c = 0; c < 6 + (r % 7 < 3 ? 1 : 0); c++) b.Set(c, r, c < 3 ? TerrainType.DeepSea : TerrainType.Sea);
         b.Patch(TerrainType.Sea, 6, 22, 3);
         // The river with its three fords.

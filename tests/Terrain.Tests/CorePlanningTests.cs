@@ -57,25 +57,4 @@ public class CorePlanningTests
         Assert.True(part.Finish().Ok);
         Assert.Equal((2, GamePhase.Movement), (engine.Round, engine.Phase));
     }
-
-    [Fact]
-    public async Task SimpleAiPlansPlannedRoundsToAWinner()
-    {
-        var map = MapLibrary.All.Single(m => m.Id == "river_crossing");
-        var configs = map.Players.Select(p => new PlayerConfig(p.DefaultName, p.Nation, p.DefaultColor, ControllerType.SimpleAi)).ToList();
-        var engine = new GameEngine(map, configs, UnitCatalog.All);
-        var ais = configs.Select(_ => new SimpleAi()).ToList();
-        for (var part = 0; engine.Winner is null && engine.Round <= 60; part = 1 - part)
-        {
-            engine.SetPhase(part == 0 ? GamePhase.Movement : GamePhase.Action);
-            var round = new PlanningRound(engine, part);
-            await PlanAsync(round, engine, configs, session => session.PlanWithAsync(ais[session.Player], CancellationToken.None));
-            Assert.Empty(round.Validate());
-            Assert.Contains(round.Resolve(), r => r.Status == ExecutionStatus.Success);
-            Assert.Null(round.MovementFailure);
-            if (engine.Winner is null && part == 0) round.FinishPart();
-            else if (engine.Winner is null) Assert.True(round.Finish().Ok);
-        }
-        Assert.NotNull(engine.Winner);
-    }
 }

@@ -248,13 +248,17 @@ public sealed class DataTests : IDisposable
                 CREATE TABLE unit_types (id TEXT PRIMARY KEY, name, name_de, nation, class, domain, profile, max_health,
                     pierce_damage, blast_damage, min_range, max_range, pierce_armor, blast_armor, weight, move, cost, targets,
                     is_ranged, transport_count, transport_weight, move_sound, source);
-                INSERT INTO unit_types VALUES ('gone','Gone','Weg','Ukraine','Infantry','Land','Foot',1,1,1,1,1,1,1,1,1,1,1,0,0,0,'','');
+                INSERT INTO unit_types VALUES ($id,$n,$n,$nation,$class,$domain,$profile,$one,$one,$one,$one,$one,$one,$one,$one,$one,$one,$one,$zero,$zero,$zero,$e,$e);
                 CREATE TABLE player_configs (map_id TEXT NOT NULL, slot INTEGER NOT NULL, name TEXT NOT NULL, color TEXT NOT NULL,
                     controller TEXT NOT NULL, PRIMARY KEY (map_id, slot));
-                INSERT INTO player_configs VALUES ('delta', 0, 'Red', '#f00', 'Human');
+                INSERT INTO player_configs VALUES ($map, $zero, $red, $color, $human);
                 CREATE TABLE llm_configs (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT NOT NULL, provider TEXT NOT NULL, url TEXT NOT NULL, model TEXT NOT NULL);
-                INSERT INTO llm_configs (name, provider, url, model) VALUES ('Local', 'ollama', 'http://127.0.0.1:11434', 'llama');
+                INSERT INTO llm_configs (name, provider, url, model) VALUES ($name, $provider, $url, $model);
                 """;
+            foreach (var (name, value) in new (string, object)[] { ("$id", "gone"), ("$n", "Gone"), ("$nation", "Ukraine"), ("$class", "Infantry"),
+                ("$domain", "Land"), ("$profile", "Foot"), ("$one", 1), ("$zero", 0), ("$e", ""), ("$map", "delta"), ("$red", "Red"),
+                ("$color", "#f00"), ("$human", "Human"), ("$name", "Local"), ("$provider", "ollama"), ("$url", "http://127.0.0.1:11434"), ("$model", "llama") })
+                command.Parameters.AddWithValue(name, value);
             command.ExecuteNonQuery();
         }
         using var db = new GameDatabase(old);

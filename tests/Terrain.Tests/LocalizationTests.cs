@@ -20,6 +20,10 @@ public class LocalizationTests
             var en = CultureInfo.GetCultureInfo("en");
             Assert.Equal(string.Format(en, Localization.TextIn("en", "hud.round")!, 1234.5), Localization.T("hud.round", 1234.5));
             Assert.Contains("1234.5", Localization.T("hud.round", 1234.5));
+            // Another language answers in its own words and formats in its own culture.
+            Localization.Language = "de";
+            Assert.Equal("Deutsch", Localization.T("language.name"));
+            Assert.Contains("1234,5", Localization.T("hud.round", 1234.5));
             // A code with no locale selects English and its culture.
             Localization.Language = "xx";
             Assert.Equal("en", Localization.Language);

@@ -9,14 +9,13 @@ namespace Terrain.Game;
 public partial class AutoTest
 {
     /// <summary>
-    /// LlmAi plays its first turn, a movement turn, against the stand-in of the smoke runs, once
-    /// over each wire: strategy and unit assignments are asked for, and every command it gives is
+    /// LlmAi plays its first turn, a movement turn, against the stand-in of the smoke runs, over
+    /// the Anthropic wire (the OpenAI-compatible one is played in CoreLlmTests): strategy and unit assignments are asked for, and every command it gives is
     /// accepted by the rules.
     /// </summary>
     public class StandInServerTests
     {
         [Theory]
-        [InlineData("lmstudio", StandInServer.OpenAiModel, "openai")]
         [InlineData("anthropic", StandInServer.ClaudeModel, "claude")]
         public async Task LlmAiPlaysATurnAgainstTheStandIn(string provider, string model, string api)
         {

@@ -14,7 +14,7 @@ public static class LlmProviders
         new("openai", "OpenAI", LlmApiKind.OpenAiCompatible, "https://api.openai.com/v1", true, ["low", "medium", "high"]),
         new("openrouter", "OpenRouter", LlmApiKind.OpenAiCompatible, "https://openrouter.ai/api/v1", true, ["low", "medium", "high"]),
         new("anthropic", "Anthropic", LlmApiKind.Anthropic, "https://api.anthropic.com", true, ["low", "medium", "high"]),
-        new("custom", "Custom", LlmApiKind.OpenAiCompatible, "http://localhost:8080/v1", false, ["off", "on"]),
+        new("custom", "Custom", LlmApiKind.OpenAiCompatible, "http://localhost:8080/v1", false, ["low", "medium", "high"]),
     ];
 
     public static LlmProvider Get(string id) => All.FirstOrDefault(p => p.Id == id) ?? All.First(p => p.Id == "custom");

@@ -396,8 +396,7 @@ public sealed class OpenAiCompatibleClient : ILlmClient
             if (!shown.IsSuccessStatusCode) return new LlmReasoningOptions(LlmProviders.Get(_provider).Reasoning, null, false);
             var response = JsonNode.Parse(
                 await shown.Content.ReadAsStringAsync(cancellationToken));
-            // The capability checks are tried in order and the first match decides the field and
-            // its off/on pair.
+            // The capability checks are tried in order and the first match decides the off/on pair.
             if (Strings(response?["capabilities"]).Contains("thinking"))
                 return new LlmReasoningOptions(["none", "medium"], null, true);
             if (Strings(response?["capabilities"]).Contains("enable_thinking"))
