@@ -150,13 +150,13 @@ public partial class AutoTest : Node
         await Seconds(1f);
 
         // Tokens: not drawn at all before the model has produced a figure
-        Check(GameScreen.TokenLine(0, 0, 5) == "", "Tokens: without figures from the model nothing is shown");
+        Check(GameScreen.TokenLine(0, 0, 5, false) == "", "Tokens: without figures from the model nothing is shown");
         // A zero second argument must not produce a rate; a "0.0" in the text would mean one was
         // computed anyway.
-        Check(!GameScreen.TokenLine(1200, 0, 5).Contains("0.0"), "Tokens: without output there is no rate (" + GameScreen.TokenLine(1200, 0, 5) + ")");
+        Check(!GameScreen.TokenLine(1200, 0, 5, false).Contains("0.0"), "Tokens: without output there is no rate (" + GameScreen.TokenLine(1200, 0, 5, false) + ")");
         // With 100 and 5 the line must contain 20, which is the second argument divided by the
         // third.
-        Check(GameScreen.TokenLine(1200, 100, 5).Contains("20"), "Tokens: with figures the rate shows (" + GameScreen.TokenLine(1200, 100, 5) + ")");
+        Check(GameScreen.TokenLine(1200, 100, 5, false).Contains("20"), "Tokens: with figures the rate shows (" + GameScreen.TokenLine(1200, 100, 5, false) + ")");
         // Three 16:10 or 16:9 sizes of falling width plus a taller 1024 x 900, so both narrow and
         // tall windows are covered.
         foreach (var size in new[] { new Vector2I(1600, 900), new Vector2I(1280, 800), new Vector2I(1024, 640), new Vector2I(1024, 900) })

@@ -2,11 +2,11 @@
  * Runs each match: InitializeMatchAsync prepares portraits for the nations in play, gives every
  * non-human seat a controller, restores carried statistics and the opening view, then starts
  * either the planned-round loop or BeginTurnAsync, which hands computer turns to RunAiTurnAsync.
- * RunAiTurnAsync asks the current player's
- * controller for commands on a background task, executes and animates each accepted one, and
- * leaves once the player, phase or round changes or a winner appears. A turn that advanced nothing
- * is ended by the screen itself, and the method then awaits BeginTurnAsync for the next player. Busy,
- * _aiActing and the _exit token are shared by the turn loop and the HUD.
+ * RunAiTurnAsync asks the current player's controller for commands on a background task, executes
+ * and animates each accepted one, and leaves once the player, phase or round changes or a winner
+ * appears. A turn that advanced nothing is ended by the screen itself, and the method then awaits
+ * BeginTurnAsync for the next player. Busy, _aiActing and the _exit token are shared by the turn
+ * loop and the HUD.
  */
 namespace Terrain.Game;
 

@@ -434,7 +434,7 @@ public partial class GameScreen : Node
     }
 
     /// <summary>The token summary: input, output and output rate, separated by commas.</summary>
-    public static string TokenLine(long input, long output, double seconds, bool estimated = false)
+    public static string TokenLine(long input, long output, double seconds, bool estimated)
     {
         // When the counts are estimated, the output figures get a "≈" prefix; input is never
         // marked.

@@ -185,7 +185,6 @@ public partial class GameScreen : Node
     /// <summary>Whose replay is playing right now, null when none is (tests).</summary>
     public int? ReplayingForTest { get; private set; }
 
-
     /// <summary>Human players' units with a planned way that an enemy shot at.</summary>
     HashSet<int> ReplayUnits(
         PlanningRound round,
