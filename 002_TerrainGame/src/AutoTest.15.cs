@@ -78,7 +78,7 @@ public partial class AutoTest : Node
                     // button is disabled.
                     var firstSlot = Game.SlotGrid.GetChildren().OfType<Button>().First(b => !b.Disabled);
                     // The depot window lists its slots; choosing one shows no unit properties.
-                    Check(_storeMode || Game.PanelText.Contains("Stellplätze"), "Step 6: depot shows its slots");
+                    Check(_storeMode || Game.PanelText.Contains(Localization.T("panel.slots").Split('{')[0].Trim()), "Step 6: depot shows its slots");
                     // Occupied slots are the enabled flat buttons, and each must carry a
                     // TextureRect child as its badge.
                     Check(Game.SlotGrid.GetChildren().OfType<Button>().Count() == 6, "Step 6: six slots are shown");
@@ -92,7 +92,7 @@ public partial class AutoTest : Node
                     firstSlot.EmitSignal(BaseButton.SignalName.Pressed);
                     await Frames(2);
 
-                    Check((_storeMode || Game.PanelText.Contains("Stellplätze"))
+                    Check((_storeMode || Game.PanelText.Contains(Localization.T("panel.slots").Split('{')[0].Trim()))
                           && Game.SlotGrid.GetChildren().OfType<Button>().Count() == 6
                           && !Game.PanelText.Contains(Localization.T("panel.health"))
                           && !Game.PanelText.Contains(Localization.T("panel.damage")),
@@ -195,7 +195,7 @@ public partial class AutoTest : Node
                     if (!attackShown)
                     {
                         Check(Game.TargetHexes.Contains(enemy.Position), "Step 5: target in range is marked");
-                        Check(_storeMode || Game.PanelText.Contains("Angriffsvorschau"), "Step 5: hovering shows the attack preview");
+                        Check(_storeMode || Game.PanelText.Contains(Localization.T("panel.preview")), "Step 5: hovering shows the attack preview");
                         await Shot("07_attack_preview");
                     }
 
