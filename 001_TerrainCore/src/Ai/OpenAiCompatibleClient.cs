@@ -370,6 +370,9 @@ public sealed class OpenAiCompatibleClient : ILlmClient
         return tail[start..(end + 1)];
     }
 
+    /// <summary>The provider's own levels, for a server that reports none; marked as not reported.</summary>
+    private LlmReasoningOptions ProviderLevels => new(LlmProviders.Get(_provider).Reasoning, null, false);
+
     /// <summary>
     /// Asks Ollama whether a model needs its own think state spelled out.
     /// Its thinking models default to `think: true` and overthink JSON a
@@ -393,7 +396,7 @@ public sealed class OpenAiCompatibleClient : ILlmClient
             using var shown = await _http.SendAsync(message, cancellationToken);
             // A server that answers this route with an error status ends probing here and reports
             // the provider's own levels as not reported.
-            if (!shown.IsSuccessStatusCode) return new LlmReasoningOptions(LlmProviders.Get(_provider).Reasoning, null, false);
+            if (!shown.IsSuccessStatusCode) return ProviderLevels;
             var response = JsonNode.Parse(
                 await shown.Content.ReadAsStringAsync(cancellationToken));
             // The capability checks are tried in order and the first match decides the off/on pair.
@@ -414,7 +417,7 @@ public sealed class OpenAiCompatibleClient : ILlmClient
         {
             using var models = await _http.GetAsync(
                 Root + "/api/v0/models", cancellationToken);
-            if (!models.IsSuccessStatusCode) return new LlmReasoningOptions(LlmProviders.Get(_provider).Reasoning, null, false);
+            if (!models.IsSuccessStatusCode) return ProviderLevels;
             var response = JsonNode.Parse(
                 await models.Content.ReadAsStringAsync(cancellationToken));
             var entry = response?["data"]?.AsArray().FirstOrDefault(
@@ -423,7 +426,7 @@ public sealed class OpenAiCompatibleClient : ILlmClient
                 return new LlmReasoningOptions(["none", "medium"], null, true);
             using var state = await _http.GetAsync(
                 Root + "/api/v1/models", cancellationToken);
-            if (!state.IsSuccessStatusCode) return new LlmReasoningOptions(LlmProviders.Get(_provider).Reasoning, null, false);
+            if (!state.IsSuccessStatusCode) return ProviderLevels;
             response = JsonNode.Parse(
                 await state.Content.ReadAsStringAsync(cancellationToken));
             // A model matches by its key or by the id of any loaded instance of it.
@@ -441,7 +444,7 @@ public sealed class OpenAiCompatibleClient : ILlmClient
         {
             // Some OpenAI-compatible servers do not expose LM Studio routes either.
         }
-        return new LlmReasoningOptions(LlmProviders.Get(_provider).Reasoning, null, false);
+        return ProviderLevels;
     }
 
     /// <summary>Every model id the endpoint advertises; embedding models never generate an answer.</summary>
