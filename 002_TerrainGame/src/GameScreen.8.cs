@@ -228,7 +228,7 @@ public partial class GameScreen
 
             var player = session.Players[record.Activity.PlayerIndex];
             // Failed records and records without events are not animated.
-            if (record.Status != ExecutionStatus.Success || record.Events.Count == 0)
+            if (!IsPresented(record))
             {
                 continue;
             }

@@ -216,7 +216,7 @@ public partial class GameScreen : Node
             var droneStrike = records.Where(r =>
                 r.Activity.Kind == ActivityKind.Move && r.Activity.UnitId == drone && r.Events.Count > 0).ToList();
             var fireBall = records.Where(r =>
-                FireBallFor(r) == target && r.Status == ExecutionStatus.Success && r.Events.Count > 0).ToList();
+                FireBallFor(r) == target && IsPresented(r)).ToList();
             var strikes = records.Where(r => r.Activity.Kind == ActivityKind.Attack
                 && ShotAt(r) == target).ToList();
             var hostile = records.Any(r => r.Activity.Kind == ActivityKind.Attack &&
