@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Terrain.Game;
 using Xunit;
 
@@ -5,10 +6,27 @@ namespace Terrain.Tests;
 
 /// <summary>
 /// The Godot-free pieces of 002_TerrainGame: the Markdown to BBCode conversion the reasoning
-/// window shows an LLM player's notes with.
+/// window shows an LLM player's notes with, and the start that project.godot gives Godot.
 /// </summary>
 public class GameTests
 {
+    [Fact]
+    public void ProjectStartsMainAsItsMainScene()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (root != null && !File.Exists(Path.Combine(root.FullName, "Terrain.sln"))) root = root.Parent;
+        var game = Path.Combine(root!.FullName, "002_TerrainGame");
+        string Res(string path) => Path.Combine(game, path["res://".Length..]);
+        var project = File.ReadAllText(Path.Combine(game, "project.godot"));
+        // Godot runs no project without a main scene; an autoload of Main beside it would make a second Main.
+        Assert.DoesNotContain("[autoload]", project);
+        var scene = File.ReadAllText(Res(Regex.Match(project, @"(?m)^run/main_scene=""(res://[^""]+)""").Groups[1].Value));
+        var script = Regex.Match(scene, @"\[ext_resource type=""Script"" path=""([^""]+)"" id=""([^""]+)""\]");
+        Assert.Equal("res://src/Main.cs", script.Groups[1].Value);
+        Assert.Matches(@"\[node name=""Main"" type=""Node""\]\s*script = ExtResource\(""" + Regex.Escape(script.Groups[2].Value) + @"""\)", scene);
+        Assert.Contains("public partial class Main : Node", File.ReadAllText(Res(script.Groups[1].Value)));
+    }
+
     [Fact]
     public void MarkdownBecomesBbcode()
     {
