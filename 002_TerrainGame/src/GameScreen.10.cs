@@ -110,6 +110,7 @@ public partial class GameScreen : Node
         {
             _objectiveBox = Page(2);
             pages.AddChild(_objectiveBox);
+            FillObjectives();
         }
         // Runs after every page exists, because ShowTab touches all of them.
         ShowTab(PanelTab.Map);

@@ -4,9 +4,9 @@
  * per-player statistic rows as lambdas. BuildMapPage creates one title label and a fixed set of
  * hidden row labels per player, storing them in _statLabels for later filling. Objective text is
  * produced by BuildObjectiveList, which is shared by the panel tab (FillObjectives) and the modal
- * window. RefreshObjectives keeps board highlights and floating Label3D titles in step with each
- * objective's current step. AnnounceObjective calls RefreshObjectives after a step completes, so
- * the markers move on.
+ * window. RefreshObjectives keeps the tab, board highlights and floating Label3D titles in step with
+ * each objective's current step. AnnounceObjective calls RefreshObjectives after a step completes,
+ * so the markers move on.
  */
 using System;
 using System.Collections.Generic;
@@ -286,6 +286,7 @@ public partial class GameScreen : Node
     /// <summary>Objective spots and areas are highlighted on our map.</summary>
     private void RefreshObjectives()
     {
+        FillObjectives();
         // spots holds current step hexes, areas holds ring hexes, and alive holds the ids of
         // objectives that still have a current step.
         var spots = new List<HexCoord>();
