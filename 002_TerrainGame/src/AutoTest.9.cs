@@ -1,11 +1,11 @@
 /*
  * Plays both model services for the test run. Each request's body is read whole, its key is
- * checked, and its path and headers choose a 401, a model list, one model's metadata, a scripted
- * failure, or a decision answer. A request counts as Anthropic-shaped when it carries the
- * anthropic-version header, and as OpenAI-shaped otherwise. Decision requests are recorded into
- * the shared Schemas, Prompts, Systems and Reasoning lists under a lock on Schemas. Answer then
- * builds the scripted decision, which goes out either as one JSON body or as a list of frames
- * written by StreamAsync.
+ * checked, and its path and headers choose a 401, a model list, one model's metadata, an empty
+ * model details reply, a scripted failure, or a decision answer. A request counts as
+ * Anthropic-shaped when it carries the anthropic-version header, and as OpenAI-shaped otherwise.
+ * Decision requests are recorded into the shared Schemas, Prompts, Systems and Reasoning lists
+ * under a lock on Schemas. Answer then builds the scripted decision, which goes out either as one
+ * JSON body or as a list of frames written by StreamAsync.
  */
 using System;
 using System.Collections.Generic;
@@ -125,6 +125,11 @@ public partial class AutoTest
                 // reasoning as off or on, with on as the default.
                 reply = "{\"models\":[{\"type\":\"llm\",\"key\":\"MODEL_ID\",\"capabilities\":{\"vision\":false,\"trained_for_tool_use\":true,\"reasoning\":{\"allowed_options\":[\"off\",\"on\"],\"default\":\"on\"}}}]}"
                     .Replace("MODEL_ID", OpenAiModel);
+            }
+            else if (context.Request.Url.AbsolutePath == "/api/show")
+            {
+                // Ollama's model details: the empty reply names no capabilities, so a client goes
+                // on to LM Studio's model lists.
             }
             else if (claude && context.Request.Url.AbsolutePath.EndsWith("/models/" + ClaudeModel, StringComparison.Ordinal))
                 // A single model's metadata, with its capabilities.

@@ -42,5 +42,19 @@ public partial class AutoTest
             Assert.All(commands, c => Assert.IsType<MoveCommand>(c));
             Assert.Contains(engine.Units, u => before.TryGetValue(u.Id, out var from) && u.Position != from);
         }
+
+        /// <summary>
+        /// LM Studio's reasoning levels, as the LLM dialog loads them: the Ollama probe gets no
+        /// capabilities, and the levels come from the server's own model list.
+        /// </summary>
+        [Fact]
+        public async Task LmStudioReasoningLevelsComeFromTheServer()
+        {
+            using var server = new StandInServer("test-key");
+            var client = LlmProviders.CreateClient(new LlmSettings("lmstudio", StandInServer.Url, "test-key", StandInServer.OpenAiModel), timeout: TimeSpan.FromSeconds(10));
+            var levels = await client.ReasoningOptionsAsync(StandInServer.OpenAiModel);
+            Assert.Equal(["off", "on"], levels.Options);
+            Assert.True(levels.Reported);
+        }
     }
 }

@@ -382,8 +382,8 @@ public sealed class OpenAiCompatibleClient : ILlmClient
     public async Task<LlmReasoningOptions> ReasoningOptionsAsync(
         string model, CancellationToken cancellationToken = default)
     {
-        // The first probe asks the "/api/show" route for the model's capabilities. Only transport
-        // failures fall through to the second probe.
+        // The first probe asks the "/api/show" route for the model's capabilities. An answer that
+        // names none of them, and transport failures, fall through to the second probe.
         try
         {
             var body = new JsonObject { ["model"] = model };
@@ -434,7 +434,7 @@ public sealed class OpenAiCompatibleClient : ILlmClient
                 m => m?["key"]?.GetValue<string>() == model
                     || m?["loaded_instances"]?.AsArray().Any(
                         i => i?["id"]?.GetValue<string>() == model) == true);
-            var values = Strings(listed?["reasoning"]?["allowed_options"]);
+            var values = Strings(listed?["capabilities"]?["reasoning"]?["allowed_options"]);
             // An empty allowed_options list falls through to the provider's own levels, marked as
             // not reported by the server.
             if (values.Any())
