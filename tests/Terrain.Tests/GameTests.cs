@@ -13,9 +13,7 @@ public class GameTests
     [Fact]
     public void ProjectStartsMainAsItsMainScene()
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (root != null && !File.Exists(Path.Combine(root.FullName, "Terrain.sln"))) root = root.Parent;
-        var game = Path.Combine(root!.FullName, "002_TerrainGame");
+        var game = Path.Combine(LocalizationTests.RepoRoot(), "002_TerrainGame");
         string Res(string path) => Path.Combine(game, path["res://".Length..]);
         var project = File.ReadAllText(Path.Combine(game, "project.godot"));
         // Godot runs no project without a main scene; an autoload of Main beside it would make a second Main.

@@ -7,6 +7,15 @@ namespace Terrain.Tests;
 
 public class LocalizationTests
 {
+    /// <summary>The checkout's root folder, the one that holds Terrain.sln.</summary>
+    internal static string RepoRoot()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (root != null && !File.Exists(Path.Combine(root.FullName, "Terrain.sln"))) root = root.Parent;
+        Assert.NotNull(root);
+        return root.FullName;
+    }
+
     [Fact]
     public void LooksUpFormatsAndFallsBack()
     {
@@ -55,12 +64,10 @@ public class LocalizationTests
         keys.AddRange(MapLibrary.All.Select(m => "map." + m.Id));
         keys.AddRange(MapLibrary.All.SelectMany(m => m.Objectives).SelectMany(o => new[] { $"objective.{o.Key}.title", $"objective.{o.Key}.text" }));
         // Literal keys in the sources: T("…"), both arms of T(c ? "…" : "…"), TextIn(…, "…") and error codes.
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (root != null && !File.Exists(Path.Combine(root.FullName, "Terrain.sln"))) root = root.Parent;
-        Assert.NotNull(root);
+        var root = RepoRoot();
         var literal = new Regex(@"\bT\(\s*(?:[^;""]*\?\s*)?""([a-z][\w.]*\w)""(?:\s*:\s*""([a-z][\w.]*\w)"")?|TextIn\([^,]+,\s*""([a-z][\w.]*\w)""|""(error\.[a-z_]+)""");
         foreach (var part in new[] { "001_TerrainCore", "002_TerrainGame", "003_TerrainData", "004_TerrainLicensing" })
-            foreach (var file in Directory.EnumerateFiles(Path.Combine(root!.FullName, part), "*.cs", SearchOption.AllDirectories))
+            foreach (var file in Directory.EnumerateFiles(Path.Combine(root, part), "*.cs", SearchOption.AllDirectories))
                 foreach (Match m in literal.Matches(File.ReadAllText(file)))
                     keys.AddRange(m.Groups.Values.Skip(1).Where(g => g.Success).Select(g => g.Value));
         var missing = keys.Distinct().Where(k => Localization.TextIn("en", k) == null).ToList();
