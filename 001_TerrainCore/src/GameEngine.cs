@@ -985,7 +985,7 @@ public sealed class GameEngine
         // CanAct is checked before CanHit, so a unit that cannot act reports cannot_act even
         // against a valid target.
         if (attacker is null || target is null || !CanAct(attacker)) return ActionResult.Fail("error.cannot_act");
-        if (!CanHit(attacker, target)) return ActionResult.Fail("error.invalid_target");
+        if (target.IsCargo || !CanHit(attacker, target)) return ActionResult.Fail("error.invalid_target");
 
         var preview = PreviewAttack(attacker, target);     // the outcome is exactly the preview
         var events = new List<GameEvent>();

@@ -159,14 +159,18 @@ public class CoreCommandTests
     [Fact]
     public void UnitsBoardAndLeaveACarrier()
     {
-        var engine = CoreBoard.Create(CoreBoard.Ua("ua_kraz", 8, 8), CoreBoard.Ua("ua_infantry", 7, 8), CoreBoard.Ua("ua_t64bv", 9, 8));
-        var (truck, infantry, tank) = (engine.At(8, 8), engine.At(7, 8), engine.At(9, 8));
+        var engine = CoreBoard.Create(CoreBoard.Ua("ua_kraz", 8, 8), CoreBoard.Ua("ua_infantry", 7, 8), CoreBoard.Ua("ua_t64bv", 9, 8),
+            CoreBoard.Ru("ru_t72b3", 8, 11));
+        var (truck, infantry, tank, enemy) = (engine.At(8, 8), engine.At(7, 8), engine.At(9, 8), engine.At(8, 11));
         Assert.Equal("error.out_of_reach", engine.Move(tank.Id, truck.Position).Error);
 
         Assert.Contains(new UnitLoadedEvent(infantry.Id, truck.Id), engine.Move(infantry.Id, truck.Position).Events);
         Assert.Equal((truck, false), (infantry.Carrier, engine.Units.Contains(infantry)));
         Assert.True(engine.Move(truck.Id, CoreBoard.H(8, 10)).Ok);
         Assert.Equal(CoreBoard.H(8, 10), infantry.Position);
+        // Cargo is hit only through its carrier.
+        engine.Until(GamePhase.Action, 1);
+        Assert.Equal("error.invalid_target", engine.Attack(enemy.Id, infantry.Id).Error);
 
         engine.Until(GamePhase.Movement, 0);
         Assert.True(engine.Move(infantry.Id, CoreBoard.H(7, 10)).Ok);
