@@ -174,8 +174,8 @@ internal sealed class MapBuilder
                 }
                 else if (IsRoadLike(a0) || IsRoadLike(b0))
                 {
-                    if (a0 is TerrainType.River && !IsRoadLike(b0) ||
-                        b0 is TerrainType.River && !IsRoadLike(a0))
+                    if (a0 is TerrainType.River && b0 != TerrainType.Bridge ||
+                        b0 is TerrainType.River && a0 != TerrainType.Bridge)
                         throw new InvalidOperationException(
                             $"Map {_id}: road and river meet at {c},{r} and its image.");
                     // The higher-ranked surface wins, ties going to the top half; if the top-half
