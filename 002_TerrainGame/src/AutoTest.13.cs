@@ -390,9 +390,9 @@ public partial class AutoTest : Node
         // Continuing shows the human's planned move and waits for the others.
         GameScreen.AiPlanDelaySecondsForTest = 3.0f;
         _main.Lobby.ContinueButton.EmitSignal(BaseButton.SignalName.Pressed);
-        // The continued screen does not plan, so a half number above 0 serves as the sign that it
-        // is ready.
-        await WaitUntil(() => Game is { PartForTest: > 0 }, 60, "the continued game");
+        // The continued screen does not plan, so a status that names the thinking opponent serves
+        // as the sign that it is ready.
+        await WaitUntil(() => Game is { IsPlanning: false, StatusPlayerForTest: 1 }, 60, "the continued game");
         await Frames(10);
         GameScreen back = Game!;
         Check(!back.IsPlanning && back.SharedEngine.FindUnit(unit2.Id).Position == goal2Shared,
