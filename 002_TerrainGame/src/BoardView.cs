@@ -964,7 +964,7 @@ public partial class BoardView : Node3D
         {
             var at = HexLayout.Top(_map, hex);
             var tile = _map[hex];
-            if (tile.Terrain == TerrainType.Bridge) at.Y = 0.16f; // the deck's actual height
+            if (tile.Terrain == TerrainType.Bridge) at.Y = BridgeDeckLevel(hex) ?? BridgeMinLevel; // the deck's actual height
             // Heights keep layers apart. Target and Work sit 0.12 up, the Route 0.065 and other
             // fills 0.05, with 0.03 more on building hexes. Example: Reach on a building hex sits
             // at its top plus 0.08.
