@@ -549,9 +549,9 @@ public partial class LlmConfigDialog : Control
             {
                 return;
             }
-            // Removes the loading placeholder and hides the popup, so an empty, unusable list is
-            // not left open. `_modelsLoaded` is not set, so the next opening asks again.
-            ModelSelect.Clear();
+            // Replaces the loading placeholder with the earlier choice and hides the popup, so an
+            // unusable list is not left open. `_modelsLoaded` is not set, so the next opening asks again.
+            Fill(previous.Length > 0 ? new[] { previous } : Array.Empty<string>(), previous);
             ModelSelect.GetPopup().Hide();
             SetStatus(ErrorText(ex, _provider.Id), true);
         }
