@@ -142,8 +142,10 @@ namespace Terrain.Game
                 Vector3 d1 = new Vector3(Mathf.Cos(a1), 0, Mathf.Sin(a1));
                 // Side shade follows |cos a0|: faces toward ±X are darkened by 0.15, and faces
                 // toward ±Z by only 0.05.
-                Quad(bottom + d1 * bottomRadius, top + d1 * topRadius, top + d0 * topRadius,
-                     bottom + d0 * bottomRadius, color.Darkened(0.05f + 0.1f * Mathf.Abs(d0.X)));
+                // Starts at the top corners, so a cone's point, where the two top corners meet,
+                // is not the edge the normal is taken from.
+                Quad(top + d0 * topRadius, bottom + d0 * bottomRadius, bottom + d1 * bottomRadius,
+                     top + d1 * topRadius, color.Darkened(0.05f + 0.1f * Mathf.Abs(d0.X)));
                 // Only the top is capped, as a fan from its centre. A topRadius of 0 leaves an
                 // open cone point, and the bottom is never capped.
                 if (topRadius > 0f)
@@ -172,7 +174,9 @@ namespace Terrain.Game
                 var v1 = new Vector3(Mathf.Cos(a1), Mathf.Sin(a1), 0);
                 // Shade follows the sine of the angle: the +Y side keeps full colour, and the -Y
                 // side is darkened by 0.24.
-                Quad(near + v1 * radius, far + v1 * topFar, far + v0 * topFar, near + v0 * radius,
+                // Starts at the far corners, so a pointed end, where the two far corners meet, is
+                // not the edge the normal is taken from.
+                Quad(far + v0 * topFar, near + v0 * radius, near + v1 * radius, far + v1 * topFar,
                      color.Darkened(0.12f - 0.12f * v0.Y));
                 // The +Z cap is drawn every segment. The -Z cap is drawn only when its radius is
                 // positive, so an endRadius of 0 gives a pointed end.
@@ -205,7 +209,12 @@ namespace Terrain.Game
                     // Bands darken from the top down; with 6 rings the lowest band is darkened by
                     // 0.28·5/6 ≈ 0.23.
                     Color shade = color.Darkened(0.28f * r / rings);
-                    Quad(Point(r + 1, s), Point(r + 1, s + 1), Point(r, s + 1), Point(r, s), shade);
+                    // The lowest band starts its corners one step on, so the normal is not taken
+                    // from the two corners that meet at the -Y pole.
+                    if (r == rings - 1)
+                        Quad(Point(r + 1, s + 1), Point(r, s + 1), Point(r, s), Point(r + 1, s), shade);
+                    else
+                        Quad(Point(r + 1, s), Point(r + 1, s + 1), Point(r, s + 1), Point(r, s), shade);
                 }
             return this;
         }
