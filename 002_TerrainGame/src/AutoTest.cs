@@ -19,7 +19,7 @@ namespace Terrain.Game;
 public partial class AutoTest
 {
     // Out of the build: written for another game's economy (money, food, buy buttons), which
-    // ScenarioAsync (AutoTest.15) replaces; nothing calls it.
+    // ScenarioAsync (AutoTest.Scenario.cs) replaces; nothing calls it.
 #if PLAY_UNTIL_END
     /// <summary>
     /// Each pass of the loop handles one turn of the current player; guard caps the loop at 40

@@ -4,8 +4,8 @@ using Xunit;
 
 namespace Terrain.Game;
 
-// AutoTest.9.cs (the Godot-free AutoTest.StandInServer) is linked into this project, so this
-// partial reaches the private stand-in the way the smoke runs do.
+// AutoTest.StandInServer.cs (the Godot-free AutoTest.StandInServer) is linked into this project, so
+// this partial reaches the private stand-in the way the smoke runs do.
 public partial class AutoTest
 {
     /// <summary>
