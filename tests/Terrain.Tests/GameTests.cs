@@ -5,7 +5,7 @@ using Xunit;
 namespace Terrain.Tests;
 
 /// <summary>
-/// The Godot-free pieces of 002_TerrainGame: the Markdown to BBCode conversion the reasoning
+/// The Godot-free pieces of TerrainGame: the Markdown to BBCode conversion the reasoning
 /// window shows an LLM player's notes with, and the start that project.godot gives Godot.
 /// </summary>
 public class GameTests
@@ -13,7 +13,7 @@ public class GameTests
     [Fact]
     public void ProjectStartsMainAsItsMainScene()
     {
-        var game = Path.Combine(LocalizationTests.RepoRoot(), "002_TerrainGame");
+        var game = Path.Combine(LocalizationTests.RepoRoot(), "TerrainGame");
         string Res(string path) => Path.Combine(game, path["res://".Length..]);
         var project = File.ReadAllText(Path.Combine(game, "project.godot"));
         // Godot runs no project without a main scene; an autoload of Main beside it would make a second Main.

@@ -66,7 +66,7 @@ public class LocalizationTests
         // Literal keys in the sources: T("…"), both arms of T(c ? "…" : "…"), TextIn(…, "…") and error codes.
         var root = RepoRoot();
         var literal = new Regex(@"\bT\(\s*(?:[^;""]*\?\s*)?""([a-z][\w.]*\w)""(?:\s*:\s*""([a-z][\w.]*\w)"")?|TextIn\([^,]+,\s*""([a-z][\w.]*\w)""|""(error\.[a-z_]+)""");
-        foreach (var part in new[] { "001_TerrainCore", "002_TerrainGame", "003_TerrainData", "004_TerrainLicensing" })
+        foreach (var part in new[] { "TerrainCore", "TerrainGame", "TerrainData", "TerrainLicensing" })
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root, part), "*.cs", SearchOption.AllDirectories))
                 foreach (Match m in literal.Matches(File.ReadAllText(file)))
                     keys.AddRange(m.Groups.Values.Skip(1).Where(g => g.Success).Select(g => g.Value));
