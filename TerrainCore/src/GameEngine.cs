@@ -528,7 +528,7 @@ public sealed class GameEngine
 
                 // Enemy units on the hex block it, except in a foreign building. A capturer may
                 // enter that building, but it arrives locked in combat and goes no further.
-                if (occupied.TryGetValue(next, out var there2) && there2.Any(o => !AreAllied(o.Owner, unit.Owner)))
+                if (occupied.TryGetValue(next, out var occupants) && occupants.Any(o => !AreAllied(o.Owner, unit.Owner)))
                 {
                     if (!foreignBuilding) continue;  // enemies block a hex in the open
                     stage = Embattled;
@@ -538,7 +538,7 @@ public sealed class GameEngine
                 var newCost = cost + step;
                 // Only a strictly cheaper arrival at the same (hex, stage) replaces the stored
                 // one.
-                if (dist.TryGetValue(state, out var best2) && best2 <= newCost) continue;
+                if (dist.TryGetValue(state, out var known) && known <= newCost) continue;
                 dist[state] = newCost;
                 prev[state] = node;
                 queue.Enqueue(state, newCost);
@@ -1462,7 +1462,7 @@ public sealed class GameEngine
         }
         // Indices of the path hexes the walk reached in turn; the furthest one where the unit may
         // stay is picked afterwards.
-        var best = new List<int>();
+        var reached = new List<int>();
         var budget = MovePointsLeft(unit);
         // Uses the same start rule as GetReachable, including a building left earlier in this
         // phase.
@@ -1506,7 +1506,7 @@ public sealed class GameEngine
             }
             // The hex is recorded before the mine check, so a hex with a known mine can still be
             // the stop.
-            best.Add(i);
+            reached.Add(i);
             // Only mines present in this engine count, which in a planning copy are the ones its
             // owner knows about.
             if ((unit.Type.Domain is Domain.Land or Domain.Water) && MineAt(next) is { } mine
@@ -1514,10 +1514,10 @@ public sealed class GameEngine
                 break;       // the mine stops the land or sea unit
         }
         // The furthest reached hex where the unit may stay (<see cref="CanStay"/>).
-        for (var k = best.Count - 1; k >= 0; k--)
+        for (var k = reached.Count - 1; k >= 0; k--)
         {
-            var hex = path[best[k]];
-            if (CanStay(unit, hex, OccupantsOf(hex), claimants(hex))) return best[k];
+            var hex = path[reached[k]];
+            if (CanStay(unit, hex, OccupantsOf(hex), claimants(hex))) return reached[k];
         }
         // 0 means the unit stays on its starting hex.
         return 0;

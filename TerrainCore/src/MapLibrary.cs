@@ -210,8 +210,8 @@ public static class MapLibrary
         b.Patch(TerrainType.SandDesert, 30, 34, 4);
         // Seven towns, all given the same third argument, laid out west to east across the land
         // half.
-        var ctown = new[] { (8, 12), (9, 30), (22, 20), (30, 12), (37, 20), (50, 30), (51, 12) };
-        foreach (var (c, r) in ctown) b.Town(c, r, 1);
+        var towns = new[] { (8, 12), (9, 30), (22, 20), (30, 12), (37, 20), (50, 30), (51, 12) };
+        foreach (var (c, r) in towns) b.Town(c, r, 1);
         b.Road(8, 12, 22, 20, TerrainType.Road, false);
         b.Road(22, 20, 30, 12, TerrainType.Road, false);
         b.Road(30, 12, 37, 20, TerrainType.Road, false);
@@ -223,30 +223,30 @@ public static class MapLibrary
         // Harbor returns a tuple whose Col and Row are used for the buildings placed there. Those
         // values, not the requested coordinates, decide where the shipyards and harbour depots end
         // up.
-        var uweH = b.Harbor(9, 30);
-        var ueastH = b.Harbor(50, 30);
+        var westHarbor = b.Harbor(9, 30);
+        var eastHarbor = b.Harbor(50, 30);
         // Road to the neutral pier ends at the coordinates Harbor returned, so it always reaches
         // the pier's tile.
-        var nzeryaH = b.Harbor(30, 30); b.Road(22, 20, nzeryaH.Col, nzeryaH.Row, TerrainType.DirtRoad, false);
-        var uswH = b.Harbor(16, 32);
-        var uminoH = b.Harbor(4, 32);
-        var euswH = b.Harbor(43, 32);
-        var euminoH = b.Harbor(55, 32);
+        var sparePier = b.Harbor(30, 30); b.Road(22, 20, sparePier.Col, sparePier.Row, TerrainType.DirtRoad, false);
+        var westShipyard = b.Harbor(16, 32);
+        var westDepotHarbor = b.Harbor(4, 32);
+        var eastShipyard = b.Harbor(43, 32);
+        var eastDepotHarbor = b.Harbor(55, 32);
         // Ukraine: HQ, forward factory, air factory, two shipyards, an air depot and a harbour depot.
         b.Building(BuildingType.Headquarters, 8, 12, 0); b.Building(BuildingType.Factory, 22, 20, 0);
         b.Building(BuildingType.Factory, 10, 15, 0, Domain.Air);
         // The Water factory goes on the returned harbour tile, while the Air depot uses the
         // requested town tile (9, 30).
-        b.Building(BuildingType.Factory, uweH.Col, uweH.Row, 0, Domain.Water); b.Building(BuildingType.Depot, 9, 30, 0, Domain.Air);
-        b.Building(BuildingType.Factory, uswH.Col, uswH.Row, 0, Domain.Water); b.Building(BuildingType.Depot, uminoH.Col, uminoH.Row, 0, Domain.Land);
+        b.Building(BuildingType.Factory, westHarbor.Col, westHarbor.Row, 0, Domain.Water); b.Building(BuildingType.Depot, 9, 30, 0, Domain.Air);
+        b.Building(BuildingType.Factory, westShipyard.Col, westShipyard.Row, 0, Domain.Water); b.Building(BuildingType.Depot, westDepotHarbor.Col, westDepotHarbor.Row, 0, Domain.Land);
         // Russia: the same shape mirrored.
         b.Building(BuildingType.Headquarters, 51, 12, 1); b.Building(BuildingType.Factory, 37, 20, 1);
         b.Building(BuildingType.Factory, 49, 15, 1, Domain.Air);
-        b.Building(BuildingType.Factory, ueastH.Col, ueastH.Row, 1, Domain.Water); b.Building(BuildingType.Depot, 50, 30, 1, Domain.Air);
-        b.Building(BuildingType.Factory, euswH.Col, euswH.Row, 1, Domain.Water); b.Building(BuildingType.Depot, euminoH.Col, euminoH.Row, 1, Domain.Land);
+        b.Building(BuildingType.Factory, eastHarbor.Col, eastHarbor.Row, 1, Domain.Water); b.Building(BuildingType.Depot, 50, 30, 1, Domain.Air);
+        b.Building(BuildingType.Factory, eastShipyard.Col, eastShipyard.Row, 1, Domain.Water); b.Building(BuildingType.Depot, eastDepotHarbor.Col, eastDepotHarbor.Row, 1, Domain.Land);
         // Neutral: a central factory and the spare pier.
         b.Building(BuildingType.Factory, 30, 12);
-        b.Building(BuildingType.Depot, nzeryaH.Col, nzeryaH.Row);      // the spare pier
+        b.Building(BuildingType.Depot, sparePier.Col, sparePier.Row);      // the spare pier
         // Starting armies, fleets and minefields.
         b.Army(0, 12, 16, Nation.Ukraine); b.Army(1, 47, 16, Nation.Russia);
         // Fleet is called with a row of 44, which lies south of the row 38 given to Sea above.
@@ -460,11 +460,11 @@ public static class MapLibrary
         b.BrokenBridge(6, 9); b.BrokenBridge(22, 9);
 
         // Same formation for both owners. For owner 1 every position goes through MirrorX first.
-        foreach (var (owner, left) in new[] { (0, false), (1, true) })
+        foreach (var (owner, mirror) in new[] { (0, false), (1, true) })
         {
             void place(string type, int c, int r)
             {
-                var (cc, cr) = left ? b.MirrorX(c, r) : (c, r);
+                var (cc, cr) = mirror ? b.MirrorX(c, r) : (c, r);
                 b.Unit(type, cc, cr, owner);
             }
             place("ua_infantry", 4, 5); place("ua_infantry", 7, 6);
@@ -601,19 +601,19 @@ public static class MapLibrary
         {
             // Places one unit for the current owner, mirroring the coordinates with MirrorX when
             // the second party is placed.
-            void d(string type, int col, int row)
+            void place(string type, int col, int row)
             {
                 var (c, r) = mirror ? b.MirrorX(col, row) : (col, row);
                 b.Unit(type, c, r, owner);
             }
-            d("ua_infantry", 9, 7); d("ua_infantry", 10, 12);
-            d("ua_engineers", 12, 11);
-            d("ua_hmmwv", 6, 9);
-            d("ua_t64bv", 12, 8); d("ua_leopard2a6", 9, 10); d("ua_m777", 5, 7);
+            place("ua_infantry", 9, 7); place("ua_infantry", 10, 12);
+            place("ua_engineers", 12, 11);
+            place("ua_hmmwv", 6, 9);
+            place("ua_t64bv", 12, 8); place("ua_leopard2a6", 9, 10); place("ua_m777", 5, 7);
             // Air unit differs by owner: "ua_tb2" for owner 0, "ua_mi24" for owner 1.
-            d("ua_gepard", 8, 3); d("ua_kraz", 11, 5); d(owner == 0 ? "ua_tb2" : "ua_mi24", 4, 4);
+            place("ua_gepard", 8, 3); place("ua_kraz", 11, 5); place(owner == 0 ? "ua_tb2" : "ua_mi24", 4, 4);
             // Both naval units start on row 19, the first row of the water band.
-            d("ua_gyurza", 10, 19); d("ua_magura", 12, 19);
+            place("ua_gyurza", 10, 19); place("ua_magura", 12, 19);
         }
         b.MineField(0, 4, 10, 15, 18, 22);
         b.MineField(0, 38, 46, 14, 17, 22);

@@ -223,21 +223,21 @@ public static class MovementResolver
             var path = head.Path;
             // If CanStrike refuses the full path, the unit still moves, planned on the path
             // without its final hex.
-            if (head.Strikes is { } veto)
+            if (head.Strikes is { } strikeTarget)
             {
                 using (_board.ActAs(activity.PlayerIndex))
                 {
-                    if (_board.CanStrike(unit, head.Path, veto))
-                        return new Step(head.Path.Count - 1, null, null, veto);
+                    if (_board.CanStrike(unit, head.Path, strikeTarget))
+                        return new Step(head.Path.Count - 1, null, null, strikeTarget);
                 }
                 path = head.Path.Take(head.Path.Count - 1).ToList();
             }
-            var mine = others.Select(o => o.Activity.UnitId).Where(id => id != unit.Id).ToHashSet();
+            var queued = others.Select(o => o.Activity.UnitId).Where(id => id != unit.Id).ToHashSet();
             // stop is computed with an empty set of ids; open is computed with the ids of units
             // that other players still plan to move. If open goes further and a non-cargo queued
             // unit stands on path[open], its owners must move first.
             var stop = _board.FurthestStop(unit, path, new HashSet<int>(), ClaimedAt);
-            var open = _board.FurthestStop(unit, path, mine, ClaimedAt);
+            var open = _board.FurthestStop(unit, path, queued, ClaimedAt);
             if (open > stop)
             {
                 var target = path[open];
@@ -276,11 +276,11 @@ public static class MovementResolver
                 if (later.Path[0] != path[^1]) break;
                 path.AddRange(later.Path.Skip(1));
             }
-            var mine = _queues.Values.SelectMany(q => q).Select(o => o.Activity.UnitId).ToHashSet();
+            var queued = _queues.Values.SelectMany(q => q).Select(o => o.Activity.UnitId).ToHashSet();
             using (_board.ActAs(unit.Owner))
             {
                 if (!_board.CanMove(unit)) return null;
-                var ahead = _board.FurthestStop(unit, path, mine, _ => Array.Empty<UnitState>());
+                var ahead = _board.FurthestStop(unit, path, queued, _ => Array.Empty<UnitState>());
                 return ahead > 0 ? path[ahead] : null;
             }
         }

@@ -116,7 +116,7 @@ public sealed class PlanSession
     {
         // A scan takes mines from the real engine only when the engineer exists on the private
         // board and is able to scan.
-        if (command is Ai.ScanMinesCommand { EngineerId: var geId } && Board.FindUnit(geId) is { } engineer && Board.CanScanMines(engineer))
+        if (command is Ai.ScanMinesCommand { EngineerId: var engineerId } && Board.FindUnit(engineerId) is { } engineer && Board.CanScanMines(engineer))
             Board.TakeMinesNear(_real, engineer);
 
         int? revealedMine = null;

@@ -180,7 +180,7 @@ public sealed class PlanningRound
         var players = _engine.Players.Select(p => new PlayerConfig(p.Name, p.Nation, p.Color, p.Controller)).ToList();
         var intents = new List<MoveIntent>();
         // One restored copy shared by all players and passed to TakeMineOnWay.
-        var moves = GameEngine.Restore(_engine.Map, players, _engine.Catalog.Values, Snapshot);
+        var restored = GameEngine.Restore(_engine.Map, players, _engine.Catalog.Values, Snapshot);
         // Players are taken in index order, so the intents list is grouped by player in that
         // order.
         foreach (var plan in _plans.Values.OrderBy(p => p.PlayerIndex))
@@ -198,7 +198,7 @@ public sealed class PlanningRound
             foreach (var a in moving)
             {
                 var unit = scout.FindUnit(a.UnitId);
-                if (unit is not null) scout.TakeMineOnWay(moves, unit, a.Hex!.Value);
+                if (unit is not null) scout.TakeMineOnWay(restored, unit, a.Hex!.Value);
                 var result = unit is null ? ActionResult.Fail("error.plan_unit_gone")
                     : scout.Move(a.UnitId, a.Hex!.Value);
                 // A move that cannot be planned is recorded as Failed right away and produces no
@@ -261,10 +261,10 @@ public sealed class PlanningRound
         PlannedStrikes = intents.Where(i => i.Strikes is not null).ToDictionary(i => i.Activity.UnitId, i => i.Strikes!.Value);
         // The resolver receives every intent together, along with the snapshot's order and the
         // round id.
-        var move = MovementResolver.Compute(_engine, intents, Snapshot.Order, RoundId);
-        MovementFailure = move.Failure;
+        var resolution = MovementResolver.Compute(_engine, intents, Snapshot.Order, RoundId);
+        MovementFailure = resolution.Failure;
         var moveActivity = intents.ToDictionary(i => i.Activity);
-        foreach (var m in move.Moves)
+        foreach (var m in resolution.Moves)
         {
             var path = m.Path;
             // A null path means the resolver rejected the move; a game_over error counts as

@@ -100,11 +100,11 @@ public static class Rules
     {
         // The cast indexes the 12-entry row, so a terrain whose value is past the last column
         // throws instead of returning a cost.
-        var hex = TerrainCosts[profile][(int)terrain];
-        if (hex == Impassable) return Impassable;
+        var cost = TerrainCosts[profile][(int)terrain];
+        if (cost == Impassable) return Impassable;
         // Roads and bridges skip the elevation table entirely, so their height never changes the
         // cost.
-        if (terrain is TerrainType.Road or TerrainType.Bridge) return hex;
+        if (terrain is TerrainType.Road or TerrainType.Bridge) return cost;
         // ElevationCosts has five entries, so only elevations -1 to 3 are valid; with an elevation
         // of 2, index 3 is read.
         var step = ElevationCosts[profile][(int)elevation + 1];
@@ -112,10 +112,10 @@ public static class Rules
         // while any other terrain is blocked.
         if (step == Impassable)
             // Грунтовая дорога проходима и там, где подъём непроходим, но дороже на два.
-            return terrain == TerrainType.DirtRoad ? hex + 2 : Impassable;
+            return terrain == TerrainType.DirtRoad ? cost + 2 : Impassable;
         // Otherwise a dirt road adds at most 1: a column cost of 2 with a step of 3 gives 5
         // elsewhere, but 3 on a dirt road.
-        return hex + (terrain == TerrainType.DirtRoad ? Math.Min(step, 1) : step);
+        return cost + (terrain == TerrainType.DirtRoad ? Math.Min(step, 1) : step);
     }
 
     /// <summary>

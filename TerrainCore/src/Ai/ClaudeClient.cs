@@ -68,10 +68,10 @@ public sealed class ClaudeClient : ILlmClient
     /// </remarks>
     public static string NormalizeUrl(string url)
     {
-        var cs = url.Trim().TrimEnd('/');
-        if (!cs.Contains("://", StringComparison.Ordinal)) cs = "https://" + cs;
-        if (cs.EndsWith("/v1", StringComparison.OrdinalIgnoreCase)) cs = cs[..^3];
-        return cs;
+        var normalized = url.Trim().TrimEnd('/');
+        if (!normalized.Contains("://", StringComparison.Ordinal)) normalized = "https://" + normalized;
+        if (normalized.EndsWith("/v1", StringComparison.OrdinalIgnoreCase)) normalized = normalized[..^3];
+        return normalized;
     }
 
     /// <summary>Turns the SDK's API and transport failures into <see cref="HttpRequestException"/>,
