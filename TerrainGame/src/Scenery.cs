@@ -14,7 +14,7 @@ namespace Terrain.Game;
 /// <summary>
 /// Lighting and atmosphere for a 3D map view: ambient occlusion and bloom on
 /// filmic tonemapping, distance fog that reads as the atmosphere, and a
-/// shadow-casting sun above a cool fill. The reference artwork (spec §5.2)
+/// shadow-casting sun above a cool fill. The reference artwork
 /// delivered presence precisely through these effects.
 /// </summary>
 public static class Scenery

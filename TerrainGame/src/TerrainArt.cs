@@ -18,7 +18,7 @@ namespace Terrain.Game;
 /// The textures are painted in code from seeded noise rather than loaded
 /// as assets, for two reasons: nothing about imagery licensing arises,
 /// and the painting is reproducible from its seed - the same discipline
-/// as every other generated resource in the game (spec §6.2).
+/// as every other generated resource in the game.
 /// </summary>
 public static class TerrainArt
 {

@@ -14,12 +14,12 @@ namespace Terrain.Core.Ai;
 /// <summary>
 /// A rule-based opponent that picks one command at a time from the game state.
 ///
-///   • units that can capture head for buildings that are not their side's (§8.2);
-///   • wounded units fall back to a building that repairs them (§8.8);
+///   • units that can capture head for buildings that are not their side's;
+///   • wounded units fall back to a building that repairs them;
 ///   • units work the objective steps of their nation: occupying, securing, clearing
 ///     mines, repairing or blowing bridges; engineers also repair broken bridges and
-///     lay mines toward nearby threats (§18.5);
-///   • ships and trucks carry foot units toward foreign buildings (§18.1).
+///     lay mines toward nearby threats;
+///   • ships and trucks carry foot units toward foreign buildings.
 ///
 /// Movement order: transports first, then capturing units, then other units, ranged
 /// units last.
@@ -150,7 +150,7 @@ public sealed class SimpleAi : IAiPlayer
         // Carried units are handled only by Disembark; no later rule applies to them.
         if (unit.IsCargo) return Disembark(engine, unit, reach);
 
-        // Self-destructing units take the most valuable strike in reach (§15.3).
+        // Self-destructing units take the most valuable strike in reach.
         if (unit.Type.SelfDestructs &&
             BestStrike(engine, unit, reach) is { } drop)
             return drop;
@@ -161,12 +161,12 @@ public sealed class SimpleAi : IAiPlayer
         if (IsTruck(unit)) return TruckMove(engine, unit, reach);
         // Returning null leaves the unit in place; in NextMove that marks it idle for the rest of
         // the phase.
-        if (engine.IsConquering(unit)) return null; // holds the building it is taking (§8.2)
+        if (engine.IsConquering(unit)) return null; // holds the building it is taking
         // The retreat test below uses integer percent arithmetic: with MaxHealth 10, Health 3
         // gives 300 < 400 and heads for repair, while Health 4 gives 400 and does not.
         var goals = new List<HexCoord>();
 
-        // Wounded units heal somewhere they are allowed to get repaired (§8.8).
+        // Wounded units heal somewhere they are allowed to get repaired.
         if (unit.Health * 100 < unit.Type.MaxHealth * 40 &&
             BestTowards(engine, unit, reach, RepairPoints(engine, unit)) is { } refit)
             return refit;
@@ -175,7 +175,7 @@ public sealed class SimpleAi : IAiPlayer
         if (RideTo(engine, unit, reach) is { } spot) return spot;
 
         // Then the objective steps this unit is assigned to, in order; a unit already
-        // in place for one holds still (§15.1).
+        // in place for one holds still.
         foreach (var step in AssignedSteps(engine, unit))
         {
             // Holding one step ends the whole search, so a unit in place for an earlier step never
@@ -199,7 +199,7 @@ public sealed class SimpleAi : IAiPlayer
                 return repairSite;
         }
 
-        // Units that can take buildings head for the nearest opponent's one (§8.2).
+        // Units that can take buildings head for the nearest opponent's one.
         if (unit.Type.CanCapture)
         {
             // Any building whose owner is not allied, unowned ones included, as long as the engine
@@ -294,7 +294,7 @@ public sealed class SimpleAi : IAiPlayer
     }
 
     /// <summary>Whether the unit already stands where its step is worked, so it stops
-    /// there (design §15.1).</summary>
+    /// there.</summary>
     private static bool HoldsStep(GameEngine engine, UnitState unit, ObjectiveStep step) => step.Goal switch
     {
         ObjectiveGoal.Occupy => unit.Position == step.Hex,
@@ -335,8 +335,7 @@ public sealed class SimpleAi : IAiPlayer
         }
     }
 
-    /// <summary>Work an engineer can do on the spot for its nation's open steps, or null
-    /// (design §15.1).</summary>
+    /// <summary>Work an engineer can do on the spot for its nation's open steps, or null.</summary>
     private static AiCommand? ObjectiveWork(GameEngine engine, UnitState engineer)
     {
         var nation = engine.Players[engineer.Owner].Nation;
@@ -372,7 +371,7 @@ public sealed class SimpleAi : IAiPlayer
     }
 
     /// <summary>The nearest destroyed bridge that no open objective wants kept broken and
-    /// for which this engineer is the closest engineer of its nation (§18.2).</summary>
+    /// for which this engineer is the closest engineer of its nation.</summary>
     private static HexCoord? BrokenBridgeToRepair(GameEngine engine, UnitState engineer)
     {
         var nation = engine.Players[engineer.Owner].Nation;
@@ -402,14 +401,14 @@ public sealed class SimpleAi : IAiPlayer
             .Distinct().ToList();
 
     /// <summary>Buildings that repair the unit, leaving out factories that already hold
-    /// units (design §8.8).</summary>
+    /// units.</summary>
     private static List<HexCoord> RepairPoints(GameEngine engine, UnitState unit) =>
         engine.Buildings.Where(b => engine.RepairsUnit(b, unit))
             .Where(b => b.Type != BuildingType.Factory || !engine.UnitsAt(b.Position).Any())
             .Select(b => b.Position).ToList();
 
     /// <summary>The reachable strike tile whose target loses the most of its cost, a kill
-    /// scoring extra (§15.3).</summary>
+    /// scoring extra.</summary>
     private static HexCoord? BestStrike(GameEngine engine, UnitState drone, Reachability reach)
     {
         HexCoord? best = null;
@@ -433,7 +432,7 @@ public sealed class SimpleAi : IAiPlayer
     }
 
     /// <summary>The reachable tile outside buildings from which the unit scores best on a
-    /// visible enemy in range: damage, kills and cover count (§16).</summary>
+    /// visible enemy in range: damage, kills and cover count.</summary>
     private HexCoord? BestStrikePosition(GameEngine engine, UnitState unit, Reachability reach)
     {
         HexCoord? best = null;
@@ -478,7 +477,7 @@ public sealed class SimpleAi : IAiPlayer
                                   engine.CalculateDamage(unit.Type, enemy).Total > 0);
 
     /// <summary>The reachable tile that gets nearest to any of the goal hexes (terrain-
-    /// aware distance fields, so roads are used, §10.4); null if none is nearer than the
+    /// aware distance fields, so roads are used); null if none is nearer than the
     /// start.</summary>
     private HexCoord? BestTowards(GameEngine engine, UnitState unit, Reachability reach, List<HexCoord> goals)
     {
@@ -502,7 +501,7 @@ public sealed class SimpleAi : IAiPlayer
         return best;
     }
 
-    /// <summary>Whether the hex is a factory of the unit's side (design §6.1).</summary>
+    /// <summary>Whether the hex is a factory of the unit's side.</summary>
     private static bool BlocksOwnFactory(GameEngine engine, UnitState unit, HexCoord hex) =>
         engine.BuildingAt(hex) is { Type: BuildingType.Factory } f && f.Owner is int o && engine.AreAllied(o, unit.Owner);
 
@@ -519,12 +518,12 @@ public sealed class SimpleAi : IAiPlayer
     }
 
     /// <summary>
-    /// Terrain-cost distances from a goal for the type's movement (design §10.4).
+    /// Terrain-cost distances from a goal for the type's movement.
     /// </summary>
     private Dictionary<HexCoord, int> DistanceField(GameEngine engine, UnitType type, HexCoord goal)
     {
         // Cached per movement profile and domain, not per unit type, so all units of
-        // equal profile share the same search (design §10.5).
+        // equal profile share the same search.
         var key = (type.Profile, type.Domain, goal);
         // The key holds profile and domain rather than the unit type, so every type with the same
         // pair shares one search per goal.
@@ -576,7 +575,7 @@ public sealed class SimpleAi : IAiPlayer
     public AiCommand? ActionFor(GameEngine engine, UnitState unit)
     {
         // The target a hit leaves weakest; attacked if the attacker survives or the
-        // target dies (§13.4).
+        // target dies.
         var target = engine.AttackTargets(unit)
             .Where(t => engine.CalculateDamage(unit.Type, t).Total > 0)
             .OrderBy(t => t.Health - engine.CalculateDamage(unit.Type, t).Total).ThenBy(t => t.Health)
@@ -598,7 +597,7 @@ public sealed class SimpleAi : IAiPlayer
         // Only units that can repair others go on; every other unit returns null here.
         if (unit.Type.CanRepairOthers)
         {
-            // Repair the weakest unit in reach first (design §8.8).
+            // Repair the weakest unit in reach first.
             if (engine.RepairTargets(unit).OrderBy(t => t.Health).FirstOrDefault() is { } wounded)
                 return new RepairOtherCommand(unit.Id, wounded.Id);
             // Otherwise the engineer's own work.
@@ -609,8 +608,7 @@ public sealed class SimpleAi : IAiPlayer
     }
 
     /// <summary>An engineer's own work: defuse an enemy mine, do objective work, repair a
-    /// destroyed bridge, lay a mine toward the nearest threat, or scan for mines (design
-    /// §18.3, §18.5).</summary>
+    /// destroyed bridge, lay a mine toward the nearest threat, or scan for mines.</summary>
     private static AiCommand? EngineerWork(GameEngine engine, UnitState engineer)
     {
         var threats = engine.Units.Where(u => !engine.AreAllied(u.Owner, engineer.Owner) && !engine.IsHidden(u, engineer.Owner)).ToList();
@@ -632,7 +630,7 @@ public sealed class SimpleAi : IAiPlayer
             bool openObjective = OpenSteps(engine, engine.Players[engineer.Owner].Nation)
                 .Any(s => s.Goal == ObjectiveGoal.DestroyBridge && s.Hex == hex);
             // A destroyed bridge no objective wants broken is repaired when no land threat
-            // is near it, or when it is the one this engineer is the closest to (§18.2).
+            // is near it, or when it is the one this engineer is the closest to.
             if (destroyed && !openObjective && (land > 7 || BrokenBridgeToRepair(engine, engineer) == hex))
                 return new BridgeCommand(engineer.Id, hex, Destroy: false);
         }
@@ -655,7 +653,7 @@ public sealed class SimpleAi : IAiPlayer
     }
 
     /// <summary>The actions an engineer can take now, each with a key, a label and its
-    /// command (design §18): defuse each mine in reach, lay a mine on up to two spots
+    /// command: defuse each mine in reach, lay a mine on up to two spots
     /// nearest the enemy, scan, and repair or blow each bridge in reach. What the engineer
     /// would do by itself lives in <see cref="EngineerWork"/>.</summary>
     public static IEnumerable<(string Key, string Label, AiCommand Command)> EngineerOptions(GameEngine engine, UnitState engineer)
@@ -671,7 +669,7 @@ public sealed class SimpleAi : IAiPlayer
                     : $"defuse the mine at {mine.Position} (you already carry the maximum, so it is lost)",
                 new DefuseMineCommand(engineer.Id, mine.Position));
 
-        // Up to two laying spots, nearest the visible enemy first (§18.5).
+        // Up to two laying spots, nearest the visible enemy first.
         if (engineer.Mines > 0)
         {
             // Visible non-allied units; the laying spots below are ranked by hex distance to the
@@ -708,21 +706,21 @@ public sealed class SimpleAi : IAiPlayer
     private const int BridgeDangerDistance = 4;
 
     /// <summary>
-    /// Most units of one type a player keeps buying (§16.13).
+    /// Most units of one type a player keeps buying.
     /// </summary>
     private const int MaxPerType = 6;
-    private const int RideTurns = 3; // a passenger rides when its goal is more than three moves away (§18.12)
+    private const int RideTurns = 3; // a passenger rides when its goal is more than three moves away
 
     /// <summary>
-    /// Passengers a ship goes to collect (design §18.8).
+    /// Passengers a ship goes to collect.
     /// </summary>
     private const int ShipPassengers = 3;
 
     /// <summary>Distance every enemy headquarters must be from the own one before a
-    /// truck is worth buying (§17.7).</summary>
+    /// truck is worth buying.</summary>
     private const int TruckMapDistance = 20;
 
-    /// <summary>Production by simple needs assessment (design §17.2): a transport when one
+    /// <summary>Production by simple needs assessment: a transport when one
     /// is wanted, capturing foot units while there are few of them, otherwise the combat
     /// class furthest below its share, capped per type.</summary>
     /// <returns>The best command to spend the budget on now, or null to do nothing.</returns>
@@ -778,8 +776,8 @@ public sealed class SimpleAi : IAiPlayer
     }
 
     /// <summary>How large a share of the force a combat class should be — armour the most,
-    /// foot next, helicopters, drones and ships after, engineers and snipers the least
-    /// (design §6.1): a player buys what it has too few of.</summary>
+    /// foot next, helicopters, drones and ships after, engineers and snipers the least:
+    /// a player buys what it has too few of.</summary>
     private static double ForceShare(UnitClass unitClass) => unitClass switch
     {
         UnitClass.Tank => 4,
@@ -805,7 +803,7 @@ public sealed class SimpleAi : IAiPlayer
     private static List<HexCoord> ForeignBuildings(GameEngine engine, int player) =>
         engine.Buildings.Where(b => b.Owner is not int o || !engine.AreAllied(o, player)).Select(b => b.Position).ToList();
 
-    /// <summary>Every land tile the walker can reach from start (§10.4).</summary>
+    /// <summary>Every land tile the walker can reach from start.</summary>
     private static HashSet<HexCoord> OnFoot(GameEngine engine, UnitType walker, HexCoord start)
     {
         // Flood fill over land hexes the walker can enter; the start is included even if it is
@@ -822,7 +820,7 @@ public sealed class SimpleAi : IAiPlayer
     }
 
     /// <summary>Foreign buildings the player's infantry cannot walk to from its
-    /// headquarters (design §17.7); empty without a headquarters.</summary>
+    /// headquarters; empty without a headquarters.</summary>
     private static List<HexCoord> OverseasGoals(GameEngine engine, int player)
     {
         var home = engine.Buildings.FirstOrDefault(b => b.Type == BuildingType.Headquarters && b.Owner == player);
@@ -845,7 +843,7 @@ public sealed class SimpleAi : IAiPlayer
     }
 
     /// <summary>Sea distances to the goals: <paramref name="shore"/> supplies the distance
-    /// at the water's edge, growing by the ship's cost to enter each hex (design §10.4).</summary>
+    /// at the water's edge, growing by the ship's cost to enter each hex.</summary>
     private static Dictionary<HexCoord, int> SeaField(GameEngine engine, UnitType ship, Func<HexCoord, int> shore)
     {
         // A hex is sailable when it is water, has no building and the ship type can enter it.
@@ -890,7 +888,7 @@ public sealed class SimpleAi : IAiPlayer
         goals.Select(g => DistanceField(engine, type, g)).ToList();
 
     /// <summary>The passengers a ship should collect: own foot units that cannot walk to a
-    /// landing goal, nearest first, as many as it has seats left (design §18.12).</summary>
+    /// landing goal, nearest first, as many as it has seats left.</summary>
     private static List<UnitState> ShipWants(GameEngine engine, UnitState ship)
     {
         // Goals are chosen for the ship's owner, and each candidate is tested by its own flood
@@ -906,7 +904,7 @@ public sealed class SimpleAi : IAiPlayer
             .ToList();
     }
 
-    /// <summary>Sea moves (design §18.1 – §18.2): loaded, toward the shore nearest the
+    /// <summary>Sea moves: loaded, toward the shore nearest the
     /// landing goals; empty, toward the passengers it wants, waiting while one of them can
     /// reach it this turn.</summary>
     private System.Nullable<HexCoord> ShipMove(GameEngine engine, UnitState ship, Reachability reach)
@@ -941,14 +939,14 @@ public sealed class SimpleAi : IAiPlayer
         return best;
     }
 
-    /// <summary>Truck moves (design §18.12): loaded, toward foreign buildings; empty,
+    /// <summary>Truck moves: loaded, toward foreign buildings; empty,
     /// toward foot units that want a ride, waiting while one of them can reach it this
     /// turn. Tiles with buildings are left out.</summary>
     private HexCoord? TruckMove(GameEngine engine, UnitState truck, Reachability reach)
     {
         List<HexCoord> goals;
         if (truck.Cargo.Count > 0)
-            goals = ForeignBuildings(engine, truck.Owner); // anywhere overland gets it out (§18.1)
+            goals = ForeignBuildings(engine, truck.Owner); // anywhere overland gets it out
         else
         {
             // Wanters are own passengers the truck can load and whose nearest foreign building is
@@ -970,7 +968,7 @@ public sealed class SimpleAi : IAiPlayer
     }
 
     /// <summary>Whether the nearest foreign building is reachable and more than
-    /// <see cref="RideTurns"/> moves away (design §17.7).</summary>
+    /// <see cref="RideTurns"/> moves away.</summary>
     private bool WantsRide(GameEngine engine, UnitState unit)
     {
         // Field distance from the unit's tile to the nearest foreign building, using its own
@@ -982,7 +980,7 @@ public sealed class SimpleAi : IAiPlayer
     }
 
     /// <summary>
-    /// Where a passenger should go to be picked up (design §18.12): onto a ship that wants
+    /// Where a passenger should go to be picked up: onto a ship that wants
     /// it and is in reach, else toward the land beside such ships; or onto a truck in
     /// reach when it wants a ride.
     /// </summary>
@@ -1013,10 +1011,10 @@ public sealed class SimpleAi : IAiPlayer
         return null;
     }
 
-    /// <summary>Where a carried unit should get off: the reachable tile nearest its goals
-    /// (design §18.12). From a ship, only when that is no farther than staying aboard;
+    /// <summary>Where a carried unit should get off: the reachable tile nearest its goals.
+    /// From a ship, only when that is no farther than staying aboard;
     /// from a truck that can still move, only within the unit's own move or when the
-    /// truck has no better step toward the goals itself (§9.7).</summary>
+    /// truck has no better step toward the goals itself.</summary>
     private HexCoord? Disembark(GameEngine engine, UnitState unit, Reachability reach)
     {
         var carrier = unit.Carrier;
@@ -1083,7 +1081,7 @@ public sealed class SimpleAi : IAiPlayer
         // Land factory: needs no truck yet and at least two passengers.
         if (factory.FactoryDomain != Domain.Land || own.Any(IsTruck) || own.Count(IsPassenger) < 2)
             return null;
-        // A truck is worth buying only when every enemy headquarters is far (design §17.7).
+        // A truck is worth buying only when every enemy headquarters is far.
         var hq = engine.Buildings.FirstOrDefault(b => b.Type == BuildingType.Headquarters && b.Owner == me);
         // Null without a home HQ; with no enemy HQ at all, All is true and a truck may be built.
         // Example: an enemy HQ 21 hexes away passes, one 20 away does not.
