@@ -382,7 +382,7 @@ public sealed class GameEngine
     private UnitState AddUnit(UnitType type, int owner, HexCoord position, int? slot = null)
     {
         var unit = new UnitState { Id = _nextUnitId++, Type = type, Owner = owner, Position = position,
-            Health = type.MaxHealth, Mines = type.MineCapacity > 0 ? 1 : 0 };
+            Health = type.MaxHealth, Mines = type.MineCapacity > 0 ? Rules.EngineerStartMines : 0 };
         _units.Add(unit);
         // The slot is given after the unit joins _units, so AssignSlot sees every unit on the hex.
         AssignSlot(unit, slot);
@@ -499,13 +499,13 @@ public sealed class GameEngine
                 // on that value.
                 var step = CostToEnterHex(unit.Type, next);
                 // A land unit may step onto water where an allied carrier can take it aboard.
-                if (step == int.MaxValue && unit.Type.Domain == Domain.Land
+                if (step == Rules.Impassable && unit.Type.Domain == Domain.Land
                     && Rules.IsWater(Map[next].Terrain) && BuildingAt(next) is null
                     && occupied.TryGetValue(next, out var carriers)
                     && carriers.Any(c => CanLoad(c, unit)))
                     step = 1;
                 // The sum cannot overflow here, because impassable steps were skipped just before.
-                if (step == int.MaxValue || cost + step > budget) continue;
+                if (step == Rules.Impassable || cost + step > budget) continue;
 
                 // A suicide drone ends its journey in the unit it hits.
                 if (unit.Type.SelfDestructs && occupied.TryGetValue(next, out var there)
@@ -591,15 +591,15 @@ public sealed class GameEngine
         // for that exact value.
         var tile = Map[hex];
         // A destroyed bridge can only be crossed by air.
-        if (type.Domain != Domain.Air && _destroyedBridges.Contains(hex)) return int.MaxValue;
+        if (type.Domain != Domain.Air && _destroyedBridges.Contains(hex)) return Rules.Impassable;
         // Inside buildings the domain rules come first; the terrain cost still applies to anything
         // that may enter.
         if (_buildingAt.TryGetValue(hex, out var building))
         {
             // Ships only enter buildings that accept them, land units none on water, aircraft only where they can land.
-            if (type.Domain == Domain.Water) return AcceptsShips(building) ? 1 : int.MaxValue;
-            if (type.Domain == Domain.Land && Rules.IsWater(tile.Terrain)) return int.MaxValue;
-            if (type.Domain == Domain.Air && !AcceptsAircraft(building, type)) return int.MaxValue;
+            if (type.Domain == Domain.Water) return AcceptsShips(building) ? 1 : Rules.Impassable;
+            if (type.Domain == Domain.Land && Rules.IsWater(tile.Terrain)) return Rules.Impassable;
+            if (type.Domain == Domain.Air && !AcceptsAircraft(building, type)) return Rules.Impassable;
         }
         return type.CostToEnter(tile.Terrain, tile.Elevation);
     }
@@ -1050,7 +1050,7 @@ public sealed class GameEngine
     /// <summary>
     /// Repairing a unit in a building costs 30 % of the unit's price, rounded to the nearest whole unit, paid from the player's budget.
     /// </summary>
-    public static int RepairCost(UnitType type) => (type.Cost * 30 + 50) / 100;
+    public static int RepairCost(UnitType type) => (type.Cost * Rules.RepairCostPercent + 50) / 100;
 
     /// <summary>
     /// Uses RepairCost, which rounds 30 % of the price half up. For example, a unit costing 75 pays
@@ -1438,7 +1438,7 @@ public sealed class GameEngine
     /// Movement cost of a path; a step that is otherwise impassable (boarding a carrier from land) counts as 1.
     /// </summary>
     public int PathCost(UnitType type, IReadOnlyList<HexCoord> path) =>
-        path.Skip(1).Sum(hex => { var c = CostToEnterHex(type, hex); return c == int.MaxValue ? 1 : c; });
+        path.Skip(1).Sum(hex => { var c = CostToEnterHex(type, hex); return c == Rules.Impassable ? 1 : c; });
 
     /// <summary>
     /// The index of the furthest hex along a given path where the unit can stop, or 0 for its starting hex.
@@ -1484,11 +1484,11 @@ public sealed class GameEngine
             if (inBuilding && BuildingAt(next) is not null) break;
             var enter = CostToEnterHex(unit.Type, next);
             // Boarding a carrier on water costs 1, matching GetReachable and PathCost.
-            if (enter == int.MaxValue && unit.Type.Domain == Domain.Land && Rules.IsWater(Map[next].Terrain)
+            if (enter == Rules.Impassable && unit.Type.Domain == Domain.Land && Rules.IsWater(Map[next].Terrain)
                 && BuildingAt(next) is null
                 && OccupantsOf(next).Any(c => CanLoad(c, unit)))
                 enter = 1;
-            if (enter == int.MaxValue || cost + enter > budget) break;
+            if (enter == Rules.Impassable || cost + enter > budget) break;
             // The sum cannot overflow, because impassable steps have already ended the walk.
             cost += enter;
             var foreignBuilding = IsForeignBuilding(next, unit.Owner);
@@ -1568,7 +1568,7 @@ public sealed class GameEngine
             unit.HasActed = false;
             unit.MovePointsLeft = null;
             // 0 is Unpressed.
-            unit.ContactStage = 0;
+            unit.ContactStage = Unpressed;
             unit.LeftBuilding = false;
         }
     }
@@ -1630,7 +1630,7 @@ public sealed class GameEngine
             unit.HasMoved = false;
             unit.HasActed = false;
             unit.MovePointsLeft = null;
-            unit.ContactStage = 0;
+            unit.ContactStage = Unpressed;
             unit.LeftBuilding = false;
         }
         _order = TurnOrder();
@@ -1811,7 +1811,7 @@ public sealed class GameEngine
         // Uses the same three-hex radius as ScanMines and copies only other sides' mines that this
         // copy lacks.
         foreach (var m in real._mines.Where(m => !AreAllied(m.Owner, engineer.Owner) &&
-                m.Position.DistanceTo(engineer.Position) <= 3 && _mines.All(own => own.Id != m.Id)).ToList())
+                m.Position.DistanceTo(engineer.Position) <= Rules.MineScanRadius && _mines.All(own => own.Id != m.Id)).ToList())
             _mines.Add(new MineState { Id = m.Id, Position = m.Position, Owner = m.Owner, Water = m.Water,
                 RevealedTo = new(m.RevealedTo) });
     }
@@ -1926,12 +1926,12 @@ public sealed class GameEngine
         // Mines already revealed are included again; adding to the reveal set has no effect for
         // them.
         var found = _mines.Where(m => !AreAllied(m.Owner, engineer.Owner)
-                                      && m.Position.DistanceTo(engineer.Position) <= 3).ToList();
+                                      && m.Position.DistanceTo(engineer.Position) <= Rules.MineScanRadius).ToList();
         foreach (var mine in found) mine.RevealedTo.Add(nation);
         engineer.HasActed = true;
         return new ActionResult(true, null, new[]
         {
-            new MinesRevealedEvent(found.Select(m => m.Position).ToList(), engineer.Position, 3),
+            new MinesRevealedEvent(found.Select(m => m.Position).ToList(), engineer.Position, Rules.MineScanRadius),
         });
     }
 
@@ -2045,7 +2045,7 @@ public sealed class GameEngine
             var next = path[i];
             if (startInBuilding && BuildingAt(next) is not null) return false;
             var step = CostToEnterHex(drone.Type, next);
-            if (step == int.MaxValue || cost + step > budget) return false;
+            if (step == Rules.Impassable || cost + step > budget) return false;
             cost += step;
             // The last hex holds the target, so the enemy and building checks below are skipped
             // for it.
@@ -2145,7 +2145,7 @@ public sealed class GameEngine
                 unit.HasMoved = false;
                 unit.HasActed = false;
                 unit.MovePointsLeft = null;
-                unit.ContactStage = 0;
+                unit.ContactStage = Unpressed;
                 unit.LeftBuilding = false;
             }
         }

@@ -679,7 +679,7 @@ internal sealed class MapBuilder
         if (Symmetric && TerrainAt(col, row) == TerrainType.River && type.Domain == Domain.Land)
             throw new InvalidOperationException($"Map {_id}: a land unit at {col},{row} would stand in a river.");
         // Ground the unit cannot enter is rewritten under it instead of the unit being moved.
-        if (type.CostToEnter(TerrainAt(col, row), _elevation[Index(col, row)]) == int.MaxValue)
+        if (type.CostToEnter(TerrainAt(col, row), _elevation[Index(col, row)]) == Rules.Impassable)
         {
             if (type.Domain == Domain.Water)
                 Set(col, row, TerrainType.Sea);
@@ -727,7 +727,7 @@ internal sealed class MapBuilder
                 var type = UnitCatalog.All.First(t => t.Id == roster[next]);
                 // The hex must be water for a fleet and land for an army, and the current roster
                 // entry must be able to enter it; an unfit hex is skipped for that entry only.
-                if (water != Rules.IsWater(terrain) || type.CostToEnter(terrain, _elevation[Index(c, r)]) == int.MaxValue) continue;
+                if (water != Rules.IsWater(terrain) || type.CostToEnter(terrain, _elevation[Index(c, r)]) == Rules.Impassable) continue;
                 _units.Add(new MapUnit(roster[next++], c, r, owner));
             }
         }

@@ -227,7 +227,7 @@ public sealed class MapDraft
         {
             // An entry cost of int.MaxValue marks terrain the unit cannot enter; air units are
             // exempt from this check.
-            if (type.Domain != Domain.Air && type.CostToEnter(tile.Terrain, tile.Elevation) == int.MaxValue)
+            if (type.Domain != Domain.Air && type.CostToEnter(tile.Terrain, tile.Elevation) == Rules.Impassable)
                 throw new ArgumentException($"A {type.Id} cannot stand on {tile.Terrain} ({tile.Elevation}).");
             // The two equality operators compare left to right: a water unit must stand on water
             // and a non-water unit off it, with air units exempt, so a water unit on meadow or a
@@ -237,7 +237,7 @@ public sealed class MapDraft
             if (Units.Any(u => u.Col == unit.Col && u.Row == unit.Row))
                 throw new ArgumentException($"The tile {unit.Col},{unit.Row} already holds a unit.");
         }
-        else if (Units.Count(u => u.Col == unit.Col && u.Row == unit.Row) >= 6)
+        else if (Units.Count(u => u.Col == unit.Col && u.Row == unit.Row) >= Rules.BuildingSlots)
             throw new ArgumentException("The building is full.");
         Units.Add(unit);
     }
@@ -359,7 +359,7 @@ public sealed class MapDraft
             var building = Buildings.FirstOrDefault(b => b.Col == group.Key.Col && b.Row == group.Key.Row);
             if (building is null && group.Count() > 1)
                 problems.Add($"{group.Count()} units share the open tile {group.Key.Col},{group.Key.Row}.");
-            if (building is not null && group.Count() > 6)
+            if (building is not null && group.Count() > Rules.BuildingSlots)
                 problems.Add($"The building at {group.Key.Col},{group.Key.Row} holds {group.Count()} units (at most 6).");
         }
 
@@ -416,11 +416,11 @@ public sealed class MapDraft
                 // type; one enterable land neighbor is enough.
                 var neighbors = map.NeighborsOf(building.Position).ToList();
                 foreach (var type in kinds)
-                    if (neighbors.All(n => Rules.IsWater(map[n].Terrain) || engine.CostToEnterHex(type, n) == int.MaxValue))
+                    if (neighbors.All(n => Rules.IsWater(map[n].Terrain) || engine.CostToEnterHex(type, n) == Rules.Impassable))
                         problems.Add($"A {type.Id} cannot get into or out of the {building.Kind} at {building.Position.Col},{building.Position.Row}: every neighbor is closed to it (raise or flatten the terrain around the building).");
                 // Only buildings the engine lets ships use are checked, and they need at least one
                 // water neighbor the ship type can enter.
-                if (ship is not null && engine.AcceptsShips(building) && neighbors.All(n => !Rules.IsWater(map[n].Terrain) || engine.CostToEnterHex(ship, n) == int.MaxValue))
+                if (ship is not null && engine.AcceptsShips(building) && neighbors.All(n => !Rules.IsWater(map[n].Terrain) || engine.CostToEnterHex(ship, n) == Rules.Impassable))
                     problems.Add($"The {building.Kind} at {building.Position.Col},{building.Position.Row} has no water next to it for ships.");
             }
             // Units inside buildings are exempt; a unit on open ground with no reachable path

@@ -64,7 +64,7 @@ public static class MovementResolver
         from g in board.Units.GroupBy(u => u.Position)
         where board.BuildingAt(g.Key) == null
             ? g.Count() > 1
-            : board.OccupiedSlots(g.Key) > 6
+            : board.OccupiedSlots(g.Key) > Rules.BuildingSlots
         select g.Key;
 
     private sealed class Run

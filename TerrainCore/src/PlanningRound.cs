@@ -162,7 +162,7 @@ public sealed class PlanningRound
                 // For example, 4 occupied slots leave 2 free, so the third and later builds for
                 // that building are flagged; Math.Max turns a negative count into flagging every
                 // build.
-                var freeSlots = 6 - _engine.OccupiedSlots(b.Position);
+                var freeSlots = Rules.BuildingSlots - _engine.OccupiedSlots(b.Position);
                 foreach (var extra in group.Skip(Math.Max(0, freeSlots)))
                     errors.Add((p.PlayerIndex, extra.Id, "error.slot_taken"));
             }

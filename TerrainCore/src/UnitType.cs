@@ -76,7 +76,7 @@ public sealed record UnitType
     /// <summary>
     /// Only Engineers carry mines, two each, and every other class gets 0.
     /// </summary>
-    public int MineCapacity => Class == UnitClass.Engineer ? 2 : 0;
+    public int MineCapacity => Class == UnitClass.Engineer ? Rules.EngineerMineCapacity : 0;
 
     /// <summary>
     /// What a transport can pick up: land units and drones, other than transports,
@@ -85,7 +85,7 @@ public sealed record UnitType
     public bool CanBeTransported =>
         (Domain == Domain.Land || Class == UnitClass.Drone)
         && Class != UnitClass.Transport
-        && Weight <= 3;
+        && Weight <= Rules.MaxCargoUnitWeight;
 
     /// <summary>A water transport carries land units.</summary>
     public bool CarriesLandUnits => Class == UnitClass.Transport && Domain == Domain.Water;

@@ -181,7 +181,7 @@ public sealed class LlmAi : IAiPlayer
     {
         var trimmed = text.Trim();
         // A 2500-character notebook, for example, keeps its first 2000 characters.
-        return trimmed.Length <= 2000 ? trimmed : trimmed[..2000];
+        return trimmed.Length <= LlmPrompts.MaxStrategyLength ? trimmed : trimmed[..LlmPrompts.MaxStrategyLength];
     }
 
     /// <summary>Whether a reasoning setting asks for any reasoning at all.</summary>
@@ -466,7 +466,7 @@ public sealed class LlmAi : IAiPlayer
                 slotsUsed.TryGetValue(factory.Id, out var used);
                 // A factory takes new units only while the slots taken on its tile (cargo
                 // included) plus those ordered here stay under 6.
-                if (type == null || type.Cost > budget || engine.OccupiedSlots(factory.Position) + used >= 6) continue;
+                if (type == null || type.Cost > budget || engine.OccupiedSlots(factory.Position) + used >= Rules.BuildingSlots) continue;
 
                 budget -= type.Cost;
                 slotsUsed[factory.Id] = used + 1;
@@ -553,7 +553,7 @@ public sealed class LlmAi : IAiPlayer
                 LastError = exception.Message;
                 // Permanent errors, or a third failed attempt, become LlmUnavailableException, which
                 // every planner lets through so NextCommandAsync stops the player.
-                if (kind == LlmErrorKind.Permanent || attempt >= 3)
+                if (kind == LlmErrorKind.Permanent || attempt >= LlmErrors.MaxAttempts)
                     throw new LlmUnavailableException(new LlmFailure(kind, exception, attempt));
 
                 Log?.Invoke($"LLM try {attempt} failed, retrying: {exception.Message}");

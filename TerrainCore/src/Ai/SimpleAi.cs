@@ -323,7 +323,7 @@ public sealed class SimpleAi : IAiPlayer
             case ObjectiveGoal.RepairBridge or ObjectiveGoal.DestroyBridge:
                 // Neighbours that are themselves destroyed bridges or that the unit type cannot
                 // enter are dropped; an empty list makes BestTowards return null.
-                return engine.Map.NeighborsOf(step.Hex).Where(h => !engine.IsBridgeDestroyed(h) && engine.CostToEnterHex(unit.Type, h) != int.MaxValue).ToList();
+                return engine.Map.NeighborsOf(step.Hex).Where(h => !engine.IsBridgeDestroyed(h) && engine.CostToEnterHex(unit.Type, h) != Rules.Impassable).ToList();
             // The when-clause sends a ClearMines step with no revealed mines to the default
             // branch, which aims at the step's centre hex.
             case ObjectiveGoal.ClearMines when RevealedEnemyMines(engine, unit, step).ToList() is { Count: > 0 } mines:
@@ -354,11 +354,11 @@ public sealed class SimpleAi : IAiPlayer
                     // Example: with Radius 2 an engineer 6 hexes from the step's hex skips the
                     // step, while one 5 away may scan if a hidden enemy mine lies within 3 hexes
                     // of it.
-                    if (engineer.Position.DistanceTo(step.Hex) > step.Radius + 3) break; // not on the way
+                    if (engineer.Position.DistanceTo(step.Hex) > step.Radius + Rules.MineScanRadius) break; // not on the way
                     // Unseen enemy mines close by in the step's area: scan to reveal them.
                     if (engine.Mines.Any(m => !engine.AreAllied(m.Owner, engineer.Owner) && !engine.IsMineVisible(m, engineer.Owner) &&
                                               m.Position.DistanceTo(step.Hex) <= step.Radius &&
-                                              m.Position.DistanceTo(engineer.Position) <= 3) &&
+                                              m.Position.DistanceTo(engineer.Position) <= Rules.MineScanRadius) &&
                         engine.CanScanMines(engineer))
                         return new ScanMinesCommand(engineer.Id);
                     // A ClearMines step with nothing to scan produces no work, and the next open
@@ -542,7 +542,7 @@ public sealed class SimpleAi : IAiPlayer
             int cost = hex == goal ? 1 : engine.CostToEnterHex(type, hex);
             // An impassable hex still gets a distance as someone's neighbour but never passes
             // distance on, so no field value leads through it.
-            if (cost == int.MaxValue) continue;
+            if (cost == Rules.Impassable) continue;
             foreach (var next in engine.Map.NeighborsOf(hex))
             {
                 int candidate = d + cost;
@@ -812,7 +812,7 @@ public sealed class SimpleAi : IAiPlayer
         var frontier = new Stack<HexCoord>([start]);
         while (frontier.TryPop(out var hex))
             foreach (var next in engine.Map.NeighborsOf(hex))
-                if (!Rules.IsWater(engine.Map[next].Terrain) && engine.CostToEnterHex(walker, next) != int.MaxValue &&
+                if (!Rules.IsWater(engine.Map[next].Terrain) && engine.CostToEnterHex(walker, next) != Rules.Impassable &&
                     reached.Add(next))
                     frontier.Push(next);
         // The set is rebuilt on each call and never cached.
@@ -849,7 +849,7 @@ public sealed class SimpleAi : IAiPlayer
         // A hex is sailable when it is water, has no building and the ship type can enter it.
         bool Sailable(HexCoord h) => Rules.IsWater(engine.Map[h].Terrain) &&
                                      engine.BuildingAt(h) is null &&
-                                     engine.CostToEnterHex(ship, h) != int.MaxValue;
+                                     engine.CostToEnterHex(ship, h) != Rules.Impassable;
 
         var field = new Dictionary<HexCoord, int>();
         var queue = new PriorityQueue<HexCoord, int>();
@@ -1000,7 +1000,7 @@ public sealed class SimpleAi : IAiPlayer
             // Land neighbours of those ships that the unit can enter; ShipMove waits while a
             // wanted unit can reach the ship.
             var landing = ships.SelectMany(s => engine.Map.NeighborsOf(s.Position))
-                .Where(h => !Rules.IsWater(engine.Map[h].Terrain) && engine.CostToEnterHex(unit.Type, h) != int.MaxValue).Distinct().ToList();
+                .Where(h => !Rules.IsWater(engine.Map[h].Terrain) && engine.CostToEnterHex(unit.Type, h) != Rules.Impassable).Distinct().ToList();
             return BestTowards(engine, unit, reach, landing);
         }
         // Only a truck already in reach that can load the unit counts; if the unit wants no ride,
