@@ -182,17 +182,17 @@ public partial class ActivityIcon : Control
         DrawSetTransform(center, eased * Mathf.Pi, Vector2.One * (1f - 0.14f * Mathf.Sin(turn * Mathf.Pi)));
 
         // the glass, one flask traced and mirrored
-        var right = new System.Collections.Generic.List<Vector2>();
+        var left = new System.Collections.Generic.List<Vector2>();
         for (int j = -12; j <= 12; j++)
         {
             float y = j / 12f * 9f;
-            // The list named right traces the outline at negative x, from top to bottom. Mirroring
+            // The list named left traces the outline at negative x, from top to bottom. Mirroring
             // it and appending the mirror reversed closes one polygon around both flasks.
-            right.Add(new Vector2(-GlassHalf(y), y));
+            left.Add(new Vector2(-GlassHalf(y), y));
         }
-        var left = right.Select(p => new Vector2(-p.X, p.Y)).ToList();
-        var flask = new System.Collections.Generic.List<Vector2>(right);
-        flask.AddRange(left.Reverse<Vector2>());
+        var right = left.Select(p => new Vector2(-p.X, p.Y)).ToList();
+        var flask = new System.Collections.Generic.List<Vector2>(left);
+        flask.AddRange(right.Reverse<Vector2>());
         DrawColoredPolygon(flask.ToArray(), Glass);
 
         // sand and stream - the surface meets the slope, so no seam where they part
@@ -235,13 +235,13 @@ public partial class ActivityIcon : Control
         }
 
         // the glass's rim, and each flask's lit flank
-        DrawPolyline(new ReadOnlySpan<Vector2>(right.ToArray()), Frame, 1.1f, true);
         DrawPolyline(new ReadOnlySpan<Vector2>(left.ToArray()), Frame, 1.1f, true);
+        DrawPolyline(new ReadOnlySpan<Vector2>(right.ToArray()), Frame, 1.1f, true);
         // The sheens are slices of the traced outline shifted 1.4 inward. They are taken where y
         // lies between -7.6 and -3.4 above, and between 3.4 and SandDepth below, with the lower
         // one fainter.
-        DrawPolyline(new ReadOnlySpan<Vector2>([.. right.Where(p => p.Y > -7.6f && p.Y < -3.4f).Select(p => p + new Vector2(1.4f, 0f))]), Shine, 0.9f, true);
-        DrawPolyline(new ReadOnlySpan<Vector2>([.. right.Where(p => p.Y > 3.4f && p.Y < SandDepth).Select(p => p + new Vector2(1.4f, 0f))]), Shine with { A = 0.3f }, 0.9f, true);
+        DrawPolyline(new ReadOnlySpan<Vector2>([.. left.Where(p => p.Y > -7.6f && p.Y < -3.4f).Select(p => p + new Vector2(1.4f, 0f))]), Shine, 0.9f, true);
+        DrawPolyline(new ReadOnlySpan<Vector2>([.. left.Where(p => p.Y > 3.4f && p.Y < SandDepth).Select(p => p + new Vector2(1.4f, 0f))]), Shine with { A = 0.3f }, 0.9f, true);
 
         // the standing frame: two pillars clasping both flasks, a brass band at each end
         foreach (float side in new float[] { -1f, 1f })

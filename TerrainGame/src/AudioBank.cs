@@ -347,14 +347,14 @@ public partial class AudioBank : Node
             // The same clock shifted by half a tick, so the rotor sound falls between the hiss
             // ticks.
             float dwell = Mathf.PosMod(t * 18f + 0.5f, 1f) / 18f;
-            float hum = Noise();
-            low += (hum - low) * 0.22f;
-            float hiss = (hum - low) * Mathf.Exp(-slot * 620f) * 0.85f + Mathf.Sin(slot * Mathf.Tau * 1900f) * Mathf.Exp(-slot * 480f) * 0.3f;
-            float rotor = Mathf.Sin(dwell * Mathf.Tau * 240f) * Mathf.Exp(-dwell * 210f) * 0.32f + hum * Mathf.Exp(-dwell * 400f) * 0.2f;
-            float bus = Mathf.Sin(t * Mathf.Tau * 100f) * 0.07f + Mathf.Sin(t * Mathf.Tau * 200f) * 0.035f;
+            float noise = Noise();
+            low += (noise - low) * 0.22f;
+            float hiss = (noise - low) * Mathf.Exp(-slot * 620f) * 0.85f + Mathf.Sin(slot * Mathf.Tau * 1900f) * Mathf.Exp(-slot * 480f) * 0.3f;
+            float rotor = Mathf.Sin(dwell * Mathf.Tau * 240f) * Mathf.Exp(-dwell * 210f) * 0.32f + noise * Mathf.Exp(-dwell * 400f) * 0.2f;
+            float mainsHum = Mathf.Sin(t * Mathf.Tau * 100f) * 0.07f + Mathf.Sin(t * Mathf.Tau * 200f) * 0.035f;
             // The 1 s buffer holds whole cycles of the 18 Hz ticks, the 100 and 200 Hz hum and the
             // 3 Hz wobble, so the loop repeats without a jump.
-            s[i] = (hiss + rotor + bus + low * 0.16f) * (0.9f + 0.1f * Mathf.Sin(t * Mathf.Tau * 3f)) * 0.75f;
+            s[i] = (hiss + rotor + mainsHum + low * 0.16f) * (0.9f + 0.1f * Mathf.Sin(t * Mathf.Tau * 3f)) * 0.75f;
         }
 
         return s;

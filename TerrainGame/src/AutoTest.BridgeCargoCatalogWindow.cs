@@ -130,18 +130,18 @@ public partial class AutoTest : Node
         // This engine exists only to build the starting state; the screen later runs its own copy
         // from the snapshot.
         var engine = new GameEngine(map, configs, UnitCatalog.All);
-        var first = engine.Units.First(u => u.Type.Id == "ua_polnocny");
+        var setupShip = engine.Units.First(u => u.Type.Id == "ua_polnocny");
         // Turns are ended until the human plays.
         while (engine.Phase != GamePhase.Movement || engine.CurrentPlayer.Index != 0) engine.EndTurn();
         // Picks owner 0's units in column 4, which are the three passengers, because the ship is
         // in column 5 and the other infantry is in column 0.
         foreach (var cargo in engine.Units.Where(u => u.Owner == 0 && u.Position.Col == 4).ToList())
-            Check(engine.Move(cargo.Id, first.Position).Ok, $"Cargo ship: {cargo.Type.Id} boards the ship");
+            Check(engine.Move(cargo.Id, setupShip.Position).Ok, $"Cargo ship: {cargo.Type.Id} boards the ship");
         // The do form always ends at least one turn, so the boarding turn closes and play comes
         // back round to the human.
         do { engine.EndTurn(); } while (engine.Phase != GamePhase.Movement || engine.CurrentPlayer.Index != 0);
         // An argument picks the ship's health; without one the ship is left at 3.
-        first.Health = int.TryParse(Main.ArgumentValue(OS.GetCmdlineUserArgs(), "--shiphp"), out var shiphp) ? shiphp : 3;
+        setupShip.Health = int.TryParse(Main.ArgumentValue(OS.GetCmdlineUserArgs(), "--shiphp"), out var shiphp) ? shiphp : 3;
         // The snapshot is serialized to JSON inside a SavedGame, so the screen resumes it exactly
         // as it would resume a stored game.
         var snapshot = engine.CreateSnapshot();
@@ -195,13 +195,13 @@ public partial class AutoTest : Node
         // Completeness in both directions: every unit the rules still have owns a model, and
         // every model belongs to a unit there is.
         var models = g.UnitNodeIdsForTest.Where(g.UnitModelVisibleForTest).ToHashSet();
-        var units_ = shared.Units.Select(u => u.Id).ToHashSet();
+        var unitIds = shared.Units.Select(u => u.Id).ToHashSet();
         // This is true when every unit has a visible model and every visible model has a unit. For
         // example, models {1,2,3} against units {1,2,3,4} fail because unit 4 has no model.
-        bool complete = models.SetEquals(units_.Where(models.Contains)) && units_.All(models.Contains)
-                        && models.All(units_.Contains);
+        bool complete = models.SetEquals(unitIds.Where(models.Contains)) && unitIds.All(models.Contains)
+                        && models.All(unitIds.Contains);
         Check(complete, $"Cargo ship: the visible models are exactly the units on the map "
-                        + $"({string.Join(",", models.OrderBy(x => x))} vs {string.Join(",", units_.OrderBy(x => x))})");
+                        + $"({string.Join(",", models.OrderBy(x => x))} vs {string.Join(",", unitIds.OrderBy(x => x))})");
         Check(g.OrphanUnitModelsForTest.Count == 0, "Cargo ship: no orphan models");
         // This compares against all model nodes, hidden ones included.
         Check(shipAlive == g.UnitNodeIdsForTest.Contains(ship.Id),

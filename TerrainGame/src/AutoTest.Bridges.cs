@@ -30,14 +30,14 @@ public partial class AutoTest : Node
     }
 
     /// <summary>Picks a random hex to send a unit to: an enemy infantry unit, else a free land hex.</summary>
-    private HexCoord RandomTarget(Random rng, GameEngine shared, UnitState inside, BuildingState headquarters)
+    private HexCoord RandomTarget(Random rng, GameEngine shared, UnitState excluded, BuildingState headquarters)
     {
         // The unit itself is excluded so it is never sent to its own hex.
-        var reds = shared.Units.Where(u => u.Owner == 0 && u.Type.Class == UnitClass.Infantry &&
-                                                  u.Id != inside.Id).ToList();
-        if (reds.Count > 0)
+        var infantry = shared.Units.Where(u => u.Owner == 0 && u.Type.Class == UnitClass.Infantry &&
+                                                      u.Id != excluded.Id).ToList();
+        if (infantry.Count > 0)
         {
-            return reds[rng.Next(reds.Count)].Position;
+            return infantry[rng.Next(infantry.Count)].Position;
         }
 
         var open = shared.Map.AllHexes().Where(h => shared.Map.Contains(h) && h != headquarters.Position &&

@@ -61,7 +61,7 @@ public partial class AutoTest : Node
         // Baseline taken before the move, so the dust check below compares against the emitters
         // already present, such as the bridge foam.
         int smokeBefore = CountParticles(Game);
-        await Click(far.Key, alt: true);
+        await Click(far.Key, doubleClick: true);
         await Frames(2);
         // All three must hold together: input is free, the drive is still animating, and the
         // engine has already placed the tank at the target. The model state is ahead of the

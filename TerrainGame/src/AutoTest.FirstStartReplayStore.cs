@@ -182,7 +182,7 @@ public partial class AutoTest : Node
         // Stays null until the first new capture sound, then records once whether at that moment
         // both replays were done, none was running, the tank stood at its destination and the dead
         // soldier's node was gone.
-        var consolidatedFirst = (bool?)null;
+        bool? consolidatedFirst = null;
         // Deadline of 90 seconds of engine ticks for the whole execution.
         var end = Time.GetTicksMsec() + 90_000;
         var started = false;                   // the execution must start before it counts as finished
@@ -351,7 +351,7 @@ public partial class AutoTest : Node
         await Shot("special_engineer_wrench");
 
         // The bridge: a double click on it blows it up.
-        await Click(bridge, alt: true);
+        await Click(bridge, doubleClick: true);
         await AwaitIdle();
         await Seconds(1f);
         Check(engine.IsBridgeDestroyed(bridge), "Special: the engineer blows up the bridge");

@@ -235,7 +235,7 @@ public partial class AutoTest : Node
         lobby2.SimpleGraphicsCheck.ButtonPressed = false;
 
         // With results taken away, the configuration keeps its width.
-        float leftWidth = lobby2.StartButton.GetParent<Control>().GetGlobalRect().Size.X;
+        float widthBefore = lobby2.StartButton.GetParent<Control>().GetGlobalRect().Size.X;
         // Deleting the results asks first, otherwise nothing happens.
         PressAndRelease(lobby2.ClearResultsButton.GetGlobalRect().GetCenter());
         await Frames(4);
@@ -249,9 +249,9 @@ public partial class AutoTest : Node
         var cleared = _main.Lobby;
         Check(_main.Database.LoadResults(10).Count == 0 && !cleared.ResultsVisible,
             "Confirmed, all results are deleted and the results window is hidden");
-        float rightWidth = cleared.StartButton.GetParent<Control>().GetGlobalRect().Size.X;
+        float widthAfter = cleared.StartButton.GetParent<Control>().GetGlobalRect().Size.X;
         // Two pixels of difference are allowed between the widths before and after.
-        Check(Mathf.Abs(rightWidth - leftWidth) < 2f, "Without results the configuration keeps its width");
+        Check(Mathf.Abs(widthAfter - widthBefore) < 2f, "Without results the configuration keeps its width");
         await Shot("lobby_without_results");
     }
 
@@ -377,9 +377,9 @@ public partial class AutoTest : Node
         await Frames(3);
         // Falls back to the engine's default font when the theme sets none.
         var font = _main.UiTheme.DefaultFont ?? ThemeDB.FallbackFont;
-        var ukrainian = "АБВГҐДЕЄЁЖЗИІЇЙКЛМНОПРСТУФХЦЧШЩЪЫЬЭЮЯабвгґдеєёжзиіїйклмнопрстуфхцчшщъыьэюя’";
+        var cyrillic = "АБВГҐДЕЄЁЖЗИІЇЙКЛМНОПРСТУФХЦЧШЩЪЫЬЭЮЯабвгґдеєёжзиіїйклмнопрстуфхцчшщъыьэюя’";
         // Every character of the string must be in the font.
-        Check(ukrainian.All(c => font.HasChar(c)),
+        Check(cyrillic.All(c => font.HasChar(c)),
             "The font has the Ukrainian and Russian letters");
         var map = _main.Maps.First(m => m.Id == "river_crossing");
         var select = _main.Lobby.LanguageSelect;
@@ -437,8 +437,8 @@ public partial class AutoTest : Node
             await WaitForHumanInput();
             // Clicks a unit of player 0 that stands off any building, so each language gets a
             // screenshot of the game with a selection.
-            var tile = Game.Engine.Units.First(u => u.Owner == 0 && Game.Engine.BuildingAt(u.Position) == null);
-            await Click(tile.Position);
+            var unit = Game.Engine.Units.First(u => u.Owner == 0 && Game.Engine.BuildingAt(u.Position) == null);
+            await Click(unit.Position);
             await Frames(3);
             await Shot($"language_{language}_game");
             _main.ShowLobby();

@@ -164,9 +164,9 @@ public partial class AutoTest : Node
             {
                 Press(row.Edit);
                 await Frames(3);
-                var bar = manager.LlmDialog;
-                bar.ParallelCheck.ButtonPressed = wanted;
-                Press(bar.SaveButton);
+                var editDialog = manager.LlmDialog;
+                editDialog.ParallelCheck.ButtonPressed = wanted;
+                Press(editDialog.SaveButton);
                 await Frames(3);
                 // Looked up again after saving so the next Edit press and the check use the row
                 // listed now.
@@ -540,7 +540,7 @@ public partial class AutoTest : Node
             .First();
         await Click(walker.Position);
         ulong start = Time.GetTicksUsec();
-        await Click(goal, alt: true);
+        await Click(goal, doubleClick: true);
         await WaitUntil(() => !Game.Busy && !Game.AnimationsPlaying, 60f, "the move");
         return (Time.GetTicksUsec() - start) / 1e6;
     }

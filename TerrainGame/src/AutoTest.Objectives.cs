@@ -29,12 +29,11 @@ public partial class AutoTest : Node
 	/// paying the step's reward</summary>
 	async Task ObjectivesAsync()
 	{
-		Main m = this._main;
 		// A static on GameScreen, so it stays set for every game screen this run creates
 		// afterwards.
 		GameScreen.AnimationSpeed = 8.0f;
 		await this.Frames(3);
-		LobbyScreen lobby = m.Lobby;
+		LobbyScreen lobby = this._main.Lobby;
 		lobby.SelectMap("frontier");
 		await this.Frames(4);
 		Rect2 lobbyView = this.GetViewport().GetVisibleRect();
@@ -48,11 +47,11 @@ public partial class AutoTest : Node
 
 		// First throws if no map has this id, which ends the test there.
 		GameMap map =
-			m.Maps.First(m => m.Id == "ferry_crossing");
+			this._main.Maps.First(m => m.Id == "ferry_crossing");
 		// Set before StartGame so the new game opens the intro window; it is cleared again once
 		// the window has been checked so later games start without it.
 		GameScreen.ShowObjectivesIntro = true;
-		m.StartGame(map,
+		this._main.StartGame(map,
 			map.Players.Select(p => new PlayerConfig(p.DefaultName,
 				p.Nation, p.DefaultColor,
 				p.Nation == Nation.Ukraine

@@ -245,10 +245,10 @@ public partial class AutoTest : Node
                 {
                     // Only X and Z are compared, so model height does not matter; within 0.3
                     // counts as standing on the tile.
-                    Vector3 stillOnOrigin = game.StandingPointForTest(shownGoal);
-                    Vector2 wrong = new(nodePosition.X - stillOnOrigin.X,
-                                        nodePosition.Z - stillOnOrigin.Z);
-                    Check(wrong.Length() < 0.3f,
+                    Vector3 goalPoint = game.StandingPointForTest(shownGoal);
+                    Vector2 offset = new(nodePosition.X - goalPoint.X,
+                                      nodePosition.Z - goalPoint.Z);
+                    Check(offset.Length() < 0.3f,
                         "Planned: after \"End Turn\" the moved unit stays where it was planned until the activities run");
                 }
             }
@@ -313,7 +313,7 @@ public partial class AutoTest : Node
         Check(commandsBefore > 0 && game.PlanForTest.Board.AllUnits().Count() == unitsBefore + 1,
             "Planned: a step is planned before leaving");
         // Kept so continuing can be checked not to count the opponent's turns from zero.
-        int sentOpponentTurns = game.StatisticsForTest.Players[1].Turns;
+        int opponentTurnsBefore = game.StatisticsForTest.Players[1].Turns;
         // Leaving mid-round saves the game.
         game.LobbyButton.EmitSignal(BaseButton.SignalName.Pressed);
         await Frames(3);
@@ -336,8 +336,8 @@ public partial class AutoTest : Node
               && Game.PlanForTest.Board.AllUnits().Count() == unitsBefore + 1,
             $"Planned: the step taken before leaving is planned again after continuing ({Game.PlanForTest.Commands.Count} steps)");
         // The opponent's turn count is saved as well and not calculated from zero again.
-        Check(Game.StatisticsForTest.Players[1].Turns >= sentOpponentTurns,
-            $"Planned: the computer player's turns are saved with the game ({Game.StatisticsForTest.Players[1].Turns} of {sentOpponentTurns})");
+        Check(Game.StatisticsForTest.Players[1].Turns >= opponentTurnsBefore,
+            $"Planned: the computer player's turns are saved with the game ({Game.StatisticsForTest.Players[1].Turns} of {opponentTurnsBefore})");
         // The continued screen replaces the old local; all later waits and commands go through it.
         game = Game;
         await game.ConfirmPlanForTest();

@@ -25,18 +25,18 @@ namespace Terrain.Game;
 /// </summary>
 public partial class AutoTest : Node
 {
-    private async Task Run()
+    private async Task PlannedSoakAsync()
     {
         GameScreen.AnimationSpeed = 40f;
         await Frames(3);
-        var map = Main.ArgumentValue(OS.GetCmdlineUserArgs(), "--maps") ?? "river_crossing";
+        var mapId = Main.ArgumentValue(OS.GetCmdlineUserArgs(), "--maps") ?? "river_crossing";
         var lobby = _main.Lobby;
-        lobby.SelectMap(map);
+        lobby.SelectMap(mapId);
         var aiOnly = OS.GetCmdlineUserArgs().Contains("--aionly");
         lobby.SetController(0, aiOnly ? ControllerType.SimpleAi : ControllerType.Human);
         // The loop bound is the chosen map's player count, or 2 when the id is not in
         // MapLibrary.All; a four-player map makes sides 1 to 3 AI.
-        for (var i = 1; i < (MapLibrary.All.FirstOrDefault(m => m.Id == map)?.Players.Count ?? 2); i++)
+        for (var i = 1; i < (MapLibrary.All.FirstOrDefault(m => m.Id == mapId)?.Players.Count ?? 2); i++)
             lobby.SetController(i, ControllerType.SimpleAi);
         await Frames(3);
         lobby.StartButton.EmitSignal(BaseButton.SignalName.Pressed);
@@ -57,14 +57,14 @@ public partial class AutoTest : Node
                 seen = watched.SharedEngine.Round;
                 // Models are compared only when no activity phase is running; a pass that ends
                 // mid-execution records nothing.
-                var activity = watched.IsExecuting ? new List<string>() : Consistency(watched, watched.SharedEngine);
+                var mismatches = watched.IsExecuting ? new List<string>() : Consistency(watched, watched.SharedEngine);
                 // A mismatch is checked again a second later and kept only if the same text
                 // appears in both checks, which drops mismatches that clear on their own.
-                if (activity.Count > 0)
+                if (mismatches.Count > 0)
                 {
                     await Seconds(1f);
                     if (!watched.IsExecuting)
-                        problems.AddRange(activity.Where(Consistency(watched, watched.SharedEngine).ToHashSet().Contains).Select(p => "activity: " + p));
+                        problems.AddRange(mismatches.Where(Consistency(watched, watched.SharedEngine).ToHashSet().Contains).Select(p => "activity: " + p));
                 }
             }
             problems.AddRange(_corners);
@@ -72,7 +72,7 @@ public partial class AutoTest : Node
             // them.
             foreach (var problem in problems.Take(40))
                 GD.Print($"PROBLEM {problem}");
-            Check(problems.Count == 0, $"Soak without humans ({map}, {seen} rounds): the models always agree with the engine ({problems.Count} problems)");
+            Check(problems.Count == 0, $"Soak without humans ({mapId}, {seen} rounds): the models always agree with the engine ({problems.Count} problems)");
         }
         else
         {
@@ -112,7 +112,7 @@ public partial class AutoTest : Node
             problems.AddRange(_corners);
             foreach (var problem in problems.Take(12))
                 GD.Print($"PROBLEM {problem}");
-            Check(problems.Count == 0, $"Soak ({map}, {last.round} rounds): the models on the map always agree with the engine ({problems.Count} problems)");
+            Check(problems.Count == 0, $"Soak ({mapId}, {last.round} rounds): the models on the map always agree with the engine ({problems.Count} problems)");
         }
     }
 

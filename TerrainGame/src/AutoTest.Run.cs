@@ -73,7 +73,7 @@ public partial class AutoTest : Node
             "hudlayout" => HudLayoutAsync,
             "replay" => ReplayAsync,
             "planned" => RunPlannedRounds,
-            "plannedsoak" => Run,
+            "plannedsoak" => PlannedSoakAsync,
             _ => null,
         };
         GD.Print($"AUTOTEST {mode}: start, shots in {_shots}");
@@ -196,12 +196,12 @@ public partial class AutoTest : Node
     private static void Push(InputEvent input) => Input.ParseInputEvent(input);
 
     /// <summary>
-    /// A left click on the hex, aimed at its screen point; alt makes it a double click, which
-    /// gives the selected unit its order. A hex outside the view or under a window is brought
-    /// to the middle first. A single click is given the time the game waits before it selects
-    /// on an occupied hex.
+    /// A left click on the hex, aimed at its screen point; doubleClick makes it a double
+    /// click, which gives the selected unit its order. A hex outside the view or under a window
+    /// is brought to the middle first. A single click is given the time the game waits before
+    /// it selects on an occupied hex.
     /// </summary>
-    private async Task Click(HexCoord hex, bool alt = false)
+    private async Task Click(HexCoord hex, bool doubleClick = false)
     {
         var rig = Game.Rig;
         if (!GetViewport().GetVisibleRect().HasPoint(Game.ScreenPosition(hex))
@@ -212,10 +212,10 @@ public partial class AutoTest : Node
         }
         var at = Game.ScreenPosition(hex);
         Press(at, false);
-        if (alt)
+        if (doubleClick)
             Press(at, true);
         await Frames(2);
-        if (!alt)
+        if (!doubleClick)
             await Seconds(0.35f / GameScreen.AnimationSpeed);
     }
 

@@ -176,9 +176,9 @@ public partial class AutoTest : Node
             switch (command)
             {
                 case MoveCommand m:
-                    // Moves, attacks and repairs of another unit are all issued with an alt click
+                    // Moves, attacks and repairs of another unit are all issued with a double click
                     // on the target hex.
-                    await Click(m.Destination, alt: true);
+                    await Click(m.Destination, doubleClick: true);
                     await AwaitIdle();
                     break;
                 case AttackCommand a:
@@ -205,7 +205,7 @@ public partial class AutoTest : Node
                     var shots0 = _main.Audio.PlayCounts.GetValueOrDefault("shot")
                                + _main.Audio.PlayCounts.GetValueOrDefault("rocket");
                     var impact0 = _main.Audio.PlayCounts.GetValueOrDefault("impact");
-                    await Click(enemy.Position, alt: true);
+                    await Click(enemy.Position, doubleClick: true);
                     await AwaitIdle();
                     if (!attackShown)
                     {
@@ -234,7 +234,7 @@ public partial class AutoTest : Node
                     await Frames(2);
                     break;
                 case RepairOtherCommand ro:
-                    await Click(engine.FindUnit(ro.TargetId).Position, alt: true);
+                    await Click(engine.FindUnit(ro.TargetId).Position, doubleClick: true);
                     await AwaitIdle();
                     break;
                 case BuildCommand b:
@@ -279,8 +279,8 @@ public partial class AutoTest : Node
                     await AwaitIdle();
                     // The last unit in engine.Units is taken as the new one and must occupy the
                     // clicked index in SlotLayout.
-                    var built_unit = engine.Units[^1];
-                    Check(engine.SlotLayout(building.Position)[clicked] == built_unit,
+                    var builtUnit = engine.Units[^1];
+                    Check(engine.SlotLayout(building.Position)[clicked] == builtUnit,
                         $"Factory: the new unit stands in the clicked slot {clicked + 1}");
                     Check(Game.PanelText.Contains(Localization.T("building.Factory"))
                           && Game.SlotGrid.GetChildren().OfType<Button>().Count() == 6,
@@ -289,7 +289,7 @@ public partial class AutoTest : Node
                     // A second build of ua_infantry into the first free slot runs only if budget
                     // allows. spent keeps its cost so the count and budget checks below include
                     // it. Example: 10 units before, one extra build, 12 expected.
-                    var seenType = Localization.UnitName(engine.Catalog["ua_infantry"]);
+                    var infantryName = Localization.UnitName(engine.Catalog["ua_infantry"]);
                     var pick = Game.SlotGrid.GetChildren().OfType<Button>().ToList()
                         .FindIndex(button => !button.Disabled && button.Text == "+");
                     var spent = 0;
@@ -299,7 +299,7 @@ public partial class AutoTest : Node
                         Game.SlotGrid.GetChildren().OfType<Button>().ElementAt(pick).EmitSignal(BaseButton.SignalName.Pressed);
                         await Frames(2);
                         Game.BuildList.GetChildren().OfType<Button>()
-                            .First(button => button.Text.Contains(seenType))
+                            .First(button => button.Text.Contains(infantryName))
                             .EmitSignal(BaseButton.SignalName.Pressed);
                         await Frames(2);
                         await AwaitIdle();
@@ -335,8 +335,8 @@ public partial class AutoTest : Node
         // Offset (17, 8) is the hex this test treats as the enemy headquarters; owner 0 there
         // means it was captured.
         var hq = HexCoord.FromOffset(17, 8);
-        var captured = engine.BuildingAt(hq).Owner;
-        Check(captured == 0, "Step 8: the enemy headquarters was captured");
+        var hqOwner = engine.BuildingAt(hq).Owner;
+        Check(hqOwner == 0, "Step 8: the enemy headquarters was captured");
 
         // The first entry of LoadResults(1) must exist and match this map and winner.
         var stored = _main.Database.LoadResults(1).FirstOrDefault();

@@ -383,11 +383,11 @@ public partial class AutoTest
                     {
                         // A line starting "unit 7:" ends the previous unit and begins unit 7 with
                         // no pick.
-                        var situation = System.Text.RegularExpressions.Regex.Match(line, @"^unit (\d+):");
-                        if (situation.Success)
+                        var unitHeader = System.Text.RegularExpressions.Regex.Match(line, @"^unit (\d+):");
+                        if (unitHeader.Success)
                         {
                             Flush();
-                            unit = int.Parse(situation.Groups[1].Value);
+                            unit = int.Parse(unitHeader.Groups[1].Value);
                             pick = null;
                         }
                         else

@@ -337,10 +337,10 @@ public partial class AutoTest
                     "MAGURA V5 shows the stamp, labeled as a stamp (" + Game.UnitPhotoCreditForTest + ")");
                 await Shot("magura_panel");
             }
-            HexCoord rural = HexCoord.FromOffset(map.Width / 2, map.Height / 2);
+            HexCoord middle = HexCoord.FromOffset(map.Width / 2, map.Height / 2);
             // The overview shot looks at the middle hex from distance 34 on maps up to 20 hexes
             // wide, and from 95 on wider maps.
-            Game.Rig.FocusOn(HexLayout.Center(rural), 0, map.Width <= 20 ? 34 : 95, 0f);
+            Game.Rig.FocusOn(HexLayout.Center(middle), 0, map.Width <= 20 ? 34 : 95, 0f);
             await Seconds(0.3f);
             await Shot("map_" + map.Id);
             // The close-up aims at the hex one third across and halfway down, at distance 18.
@@ -377,14 +377,14 @@ public partial class AutoTest
         tiles[41] = new Tile(TerrainType.City, Elevation.Flat);
         tiles[38 + 40 * 38] = new Tile(TerrainType.City, Elevation.Flat);
         // Alternate the owner's nation so that the land units of both nations stand on the map.
-        var infantry = _main.UnitTypes.Where(t => t.Domain == Domain.Land).ToList();
+        var landTypes = _main.UnitTypes.Where(t => t.Domain == Domain.Land).ToList();
         var units = new List<MapUnit>();
         for (int k = 0; k < 100; k++)
         {
             // Owner follows the parity of k, so Ukraine only ever picks types 0, 2, 4 and 6 of its
             // list and Russia types 1, 3, 5 and 7.
             int owner = k % 2;
-            UnitType pick = infantry.Where(t => t.Nation == (owner == 0 ? Nation.Ukraine : Nation.Russia)).ElementAt(k % 8);
+            UnitType pick = landTypes.Where(t => t.Nation == (owner == 0 ? Nation.Ukraine : Nation.Russia)).ElementAt(k % 8);
             // The units stand on a grid with a spacing of 3 hexes, from 4 to 31 on each axis; for
             // example, k=23 is a Russia unit at 13,10.
             units.Add(new MapUnit(pick.Id, 4 + (k % 10) * 3, 4 + (k / 10) * 3, owner));
@@ -419,10 +419,10 @@ public partial class AutoTest
         var players = map.Players.Select(p => new PlayerConfig(p.DefaultName, p.Nation, p.DefaultColor, ControllerType.Human)).ToList();
         _main.StartGame(map, players);
         await WaitForHumanInput();
-        HexCoord handoverScene = HexCoord.FromOffset(map.Width / 2, map.Height / 2);
+        HexCoord middle = HexCoord.FromOffset(map.Width / 2, map.Height / 2);
         // The camera centers on the middle hex at a distance of 1.15 times the map width, so the
         // whole board is in view while frames are timed.
-        Game.Rig.FocusOn(HexLayout.Center(handoverScene), 0.4f, map.Width * 1.15f, 0f);
+        Game.Rig.FocusOn(HexLayout.Center(middle), 0.4f, map.Width * 1.15f, 0f);
         await Seconds(1f);
         await Shot("perf_" + map.Width + (GameScreen.SimpleGraphics ? "_simple" : ""));
         int frames = 0;

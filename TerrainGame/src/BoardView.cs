@@ -178,10 +178,10 @@ public partial class BoardView : Node3D
     /// lines. Bridges get a small foot on land, where the road continues.
     void BuildRoads()
     {
-        // Main roads (Road tiles and building hexes) go into builder, dirt road strips into bank; each
+        // Main roads (Road tiles and building hexes) go into mainRoads, dirt road strips into dirtRoads; each
         // becomes one mesh with its own road material.
-        var builder = new ModelBuilder();
-        var bank = new ModelBuilder();
+        var mainRoads = new ModelBuilder();
+        var dirtRoads = new ModelBuilder();
         var white = Colors.White;
         // One deck material shared by every bridge's standing and fallen models.
         var deckMaterial = new StandardMaterial3D
@@ -197,7 +197,7 @@ public partial class BoardView : Node3D
             var type = _map[hex].Terrain;
             // Buildings carry a road of their own, as on the map art.
             bool hasBuilding = _map.Buildings.Any(b => HexCoord.FromOffset(b.Col, b.Row) == hex);
-            // A DirtRoad counts as road here but is drawn as a narrower bank strip (0.34 against
+            // A DirtRoad counts as road here but is drawn as a narrower dirt-road strip (0.34 against
             // 0.44).
             bool road = type is TerrainType.Road or TerrainType.DirtRoad || hasBuilding;
             bool bridge = type == TerrainType.Bridge;
@@ -206,7 +206,7 @@ public partial class BoardView : Node3D
             if (bridge) { BuildBridge(hex, deckMaterial); continue; }
 
             bool main = type == TerrainType.Road || hasBuilding;
-            var into = main ? builder : bank;
+            var into = main ? mainRoads : dirtRoads;
             float width = main ? 0.44f : 0.34f;
             // The strip sits 0.02 above the hex top; BridgeEndHeight uses the same lift so bridge
             // feet meet these strips.
@@ -244,12 +244,12 @@ public partial class BoardView : Node3D
         }
 
         // Built after the loop, so all strips of each kind land in a single mesh.
-        var roadMesh = new MeshInstance3D { Mesh = builder.Build() };
+        var roadMesh = new MeshInstance3D { Mesh = mainRoads.Build() };
         roadMesh.MaterialOverride = TerrainArt.RoadMaterial(true);
         AddChild(roadMesh);
-        var bankMesh = new MeshInstance3D { Mesh = bank.Build() };
-        bankMesh.MaterialOverride = TerrainArt.RoadMaterial(false);
-        AddChild(bankMesh);
+        var dirtRoadMesh = new MeshInstance3D { Mesh = dirtRoads.Build() };
+        dirtRoadMesh.MaterialOverride = TerrainArt.RoadMaterial(false);
+        AddChild(dirtRoadMesh);
     }
 
     /// <summary>
@@ -309,7 +309,7 @@ public partial class BoardView : Node3D
     {
         const float halfWidth = BridgeWidth / 2;
         var stone = new ModelBuilder();
-        var bare = new ModelBuilder();
+        var fallen = new ModelBuilder();
 
         // BridgeLevel runs BridgeLegs itself, so the legs are worked out twice for each bridge.
         float level = BridgeLevel(hex);
@@ -346,8 +346,8 @@ public partial class BoardView : Node3D
             var slopeEnd = leg.Edge.Lerp(center, 0.4f);
             slopeEnd.Y -= 0.14f;
             var side = Dir(leg.Angle + Mathf.Pi / 2) * halfWidth;
-            AddStrip(bare, leg.Edge, slopeEnd, side, new Color("#8a8070"));
-            AddRail(bare, leg.Edge + side, slopeEnd + side);
+            AddStrip(fallen, leg.Edge, slopeEnd, side, new Color("#8a8070"));
+            AddRail(fallen, leg.Edge + side, slopeEnd + side);
             // Pickets only where the foot stands on land.
             if (leg.Land)
             {
@@ -390,13 +390,13 @@ public partial class BoardView : Node3D
                 var join = center + Dir(aim) * (halfWidth / Mathf.Sin(span / 2));
                 // Each foot's slope is read at the join and the two are averaged, so the rail
                 // corner sits between both slopes.
-                join.Y = (AngleY(leg, join, center, level) + AngleY(next, join, center, level)) / 2;
-                // puleg is this foot's side facing the next foot, and puFoot is the next foot's
+                join.Y = (DeckHeightAt(leg, join, center, level) + DeckHeightAt(next, join, center, level)) / 2;
+                // legSide is this foot's side facing the next foot, and nextSide is the next foot's
                 // side facing back, so both rails bound the same gap.
-                var puleg = Dir(leg.Angle + Mathf.Pi / 2) * halfWidth;
-                var puFoot = Dir(next.Angle - Mathf.Pi / 2) * halfWidth;
-                AddRail(stone, leg.Edge + puleg, join);
-                AddRail(stone, join, next.Edge + puFoot);
+                var legSide = Dir(leg.Angle + Mathf.Pi / 2) * halfWidth;
+                var nextSide = Dir(next.Angle - Mathf.Pi / 2) * halfWidth;
+                AddRail(stone, leg.Edge + legSide, join);
+                AddRail(stone, join, next.Edge + nextSide);
                 AddPost(stone, join);
                 // Only a gap wider than half a turn gets a deck patch. Two feet straight across
                 // make two gaps of exactly π and get none; two feet at an angle fill only the wide
@@ -404,7 +404,7 @@ public partial class BoardView : Node3D
                 if (span > Mathf.Pi + 0.01f)
                 {
                     // A wide gap between two feet gets its own piece of deck.
-                    stone.QuadUp(center, center + puleg, join, center + puFoot, Colors.White);
+                    stone.QuadUp(center, center + legSide, join, center + nextSide, Colors.White);
                 }
             }
         }
@@ -415,20 +415,20 @@ public partial class BoardView : Node3D
         // A pillar from -0.45 to just under the deck. Both models get the same one, so it shows
         // whether the bridge stands or has fallen.
         var pillar = new Vector3(center.X, (bottom + top) / 2, center.Z);
-        foreach (var model in new[] { stone, bare })
+        foreach (var model in new[] { stone, fallen })
         {
             model.Reset();
             model.Cylinder(pillar, 0.14f, 0.14f, top - bottom, new Color("#807d76"), 8);
         }
         // Moss on the legs - where the dark shows through as damp.
-        bare.Box(center + new Vector3(0.12f, -0.12f - (level - BridgeMinLevel), 0.05f),
+        fallen.Box(center + new Vector3(0.12f, -0.12f - (level - BridgeMinLevel), 0.05f),
             new Vector3(0.3f, 0.05f, 0.14f), new Color("#6d6558"));
-        bare.Box(center + new Vector3(-0.1f, -0.18f - (level - BridgeMinLevel), -0.1f),
+        fallen.Box(center + new Vector3(-0.1f, -0.18f - (level - BridgeMinLevel), -0.1f),
             new Vector3(0.24f, 0.05f, 0.12f), new Color("#5a5448"));
 
         var node = new MeshInstance3D { Mesh = stone.Build() };
         node.MaterialOverride = deckMaterial;
-        var ruin = new MeshInstance3D { Mesh = bare.Build() };
+        var ruin = new MeshInstance3D { Mesh = fallen.Build() };
         ruin.MaterialOverride = deckMaterial;
         // Every bridge starts standing; only SetBridgeDestroyed changes that.
         ruin.Visible = false;
@@ -551,7 +551,7 @@ public partial class BoardView : Node3D
 
     /// Where the deck is at a point of this little flat plan. Each foot slopes
     /// along its own line, so across the crossing there is no single height.
-    static float AngleY(BridgeLeg leg, Vector3 point, Vector3 center, float level)
+    static float DeckHeightAt(BridgeLeg leg, Vector3 point, Vector3 center, float level)
     {
         // The point is projected on the foot's direction, scaled, and clamped to 0..1. The deck
         // level is then blended toward the foot's edge height. Points behind the centre keep the
@@ -630,8 +630,8 @@ public partial class BoardView : Node3D
         building.Box(new Vector3(0, 0.985f, 0), new Vector3(1.08f, 0.05f, 1.08f), new Color("#5c5550"));
         building.Box(new Vector3(0, 0.2f, 0.5f), new Vector3(0.3f, 0.4f, 0.03f), new Color("#3a3a40"));
 
-        var mast = new ModelBuilder();
-        mast.Cylinder(new Vector3(0, 0.1f, 0), 0.018f, 0.004f, 0.2f, new Color("#8a8f46"), 4);
+        var grass = new ModelBuilder();
+        grass.Cylinder(new Vector3(0, 0.1f, 0), 0.018f, 0.004f, 0.2f, new Color("#8a8f46"), 4);
 
         var patch = new ModelBuilder();
         patch.Ball(Vector3.Zero, new Vector3(0.32f, 0.07f, 0.2f), new Color("#e2c27f"), 3, 7);
@@ -640,37 +640,37 @@ public partial class BoardView : Node3D
         rock.Ball(Vector3.Zero, new Vector3(0.22f, 0.2f, 0.2f), new Color("#7b766f"), 3, 5);
 
         var treeAt = new List<Transform3D>();
-        var pineAt = new List<Transform3D>();
+        var shrubAt = new List<Transform3D>();
         var bushAt = new List<Transform3D>();
         var buildingAt = new List<Transform3D>();
         var buildingTint = new List<Color>();
-        var mastAt = new List<Transform3D>();
+        var grassAt = new List<Transform3D>();
         var patchAt = new List<Transform3D>();
         var rockAt = new List<Transform3D>();
         // Hexes holding a building get no scenery at all.
-        var baseCamps = new HashSet<HexCoord>(_map.Buildings.Select(b => HexCoord.FromOffset(b.Col, b.Row)));
+        var buildingHexes = new HashSet<HexCoord>(_map.Buildings.Select(b => HexCoord.FromOffset(b.Col, b.Row)));
 
         foreach (var hex in _map.AllHexes())
         {
-            if (baseCamps.Contains(hex)) continue; // bases stand alone
+            if (buildingHexes.Contains(hex)) continue; // bases stand alone
             var tile = _map[hex];
             var top = HexLayout.Top(_map, hex);
 
-            Transform3D Place(Vector3 to, float scale, int up)
+            Transform3D Place(Vector3 to, float scale, int salt)
             {
                 var basis = Basis.Identity;
-                // The yaw comes from salt up+40, so turn and position do not share a hash.
-                basis = basis.Rotated(Vector3.Up, Hash(hex.Q, hex.R, up + 40) * Mathf.Tau);
+                // The yaw comes from salt+40, so turn and position do not share a hash.
+                basis = basis.Rotated(Vector3.Up, Hash(hex.Q, hex.R, salt + 40) * Mathf.Tau);
                 return new Transform3D(basis.Scaled(Vector3.One * scale), to);
             }
 
             // Props stand out in the middle of a hex, not along its walls.
-            Vector3 Spot(int up, float radius)
+            Vector3 Spot(int salt, float radius)
             {
-                float angle = Hash(hex.Q, hex.R, up * 2 + 10) * Mathf.Tau;
+                float angle = Hash(hex.Q, hex.R, salt * 2 + 10) * Mathf.Tau;
                 // The square root spreads spots evenly over the disc instead of bunching them at
-                // the centre. Salts up*2+10 and up*2+11 keep the angle and distance streams apart.
-                float distance = Mathf.Sqrt(Hash(hex.Q, hex.R, up * 2 + 11)) * radius;
+                // the centre. Salts salt*2+10 and salt*2+11 keep the angle and distance streams apart.
+                float distance = Mathf.Sqrt(Hash(hex.Q, hex.R, salt * 2 + 11)) * radius;
                 return top + new Vector3(Mathf.Cos(angle) * distance, 0, Mathf.Sin(angle) * distance);
             }
 
@@ -680,10 +680,10 @@ public partial class BoardView : Node3D
                     for (int i = 0; i < 9; i++)
                     {
                         var spot = Spot(i, 0.8f);
-                        // Trees scale from 1.0 to 1.65. Roughly three in ten go to pineAt, which
+                        // Trees scale from 1.0 to 1.65. Roughly three in ten go to shrubAt, which
                         // is drawn with the shrub model.
                         float scale = 1.0f + Hash(hex.Q, hex.R, i) * 0.65f;
-                        (Hash(hex.Q, hex.R, i + 60) < 0.3f ? pineAt : treeAt).Add(Place(spot, scale, i));
+                        (Hash(hex.Q, hex.R, i + 60) < 0.3f ? shrubAt : treeAt).Add(Place(spot, scale, i));
                     }
                     break;
                 case TerrainType.Scrub:
@@ -708,7 +708,7 @@ public partial class BoardView : Node3D
                     break;
                 case TerrainType.Meadow:
                     for (int i = 0; i < 14; i++)
-                        mastAt.Add(Place(Spot(i, 0.85f), 0.8f + Hash(hex.Q, hex.R, i), i));
+                        grassAt.Add(Place(Spot(i, 0.85f), 0.8f + Hash(hex.Q, hex.R, i), i));
                     break;
                 case TerrainType.SandDesert:
                     for (int i = 0; i < 3; i++)
@@ -728,10 +728,10 @@ public partial class BoardView : Node3D
         // Only the building-model pieces and sand patches are not marked as detail, so they stay
         // visible in the simple graphics mode.
         AddInstances(tree.Build(), treeAt, detail: true);
-        AddInstances(shrub.Build(), pineAt, detail: true);
+        AddInstances(shrub.Build(), shrubAt, detail: true);
         AddInstances(bush.Build(), bushAt, detail: true);
         AddInstances(building.Build(), buildingAt, buildingTint);
-        AddInstances(mast.Build(), mastAt, detail: true);
+        AddInstances(grass.Build(), grassAt, detail: true);
         AddInstances(patch.Build(), patchAt);
         AddInstances(rock.Build(), rockAt, detail: true);
         // Applies the current graphics setting right after building.

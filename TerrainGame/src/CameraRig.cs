@@ -174,10 +174,10 @@ public partial class CameraRig : Node3D
 		_pitch = Mathf.DegToRad(-90f);
 
 		// Pixels per ground unit at distance d.
-		float groundRadius = screen.Y / (2f * d * tan);
+		float pixelsPerUnit = screen.Y / (2f * d * tan);
 		// At yaw 0, screen x runs along world X and screen y along world Z, so the pixel offset
 		// converts straight into a ground shift.
-		Vector2 shift = (free.GetCenter() - screen / 2f) / groundRadius;
+		Vector2 shift = (free.GetCenter() - screen / 2f) / pixelsPerUnit;
 		Vector2 center = (_boundsMin + _boundsMax) / 2f;
 		FocusOn(new Vector3(center.X - shift.X, 0f, center.Y - shift.Y), 0f, d, seconds);
 		ApplyPose();
@@ -202,7 +202,7 @@ public partial class CameraRig : Node3D
 		];
 		Vector2 middle = (_boundsMin + _boundsMax) / 2f;
 
-		Vector2 Viewport(Vector3 point, Vector3 target, float distance)
+		Vector2 ToScreen(Vector3 point, Vector3 target, float distance)
 		{
 			// The same eye offset ApplyPose gives the camera: height sin(theta) * d, back along Z
 			// by cos(theta) * d.
@@ -222,7 +222,7 @@ public partial class CameraRig : Node3D
 			Rect2 screenNow = new();
 			for (int pass = 0; pass < 10; pass++)
 			{
-				List<Vector2> projected = corners.Select(c => Viewport(c, target, distance)).ToList();
+				List<Vector2> projected = corners.Select(c => ToScreen(c, target, distance)).ToList();
 				Vector2 pMin = new(projected.Min(p => p.X), projected.Min(p => p.Y));
 				Vector2 pMax = new(projected.Max(p => p.X), projected.Max(p => p.Y));
 				screenNow = new Rect2(pMin, pMax - pMin);

@@ -58,9 +58,9 @@ public static class Effects
 	{
 		// At offset 0 the colour is start with zero alpha, reaching full start at 15% of life;
 		// with a 3.2 s lifetime that is about 0.48 s in.
-		var half = new Color(start, 0f);
+		var startClear = new Color(start, 0f);
 		var gone = new Color(end, 0f);
-		return new Gradient { Offsets = [0f, 0.15f, 1f], Colors = [half, start, gone] };
+		return new Gradient { Offsets = [0f, 0.15f, 1f], Colors = [startClear, start, gone] };
 	}
 
 	/// <summary>

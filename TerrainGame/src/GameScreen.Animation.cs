@@ -211,8 +211,8 @@ public partial class GameScreen : Node
 				await AnimateEliminatedAsync(eliminated);
 					break;
 				case BridgeChangedEvent changed:
-					if (changed.EngineerId is int workerIndex)
-						await TurnTowardAsync(workerIndex, StandingPoint(changed.Hex));
+					if (changed.EngineerId is int engineerId)
+						await TurnTowardAsync(engineerId, StandingPoint(changed.Hex));
 					_board.SetBridgeDestroyed(changed.Hex, changed.Destroyed);
 					_main.Audio.Play(changed.Destroyed ? "explosion" : "repair");
 					if (changed.Destroyed)
@@ -339,18 +339,18 @@ public partial class GameScreen : Node
 		float start = node.Rotation.Y;
 		// Wrapping the difference into −π..π turns the short way round: from 170° toward −170° the
 		// turn is +20°, not −340°.
-		float target = Mathf.Wrap(Mathf.Atan2(-offset.X, -offset.Z) - start, -Mathf.Pi, Mathf.Pi);
-		if (Mathf.Abs(target) < 0.05f)
+		float turn = Mathf.Wrap(Mathf.Atan2(-offset.X, -offset.Z) - start, -Mathf.Pi, Mathf.Pi);
+		if (Mathf.Abs(turn) < 0.05f)
 			return;
 		// The turn takes 0.12 s plus up to 0.25 s in proportion to the angle: a half turn takes
 		// 0.37 s and a quarter turn 0.245 s at speed 1.
-		float seconds = (0.12f + 0.25f * Mathf.Abs(target) / Mathf.Pi) / AnimationSpeed;
+		float seconds = (0.12f + 0.25f * Mathf.Abs(turn) / Mathf.Pi) / AnimationSpeed;
 		Tween tween = CreateTween().SetTrans(Tween.TransitionType.Sine).SetEase(Tween.EaseType.InOut);
 		tween.TweenMethod(Callable.From<float>(t =>
 		{
 			// The node can be freed while the tween is still running.
 			if (IsInstanceValid(node))
-				node.Rotation = new Vector3(0, start + target * t, 0);
+				node.Rotation = new Vector3(0, start + turn * t, 0);
 		}), 0f, 1f, seconds);
 		await ToSignal(tween, Tween.SignalName.Finished);
 	}

@@ -438,14 +438,14 @@ public partial class GameScreen : Node
     {
         // When the counts are estimated, the output figures get a "≈" prefix; input is never
         // marked.
-        string ellipsis = estimated ? "≈" : "";
+        string approximate = estimated ? "≈" : "";
         List<string> parts = new();
         if (input > 0) parts.Add(Localization.T("hud.tokens.in", Short(input)));
-        if (output > 0) parts.Add(Localization.T("hud.tokens.out", ellipsis + Short(output)));
+        if (output > 0) parts.Add(Localization.T("hud.tokens.out", approximate + Short(output)));
         // The rate needs some output and more than 0.2 s of time. For example, 2500 output tokens
         // over 10 s gives "250.0", and an estimated count shows "≈250.0".
         if (output > 0 && seconds > 0.2)
-            parts.Add(Localization.T("hud.tokens.rate", ellipsis + (output / seconds).ToString("0.0")));
+            parts.Add(Localization.T("hud.tokens.rate", approximate + (output / seconds).ToString("0.0")));
         // Missing parts are skipped rather than left blank, so zero input and output give an empty
         // string.
         return string.Join(", ", parts);

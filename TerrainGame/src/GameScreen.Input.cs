@@ -443,9 +443,9 @@ public partial class GameScreen
         (long input, long output, double answering) = _earlierTokens.GetValueOrDefault(player);
         LlmAi llm = _ais.TryGetValue(player, out IAiPlayer ai) ? ai as LlmAi : null;
         if (llm == null && !_earlierTokens.ContainsKey(player)) return null;
-        long now = input + (llm?.InputTokens ?? 0), nowAnswer = output + (llm?.OutputTokens ?? 0);
-        if (now == 0 && nowAnswer == 0) return null;
-        return (now, nowAnswer, answering + (llm?.AnswerSeconds ?? 0));
+        long totalInput = input + (llm?.InputTokens ?? 0), totalOutput = output + (llm?.OutputTokens ?? 0);
+        if (totalInput == 0 && totalOutput == 0) return null;
+        return (totalInput, totalOutput, answering + (llm?.AnswerSeconds ?? 0));
     }
 
     public GameStatistics StatisticsForTest => CurrentStatistics();

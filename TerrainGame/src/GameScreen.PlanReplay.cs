@@ -226,10 +226,10 @@ public partial class GameScreen : Node
                 .Where(r => r.Activity.Kind == ActivityKind.Move && (r.Activity.UnitId == target ||
                     (r.Activity.UnitId != drone && round.PlannedStrikes.GetValueOrDefault(r.Activity.UnitId, -1) == target)))
                 .Select(r => r.Activity.UnitId).ToHashSet();
-            var story = droneStrike.Concat(fireBall).Concat(records.Where(r => r.Activity.Kind == ActivityKind.Attack &&
+            var storyRecords = droneStrike.Concat(fireBall).Concat(records.Where(r => r.Activity.Kind == ActivityKind.Attack &&
                 ShotAt(r) is int victim && victim == target && !_shared.AreAllied(r.Activity.PlayerIndex, before[victim].Player)))
                 .Where(recorded.Add).ToList();
-            stories.Add(new StrikeStory { Drone = drone, Target = target, Records = story, Followers = followers });
+            stories.Add(new StrikeStory { Drone = drone, Target = target, Records = storyRecords, Followers = followers });
         }
         return stories;
     }

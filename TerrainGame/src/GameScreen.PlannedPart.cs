@@ -259,7 +259,7 @@ public partial class GameScreen
         {
             // Units held only for the moments are released, while those still waiting for
             // consolidation are synced separately.
-            Vanish(held.Except(consolidating));
+            ReleaseHeld(held.Except(consolidating));
             SyncWithEngine(consolidating, falling);
             UpdateHud();
             await Delay(0.6f);
@@ -274,12 +274,12 @@ public partial class GameScreen
                     .Select(b => b.Position).Take(1).ToList(), true);
             }
             await AnimateAsync(consolidation);
-            Vanish(consolidating);
+            ReleaseHeld(consolidating);
         }
         else
         {
             // With nothing to consolidate, every held unit is released at once.
-            Vanish(held);
+            ReleaseHeld(held);
         }
 
         if (!Alive)
@@ -531,7 +531,7 @@ public partial class GameScreen
     /// Lets go of units held for the animations: each id gives back the count the part raised
     /// for it and leaves the table once nothing holds it, so the next sync lays it out again.
     /// </summary>
-    private void Vanish(IEnumerable<int> ids)
+    private void ReleaseHeld(IEnumerable<int> ids)
     {
         foreach (var id in ids.ToList())
         {

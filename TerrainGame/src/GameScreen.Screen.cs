@@ -128,9 +128,9 @@ public partial class GameScreen
 		// The leftover width is shared among players and clamped between EndMargin and 220 px per
 		// column.
 		float column = Mathf.Clamp(width / Engine.Players.Count, EndMargin, 220);
-		void Cell(string text, Color? color = null, bool center = false)
+		void Cell(string text, Color? color = null, bool right = false)
 		{
-			AddEndCell(text, color, center, column);
+			AddEndCell(text, color, right, column);
 		}
 		// An empty top-left cell keeps the player headers aligned over their value columns.
 		Cell("");
@@ -145,7 +145,7 @@ public partial class GameScreen
 			Cell(Localization.T(row.Key), new Color("#8fa3b2"));
 			// Values are emitted in Engine.Players order, the same order as the header row, so
 			// each column stays with its player.
-			foreach (var player in Engine.Players) Cell(row.Value(player), center: true);
+			foreach (var player in Engine.Players) Cell(row.Value(player), right: true);
 		}
 	}
 	private void FitEndTable()

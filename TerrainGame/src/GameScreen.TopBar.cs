@@ -159,13 +159,13 @@ namespace Terrain.Game
             foreach (int player in streaming)
                 _headlines[player] = NextHeadline();
             int? shown = _reasoningShown;
-            if (shown is int won)
+            if (shown is int shownPlayer)
             {
-                bool streams = streaming.Contains(won);
+                bool streams = streaming.Contains(shownPlayer);
                 // A shown player who streams again has the window reset to empty; otherwise their
                 // button is released.
-                if (streams) ShowReasoningOf(won);
-                else _cells[won].Reasoning.ButtonPressed = false;
+                if (streams) ShowReasoningOf(shownPlayer);
+                else _cells[shownPlayer].Reasoning.ButtonPressed = false;
             }
             // Clearing _reasoned hides the buttons again on this refresh.
             UpdateTopBar();
@@ -272,12 +272,12 @@ namespace Terrain.Game
         private float FooterWidth()
         {
             // The help is sized for the longest of its phases' texts, after the icon.
-            var narrowest = new[] { "Movement", "Action" }.Max(phase =>
+            var widest = new[] { "Movement", "Action" }.Max(phase =>
                 HelpTextWidth(Localization.T("hud.help." + phase)) + HelpIconRoom);
             var children = _footer.GetChildren().OfType<Control>().Where(c => c.Visible).ToList();
             // The first visible child's width is replaced by the larger of the camera help's
             // minimum and the widest help text plus its icon.
-            return Mathf.Max(_cameraHelp.GetCombinedMinimumSize().X, narrowest)
+            return Mathf.Max(_cameraHelp.GetCombinedMinimumSize().X, widest)
                  + children.Skip(1).Sum(c => c.GetCombinedMinimumSize().X)
                  + _footer.GetThemeConstant("separation") * (children.Count - 1);
         }
@@ -301,15 +301,15 @@ namespace Terrain.Game
         private static void Narrow(Button button)
         {
             // Narrower side margins, in every state.
-            foreach (var (state, look) in new[]
+            foreach (var (styleName, buttonState) in new[]
             {
                 ("normal", Look.ButtonState.Normal), ("hover", Look.ButtonState.Hover),
                 ("pressed", Look.ButtonState.Pressed), ("disabled", Look.ButtonState.Disabled),
             })
             {
-                var box = Look.ButtonBox(look);
+                var box = Look.ButtonBox(buttonState);
                 box.ContentMarginLeft = box.ContentMarginRight = 8;
-                button.AddThemeStyleboxOverride(state, box);
+                button.AddThemeStyleboxOverride(styleName, box);
             }
         }
     }

@@ -437,7 +437,7 @@ public partial class GameScreen : Node
         {
             // Only repair targets whose node is visible get a wrench. Units inside a building are
             // scaled below 0.9, so their wrench floats lower, at 0.55 instead of 0.8.
-            foreach (var t in Engine.RepairTargets(u)) if (_unitNodes.TryGetValue(t.Id, out var node) && node.Visible) { planning.Add(t.Id); if (!_engineerWrenches.TryGetValue(t.Id, out var w)) _engineerWrenches[t.Id] = w = NewWrench("#4aa8ff", pixelSize: 0.019f, flat: true); w.Position = node.Position + Vector3.Up * (node.Scale.X < 0.9f ? 0.55f : 0.8f); }
+            foreach (var t in Engine.RepairTargets(u)) if (_unitNodes.TryGetValue(t.Id, out var node) && node.Visible) { planning.Add(t.Id); if (!_engineerWrenches.TryGetValue(t.Id, out var w)) _engineerWrenches[t.Id] = w = NewMarker("#4aa8ff", pixelSize: 0.019f, flat: true); w.Position = node.Position + Vector3.Up * (node.Scale.X < 0.9f ? 0.55f : 0.8f); }
             // A true flag from BridgeTargets shows the wrench icon and false shows the bomb.
             foreach (var (hex, destroy) in Engine.BridgeTargets(u)) wanted[hex] = destroy ? "wrench" : "bomb";
             foreach (var mine in Engine.MineLayingHexes(u)) wanted[mine] = "mine";
@@ -453,10 +453,10 @@ public partial class GameScreen : Node
         foreach (var (hex, icon) in wanted)
             if (!_hexSymbols.ContainsKey(hex))
             {
-                var node = icon switch { "wrench" => NewWrench("#4aa8ff", pixelSize: 0.019f, flat: true),
-                    "bomb" => NewWrench("#ff4a3a", "bomb", 0.012f, 1f, false),
-                    "defuse" => NewWrench("#4aa8ff", "defuse", 0.012f, 1f, false),
-                    _ => NewWrench("#ff3b30", "mine_top", 0.0115f, 0.6f, true) };
+                var node = icon switch { "wrench" => NewMarker("#4aa8ff", pixelSize: 0.019f, flat: true),
+                    "bomb" => NewMarker("#ff4a3a", "bomb", 0.012f, 1f, false),
+                    "defuse" => NewMarker("#4aa8ff", "defuse", 0.012f, 1f, false),
+                    _ => NewMarker("#ff3b30", "mine_top", 0.0115f, 0.6f, true) };
                 // Mine symbols lie just above the ground, wrenches float at 0.6 and the upright
                 // bomb and defuse icons at 1.
                 node.Position = StandingPoint(hex) + Vector3.Up * (icon == "mine" ? 0.12f : icon == "wrench" ? 0.6f : 1f);
@@ -464,7 +464,7 @@ public partial class GameScreen : Node
             }
     }
 
-    private Sprite3D NewWrench(string color, string icon = "wrench", float pixelSize = 0.012f,
+    private Sprite3D NewMarker(string color, string icon = "wrench", float pixelSize = 0.012f,
         float alpha = 1f, bool flat = false)
     {
         var node = new Sprite3D { Texture = IconTexture(icon) };

@@ -204,13 +204,13 @@ public partial class LobbyScreen : Control
         Text(Localization.T("about.licenses"), 15, null, box);
         Text(Localization.T("about.photos"), 15, new Color(Highlight), box);
         // One line per credit, each giving the unit type, the photo title, the author and the
-        // link.
-        foreach (var (type, title, author, url) in UnitPhotos.Credits())
+        // licence.
+        foreach (var (type, title, author, license) in UnitPhotos.Credits())
         {
             // One type id has its display name under a separate key; every other type uses
             // unit.<type>.
             var unit = type == "mine_tm62" ? Localization.T("mine.full_name") : Localization.T($"unit.{type}");
-            Text($"{unit}: {title} – {author}, {url}", 12, Muted, box);
+            Text($"{unit}: {title} – {author}, {license}", 12, Muted, box);
         }
 
         dialog.AddChild(scroll);
@@ -1214,10 +1214,10 @@ public partial class LobbyScreen : Control
             // A result whose map no longer exists shows its raw map id instead of a name.
             var line = Localization.T("lobby.result_line", result.PlayedAtUtc.ToLocalTime().ToString("g", Localization.Culture), map is null ? result.MapId : Localization.MapName(map), Localization.T($"nation.team.{result.Winner}"), result.Rounds);
             box.AddChild(new Label { Text = line, AutowrapMode = TextServer.AutowrapMode.WordSmart });
-            var machines = new Label { Text = result.Players, AutowrapMode = TextServer.AutowrapMode.WordSmart };
-            machines.AddThemeColorOverride("font_color", new Color("#8fa3b2"));
-            machines.AddThemeFontSizeOverride("font_size", 14);
-            box.AddChild(machines);
+            var playersLabel = new Label { Text = result.Players, AutowrapMode = TextServer.AutowrapMode.WordSmart };
+            playersLabel.AddThemeColorOverride("font_color", new Color("#8fa3b2"));
+            playersLabel.AddThemeFontSizeOverride("font_size", 14);
+            box.AddChild(playersLabel);
         }
     }
 
@@ -1285,8 +1285,8 @@ public partial class LobbyScreen : Control
         // Each LLM player's config takes the strategy typed for its slot when there is one. For
         // example, a strategy typed for slot 2 replaces slot 2's stored strategy, and slots
         // without edits keep theirs.
-        var afterthought = selection.Llm.ToDictionary(p => p.Key, p => typed.TryGetValue(p.Key, out var edited) ? p.Value with { Strategy = edited } : p.Value);
-        _main.StartGame(Map, selection.Players, afterthought, selection.Stored);
+        var llmWithEdits = selection.Llm.ToDictionary(p => p.Key, p => typed.TryGetValue(p.Key, out var edited) ? p.Value with { Strategy = edited } : p.Value);
+        _main.StartGame(Map, selection.Players, llmWithEdits, selection.Stored);
     }
 
     void OnContinue()

@@ -326,18 +326,18 @@ public static partial class Look
         if (CjkFont is null) return;
         // Both engine fonts are patched, the global fallback font and the default theme's font,
         // because a control may draw with either one.
-        foreach (var theme in new[] { ThemeDB.FallbackFont, ThemeDB.GetDefaultTheme().DefaultFont })
+        foreach (var font in new[] { ThemeDB.FallbackFont, ThemeDB.GetDefaultTheme().DefaultFont })
         {
             // The Contains check keeps repeated BuildTheme calls from adding the same fallback
             // twice. A null font in the pair is skipped.
-            if (theme is not null && !theme.Fallbacks.Contains(CjkFont))
+            if (font is not null && !font.Fallbacks.Contains(CjkFont))
             {
                 // The existing fallbacks are copied first, so they keep their order and are still
                 // tried before the Chinese font. The new list is then assigned back to the font.
                 var fallbacks = new Godot.Collections.Array<Font>();
-                foreach (var existing in theme.Fallbacks) fallbacks.Add(existing);
+                foreach (var existing in font.Fallbacks) fallbacks.Add(existing);
                 fallbacks.Add(CjkFont);
-                theme.Fallbacks = fallbacks;
+                font.Fallbacks = fallbacks;
             }
         }
     }

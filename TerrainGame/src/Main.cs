@@ -291,12 +291,12 @@ public partial class Main : Node
     {
         var saved = Database.GetSetting("window_rect");
         var rectParts = saved?.Split(',');
-        if (rectParts is [var saX, var saY, var saWidth, var saHeight]
-            && int.TryParse(saX, out var sx) && int.TryParse(saY, out var sy)
-            && int.TryParse(saWidth, out var sw) && int.TryParse(saHeight, out var sh)
-            && sw >= 640 && sh >= 400)
+        if (rectParts is [var xText, var yText, var widthText, var heightText]
+            && int.TryParse(xText, out var x) && int.TryParse(yText, out var y)
+            && int.TryParse(widthText, out var width) && int.TryParse(heightText, out var height)
+            && width >= 640 && height >= 400)
         {
-            var rect = new Rect2I(sx, sy, sw, sh);
+            var rect = new Rect2I(x, y, width, height);
             // Onto a connected monitor only; an old position elsewhere gets centred.
             var onScreen = Enumerable.Range(0, DisplayServer.GetScreenCount())
                 .Any(screen => DisplayServer.ScreenGetUsableRect(screen).Intersects(

@@ -165,7 +165,7 @@ namespace Terrain.Game
             Vector3 far = center - new Vector3(0, 0, length / 2f);
             // A negative endRadius, including the default -1, keeps the far end at the main
             // radius.
-            float topFar = endRadius < 0f ? radius : endRadius;
+            float farRadius = endRadius < 0f ? radius : endRadius;
             for (int i = 0; i < segments; i++)
             {
                 float a0 = Mathf.Tau * i / segments;
@@ -176,13 +176,13 @@ namespace Terrain.Game
                 // side is darkened by 0.24.
                 // Starts at the far corners, so a pointed end, where the two far corners meet, is
                 // not the edge the normal is taken from.
-                Quad(far + v0 * topFar, near + v0 * radius, near + v1 * radius, far + v1 * topFar,
+                Quad(far + v0 * farRadius, near + v0 * radius, near + v1 * radius, far + v1 * farRadius,
                      color.Darkened(0.12f - 0.12f * v0.Y));
                 // The +Z cap is drawn every segment. The -Z cap is drawn only when its radius is
                 // positive, so an endRadius of 0 gives a pointed end.
                 Quad(near, near + v1 * radius, near + v0 * radius, near, color.Darkened(0.1f));
-                if (topFar > 0f)
-                    Quad(far, far + v0 * topFar, far + v1 * topFar, far, color);
+                if (farRadius > 0f)
+                    Quad(far, far + v0 * farRadius, far + v1 * farRadius, far, color);
             }
             return this;
         }

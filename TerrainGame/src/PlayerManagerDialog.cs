@@ -233,13 +233,13 @@ public partial class PlayerManagerDialog : Control
             // The description is computed once and used both as the label and as the first tooltip
             // line, with the URL on the line after it. `ClipText` cuts off long descriptions, and
             // `Pass` lets the label react to hover for its tooltip.
-            var describe = LlmConfigDialog.Describe(config);
+            var description = LlmConfigDialog.Describe(config);
             var label = new Label
             {
-                Text = describe,
+                Text = description,
                 ClipText = true,
                 SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
-                TooltipText = describe + "\n" + config.Url,
+                TooltipText = description + "\n" + config.Url,
                 MouseFilter = Control.MouseFilterEnum.Pass,
             };
             row.AddChild(label);
@@ -268,8 +268,8 @@ public partial class PlayerManagerDialog : Control
             // A new server starts from the `"lmstudio"` provider's name, id and default URL, with
             // Id 0 and the three remaining fields empty. Nothing is saved until the dialog saves
             // it.
-            var def = LlmProviders.Get("lmstudio");
-            OpenLlmDialog(new StoredLlmConfig(0, def.Name, def.Id, def.DefaultUrl, "", "", ""));
+            var lmStudio = LlmProviders.Get("lmstudio");
+            OpenLlmDialog(new StoredLlmConfig(0, lmStudio.Name, lmStudio.Id, lmStudio.DefaultUrl, "", "", ""));
         };
         _list.AddChild(AddLlmButton);
     }

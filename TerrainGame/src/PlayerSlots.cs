@@ -209,7 +209,7 @@ public sealed class PlayerSlots
             .Select(g => g.Key)
             .ToHashSet();
         Dictionary<string, int> counters = new Dictionary<string, int>();
-        List<PlayerConfig> slots = new List<PlayerConfig>();
+        List<PlayerConfig> players = new List<PlayerConfig>();
         List<StoredPlayerConfig> stored = new List<StoredPlayerConfig>();
         Dictionary<int, LlmPlayer> llms = new Dictionary<int, LlmPlayer>();
         Dictionary<long, int> templateCounters = new Dictionary<long, int>();
@@ -229,7 +229,7 @@ public sealed class PlayerSlots
             string name = shared.Contains(bases[index]) ? $"{bases[index]} #{counters[bases[index]] = counters.GetValueOrDefault(bases[index]) + 1}" : bases[index];
             // ToHtml(false) leaves out alpha, giving six hex digits behind the "#".
             string color = $"#{row.Color.Color.ToHtml(false)}";
-            slots.Add(new PlayerConfig(name, row.Nation, color, choice.Controller));
+            players.Add(new PlayerConfig(name, row.Nation, color, choice.Controller));
             stored.Add(new StoredPlayerConfig(name, color, choice.Controller, choice.LlmConfigId, choice.HumanId));
             // Only LLM choices carry a configuration id; human and Simple AI rows add no
             // LlmPlayer.
@@ -249,6 +249,6 @@ public sealed class PlayerSlots
 
         // On success the error is always null; on failure Collect returned earlier with a null
         // selection.
-        return (new SlotSelection(slots, stored, llms), null);
+        return (new SlotSelection(players, stored, llms), null);
     }
 }

@@ -93,8 +93,8 @@ public static class UnitModels
                 // A crew figure lies prone, with a low body box, five small tilted boxes, head and
                 // helmet, and a long thin piece reaching forward on two short legs; a standing
                 // soldier with an upright cylinder sits beside it.
-                var dark = paint.Darkened(0.1f);
-                b.Box(new Vector3(-0.12f, 0.09f, 0.1f), new Vector3(0.36f, 0.14f, 0.62f), dark);
+                var bodyShade = paint.Darkened(0.1f);
+                b.Box(new Vector3(-0.12f, 0.09f, 0.1f), new Vector3(0.36f, 0.14f, 0.62f), bodyShade);
                 foreach (var (fx, fz, rot) in new[] { (-0.24f, 0.28f, 14f), (-0.04f, 0.34f, -10f), (-0.2f, -0.05f, 20f), (0f, 0.05f, -16f), (-0.12f, 0.40f, 6f) })
                 {
                     // Each small box gets its own rotation, taken from the third value of the
@@ -205,9 +205,9 @@ public static class UnitModels
         // Wheeled profiles get the longer hull (1.28 against 1.14) and two extra side boxes; the
         // body is always 0.1 shorter than the running gear so the track or wheel boxes stick out
         // at both ends.
-        bool armored = t.Profile == MoveProfile.Wheeled;
+        bool wheeled = t.Profile == MoveProfile.Wheeled;
         bool abrams = t.Id == "ua_leopard2a6";
-        float len = armored ? 1.28f : 1.14f;
+        float len = wheeled ? 1.28f : 1.14f;
         foreach (var x in new[] { -0.36f, 0.36f })
             b.Box(new Vector3(x, 0.15f, 0), new Vector3(0.2f, 0.22f, len), Dark);
         b.Box(new Vector3(0, 0.28f, 0), new Vector3(0.62f, 0.2f, len - 0.1f), paint);
@@ -224,7 +224,7 @@ public static class UnitModels
             b.Cylinder(new Vector3(0, 0.46f, 0.05f), 0.33f, 0.25f, 0.2f, paint.Lightened(0.06f), 12);
             b.Cylinder(new Vector3(0, 0.575f, 0.05f), 0.14f, 0.14f, 0.03f, team, 10);
             b.Tube(new Vector3(0, 0.46f, -0.56f), 0.033f, 0.95f, paint.Darkened(0.25f));
-            if (armored)
+            if (wheeled)
             {
                 b.Box(new Vector3(-0.22f, 0.50f, -0.14f), new Vector3(0.15f, 0.1f, 0.18f), paint.Darkened(0.15f));
                 b.Box(new Vector3(0.22f, 0.50f, -0.14f), new Vector3(0.15f, 0.1f, 0.18f), paint.Darkened(0.15f));
@@ -347,10 +347,9 @@ public static class UnitModels
         // Two short side tubes under the stub wing.
         foreach (var sx in new[] { -0.46f, 0.46f })
             b.Tube(new Vector3(sx, -0.11f, -0.05f), 0.05f, 0.42f, Dark);
-        // Despite the loop variable's name, these values are sideways offsets: two landing skids
-        // at ±0.20, below the body.
-        foreach (var y in new[] { -0.20f, 0.20f })
-            b.Box(new Vector3(y, -0.28f, -0.05f), new Vector3(0.04f, 0.04f, 0.72f), Dark);
+        // Two landing skids, at sideways offsets x = ±0.20, below the body.
+        foreach (var x in new[] { -0.20f, 0.20f })
+            b.Box(new Vector3(x, -0.28f, -0.05f), new Vector3(0.04f, 0.04f, 0.72f), Dark);
         b.Cylinder(new Vector3(0, 0.30f, -0.05f), 0.06f, 0.05f, 0.2f, Steel, 6);
         if (!coaxial) b.Box(new Vector3(0, 0.1f, 0.25f), new Vector3(0.26f, 0.05f, 0.26f), team);
         // Blades go into a separate builder so they come out as their own mesh that can spin
@@ -377,15 +376,15 @@ public static class UnitModels
     {
         // Planes take their body colour from the nation directly rather than from the camouflage
         // paint.
-        var dark = t.Nation == Nation.Russia ? new Color("#7c8a94") : new Color("#73784f");
-        b.Tube(new Vector3(0, 0, 0), 0.13f, 1.6f, dark, 10, endRadius: 0.03f);
+        var bodyShade = t.Nation == Nation.Russia ? new Color("#7c8a94") : new Color("#73784f");
+        b.Tube(new Vector3(0, 0, 0), 0.13f, 1.6f, bodyShade, 10, endRadius: 0.03f);
         b.Ball(new Vector3(0, 0.1f, -0.3f), new Vector3(0.08f, 0.08f, 0.22f), new Color("#22384a"), 4, 6);
         // s mirrors each part: wings, then tailplanes, then tail fins, each angled to match its
         // side. Only the fins use team colour.
         foreach (var s in new[] { -1f, 1f })
         {
-            b.At(new Vector3(s * 0.5f, 0, 0.12f), s * 26, 0, 0); b.Box(Vector3.Zero, new Vector3(0.82f, 0.03f, 0.42f), dark.Darkened(0.08f));
-            b.At(new Vector3(s * 0.25f, 0.02f, 0.72f), s * 25, 0, 0); b.Box(Vector3.Zero, new Vector3(0.36f, 0.025f, 0.2f), dark.Darkened(0.08f));
+            b.At(new Vector3(s * 0.5f, 0, 0.12f), s * 26, 0, 0); b.Box(Vector3.Zero, new Vector3(0.82f, 0.03f, 0.42f), bodyShade.Darkened(0.08f));
+            b.At(new Vector3(s * 0.25f, 0.02f, 0.72f), s * 25, 0, 0); b.Box(Vector3.Zero, new Vector3(0.36f, 0.025f, 0.2f), bodyShade.Darkened(0.08f));
             b.At(new Vector3(s * 0.13f, 0.2f, 0.66f), 0, 0, s * -15); b.Box(Vector3.Zero, new Vector3(0.025f, 0.34f, 0.30f), team);
         }
         b.Reset();
