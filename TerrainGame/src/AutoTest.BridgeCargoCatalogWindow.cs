@@ -294,15 +294,15 @@ public partial class AutoTest : Node
                 name = Translations($"building.{kind}", langs),
                 budget = Rules.DefaultBudgetValue(type),
                 protection = Rules.BuildingProtectionOf(type),
-                slots = 6,
+                slots = Rules.BuildingSlots,
             });
         }
         Localization.Language = "en";
         var document = new
         {
-            repairCostPercent = 30,
-            mineScanRadius = 3,
-            mineCapacity = 2,
+            repairCostPercent = Rules.RepairCostPercent,
+            mineScanRadius = Rules.MineScanRadius,
+            mineCapacity = Rules.EngineerMineCapacity,
             landMine = new { pierce = Rules.LandMine.PierceDamage, blast = Rules.LandMine.BlastDamage },
             waterMine = new { pierce = Rules.WaterMine.PierceDamage, blast = Rules.WaterMine.BlastDamage },
             units = unitsOut,

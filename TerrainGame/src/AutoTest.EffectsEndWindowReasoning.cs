@@ -203,7 +203,7 @@ public partial class AutoTest : Node
 
         // Each pair runs a full game in turn against the same server, so server.Streamed and
         // server.Reasoning accumulate across both.
-        foreach (var (provider, model) in new[] { ("lmstudio", "stand-in-model"), ("anthropic", "stand-in-claude") })
+        foreach (var (provider, model) in new[] { ("lmstudio", StandInServer.OpenAiModel), ("anthropic", StandInServer.ClaudeModel) })
         {
             var players = new List<PlayerConfig>
             {
@@ -216,7 +216,7 @@ public partial class AutoTest : Node
             // the server received.
             _main.StartGame(map, players, llm: new Dictionary<int, LlmPlayer>
             {
-                [0] = new(new LlmSettings(provider, "http://localhost:17234", "test-key", model, defaultEffort,
+                [0] = new(new LlmSettings(provider, StandInServer.Url, "test-key", model, defaultEffort,
                     provider == "anthropic" ? "low" : "off"), "Stand-in", "")
             });
             await Frames(3);

@@ -28,8 +28,10 @@ public partial class AutoTest : Node
     public override void _Notification(int what)
     {
         // Only while probing: logging on every hover would drown the rest of the output.
-        if (_probing && what is >= 1002 and <= 1005)
-            GD.Print($"PROBE window {(what == 1004 ? "focus in" : what == 1005 ? "focus out" : what == 1002 ? "mouse enter" : "mouse exit")}");
+        if (_probing && what is >= (int)NotificationWMMouseEnter and <= (int)NotificationWMWindowFocusOut)
+            GD.Print($"PROBE window {(what == NotificationWMWindowFocusIn ? "focus in"
+                : what == NotificationWMWindowFocusOut ? "focus out"
+                : what == NotificationWMMouseEnter ? "mouse enter" : "mouse exit")}");
     }
 
     private async Task FirstStartAsync()

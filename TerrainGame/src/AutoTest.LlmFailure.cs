@@ -45,7 +45,7 @@ public partial class AutoTest : Node
         // exact string the later lobby checks compare against.
         var llmPlayers = new Dictionary<int, LlmPlayer>
         {
-            [0] = new LlmPlayer(new LlmSettings("lmstudio", "http://localhost:17234", "failure-test-key", "stand-in-model"), "Stand-in", "KEEP: guard the city.")
+            [0] = new LlmPlayer(new LlmSettings("lmstudio", StandInServer.Url, "failure-test-key", StandInServer.OpenAiModel), "Stand-in", "KEEP: guard the city.")
         };
         // Indexing [0] assumes at least one stored config exists; its Id ties stored player 0 to
         // it, and its Name is expected in the lobby.

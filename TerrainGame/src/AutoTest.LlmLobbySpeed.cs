@@ -50,7 +50,7 @@ public partial class AutoTest : Node
             $"{provider}: choosing the provider fills in its URL");
         // Later checks expect the model list and the settings test to succeed at this address, so
         // the StandInServer has to answer there.
-        await ReplaceTextAsync(dialog.UrlField, "http://localhost:17234");
+        await ReplaceTextAsync(dialog.UrlField, StandInServer.Url);
 
         await TypeAsync(dialog.KeyField, key);
         await ReplaceTextAsync(dialog.NameField, name);
@@ -241,12 +241,12 @@ public partial class AutoTest : Node
         var defaultId = manager.LlmRows[0].Config.Id;
         // Adds a "custom", an "anthropic" and an "lmstudio" configuration; the last id is not
         // kept, while "Local" and "Cloud" later play the duel.
-        var openAiId = await AddLlmConfigAsync("Local", "custom", "lobby-test-key", "stand-in-model", server,
+        var openAiId = await AddLlmConfigAsync("Local", "custom", "lobby-test-key", StandInServer.OpenAiModel, server,
             reasoning: "low", expectedReasoning: LlmProviders.Get("custom").Reasoning.ToArray());
-        var claudeId = await AddLlmConfigAsync("Cloud", "anthropic", "lobby-test-key", "stand-in-claude", server,
+        var claudeId = await AddLlmConfigAsync("Cloud", "anthropic", "lobby-test-key", StandInServer.ClaudeModel, server,
             reasoning: "high", expectedReasoning: ["low", "medium", "high", "max"],
             strategy: "OPENING: hold the city, then cross the bridge.");
-        await AddLlmConfigAsync("Studio", "lmstudio", "lobby-test-key", "stand-in-model", server, reasoning: "off",
+        await AddLlmConfigAsync("Studio", "lmstudio", "lobby-test-key", StandInServer.OpenAiModel, server, reasoning: "off",
             expectedReasoning: ["off", "on"]);
 
         lobby = _main.Lobby;
@@ -265,7 +265,7 @@ public partial class AutoTest : Node
         await Frames(3);
         var dialog = manager.LlmDialog;
         // When editing, the stored model is selected but the list is not loaded until asked for.
-        Check(dialog.SelectedModel == "stand-in-model" && !dialog.ModelsLoaded,
+        Check(dialog.SelectedModel == StandInServer.OpenAiModel && !dialog.ModelsLoaded,
             "The edit form shows the stored model without loading the list");
         // Appending "/" changes the URL, which must clear both the loaded models and the dropdown
         // items.
@@ -281,7 +281,7 @@ public partial class AutoTest : Node
         // After Cancel, the key and URL read from storage are still those saved by
         // AddLlmConfigAsync, so the appended "/" and the wrong key were discarded.
         Check(_main.Secrets.Load(openAiId) == "lobby-test-key"
-            && _main.Database.LoadLlmConfigs().First(c => c.Id == openAiId).Url == "http://localhost:17234",
+            && _main.Database.LoadLlmConfigs().First(c => c.Id == openAiId).Url == StandInServer.Url,
             "Cancel keeps the stored settings");
 
         // an unreachable service and a wrong key read cleanly in the test too

@@ -81,7 +81,7 @@ public partial class AutoTest : Node
                     Check(_storeMode || Game.PanelText.Contains(Localization.T("panel.slots").Split('{')[0].Trim()), "Step 6: depot shows its slots");
                     // Occupied slots are the enabled flat buttons, and each must carry a
                     // TextureRect child as its badge.
-                    Check(Game.SlotGrid.GetChildren().OfType<Button>().Count() == 6, "Step 6: six slots are shown");
+                    Check(Game.SlotGrid.GetChildren().OfType<Button>().Count() == Rules.BuildingSlots, "Step 6: six slots are shown");
                     Check(Game.SlotGrid.GetChildren().OfType<Button>()
                         .Where(b => !b.Disabled && b.Flat)
                         .All(b => b.GetChildren().OfType<TextureRect>().Any()), "Slots: occupied slots show the domain badge");
@@ -93,7 +93,7 @@ public partial class AutoTest : Node
                     await Frames(2);
 
                     Check((_storeMode || Game.PanelText.Contains(Localization.T("panel.slots").Split('{')[0].Trim()))
-                          && Game.SlotGrid.GetChildren().OfType<Button>().Count() == 6
+                          && Game.SlotGrid.GetChildren().OfType<Button>().Count() == Rules.BuildingSlots
                           && !Game.PanelText.Contains(Localization.T("panel.health"))
                           && !Game.PanelText.Contains(Localization.T("panel.damage")),
                         "Slots: choosing a unit keeps the building and shows no properties of the unit");
@@ -283,7 +283,7 @@ public partial class AutoTest : Node
                     Check(engine.SlotLayout(building.Position)[clicked] == builtUnit,
                         $"Factory: the new unit stands in the clicked slot {clicked + 1}");
                     Check(Game.PanelText.Contains(Localization.T("building.Factory"))
-                          && Game.SlotGrid.GetChildren().OfType<Button>().Count() == 6,
+                          && Game.SlotGrid.GetChildren().OfType<Button>().Count() == Rules.BuildingSlots,
                         "Factory: the window still shows the factory after building");
 
                     // A second build of ua_infantry into the first free slot runs only if budget

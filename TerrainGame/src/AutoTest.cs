@@ -144,11 +144,11 @@ public partial class AutoTest
         // whose terrain it can enter (cost not int.MaxValue); First throws if no such hex is left.
         foreach (UnitState enemy in engine.Units.Where(u => u.Owner == 1).ToList())
             enemy.Position = free.First(h => h.DistanceTo(hq.Position) > 14 && !engine.UnitsAt(h).Any()
-                                               && enemy.Type.CostToEnter(engine.Map[h].Terrain, engine.Map[h].Elevation) != int.MaxValue);
+                                               && enemy.Type.CostToEnter(engine.Map[h].Terrain, engine.Map[h].Elevation) != Rules.Impassable);
         // The infantry goes to a hex next to the headquarters (distance 1) that it can enter, so
         // the headquarters is in reach on its next move.
         infantry.Position = free.First(h => h.DistanceTo(hq.Position) == 1 && !engine.UnitsAt(h).Any()
-                                             && infantry.Type.CostToEnter(engine.Map[h].Terrain, engine.Map[h].Elevation) != int.MaxValue);
+                                             && infantry.Type.CostToEnter(engine.Map[h].Terrain, engine.Map[h].Elevation) != Rules.Impassable);
         // The positions were changed directly on the engine, so the screen is refreshed before the
         // next click reads it.
         Game.RefreshForTest();

@@ -28,7 +28,7 @@ public partial class BoardView : Node3D
     /// Floor for every deck height: BridgeLevel never returns less, and the moss boxes are pushed
     /// down by how far a deck sits above it.
     /// </summary>
-    private const float BridgeMinLevel = 0.16f;
+    public const float BridgeMinLevel = 0.16f;
     /// <summary>
     /// One layer per kind, all created in BuildHighlights. SetHighlight and HighlightCount index
     /// this directly, so a kind that was never added there throws.
@@ -1000,7 +1000,7 @@ public partial class BoardView : Node3D
         if (Mathf.Abs(direction.Y) < 0.0001f) return null;
         // The planes are -0.45, 0, 0.45, 0.9 and 1.35, then -0.14, then every recorded deck level.
         // Only hexes whose top height or deck equals one of these can ever be picked.
-        float[] levels = [.. Enumerable.Range(-1, 5).Select(e => e * 0.45f), -0.14f, .. _bridgeLevels.Values];
+        float[] levels = [.. Enumerable.Range(-1, 5).Select(e => e * HexLayout.ElevationStep), HexLayout.WaterLevel, .. _bridgeLevels.Values];
         // Tallest first, so the first match is the topmost surface the ray reaches.
         foreach (var level in levels.Distinct().OrderByDescending(l => l))
         {

@@ -174,7 +174,7 @@ public partial class GameScreen : Node
 				BuildingState goal = Engine.Buildings.First(b => b.Id == captured.BuildingId);
 				if (goal.Type == BuildingType.Headquarters)
 					await AnimateHeadquartersFallAsync(goal,
-						captured.OldOwner is int formerOwner ? Engine.Players[formerOwner].Color : "#6f6b60",
+						captured.OldOwner is int formerOwner ? Engine.Players[formerOwner].Color : BuildingModels.NeutralColor,
 						Engine.Players[captured.NewOwner].Color);
 				else
 				{

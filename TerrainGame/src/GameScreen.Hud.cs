@@ -48,7 +48,7 @@ public partial class GameScreen : Node
         PanelContainer bottom = new()
         {
             AnchorTop = 1, AnchorBottom = 1, AnchorRight = 1,
-            OffsetLeft = 8, OffsetRight = -372, OffsetTop = -86, OffsetBottom = -8,
+            OffsetLeft = 8, OffsetRight = -SidePanelWidth, OffsetTop = -BottomBarHeight, OffsetBottom = -8,
         };
         root.AddChild(bottom);
         // The footer and the side panel are collected in _windows; ApplyTransparency at the end

@@ -409,7 +409,7 @@ public partial class GameScreen
                 Color color = box.BgColor;
                 // Only the panel background gets 0.7 alpha; the rest of the panel style stays as
                 // PanelBox makes it.
-                color.A = 0.7f;
+                color.A = Look.TransparentPanelAlpha;
                 box.BgColor = color;
                 window.AddThemeStyleboxOverride("panel", box);
             }
@@ -420,7 +420,7 @@ public partial class GameScreen
             Color glass = _reasoningGlass.BgColor;
             // The reasoning backdrop stays partly see-through even with simple graphics, only less
             // so.
-            glass.A = TransparentPanels ? 0.55f : 0.78f;
+            glass.A = TransparentPanels ? Look.TransparentReasoningAlpha : 0.78f;
             _reasoningGlass.BgColor = glass;
         }
     }

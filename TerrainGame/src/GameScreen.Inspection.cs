@@ -24,7 +24,7 @@ public partial class GameScreen : Node
         // Draws from 1 to 4 and moves any draw at or above the previous headline up by one, so
         // each value from 1 to 5 other than the previous one is equally likely; e.g. with the
         // previous headline 3, draws 1 and 2 stay, 3 becomes 4 and 4 becomes 5.
-        int headline = Random.Shared.Next(1, 5);
+        int headline = Random.Shared.Next(1, HeadlineCount);
         _headline = headline >= _headline ? headline + 1 : headline;
         return _headline;
     }
@@ -489,7 +489,7 @@ public partial class GameScreen : Node
         else
         {
             // Shows the number of occupants against a fixed capacity of 6.
-            Line(Localization.T("panel.slots", occupants.Count, 6), "", null);
+            Line(Localization.T("panel.slots", occupants.Count, Rules.BuildingSlots), "", null);
         }
         for (int index = 0; index < layout.Length; index++)
         {

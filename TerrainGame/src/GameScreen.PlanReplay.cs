@@ -154,7 +154,7 @@ public partial class GameScreen : Node
         close.Pressed += () => { _main.Audio.Play("click"); HideFailures(); };
         box.AddChild(close);
         ApplyTransparency();
-        GetTree().CreateTimer(3.0, true).Timeout += () =>
+        GetTree().CreateTimer(PlanNoticeSeconds, true).Timeout += () =>
         {
             if (GodotObject.IsInstanceValid(this) && _failurePanel == panel) HideFailures();
         };
@@ -420,7 +420,7 @@ public partial class GameScreen : Node
 
     static TextureRect Portrait() => new()
     {
-        CustomMinimumSize = new Vector2(0, 230),
+        CustomMinimumSize = new Vector2(0, PortraitHeight),
         ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
         StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
     };

@@ -154,7 +154,7 @@ public partial class GameScreen
 		Vector2 size = _endStats.GetCombinedMinimumSize();
 		// Height is min(table, max(120, hud height − 230)). For example, a 700 px HUD caps a 900
 		// px table at 470, and a 300 px HUD still allows 120.
-		_endScroll.CustomMinimumSize = new Vector2(size.X, Mathf.Min(size.Y, Mathf.Max(120, _hudRoot.Size.Y - 230)));
+		_endScroll.CustomMinimumSize = new Vector2(size.X, Mathf.Min(size.Y, Mathf.Max(120, _hudRoot.Size.Y - EndOverhead)));
 	}
 	private static string Clock(double seconds)
 	{

@@ -342,7 +342,7 @@ public partial class GameScreen : Node
     /// With more than four players the top bar spans the full width instead of stopping short on
     /// the right.
     /// </summary>
-    private bool WideTopBar => Engine.Players.Count > 4;
+    private bool WideTopBar => Engine.Players.Count > PlayersBesideSidePanel;
 
     /// <summary>
     /// Example with a 1920 px viewport and 4 players: (1920 - 380 - 16 - RoundCellWidth - 24) / 4 =
@@ -362,8 +362,8 @@ public partial class GameScreen : Node
             AnchorRight = 1,
             OffsetLeft = 8,
             OffsetTop = 8,
-            OffsetRight = WideTopBar ? -8 : -372,
-            OffsetBottom = 84,
+            OffsetRight = WideTopBar ? -8 : -SidePanelWidth,
+            OffsetBottom = TopBarBottom,
         };
         root.AddChild(_topBar);
         _windows.Add(_topBar);

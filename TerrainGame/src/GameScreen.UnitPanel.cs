@@ -420,7 +420,7 @@ public partial class GameScreen : Node
         {
             // Capacity is capped at 6, the same cap AddCargoSlots uses for slots. TransportCount 8
             // with two aboard reads "2/6".
-            int capacity = System.Math.Min(6, type.TransportCount);
+            int capacity = System.Math.Min(Rules.BuildingSlots, type.TransportCount);
             // Load figures are hidden only when a viewer is set and not allied with the owner;
             // with no viewer the full load shows. Hidden loads show only the capacity and the
             // weight limit.
@@ -520,7 +520,7 @@ public partial class GameScreen : Node
         // A non-allied viewer sees no cargo slots at all.
         if (Viewer is int viewer && !Engine.AreAllied(truck.Owner, viewer))
             return;
-        int capacity = System.Math.Min(6, truck.Type.TransportCount);
+        int capacity = System.Math.Min(Rules.BuildingSlots, truck.Type.TransportCount);
         for (int i = 0; i < capacity; i++)
         {
             var slot = new Button

@@ -104,7 +104,7 @@ public partial class GameScreen : Node
 	{
 		var p = HexLayout.Top(_map, hex);
 		if (_map[hex].Terrain == TerrainType.Bridge)
-			p.Y = _board.BridgeDeckLevel(hex) ?? 0.16f;
+			p.Y = _board.BridgeDeckLevel(hex) ?? BoardView.BridgeMinLevel;
 		return p;
 	}
 

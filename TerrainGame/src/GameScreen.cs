@@ -97,7 +97,6 @@ public partial class GameScreen : Node
     private GameSnapshot? _snapshot;
     private const float SidePanelWidth = 372;
     private const int PlayersBesideSidePanel = 4;
-    private const float TopBarHeight = 84;
     private const float TopBarBottom = 84;
     private const float BottomBarHeight = 86;
     private float _wrenchSpin;
@@ -318,8 +317,8 @@ public partial class GameScreen : Node
         // max(1080 - 84 - 86, 540) = 910, from y = 84. On small screens each side falls back to at
         // least half the viewport.
         var size = GetViewport().GetVisibleRect().Size;
-        return new Rect2(0, TopBarHeight, Mathf.Max(size.X - SidePanelWidth, size.X / 2f),
-            Mathf.Max(size.Y - TopBarHeight - BottomBarHeight, size.Y / 2f));
+        return new Rect2(0, TopBarBottom, Mathf.Max(size.X - SidePanelWidth, size.X / 2f),
+            Mathf.Max(size.Y - TopBarBottom - BottomBarHeight, size.Y / 2f));
     }
 
     private void ShowWholeBoard(float seconds) => _camera.Overview(FreeScreenArea(), seconds, 60f);
@@ -352,7 +351,7 @@ public partial class GameScreen : Node
     }
 
     private string BuildingColor(BuildingState building)
-        => building.Owner is { } o ? Engine.Players[o].Color : "#6f6b60";
+        => building.Owner is { } o ? Engine.Players[o].Color : BuildingModels.NeutralColor;
 
     private Vector3 BoardCenter()
         => HexLayout.Center(HexCoord.FromOffset(_map.Width / 2, _map.Height / 2));

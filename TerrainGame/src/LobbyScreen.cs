@@ -652,7 +652,7 @@ public partial class LobbyScreen : Control
             var box = Look.PanelBox(false, 14);
             // The fill drops to 70 percent opacity, which WindowsTransparentForTest sees as an
             // alpha below 0.9.
-            box.BgColor = box.BgColor with { A = 0.7f };
+            box.BgColor = box.BgColor with { A = Look.TransparentPanelAlpha };
             panel.AddThemeStyleboxOverride("panel", box);
         }
         if (InterruptionPanel is not null && GodotObject.IsInstanceValid(InterruptionPanel))
@@ -662,7 +662,7 @@ public partial class LobbyScreen : Control
             {
                 // Scaled relative to the notice's own alpha, so an opaque fill ends at 0.7 and a
                 // translucent one becomes more translucent.
-                box.BgColor = box.BgColor with { A = box.BgColor.A * 0.7f };
+                box.BgColor = box.BgColor with { A = box.BgColor.A * Look.TransparentPanelAlpha };
             }
             // Reapplied in both cases, replacing the style set when the notice was built.
             InterruptionPanel.AddThemeStyleboxOverride("panel", box);

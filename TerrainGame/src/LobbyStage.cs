@@ -82,7 +82,7 @@ public partial class LobbyStage : SubViewportContainer
 		var slots = map.Players.Select(p => new PlayerConfig(p.DefaultName, p.Nation, p.DefaultColor, ControllerType.Human)).ToList();
 		var engine = new GameEngine(map, slots, _main.UnitTypes);
 		foreach (var building in engine.Buildings)
-			board.UpdateBuilding(building, building.Owner is { } owner ? engine.Players[owner].Color : "#6f6b60");
+			board.UpdateBuilding(building, building.Owner is { } owner ? engine.Players[owner].Color : BuildingModels.NeutralColor);
 
 		// The centre is the middle of the bounding box of all hex centres, at height zero.
 		var centres = map.AllHexes().Select(HexLayout.Center).ToList();

@@ -87,12 +87,12 @@ public partial class Portraits : Node
 
         // The neutral colour is appended and then Distinct runs, so it is rendered once even when
         // the caller also passes it in.
-        var hues = colors.Append("#6f6b60").Distinct().ToList();
+        var hues = colors.Append(BuildingModels.NeutralColor).Distinct().ToList();
         foreach (var color in hues)
         {
             // The types sequence is enumerated again for every colour.
             foreach (var type in types)
-                if (color != "#6f6b60")
+                if (color != BuildingModels.NeutralColor)
                     await RenderUnitAsync(type, color);
             await RenderBuildingAsync(BuildingType.Headquarters, Domain.Land, color);
             foreach (var domain in System.Enum.GetValues<Domain>())
@@ -238,7 +238,7 @@ public partial class Portraits : Node
         // At ground level the camera sits at centre + (0.1, 6.2, 5.6). A raised tile moves it to
         // centre + (0.1, 7.6, 6.44), since high is 1.4 and 5.6 + 1.4 × 0.6 = 6.44. The aim point
         // rises with the elevation's numeric value.
-        Aim(center + new Vector3(.1f, 6.2f + high, 5.6f + high * .6f), center + new Vector3(0, (int)elevation * .45f * .5f, 0));
+        Aim(center + new Vector3(.1f, 6.2f + high, 5.6f + high * .6f), center + new Vector3(0, (int)elevation * HexLayout.ElevationStep * .5f, 0));
         await CaptureAsync(key);
     }
 
