@@ -93,7 +93,7 @@ public partial class AutoTest : Node
         await Seconds(1.6f);
         // The camera basis X is its right-hand axis in world space. The burst starts 1.2 units to
         // the camera's left of the wreck and fires toward the right, so it is seen side-on.
-        var toCamera = ((Node3D)GetViewport().GetCamera3D()).GlobalBasis.X;
+        var toCamera = GetViewport().GetCamera3D().GlobalBasis.X;
         global::Terrain.Game.Effects.MuzzleBurst(Game, place - toCamera * 1.2f + Vector3.Up * 0.45f, toCamera, GameScreen.AnimationSpeed);
         await Seconds(0.14f);
         // Diagnostic output only: lists each particle node directly under Game with its state, so

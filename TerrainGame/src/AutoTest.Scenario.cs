@@ -35,7 +35,6 @@ public partial class AutoTest : Node
         var attackShown = false;
         var repaired = false;
         var built = false;
-        var counts0 = new Dictionary<string, int>(_main.Audio.PlayCounts);
 
         // safety caps the loop at 1500 passes, so a game that never ends fails with a
         // TimeoutException instead of hanging; stuck counts how often in a row the planner

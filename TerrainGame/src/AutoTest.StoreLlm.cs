@@ -48,7 +48,7 @@ public partial class AutoTest : Node
         await StoreShot("08_victory_statistics");
         // Passes when any Label child of the end statistics node shows the localized tokens-in
         // text.
-        Check(((Node)Game.EndStatsForTest).GetChildren().OfType<Label>().Any(l => l.Text == Localization.T("stats.tokens_in")), $"Store pictures: the winner window shows the token statistics");
+        Check(Game.EndStatsForTest.GetChildren().OfType<Label>().Any(l => l.Text == Localization.T("stats.tokens_in")), $"Store pictures: the winner window shows the token statistics");
     }
 
     /// <summary>

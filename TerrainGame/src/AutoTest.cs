@@ -162,7 +162,7 @@ public partial class AutoTest
             "Step 8: infantry stands in the enemy headquarters and conquers it");
         // The enemy's action round comes before the conquest is counted, so the headquarters still
         // belongs to Russia.
-        ((Button)Game.EndTurnButton).EmitSignal(BaseButton.SignalName.Pressed);
+        Game.EndTurnButton.EmitSignal(BaseButton.SignalName.Pressed);
         await Frames(2);
         // Ending the turn lets player 1 act; the wait lasts until player 0 is back in the action
         // phase with no animation running, and fails after 120 seconds.
@@ -181,7 +181,7 @@ public partial class AutoTest
               .All(b => b.Text != "Einnehmen"), "Rule 6: there is no capture action any more");
         await Shot("10_conquering");
 
-        ((Button)Game.EndTurnButton).EmitSignal(BaseButton.SignalName.Pressed);
+        Game.EndTurnButton.EmitSignal(BaseButton.SignalName.Pressed);
         await Frames(2);
     }
 
@@ -322,7 +322,7 @@ public partial class AutoTest
             _main.StartGame(map, players);
             await WaitForHumanInput();
             int first = Game.Engine.CurrentPlayer.Index;
-            ((Button)Game.EndTurnButton).EmitSignal(BaseButton.SignalName.Pressed);
+            Game.EndTurnButton.EmitSignal(BaseButton.SignalName.Pressed);
             await Frames(2);
             await WaitForHumanInput();
             Check(Game.Engine.CurrentPlayer.Index != first

@@ -182,7 +182,6 @@ public partial class BoardView : Node3D
         // becomes one mesh with its own road material.
         var mainRoads = new ModelBuilder();
         var dirtRoads = new ModelBuilder();
-        var white = Colors.White;
         // One deck material shared by every bridge's standing and fallen models.
         var deckMaterial = new StandardMaterial3D
         {
@@ -239,7 +238,7 @@ public partial class BoardView : Node3D
                 // the same hex overlap there.
                 var along = new Vector3(tip.X - center.X, 0, tip.Z - center.Z).Normalized();
                 var side = new Vector3(-along.Z, 0, along.X) * (width / 2);
-                AddStrip(into, center - along * 0.1f, tip, side, white);
+                AddStrip(into, center - along * 0.1f, tip, side, Colors.White);
             }
         }
 

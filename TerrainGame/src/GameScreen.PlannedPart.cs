@@ -146,7 +146,6 @@ public partial class GameScreen
             GD.PrintErr("Movement could not be resolved, nobody moved: " + refused);
         }
         NoteFailures(records, names);
-        var humans = _configs.Count(c => c.Controller == ControllerType.Human);
 
         var stories = StrikeStories(round, records, before);
         // Kept as a set so the loop below can tell quickly whether a record belongs to a strike

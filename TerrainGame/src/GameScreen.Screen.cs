@@ -238,7 +238,7 @@ public partial class GameScreen
 	public IReadOnlyList<(string Name, Vector3 Position)> OrphanUnitModelsForTest =>
 		GetChildren(false).OfType<UnitNode>()
 			.Where(n => !n.IsQueuedForDeletion() && !_unitNodes.Values.Contains(n))
-			.Select(n => (((Godot.Node)n).Name.ToString(), n.Position)).ToList();
+			.Select(n => (n.Name.ToString(), n.Position)).ToList();
 	public Task CommandForTest(AiCommand command) => RunCommandAsync(() => Cmd(command));
 	public bool IsExecuting => _executing;
 	public int PartForTest => _part;

@@ -71,7 +71,7 @@ public partial class GameScreen : Node
             _tabs.AddTab(Localization.T("panel.tab_objectives"));
         _tabs.TabClicked += tab =>
         {
-            var picked = (PanelTab)(int)tab;
+            var picked = (PanelTab)tab;
             // Clicking the current tab or an unavailable one does nothing: no click sound and no
             // scroll reset.
             if (picked == _tab || !TabAvailable(picked))

@@ -197,7 +197,7 @@ public partial class GameScreen : Node
             // child, not a VBoxContainer, so it is excluded.
             return string.Join("\n", items.GetChildren(false).OfType<VBoxContainer>()
                 .SelectMany(box => box.GetChildren(false).SelectMany(c => c is HBoxContainer row
-                    ? (IEnumerable<Node>)row.GetChildren(false) : new Godot.Collections.Array<Node> { c }))
+                    ? row.GetChildren(false) : new Godot.Collections.Array<Node> { c }))
                 .OfType<Label>().Select(l => l.Text));
         }
     }

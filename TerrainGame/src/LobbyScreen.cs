@@ -335,9 +335,8 @@ public partial class LobbyScreen : Control
         // Centres the flag across the width, and down the height below the lift rows. The 49 by 37
         // example lands at x 3 and at y equal to the lift.
         canvas.BlitRect(source, new Rect2I(Vector2I.Zero, source.GetSize()), new Vector2I((56 - source.GetWidth()) / 2, lift + (37 - source.GetHeight()) / 2));
-        var texture = (Texture2D)ImageTexture.CreateFromImage(canvas);
         // Stores the texture in the cache and returns it in one expression.
-        return FlagCache[(flag, lift)] = texture;
+        return FlagCache[(flag, lift)] = ImageTexture.CreateFromImage(canvas);
     }
 
     public override void _ExitTree() => GetViewport().SizeChanged -= FitPanes;
