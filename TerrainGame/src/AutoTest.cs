@@ -104,18 +104,18 @@ public partial class AutoTest
     }
 #endif
 
-    /// <summary>The statistics are checked, then Ukrainian infantry conquers the enemy headquarters (step 8).</summary>
+    /// <summary>The statistics are checked, then Ukrainian infantry conquers the enemy headquarters.</summary>
     private async Task CaptureHeadquartersAsync(GameEngine engine)
     {
         // First throws if player 1 has no headquarters, and the infantry lookup throws with a
-        // message if player 0 has no unmoved infantry, so step 8 cannot run without its actors.
+        // message if player 0 has no unmoved infantry, so the conquest cannot run without its actors.
         BuildingState hq = engine.Buildings.First(b => b.Type == BuildingType.Headquarters && b.Owner == 1);
         UnitState infantry = engine.Units.FirstOrDefault(u => u.Owner == 0 && u.Type.Class == UnitClass.Infantry
                                                               && !u.HasMoved)
                              ?? throw new InvalidOperationException("No Ukrainian infantry is left for step 8.");
 
         string stats = Game.StatsText;
-        // Rule 3: with nothing selected the window shows the statistics of all players.
+        // With nothing selected the window shows the statistics of all players.
         Check(engine.Players.All(p => stats.Contains(p.Name))
               && stats.Contains($"{Localization.T("stats.kills")}: {engine.Players[0].Kills}"),
           "Rule 3: with nothing selected the window shows the statistics of all players");
@@ -205,7 +205,7 @@ public partial class AutoTest
         await Frames(2);
     }
 
-    /// <summary>Step 7: the camera can be moved with the mouse and with the keyboard.</summary>
+    /// <summary>The camera can be moved with the mouse and with the keyboard.</summary>
     private async Task CameraAsync()
     {
         // The synthetic events all use the fixed screen point 600, 450 as their position.
@@ -308,7 +308,7 @@ public partial class AutoTest
             $"F1: Ctrl + arrow keys rotate without moving ({turnedFrom:F2} -> {rig.Yaw:F2})");
     }
 
-    /// <summary>0.33-0.35 + D: every map plays a game turn and each hex can be inspected.</summary>
+    /// <summary>Every map plays a game turn and each hex can be inspected.</summary>
     private async Task BoardsAsync()
     {
         // The animation speed is raised before the maps are played.
@@ -353,7 +353,7 @@ public partial class AutoTest
         Check(true, $"{_main.Maps.Count} maps were rendered");
     }
 
-    /// <summary>Bonus: the 60x60 start view and a 40x40 stress map with 100 units, each in full and simple graphics.</summary>
+    /// <summary>The 60x60 start view and a 40x40 stress map with 100 units, each in full and simple graphics.</summary>
     private async Task PerformanceAsync()
     {
         // Measuring must not be limited to the refresh rate of the monitor.

@@ -245,7 +245,7 @@ public partial class GameScreen : Node
         _reasoningText.AddThemeColorOverride("default_color", new Color("#dce8f2"));
         reasoningBox.AddChild(_reasoningText);
 
-        // Token summary (TT1/TT2): bottom-right, with the copy button beside it at the far end.
+        // Token summary: bottom-right, with the copy button beside it at the far end.
         HBoxContainer reasoningFooter = new();
         reasoningFooter.AddThemeConstantOverride("separation", 8);
         reasoningBox.AddChild(reasoningFooter);
