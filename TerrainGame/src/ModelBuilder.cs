@@ -83,8 +83,10 @@ namespace Terrain.Game
             Vector3 pa = _transform * a, pb = _transform * b, pc = _transform * c, pd = _transform * d;
             // The normal is (c−a)×(b−a), the reverse of the right-hand a→b→c normal, so callers
             // order corners to make it face outward. For the box's +Y face this gives (0,
-            // 4·h.X·h.Z, 0), pointing up.
-            var normal = (pc - pa).Cross(pb - pa).Normalized();
+            // 4·h.X·h.Z, 0), pointing up. The second triangle's normal, (d−a)×(c−a), is added: on
+            // a flat quad it points the same way, and where two corners meet, as at a cone's point
+            // or a ball's pole, the triangle that keeps its area still gives the direction.
+            var normal = ((pc - pa).Cross(pb - pa) + (pd - pa).Cross(pc - pa)).Normalized();
             foreach (Vector3 point in new[] { pa, pb, pc, pd })
             {
                 _vertices.Add(point);
@@ -142,10 +144,8 @@ namespace Terrain.Game
                 Vector3 d1 = new Vector3(Mathf.Cos(a1), 0, Mathf.Sin(a1));
                 // Side shade follows |cos a0|: faces toward ±X are darkened by 0.15, and faces
                 // toward ±Z by only 0.05.
-                // Starts at the top corners, so a cone's point, where the two top corners meet,
-                // is not the edge the normal is taken from.
-                Quad(top + d0 * topRadius, bottom + d0 * bottomRadius, bottom + d1 * bottomRadius,
-                     top + d1 * topRadius, color.Darkened(0.05f + 0.1f * Mathf.Abs(d0.X)));
+                Quad(bottom + d1 * bottomRadius, top + d1 * topRadius, top + d0 * topRadius,
+                     bottom + d0 * bottomRadius, color.Darkened(0.05f + 0.1f * Mathf.Abs(d0.X)));
                 // Only the top is capped, as a fan from its centre. A topRadius of 0 leaves an
                 // open cone point, and the bottom is never capped.
                 if (topRadius > 0f)
@@ -174,9 +174,7 @@ namespace Terrain.Game
                 var v1 = new Vector3(Mathf.Cos(a1), Mathf.Sin(a1), 0);
                 // Shade follows the sine of the angle: the +Y side keeps full colour, and the -Y
                 // side is darkened by 0.24.
-                // Starts at the far corners, so a pointed end, where the two far corners meet, is
-                // not the edge the normal is taken from.
-                Quad(far + v0 * farRadius, near + v0 * radius, near + v1 * radius, far + v1 * farRadius,
+                Quad(near + v1 * radius, far + v1 * farRadius, far + v0 * farRadius, near + v0 * radius,
                      color.Darkened(0.12f - 0.12f * v0.Y));
                 // The +Z cap is drawn every segment. The -Z cap is drawn only when its radius is
                 // positive, so an endRadius of 0 gives a pointed end.
@@ -209,12 +207,7 @@ namespace Terrain.Game
                     // Bands darken from the top down; with 6 rings the lowest band is darkened by
                     // 0.28·5/6 ≈ 0.23.
                     Color shade = color.Darkened(0.28f * r / rings);
-                    // The lowest band starts its corners one step on, so the normal is not taken
-                    // from the two corners that meet at the -Y pole.
-                    if (r == rings - 1)
-                        Quad(Point(r + 1, s + 1), Point(r, s + 1), Point(r, s), Point(r + 1, s), shade);
-                    else
-                        Quad(Point(r + 1, s), Point(r + 1, s + 1), Point(r, s + 1), Point(r, s), shade);
+                    Quad(Point(r + 1, s), Point(r + 1, s + 1), Point(r, s + 1), Point(r, s), shade);
                 }
             return this;
         }
