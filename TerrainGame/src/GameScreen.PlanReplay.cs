@@ -219,9 +219,7 @@ public partial class GameScreen : Node
                 FireBallFor(r) == target && IsPresented(r)).ToList();
             var strikes = records.Where(r => r.Activity.Kind == ActivityKind.Attack
                 && ShotAt(r) == target).ToList();
-            var hostile = records.Any(r => r.Activity.Kind == ActivityKind.Attack &&
-                ShotAt(r) is int victim && victim == target && !_shared.AreAllied(r.Activity.PlayerIndex, before[victim].Player));
-            if (droneStrike.Count == 0 && fireBall.Count == 0 && (hostile || strikes.Count > 0)) continue;
+            if (droneStrike.Count == 0 && fireBall.Count == 0 && strikes.Count > 0) continue;
             var followers = records
                 .Where(r => r.Activity.Kind == ActivityKind.Move && (r.Activity.UnitId == target ||
                     (r.Activity.UnitId != drone && round.PlannedStrikes.GetValueOrDefault(r.Activity.UnitId, -1) == target)))
