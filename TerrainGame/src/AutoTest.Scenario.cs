@@ -77,7 +77,8 @@ public partial class AutoTest : Node
                     // button is disabled.
                     var firstSlot = Game.SlotGrid.GetChildren().OfType<Button>().First(b => !b.Disabled);
                     // The depot window lists its slots; choosing one shows no unit properties.
-                    Check(_storeMode || Game.PanelText.Contains(Localization.T("panel.slots").Split('{')[0].Trim()), "Step 6: depot shows its slots");
+                    var slotsTitle = Localization.T("panel.slots").Split('{')[0].Trim();
+                    Check(_storeMode || Game.PanelText.Contains(slotsTitle), "Step 6: depot shows its slots");
                     // Occupied slots are the enabled flat buttons, and each must carry a
                     // TextureRect child as its badge.
                     Check(Game.SlotGrid.GetChildren().OfType<Button>().Count() == Rules.BuildingSlots, "Step 6: six slots are shown");
@@ -91,7 +92,7 @@ public partial class AutoTest : Node
                     firstSlot.EmitSignal(BaseButton.SignalName.Pressed);
                     await Frames(2);
 
-                    Check((_storeMode || Game.PanelText.Contains(Localization.T("panel.slots").Split('{')[0].Trim()))
+                    Check((_storeMode || Game.PanelText.Contains(slotsTitle))
                           && Game.SlotGrid.GetChildren().OfType<Button>().Count() == Rules.BuildingSlots
                           && !Game.PanelText.Contains(Localization.T("panel.health"))
                           && !Game.PanelText.Contains(Localization.T("panel.damage")),

@@ -10,8 +10,8 @@ public partial class AutoTest
 {
     /// <summary>
     /// LlmAi plays its first turn, a movement turn, against the stand-in of the smoke runs, over
-    /// the Anthropic wire (the OpenAI-compatible one is played in CoreLlmTests): strategy and unit assignments are asked for, and every command it gives is
-    /// accepted by the rules.
+    /// the Anthropic wire (the OpenAI-compatible one is played in CoreLlmTests): strategy and unit
+    /// assignments are asked for, and every command it gives is accepted by the rules.
     /// </summary>
     public class StandInServerTests
     {
