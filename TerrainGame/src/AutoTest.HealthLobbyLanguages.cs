@@ -358,11 +358,12 @@ public partial class AutoTest : Node
         if (lettersRight == null) return new List<(float Flag, float Text)>();
         int flagLeft = lettersRight.Value + (int)(26 * scale), flagRight = lettersRight.Value + (int)(34 * scale);
         int textRight = flagRight + (int)(8 * scale);
-        // The white of the flags stands against the background, the grey of the texts too.
+        // The white of the flags stands against the background, the grey of the texts too. A run
+        // that begins on the first scanned row is the cut-off end of the entry above, so it is left out.
         var flagRows = ColumnRows(lettersRight.Value + 2, flagLeft - 2, p => p.DistanceTo(background) > 0.06f)
-            .Where(r => r.Top >= bottom).ToList();
+            .Where(r => r.Top > top).ToList();
         var textRows = ColumnRows(flagRight, textRight, p => p.R + p.G + p.B > 2f)
-            .Where(r => r.Top >= bottom).ToList();
+            .Where(r => r.Top > top).ToList();
         GD.Print("open list: flags " + string.Join(" ", flagRows) + ", letters " + string.Join(" ", textRows));
         // Zip pairs flag runs with text runs in order and stops at the shorter list.
         return flagRows.Zip(textRows).Select(r => ((r.First.Top + r.First.Bottom) / 2f,
