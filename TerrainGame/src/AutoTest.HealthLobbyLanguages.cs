@@ -359,7 +359,8 @@ public partial class AutoTest : Node
         int flagLeft = lettersRight.Value + (int)(26 * scale), flagRight = lettersRight.Value + (int)(34 * scale);
         int textRight = flagRight + (int)(8 * scale);
         // The white of the flags stands against the background, the grey of the texts too. A run
-        // that begins on the first scanned row is the cut-off end of the entry above, so it is left out.
+        // that begins on the first scanned row is the cut-off end of the entry above, so it is
+        // left out.
         var flagRows = ColumnRows(lettersRight.Value + 2, flagLeft - 2, p => p.DistanceTo(background) > 0.06f)
             .Where(r => r.Top > top).ToList();
         var textRows = ColumnRows(flagRight, textRight, p => p.R + p.G + p.B > 2f)
